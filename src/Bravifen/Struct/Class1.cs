@@ -1,0 +1,750 @@
+using System;
+using System.Collections.Generic;
+using System.Collections;
+using System.Linq;
+using System.Data.SqlClient;
+using System.Net.Security;
+using System.Net.Mail;
+using StructNxLib;
+using StructNxLib.Trade;
+using StructCRMLib;
+using LoggerNxLib;
+using MT5ManagerAPI;
+using AuthenticationAPI;
+using AuthenticationAPI.DATA_TABLE;
+using UserKYCAPI;
+using UserKYCAPI.DA_TABLE;
+using CommissionLib;
+using CommissionLib.DATA_TABLE;
+using DepositLib;
+using DepositLib.DATA_TABLE;
+using DepositLib.DepositRoutines;
+using MessageNxLib;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System.Net.Http;
+using Newtonsoft.Json.Serialization;
+using ExecutiveLib;
+using MailerNxLib;
+using STP_DLL.AUTOMATION;
+using WalletAPI;
+using WalletAPI.DA_SQL;
+using TradeEngine.DATA_TABLE;
+using WalletAPI.DA_TABLE;
+using SupportTicketNxLib;
+using SupportTicketNxLib.DA_TABLE;
+using SupportTicketNxLib.DATA_TABLE;
+using SupportTicketNxLib.AUTO_EMAIL;
+using MiddleWareAPI;
+using VerificationAPI;
+using VerificationAPI.DATA_TABLE;
+using CoupanNx;
+using CoupanNx.DA_TABLE;
+using GenerateRefLib;
+using GenerateRefLib.DA_TABLE;
+
+
+namespace Bravifen
+{
+    public partial class Bravifen
+    {
+        #region MT5 Calls
+
+        #region MAKE_DEPOIST_BALANCE
+        public StructNxLib.TRANS_RECEIPT MAKE_DEPOIST_BALANCE(long MT4Account, Double Amount, string Comment, int ManagerIndex)
+        {
+            TRANS_RECEIPT TrRcpt = new TRANS_RECEIPT();
+            try
+            {
+                int MT5ManagerIndex = 101;
+                TrRcpt = oMT5Manager.MAKE_DEPOIST_BALANCE(MT4Account, Amount, Comment, MT5ManagerIndex);
+            }
+            catch (Exception Err)
+            {
+                oLogMsg.logMsg("MAKE_DEPOIST_BALANCE " + Err.Message.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+            }
+
+            return TrRcpt;
+        }
+        #endregion MAKE_DEPOIST_BALANCE
+
+        #region MAKE_WITHDRAW_BALANCE
+        public StructNxLib.TRANS_RECEIPT MAKE_WITHDRAW_BALANCE(long MT4Account, Double Amount, string Comment, int ManagerIndex)
+        {
+            TRANS_RECEIPT TrRcpt = new TRANS_RECEIPT();
+            try
+            {
+                int MT5ManagerIndex = 101;
+                TrRcpt = oMT5Manager.MAKE_WITHDRAW_BALANCE(MT4Account, Amount, Comment, MT5ManagerIndex);
+            }
+            catch (Exception Err)
+            {
+                oLogMsg.logMsg("MAKE_WITHDRAW_BALANCE " + Err.Message.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+            }
+
+            return TrRcpt;
+        }
+        #endregion MAKE_WITHDRAW_BALANCE
+
+        #region GET_POSITION_HISTORY
+        public StructNxLib.CLOSED_ALL a_GET_POSITION_HISTORY(long Account, string _StartTm, string _EndTm)
+        {
+            CLOSED_ALL oMT5ClosedPL = new CLOSED_ALL();
+            try
+            {
+                DateTime Today = DateTime.Now;
+                Today = Today.ToUniversalTime();
+                Console.WriteLine(Today.ToString("yyyy-MM-dd HH:mm:ss") + " a_GET_POSITION_HISTORY ");
+
+                int MT5ManagerIndex = 101;
+                oMT5ClosedPL = oMT5Manager.GET_CLOSED_ALL(Account, _StartTm, _EndTm, MT5ManagerIndex);
+            }
+            catch (Exception Err)
+            {
+                oLogMsg.logMsg("a_GET_POSITION_HISTORY " + Err.Message.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+            }
+
+            return oMT5ClosedPL;
+        }
+        public StructNxLib.CLOSED_ALL GET_CLOSED_ALL(long MT4Accont, string _StartTm, string _EndTm, int ManagerIndex)
+        {
+            int MT5ManagerIndex = 101;
+            return oMT5Manager.GET_CLOSED_ALL(MT4Accont, _StartTm, _EndTm, MT5ManagerIndex);
+        }
+        #endregion GET_POSITION_HISTORY
+
+        #region CHANGE_ACCT_PWD
+        public StructNxLib.Ret_STRING CHANGE_ACCT_PWD(Int64 Account, string Password, int Master_Invest, int ManagerIndex)
+        {
+            Ret_STRING Ret = new Ret_STRING();
+            try
+            {
+                Ret.Result = "";
+                if (oConnection.State != System.Data.ConnectionState.Open)
+                    InitializeDB();
+                if (Master_Invest == 1)
+                {
+                    Ret_STRING ret = oMT5Manager.CHANGE_MASTER_PASSWORD(Account, Password, ManagerIndex);
+
+                    if (ret.Result.Length > 0)
+                    {
+                        Ret.Result = Password;
+                        Ret.MSG_USER = "Master password chnaged successfully";
+                        oLogMsg.logMsg("Master password chnaged successfully ", StructNxLib.LogItemSeverity.NORMAL);
+                    }
+                    else
+                    {
+                        Ret.Result = "Failed to change master password";
+                        oLogMsg.logMsg("CHANGE_ACCT_PWD: " + Ret.Result, StructNxLib.LogItemSeverity.CRITICAL);
+                    }
+                }
+
+                if (Master_Invest == 2)
+                {
+                    Ret_STRING ret = oMT5Manager.CHANGE_INVESTOR_PASSWORD(Account, Password, ManagerIndex);
+
+                    if (ret.Result.Length > 0)
+                    {
+                        Ret.Result = Password;
+                        Ret.MSG_USER = "Investor password changed successfully";
+                        oLogMsg.logMsg("Investor password changed successfully ", StructNxLib.LogItemSeverity.NORMAL);
+                    }
+                    else
+                    {
+                        Ret.Result = "Failed to change investor password";
+                        oLogMsg.logMsg("CHANGE_ACCT_PWD: " + Ret.Result, StructNxLib.LogItemSeverity.CRITICAL);
+                    }
+                }
+            }
+            catch (Exception Err)
+            {
+                oLogMsg.logMsg("CHANGE_ACCT_PWD " + Err.Message.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+            }
+            return Ret;
+        }
+        #endregion CHANGE_ACCT_PWD
+        #endregion MT5 Calls
+
+        #region Client_App_API
+
+        #region IMPORT_USERS_RPT
+        public StructNxLib.Ret_INT IMPORT_USERS_RPT()
+        {
+            Ret_INT Ret = new Ret_INT();
+            Ret.Result = 0;
+
+            try
+            {
+                Hashtable htEmail = new Hashtable();
+
+                foreach (DictionaryEntry objDictionaryEntry in ht_User_Pkg)
+                {
+                    TRX_ACCOUNT_PKG_GET GetPkg = (TRX_ACCOUNT_PKG_GET)objDictionaryEntry.Value;
+
+                    List<MT_USERS> Get = oMT5Manager.GET_USERS_BYGRP_1(GetPkg.oPkg.Group, GetPkg.oPkg.Manager);
+                    for (int J = 0; J < Get.Count; J++)
+                    {
+                        MT_USERS User = Get[J];
+                        string Email = User.E.ToLower().Trim();
+                        if (Email.IndexOf("@") > 0)
+                        {
+                            if (Email.Length > 0)
+                            {
+                                if (!htEmail.Contains(Email))
+                                {
+                                    ArrayList ListInfo = new ArrayList();
+                                    TRX_IMPORT_INFO Info = new TRX_IMPORT_INFO();
+                                    Info.PlanID = GetPkg.PkgID;
+                                    Info.oUserInfo = User;
+                                    ListInfo.Add(Info);
+                                    htEmail.Add(Email, ListInfo);
+                                }
+                                else
+                                {
+                                    ArrayList ListInfo = (ArrayList)htEmail[Email];
+                                    TRX_IMPORT_INFO Info = new TRX_IMPORT_INFO();
+                                    Info.PlanID = GetPkg.PkgID;
+                                    Info.oUserInfo = User;
+                                    ListInfo.Add(Info);
+                                    htEmail[Email] = ListInfo;
+                                }
+                            }
+                        }
+                    }
+                }
+
+                foreach (DictionaryEntry objDictionaryEntry in htEmail)
+                {
+                    string Email = (string)objDictionaryEntry.Key;
+                    ArrayList ListInfo = (ArrayList)objDictionaryEntry.Value;
+
+                    TRX_USER_SIGNUP NewSignup = new TRX_USER_SIGNUP();
+                    NewSignup.Email = Email;
+                    NewSignup.Phone = "";
+                    NewSignup.First = "";
+                    NewSignup.Last = "";
+                    if (ListInfo.Count > 0)
+                    {
+                        TRX_IMPORT_INFO _info = (TRX_IMPORT_INFO)ListInfo[0];
+                        if (_info.oUserInfo.NF != null)
+                        {
+                            if (_info.oUserInfo.NF.Length > 0)
+                            {
+                                NewSignup.First = _info.oUserInfo.NF;
+                                NewSignup.Last = _info.oUserInfo.LA;
+                                NewSignup.Phone = _info.oUserInfo.P;
+                                NewSignup.Country = _info.oUserInfo.CY;
+                            }
+                        }
+                    }
+
+                    if (NewSignup.First.Length > 0)
+                    {
+                        TRX_USER_SIGNUP_RET SingupRet = MAKE_USER_SIGNUP(NewSignup);
+                        if (SingupRet.Profile > 0)
+                        {
+                            for (int J = 0; J < ListInfo.Count; J++)
+                            {
+                                TRX_IMPORT_INFO _info = (TRX_IMPORT_INFO)ListInfo[J];
+                                TRX_CFG_ACCOUNT CFG = new TRX_CFG_ACCOUNT();
+                                CFG.Password = "No password";
+                                CFG.PlanID = _info.PlanID;
+                                CFG.Profile = SingupRet.Profile;
+                                CFG.Account = _info.oUserInfo.AC;
+
+                                Ret_BOOL RetBool = CONFIGURE_USER_ACCOUNT_ADM(CFG);
+                                if (RetBool.Result)
+                                {
+                                    Console.WriteLine(Email + ", " + CFG.Account.ToString() + " configured ");
+                                    oLogMsg.logMsg("IMPORT_USERS_RPT - Profile: " + SingupRet.Profile.ToString() + ", Account: " + CFG.Account.ToString(), StructNxLib.LogItemSeverity.NORMAL);
+                                    Ret.Result++;
+                                }
+                                else oLogMsg.logMsg("IMPORT_USERS_RPT - Failed to configure Profile: " + SingupRet.Profile.ToString() + ", Account: " + CFG.Account.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+                            }
+                        }
+                        else oLogMsg.logMsg("IMPORT_USERS_RPT - Failed to create profile: " + Email.ToString() , StructNxLib.LogItemSeverity.CRITICAL);
+                    }
+                    else oLogMsg.logMsg("IMPORT_USERS_RPT - Invalid Profile: " + Email.ToString() , StructNxLib.LogItemSeverity.CRITICAL);
+                }
+
+            }
+            catch (Exception Err)
+            {
+                oLogMsg.logMsg("IMPORT_USERS_RPT - " + Err.Message.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+            }
+
+            return Ret;
+        }
+        #endregion IMPORT_USERS_RPT
+
+
+        #region UPDATE_REFERAL_COMM_PLAN
+        public StructNxLib.Ret_BOOL UPDATE_REFERAL_COMM_PLAN(StructCRMLib.TRX_IN_PARAM oParam)
+        {
+            Ret_BOOL Ret = new Ret_BOOL();
+
+            try
+            {
+                if (oParam == null)
+                    return Ret;
+
+                if (oConnection.State != System.Data.ConnectionState.Open)
+                    InitializeDB();
+
+                if (oAuthenticate == ENABLE_DISABLE.ENABLED)
+                {
+                    AuthenticationAPI.SESSION_RET s = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
+                    int Profile = Convert.ToInt32(oParam.Reserve3);
+                    if (Profile != s.Login)
+                    {
+                        oLogMsg.logMsg("UPDATE_REFERAL_COMM_PLAN: Invalid sesson #" + oParam.Key + " " + s.Login.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+                        return Ret;
+                    }
+                }
+
+                Ret.Result = false;
+
+                Ret = oCommissionLib.UPDATE_REFERAL_COMM_PLAN(oParam);
+            }
+            catch (Exception Err)
+            {
+                oLogMsg.logMsg("UPDATE_REFERAL_COMM_PLAN  " + Err.Message.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+            }
+
+            return Ret;
+        }
+        #endregion UPDATE_REFERAL_COMM_PLAN
+
+        #region IB_PACKAGE COMM
+
+        #region DEL_ADM_DEF_PKG_COMM
+        public StructNxLib.Ret_BOOL DEL_ADM_DEF_PKG_COMM(StructCRMLib.IB_PKG_COMM_ADD oPkgCommAdd)
+        {
+            Ret_BOOL Ret = new Ret_BOOL();
+            try
+            {
+                if (oPkgCommAdd == null)
+                    return Ret;
+
+                if (oConnection.State != System.Data.ConnectionState.Open)
+                    InitializeDB();
+
+                if (oAuthenticate == ENABLE_DISABLE.ENABLED)
+                {
+                    AuthenticationAPI.SESSION_RET s = oAuthenticateObj.VALIDATE_USER_SESSION(oPkgCommAdd.Key);
+                    if (oPkgCommAdd.CreatedBy != s.Login)
+                    {
+                        oLogMsg.logMsg("DEL_ADM_DEF_PKG_COMM: Invalid sesson #" + oPkgCommAdd.Key + " " + s.Login.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+                        return Ret;
+                    }
+                }
+
+                Ret = oCommissionLib.DEL_ADM_DEF_PKG_COMM(oPkgCommAdd);
+            }
+            catch (Exception Err)
+            {
+                oLogMsg.logMsg("DEL_ADM_DEF_PKG_COMM " + Err.Message.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+            }
+
+            return Ret;
+        }
+        #endregion DEL_ADM_DEF_PKG_COMM
+
+        #region GET_ADM_DEF_PLG_COMM
+        public List<StructCRMLib.IB_PKG_COMM_GET> GET_ADM_DEF_PLG_COMM(StructCRMLib.TRX_IN_PARAM oParam)
+        {
+            List<StructCRMLib.IB_PKG_COMM_GET> Ret = new List<IB_PKG_COMM_GET>();
+
+            try
+            {
+                if (oParam == null)
+                    return Ret;
+
+                if (oConnection.State != System.Data.ConnectionState.Open)
+                    InitializeDB();
+
+                int Profile = Convert.ToInt32(oParam.Reserve1);
+
+                if (oAuthenticate == ENABLE_DISABLE.ENABLED)
+                {
+                    AuthenticationAPI.SESSION_RET s = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
+                    if (Profile != s.Login)
+                    {
+                        oLogMsg.logMsg("GET_ADM_DEF_PLG_COMM: Invalid sesson #" + oParam.Key + " " + s.Login.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+                        return Ret;
+                    }
+                }
+
+                List<IB_PKG_COMM_GET> get = oCommissionLib.GET_ADM_DEF_PLG_COMM(oParam);
+                for(int I = 0; I < get.Count; I++)
+                {
+                    IB_PKG_COMM_GET Gget = get[I];
+                    if (ht_User_Pkg.Contains(Gget.PkgID))
+                    {
+                        TRX_ACCOUNT_PKG_GET GetPkg = (TRX_ACCOUNT_PKG_GET)ht_User_Pkg[Gget.PkgID];
+                        Gget.Pkg = GetPkg.oPkg.Pkg;
+                        Ret.Add(Gget);
+                    }
+                }
+            }
+            catch (Exception Err)
+            {
+                oLogMsg.logMsg("GET_ADM_DEF_PLG_COMM " + Err.Message.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+            }
+
+            return Ret;
+        }
+        #endregion GET_ADM_DEF_PLG_COMM
+
+        #region ADD_ADM_DEF_PKG_COMM
+        public StructNxLib.Ret_BOOL ADD_ADM_DEF_PKG_COMM(StructCRMLib.IB_PKG_COMM_ADD oPkgCommAdd)
+        {
+            Ret_BOOL Ret = new Ret_BOOL();
+            try
+            {
+                if (oPkgCommAdd == null)
+                    return Ret;
+
+                if (oConnection.State != System.Data.ConnectionState.Open)
+                    InitializeDB();
+
+                if (oAuthenticate == ENABLE_DISABLE.ENABLED)
+                {
+                    AuthenticationAPI.SESSION_RET s = oAuthenticateObj.VALIDATE_USER_SESSION(oPkgCommAdd.Key);
+                    if (oPkgCommAdd.CreatedBy != s.Login)
+                    {
+                        oLogMsg.logMsg("ADD_ADM_DEF_PKG_COMM: Invalid sesson #" + oPkgCommAdd.Key + " " + s.Login.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+                        return Ret;
+                    }
+                }
+
+                Ret = oCommissionLib.ADD_ADM_DEF_PKG_COMM(oPkgCommAdd);
+            }
+            catch (Exception Err)
+            {
+                oLogMsg.logMsg("ADD_ADM_DEF_PKG_COMM " + Err.Message.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+            }
+
+            return Ret;
+        }
+        #endregion ADD_ADM_DEF_PKG_COMM
+        #endregion IB_PACKAGE COMM
+
+        #region UPDATE_REFER_BY
+        public StructNxLib.Ret_BOOL UPDATE_REFER_BY(StructCRMLib.TRX_IN_PARAM oParam)
+        {
+            Ret_BOOL Ret = new Ret_BOOL();
+            Ret.Result = false;
+
+            try
+            {
+                if (oParam == null)
+                    return Ret;
+
+                if (oConnection.State != System.Data.ConnectionState.Open)
+                    InitializeDB();
+
+                Int64 Profile = Convert.ToInt64(oParam.Reserve1);
+                Int64 Refer_By = Convert.ToInt64(oParam.Reserve2);
+
+                if (oAuthenticate == ENABLE_DISABLE.ENABLED)
+                {
+                    int Login = Convert.ToInt32(oParam.Reserve3);
+                    AuthenticationAPI.SESSION_RET s = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
+                    if (Login != s.Login)
+                    {
+                        oLogMsg.logMsg("UPDATE_REFER_BY: Invalid sesson #" + oParam.Key + " " + s.Login.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+                        return Ret;
+                    }
+                }
+
+                Ret = oCommissionLib.UPDATE_REFER_BY(oParam);
+
+                if (Ret.Result)
+                {
+                    string SQL = "Update tbl_users set Refer_By = @Refer where ProfileID = @Profile ";
+                    using (SqlCommand VerifyCmd = new SqlCommand(SQL, oConnection))
+                    {
+                        VerifyCmd.Parameters.Add("@Refer", Refer_By);
+                        VerifyCmd.Parameters.Add("@Profile", Profile);
+                        VerifyCmd.ExecuteNonQuery();
+                    }
+                }
+
+            }
+            catch (Exception Err)
+            {
+                oLogMsg.logMsg("UPDATE_REFER_BY " + Err.Message.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+            }
+
+            return Ret;
+        }
+
+        #endregion UPDATE_REFER_BY
+
+        #region GET_CLIENT_IB_COMM
+        public StructCRMLib.TRX_IB_EARN_ALL_v2 GET_CLIENT_IB_COMM(StructNxLib.FILTER_INFO oFilter)
+        {
+            TRX_IB_EARN_ALL_v2 Earn = new TRX_IB_EARN_ALL_v2();
+            try
+            {
+                if (oFilter == null)
+                    return Earn;
+
+                if (oConnection.State != System.Data.ConnectionState.Open)
+                    InitializeDB();
+
+                int Profile = Convert.ToInt32(oFilter.Value);
+
+                if (oAuthenticate == ENABLE_DISABLE.ENABLED)
+                {
+                    AuthenticationAPI.SESSION_RET s = oAuthenticateObj.VALIDATE_USER_SESSION(oFilter.Key);
+                    if (Profile != s.Login)
+                    {
+                        oLogMsg.logMsg("GET_CLIENT_IB_COMM: Invalid sesson #" + oFilter.Key + " " + s.Login.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+                        return Earn;
+                    }
+                }
+
+                Earn = oCommissionLib.GET_CLIENT_IB_COMM(oFilter);
+
+            }
+            catch (Exception Err)
+            {
+                oLogMsg.logMsg("GET_CLIENT_IB_COMM " + Err.Message.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+            }
+
+            return Earn;
+        }
+
+        #endregion GET_CLIENT_IB_COMM
+
+        #region GET_CLIENT_ACCOUNT_BY_IB_COMM
+        public StructCRMLib.TRX_IB_BY_REFER_ACCOUNT_v2 GET_CLIENT_ACCOUNT_BY_IB_COMM(StructNxLib.FILTER_INFO oFilter)
+        {
+            TRX_IB_BY_REFER_ACCOUNT_v2 Account = new TRX_IB_BY_REFER_ACCOUNT_v2();
+            try
+            {
+                if (oFilter == null)
+                    return Account;
+
+                if (oConnection.State != System.Data.ConnectionState.Open)
+                    InitializeDB();
+
+                int Profile = Convert.ToInt32(oFilter.Value);
+
+                if (oAuthenticate == ENABLE_DISABLE.ENABLED)
+                {
+                    AuthenticationAPI.SESSION_RET s = oAuthenticateObj.VALIDATE_USER_SESSION(oFilter.Key);
+                    if (Profile != s.Login)
+                    {
+                        oLogMsg.logMsg("GET_CLIENT_ACCOUNT_BY_IB_COMM: Invalid sesson #" + oFilter.Key + " " + s.Login.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+                        return Account;
+                    }
+                }
+
+                Account = oCommissionLib.GET_CLIENT_ACCOUNT_BY_IB_COMM(oFilter);
+
+            }
+            catch (Exception Err)
+            {
+                oLogMsg.logMsg("GET_CLIENT_ACCOUNT_BY_IB_COMM " + Err.Message.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+            }
+
+            return Account;
+        }
+
+        #endregion GET_CLIENT_ACCOUNT_BY_IB_COMM
+
+        #region GET_ADM_IB_COMM_BY_RANGE
+        public StructCRMLib.TRX_IB_ADM_EARN_ALL GET_ADM_IB_COMM_BY_RANGE(StructNxLib.FILTER_INFO oFilter)
+        {
+            TRX_IB_ADM_EARN_ALL Earn = new TRX_IB_ADM_EARN_ALL();
+            try
+            {
+                if (oFilter == null)
+                    return Earn;
+
+                if (oConnection.State != System.Data.ConnectionState.Open)
+                    InitializeDB();
+
+                if (oAuthenticate == ENABLE_DISABLE.ENABLED)
+                {
+                    AuthenticationAPI.SESSION_RET s = oAuthenticateObj.VALIDATE_USER_SESSION(oFilter.Key);
+                    if (oFilter.UserID != s.Login)
+                    {
+                        oLogMsg.logMsg("GET_ADM_IB_COMM_BY_RANGE: Invalid sesson #" + oFilter.Key + " " + s.Login.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+                        return Earn;
+                    }
+                }
+
+
+                Earn = oCommissionLib.GET_ADM_IB_COMM_BY_RANGE(oFilter);
+
+            }
+            catch (Exception Err)
+            {
+                oLogMsg.logMsg("GET_ADM_IB_COMM_BY_RANGE " + Err.Message.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+            }
+
+            return Earn;
+        }
+        #endregion GET_ADM_IB_COMM_BY_RANGE
+
+        #region GET_ADM_IB_PROFILE_COMM_BY_RANGE
+        public StructCRMLib.TRX_IB_ADM_PRO_EARN_DAILY_ALL GET_ADM_IB_PROFILE_COMM_BY_RANGE(StructNxLib.FILTER_INFO oFilter)
+        {
+            TRX_IB_ADM_PRO_EARN_DAILY_ALL Earn = new TRX_IB_ADM_PRO_EARN_DAILY_ALL();
+            Earn = oCommissionLib.GET_ADM_IB_PROFILE_COMM_BY_RANGE(oFilter);
+            return Earn;
+        }
+        #endregion GET_ADM_IB_PROFILE_COMM_BY_RANGE
+
+        #region AUTOMATED_REWARD
+        #region INPUT ACTION
+        #region ADD_ADM_AFL_REWARD
+        public StructNxLib.Ret_BOOL ADD_ADM_AFL_REWARD(StructCRMLib.AFL_REWARD_CFG_ADD oRwrd)
+        {
+            return oCommissionLib.ADD_ADM_AFL_REWARD(oRwrd);
+        }
+        #endregion ADD_ADM_AFL_REWARD
+
+        #region GET_ADM_AFL_REWARD
+        public List<StructCRMLib.AFL_REWARD_CFG_GET> GET_ADM_AFL_REWARD(StructCRMLib.TRX_IN_PARAM oParam)
+        {
+            return oCommissionLib.GET_ADM_AFL_REWARD(oParam);
+        }
+        #endregion GET_ADM_AFL_REWARD
+
+        #region DEL_AFL_REWARD
+        public StructNxLib.Ret_BOOL DEL_AFL_REWARD(StructCRMLib.TRX_IN_PARAM oParam)
+        {
+            return oCommissionLib.DEL_AFL_REWARD(oParam);
+        }
+        #endregion DEL_AFL_REWARD
+        #endregion INPUT ACTION
+
+        #region REWARD TRIGGER ACTION
+        #region GET_CLNT_REWARD_TRIGGER
+        public List<AFL_REWARD_USER_TRG> GET_CLNT_REWARD_TRIGGER(StructCRMLib.TRX_IN_PARAM oParam)
+        {
+            return oCommissionLib.GET_CLNT_REWARD_TRIGGER(oParam);
+        }
+        #endregion GET_CLNT_REWARD_TRIGGER
+
+
+        #region GET_ADM_REWARD_TRIGGER_USERS
+        public StructCRMLib.AFL_REWARD_USER_GET_ALL GET_ADM_REWARD_TRIGGER_USERS(StructCRMLib.AFL_FILTER_REWRDA_TRG oParam)
+        {
+            return oCommissionLib.GET_ADM_REWARD_TRIGGER_USERS(oParam);
+        }
+        #endregion GET_ADM_REWARD_TRIGGER_USERS
+
+        #region ADD_REWARD_TRIGGER
+        public StructNxLib.Ret_BOOL ADD_REWARD_TRIGGER(StructCRMLib.AFL_REWARD_USER_ADD oReward)
+        {
+            return oCommissionLib.ADD_REWARD_TRIGGER(oReward);
+        }
+        #endregion ADD_REWARD_TRIGGER
+        #endregion REWARD TRIGGER ACTION
+
+
+        #endregion AUTOMATED_REWARD
+
+        #region IB_BOARD
+        #region GET_ADM_STAT_DSH_v2
+        public StructCRMLib.ADM_STAT_DSH_v2 GET_ADM_STAT_DSH_v2(StructCRMLib.TRX_IN_PARAM oParam)
+        {
+            ADM_STAT_DSH_v2 Dsh = new ADM_STAT_DSH_v2();
+            try
+            {
+                Dsh.ttlWDraw_W = 100.21;
+                Dsh.tdyWDraw_W = 100191.21;
+                Dsh.tdyDept_W = 99.9;
+                Dsh.ttlDept_W = 281718.9;
+                Dsh.TtlIBs = 216;
+                Dsh.TtlBusiness = 190181.21;
+                Dsh.TtlComm = 190191.91;
+                Dsh.TdyComm = 100.01;
+                Dsh.TtlUsers = 201;
+                Dsh.TdyUsr = 18;
+                Dsh.PendingUsr = 5;
+                Dsh.ActiveUsr = 90;
+                Dsh.TdyClose = 10;
+                Dsh.TdyOpen = 90;
+                
+                Dsh.oLst = GET_TIMESTAMP(DateTime.Now.ToUniversalTime());
+                Dsh.lstDpt_WDraw = new List<ADM_STAT_DSH_D_W>();
+                ADM_STAT_DSH_D_W dpt_wdrw = new ADM_STAT_DSH_D_W();
+                dpt_wdrw.oTmL = new StructNxLib.TIMESTAMP_INFO();
+                dpt_wdrw.oTmL.Tm_Str = "2026-07-17 00:00:00";
+                dpt_wdrw.WDraw = 1000.50;
+                dpt_wdrw.Dept = 59.58;
+                Dsh.lstDpt_WDraw.Add(dpt_wdrw);
+                ADM_STAT_DSH_D_W dpt_wdrw1 = new ADM_STAT_DSH_D_W();
+                dpt_wdrw1.oTmL = new StructNxLib.TIMESTAMP_INFO();
+                dpt_wdrw1.oTmL.Tm_Str = "2026-07-16 00:00:00";
+                dpt_wdrw1.WDraw = 1252.52;
+                dpt_wdrw1.Dept = 352.52;
+                Dsh.lstDpt_WDraw.Add(dpt_wdrw1);
+                ADM_STAT_DSH_D_W dpt_wdrw2 = new ADM_STAT_DSH_D_W();
+                dpt_wdrw2.oTmL = new StructNxLib.TIMESTAMP_INFO();
+                dpt_wdrw2.oTmL.Tm_Str = "2026-07-15 00:00:00";
+                dpt_wdrw2.WDraw = 8052.45;
+                dpt_wdrw2.Dept = 3526.25;
+                Dsh.lstDpt_WDraw.Add(dpt_wdrw2);
+                ADM_STAT_DSH_D_W dpt_wdrw3 = new ADM_STAT_DSH_D_W();
+                dpt_wdrw3.oTmL = new StructNxLib.TIMESTAMP_INFO();
+                dpt_wdrw3.oTmL.Tm_Str = "2026-07-14 00:00:00";
+                dpt_wdrw3.WDraw = 4585.25;
+                dpt_wdrw3.Dept = 1285.22;
+                Dsh.lstDpt_WDraw.Add(dpt_wdrw3);
+                ADM_STAT_DSH_D_W dpt_wdrw4 = new ADM_STAT_DSH_D_W();
+                dpt_wdrw4.oTmL = new StructNxLib.TIMESTAMP_INFO();
+                dpt_wdrw4.oTmL.Tm_Str = "2026-07-13 00:00:00";
+                dpt_wdrw4.WDraw = 8548.87;
+                dpt_wdrw4.Dept = 5000.25;
+                Dsh.lstDpt_WDraw.Add(dpt_wdrw4);
+
+
+                Dsh.lstLot = new List<ADM_STAT_DSH_Lot>();
+                ADM_STAT_DSH_Lot lt = new ADM_STAT_DSH_Lot();
+                lt.oTmL = new StructNxLib.TIMESTAMP_INFO();
+                lt.oTmL.Tm_Str = "2026-07-17 00:00:00";
+                lt.Lt = 10.9; 
+                Dsh.lstLot.Add(lt);
+                ADM_STAT_DSH_Lot lt1 = new ADM_STAT_DSH_Lot();
+                lt1.oTmL = new StructNxLib.TIMESTAMP_INFO();
+                lt1.oTmL.Tm_Str = "2026-07-16 00:00:00";
+                lt1.Lt = 52.25; 
+                Dsh.lstLot.Add(lt1);
+                ADM_STAT_DSH_Lot lt2 = new ADM_STAT_DSH_Lot();
+                lt2.oTmL = new StructNxLib.TIMESTAMP_INFO();
+                lt2.oTmL.Tm_Str = "2026-07-15 00:00:00";
+                lt2.Lt = 20.12;
+                Dsh.lstLot.Add(lt2);
+                ADM_STAT_DSH_Lot lt3 = new ADM_STAT_DSH_Lot();
+                lt3.oTmL = new StructNxLib.TIMESTAMP_INFO();
+                lt3.oTmL.Tm_Str = "2026-07-14 00:00:00";
+                lt3.Lt = 12.85; 
+                Dsh.lstLot.Add(lt3);
+                ADM_STAT_DSH_Lot lt4 = new ADM_STAT_DSH_Lot();
+                lt4.oTmL = new StructNxLib.TIMESTAMP_INFO();
+                lt4.oTmL.Tm_Str = "2026-07-13 00:00:00";
+                lt4.Lt = 78.25;
+                Dsh.lstLot.Add(lt4);
+            }
+            catch(Exception err)
+            {
+                oLogMsg.logMsg("GET_ADM_STAT_DSH_v2 " + err.Message.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+            }
+            return Dsh;
+        }
+        #endregion GET_ADM_STAT_DSH_v2
+        #endregion IB_BOARD
+
+        #endregion Client_App_API
+    }
+
+
+}
