@@ -6,7 +6,6 @@ using System.Threading;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 
-using Struct_CCS;
 using LoggerNxLib;
 using StructNxLib;
 using StructCRMLib;

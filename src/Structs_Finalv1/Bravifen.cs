@@ -20,7 +20,7 @@ using DepositLib;
 using UserKYCAPI;
 using StructNxLib;
 using CoupanNx;
-using Struct_Master;
+using STRUCT_MASTER;
 using ExecutiveLib;
 using SupportTicketNxLib;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 
-using Struct_Master;
+using STRUCT_MASTER;
 
 namespace Bravifen
 {

@@ -11,14 +11,9 @@ using StructCRMLib;
 using LoggerNxLib;
 using MT5ManagerAPI;
 using AuthenticationAPI;
-using AuthenticationAPI.DATA_TABLE;
 using UserKYCAPI;
-using UserKYCAPI.DA_TABLE;
 using CommissionLib;
-using CommissionLib.DATA_TABLE;
 using DepositLib;
-using DepositLib.DATA_TABLE;
-using DepositLib.DepositRoutines;
 using MessageNxLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -26,22 +21,11 @@ using System.Net.Http;
 using Newtonsoft.Json.Serialization;
 using ExecutiveLib;
 using MailerNxLib;
-using STP_DLL.AUTOMATION;
 using WalletAPI;
-using WalletAPI.DA_SQL;
-using TradeEngine.DATA_TABLE;
-using WalletAPI.DA_TABLE;
 using SupportTicketNxLib;
-using SupportTicketNxLib.DA_TABLE;
-using SupportTicketNxLib.DATA_TABLE;
-using SupportTicketNxLib.AUTO_EMAIL;
-using MiddleWareAPI;
 using VerificationAPI;
-using VerificationAPI.DATA_TABLE;
 using CoupanNx;
-using CoupanNx.DA_TABLE;
 using GenerateRefLib;
-using GenerateRefLib.DA_TABLE;
 
 
 namespace Bravifen

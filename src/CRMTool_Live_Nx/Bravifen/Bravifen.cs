@@ -12,7 +12,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 
 using StructNxLib;
-using StructMasterNxLib;
+using STRUCT_MASTER;
 using AuthenticationAPI;
 using LoggerNxLib;
 using MailerNxLib;
@@ -21,16 +21,13 @@ using ExecutiveLib;
 using UserKYCAPI;
 using WalletAPI;
 using StructCRMLib;
-using Storage;
 
 using VerificationAPI;
 using CommissionLib;
 using DepositLib;
-using PGWalletAPI;
 using SupportTicketNxLib;
 using CoupanNx;
 using GenerateRefLib;
-using MT5Bridge;
 namespace Bravifen
 {
     public partial class Bravifen

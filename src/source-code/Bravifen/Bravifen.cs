@@ -6,7 +6,7 @@ using System.Data;
 using System.Data.SqlClient;
 
 using LoggerNxLib;
-using Struct_Master;
+using STRUCT_MASTER;
 using StructCRMLib;
 using VerificationAPI;
 using MailerNxLib;

@@ -14,7 +14,6 @@ using StructCRMLib;
 using LoggerNxLib;
 using MailerNxLib;
 using AuthenticationAPI;
-using STRUCT_EXECUTIVE;
 using DepositLib;
 namespace Bravifen
 {
