@@ -167,6 +167,8 @@ namespace System.Data.SqlClient
             return p;
         }
 
+        public SqlParameter Add(string parameterName, SqlDbType type, int size) { return Add(parameterName, type); }
+
         public SqlParameter AddWithValue(string parameterName, object value) { return Add(parameterName, value); }
     }
 

@@ -6,7 +6,6 @@ using System.Data.SqlClient;
 using System.Net.Security;
 using System.Net.Mail;
 using StructNxLib;
-using StructNxLib.Trade;
 using StructCRMLib;
 using LoggerNxLib;
 using MT5ManagerAPI;

@@ -1,0 +1,6 @@
+namespace AuthenticationAPI
+{
+    public class AuthenticationAPI
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace CommissionLib
+{
+    public class CommissionLib
+    {
+    }
+    public class IB_WLTDEPT_Args
+    {
+    }
+    public delegate void IBWLT_Trans_Hdlr(object sender, IB_WLTDEPT_Args e);
+}

@@ -1,0 +1,6 @@
+namespace CoupanNx
+{
+    public class CoupanNx
+    {
+    }
+}

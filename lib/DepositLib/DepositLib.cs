@@ -1,0 +1,6 @@
+namespace DepositLib
+{
+    public class DepositLib
+    {
+    }
+}

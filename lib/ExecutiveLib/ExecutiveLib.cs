@@ -1,0 +1,6 @@
+namespace ExecutiveLib
+{
+    public class ExecutiveLib
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace GenerateRefLib
+{
+    public class GenerateRefLib
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace MailerNxLib
+{
+    public class MailerNxLib
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace MessageNxLib
+{
+    public class MessageNxLib
+    {
+    }
+}

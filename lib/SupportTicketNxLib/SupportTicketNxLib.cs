@@ -1,0 +1,6 @@
+namespace SupportTicketNxLib
+{
+    public class SupportTicketNxLib
+    {
+    }
+}

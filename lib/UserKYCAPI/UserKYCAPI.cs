@@ -1,0 +1,6 @@
+namespace UserKYCAPI
+{
+    public class UserKYCAPI
+    {
+    }
+}

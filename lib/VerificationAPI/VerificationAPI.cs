@@ -1,0 +1,6 @@
+namespace VerificationAPI
+{
+    public class VerificationAPI
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace WalletAPI
+{
+    public class WalletAPI
+    {
+    }
+}
