@@ -151,6 +151,36 @@ namespace StructNxLib
 
     public class CLOSED_ALL
     {
+        public long Login;
+        public List<MQ_DEAL> lstDeals;
+        public double Deposit;
+        public double Withdraw;
+        public string ERR_MSG;
+    }
+
+    // A deal on an MT5 account; Action 2 is a balance deal (Profit > 0 deposit, < 0 withdrawal).
+    public class MQ_DEAL
+    {
+        public long Ticket;
+        public long Login;
+        public long Tm;
+        public int Action;
+        public double Profit;
+        public string Comment;
+    }
+
+    // An open position on an MT5 account.
+    public class MQ_POSITION
+    {
+        public long Ticket;
+        public long Login;
+        public long Tm;
+        public string Symbol;
+        public int Action;
+        public double Volume;
+        public double PriceOpen;
+        public double Profit;
+        public double Margin;
     }
 
     public class TIMESTAMP_INFO
@@ -194,6 +224,10 @@ namespace StructNxLib
 
     public class OPENED_ALL
     {
+        public long Login;
+        public List<MQ_POSITION> lstPositions;
+        public double Profit;
+        public string ERR_MSG;
     }
 
     public class MXGNx_INFO_ALL
@@ -213,18 +247,34 @@ namespace StructNxLib
 
     public class MQ_MGR_CLOSED_POS_BY_USERID
     {
+        public long Login;
+        public List<MQ_DEAL> lstDeals;
+        public string ERR_MSG;
     }
 
     public class MQ_ADM_TICK
     {
+        public long Tm;
+        public double BID;
+        public double ASK;
     }
 
     public class MQ_ADM_POD_PARAM
     {
+        public long Login;
+        public int ManagerIndex;
+        public long From;
+        public long To;
     }
 
     public class MQ_ADM_OHLC
     {
+        public long Tm;
+        public double O;
+        public double H;
+        public double L;
+        public double C;
+        public long V;
     }
 
     public class LOGIN_PERMIT_INFO
@@ -485,6 +535,7 @@ namespace StructNxLib
     public class MQ_GRP_SYMBOL_INFO
     {
         public int sSpread_Diff;
+        public int sSpread_Balance;
     }
 
     public class MQ_MGR_DATA_REQ_BY_TAG
@@ -578,6 +629,7 @@ namespace StructNxLib
         public string EmailID;
         public string Phone;
         public string Country;
+        public string State;
         public string Address;
         public string City;
         public string ZipCode;
