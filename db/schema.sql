@@ -109,14 +109,15 @@ CREATE TABLE tbl_Rule_Bonus (
     [CreatedOn] DATETIME
 );
 
--- src/Bravifen/clBonus.cs (only Path and ProfileID are read by src/, the other columns are for UserKYCAPI)
+-- src/Bravifen/clBonus.cs (only Path and ProfileID are read by src/, the other columns are for UserKYCAPI: DocType, Status as KYC_STATUS, Remarks of the review)
 CREATE TABLE tbl_Kyc_Doc (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [ProfileID] INT,
     [DocType] INT,
     [Path] NVARCHAR(1000),
     [Status] INT,
-    [CreatedOn] DATETIME
+    [CreatedOn] DATETIME,
+    [Remarks] NVARCHAR(1000)
 );
 
 -- src/Bravifen/Bravifen.3.cs, src/Bravifen/Bravifen/Bravifen.cs (one row: the CRM settings, see the seed at the end)
@@ -516,3 +517,59 @@ VALUES (1, 2, 2, 1, 100000, 1, 1, 1, 1, 2, 1, '', '', '1', CURRENT_TIMESTAMP, 0,
 -- The broker row that the start reads: Support_Email receives the deposit source mails.
 INSERT INTO tbl_Broker_Info ([BrokerName], [Sales_Email], [Support_Email], [Sales_Phone], [Support_Phone])
 VALUES ('Bravifen', 'sales@example.com', 'support@example.com', '', '');
+
+-- UserKYCAPI
+-- (documents in tbl_Kyc_Doc, the KYC status and stage in tbl_Users.Status_KYC and Stage, bank details in tbl_User_BNK)
+
+-- DepositLib
+-- (client receipts go to tbl_Trans_Manual_Recpt_v2, their pending totals to tbl_Stat_Dept_Source)
+-- the user snapshot that receipts refer to, one row a profile
+CREATE TABLE tbl_Dept_User_Snap (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [UserID] INT,
+    [Name] NVARCHAR(200),
+    [Email] NVARCHAR(200),
+    [UpdatedOn] DATETIME
+);
+
+-- MessageNxLib
+-- back office messages: ProfileID 0 is every profile
+CREATE TABLE tbl_Message_Center (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [CreatedBy] INT,
+    [ProfileID] INT,
+    [Title] NVARCHAR(500),
+    [Message] NVARCHAR(4000),
+    [CreatedOn] DATETIME,
+    [UpdatedOn] DATETIME
+);
+
+-- a profile has read a message (one row a message and profile)
+CREATE TABLE tbl_Message_Read (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [MessageID] INT,
+    [ProfileID] INT,
+    [ReadOn] DATETIME
+);
+
+-- SupportTicketNxLib
+-- tickets: Status is TKTNx_TICKET_STATUS (1 open, 2 in progress, 3 closed)
+CREATE TABLE tbl_Support_Ticket (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [ProfileID] INT,
+    [Subject] NVARCHAR(500),
+    [Status] INT,
+    [CreatedOn] DATETIME,
+    [UpdatedOn] DATETIME
+);
+
+-- the message thread of a ticket: FromAdmin 1 the back office wrote it, 0 the client; IsRead 1 the other side has read it
+CREATE TABLE tbl_Support_Ticket_Msg (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [TicketID] INT,
+    [SenderID] INT,
+    [FromAdmin] INT,
+    [Message] NVARCHAR(4000),
+    [IsRead] INT,
+    [CreatedOn] DATETIME
+);

@@ -26,22 +26,44 @@ namespace StructCRMLib
 
     public class TKTNx_RAISE_TKT
     {
+        public string Key;
+        public int TicketID;
+        public int ProfileId;
+        public string Subject;
+        public string Message;
+        public TKTNx_TICKET_STATUS Status;
+        public int Unread;
+        public TIMESTAMP_INFO Tm;
     }
 
     public class TKTNx_MESSAGE_ALL
     {
+        public int Count;
+        public List<TKTNx_RAISE_TKT> lstTicket;
     }
 
     public class TKTNx_MESSAGE
     {
+        public string Key;
+        public int MessageID;
+        public int TicketID;
+        public int SenderID;
+        public bool FromAdmin;
+        public string Message;
+        public bool Read;
+        public TIMESTAMP_INFO Tm;
     }
 
     public class TKTNx_CLNT_MESSAGE_ALL
     {
+        public int Count;
+        public List<TKTNx_MESSAGE> lstMessage;
     }
 
     public class TKTNx_CLNT_ALL
     {
+        public int Count;
+        public List<TKTNx_RAISE_TKT> lstTicket;
     }
 
     public class PGX_SYMBOL_TICK
@@ -408,6 +430,9 @@ namespace StructCRMLib
 
     public enum TKTNx_TICKET_STATUS
     {
+        OPEN = 1,
+        IN_PROGRESS = 2,
+        CLOSED = 3
     }
 
     public class WDRAW_REQ_ADM_GET

@@ -33,6 +33,7 @@ namespace StructNxLib
     public class MXGNx_IN_PARAM
     {
         public string Key;
+        public string Reserve1;
         public string Reserve2;
         public string Reserve4;
     }
@@ -84,6 +85,12 @@ namespace StructNxLib
     {
         public string Key;
         public int CreatedBy;
+        public int MessageID;
+        public int ProfileId;
+        public string Title;
+        public string Message;
+        public bool Read;
+        public TIMESTAMP_INFO Tm;
     }
 
     public class MQ_ACCOUNT_INFO
@@ -122,10 +129,19 @@ namespace StructNxLib
     {
         public string Key;
         public KYC_DOC_INFO oKYC_DOC;
+        public List<KYC_DOC_INFO> lstDoc;
     }
 
     public class KYC_BANK_INFO
     {
+        public string Key;
+        public int ProfileId;
+        public string Account;
+        public string Account_Name;
+        public string Bank_Name;
+        public string BankAddr;
+        public string IBAN_IFSC;
+        public string SWIFT;
     }
 
     public class EXEC_DEPT_MASTER_SUB
@@ -198,6 +214,8 @@ namespace StructNxLib
 
     public class MXGNx_INFO_ALL
     {
+        public int Count;
+        public List<MXGNx_INFO> lstMessage;
     }
 
     public class MT_MANAGER_INFO
@@ -252,6 +270,10 @@ namespace StructNxLib
         public long ProfileId;
         public KYC_STATUS oStatus;
         public string Remarks;
+        public int DocID;
+        public int DocType;
+        public string Path;
+        public TIMESTAMP_INFO Tm;
     }
 
     public class EXEC_USER_PR
@@ -450,6 +472,10 @@ namespace StructNxLib
 
     public enum KYC_STATUS
     {
+        // the numbers of tbl_Users.Status_KYC (src/Structs_Finalv1/Bravifen.cs counts 1 pending, 2 approved, 3 rejected, 4 resubmit)
+        PENDING = 1,
+        APPROVED = 2,
+        REJECTED = 3,
         RE_KYC_SUBMIT = 4
     }
 
