@@ -516,3 +516,58 @@ VALUES (1, 2, 2, 1, 100000, 1, 1, 1, 1, 2, 1, '', '', '1', CURRENT_TIMESTAMP, 0,
 -- The broker row that the start reads: Support_Email receives the deposit source mails.
 INSERT INTO tbl_Broker_Info ([BrokerName], [Sales_Email], [Support_Email], [Sales_Phone], [Support_Phone])
 VALUES ('Bravifen', 'sales@example.com', 'support@example.com', '', '');
+
+-- ExecutiveLib
+-- The back office's executives: Email is the login name, Password a salted PBKDF2 hash ("PBKDF2$iterations$salt$hash", NULL: no login until one is set),
+-- Role an EXEC_ROLE_TYPE number (PARTNER 1, ADMIN 2, EXECUTIVE 3), Status an ENABLE_DISABLE number, CreatedBy the creating executive (0: none).
+CREATE TABLE tbl_Executives (
+    [ExecID] INT IDENTITY(1,1) PRIMARY KEY,
+    [CreatedBy] INT,
+    [Name] NVARCHAR(200),
+    [Email] NVARCHAR(200),
+    [Country] NVARCHAR(100),
+    [Phone] NVARCHAR(50),
+    [Role] INT,
+    [Status] INT,
+    [Reserve1] NVARCHAR(500),
+    [Reserve2] NVARCHAR(500),
+    [Reserve3] NVARCHAR(500),
+    [Password] NVARCHAR(300),
+    [CreatedOn] DATETIME,
+    [UpdatedOn] DATETIME
+);
+
+-- Departments; Status an ENABLE_DISABLE number (a disabled department's permits are not in force).
+CREATE TABLE tbl_Exec_Dept_Master (
+    [MasterID] INT IDENTITY(1,1) PRIMARY KEY,
+    [Name] NVARCHAR(200),
+    [Status] INT,
+    [CreatedBy] INT,
+    [CreatedOn] DATETIME
+);
+
+-- Sub-departments of a department; Permit an ENABLE_DISABLE number (a withheld sub-department's permits are not in force).
+CREATE TABLE tbl_Exec_Dept_Sub (
+    [SubMasterID] INT IDENTITY(1,1) PRIMARY KEY,
+    [MasterID] INT,
+    [Name] NVARCHAR(200),
+    [Permit] INT,
+    [CreatedBy] INT,
+    [CreatedOn] DATETIME
+);
+
+-- What each executive may use: one row per department and sub-department (SubMasterID 0: the department without a sub).
+CREATE TABLE tbl_Exec_Permit (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [ExecID] INT,
+    [MasterID] INT,
+    [SubMasterID] INT
+);
+
+-- The default permits of each role (Role an EXEC_ROLE_TYPE number), rows as in tbl_Exec_Permit.
+CREATE TABLE tbl_Exec_Hier_Permit (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [Role] INT,
+    [MasterID] INT,
+    [SubMasterID] INT
+);

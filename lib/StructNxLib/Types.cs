@@ -98,6 +98,8 @@ namespace StructNxLib
 
     public class LOGIN_INFO
     {
+        public string Login;
+        public string Password;
     }
 
     public class CPUx_PARAM
@@ -132,16 +134,36 @@ namespace StructNxLib
     {
         public string Key;
         public int CreatedBy;
+        public int MasterID;
+        public int SubMasterID;
+        public string Name;
+        public ENABLE_DISABLE Permit;
     }
 
     public class EXEC_DEPT_MASTER
     {
         public string Key;
         public int CreatedBy;
+        public int MasterID;
+        public string Name;
+        public ENABLE_DISABLE Status;
     }
 
     public class EXECUTIVE_INFO_RO
     {
+        public int ExecID;
+        public int CreatedBy;
+        public string Name;
+        public string Email;
+        public string Country;
+        public string Phone;
+        public EXEC_ROLE_TYPE oRole;
+        public ENABLE_DISABLE Status;
+        public string Reserve1;
+        public string Reserve2;
+        public string Reserve3;
+        public TIMESTAMP_INFO oCreated;
+        public List<EXEC_PERMIT_RO> lstPermit;
     }
 
     public class COUPANx_GET
@@ -231,12 +253,16 @@ namespace StructNxLib
     {
         public string Key;
         public int CreatedBy;
+        public int ExecID;
     }
 
     public class LOGIN_CHNG_PWD
     {
         public string Key;
         public int CreatedBy;
+        public int ExecID;
+        public string Old_Pwd;
+        public string New_Pwd;
     }
 
     public class KYC_INFO
@@ -258,16 +284,25 @@ namespace StructNxLib
     {
         public string Key;
         public int CreatedBy;
+        public int ExecID;
+        public List<EXEC_PERMITs> lstPermit;
     }
 
     public class EXEC_SUB_PERMIT
     {
         public string Key;
         public int CreatedBy;
+        public int MasterID;
+        public int SubMasterID;
+        public ENABLE_DISABLE Permit;
     }
 
     public class EXEC_ROLE_PR
     {
+        public string Key;
+        public int CreatedBy;
+        public EXEC_ROLE_TYPE oRole;
+        public List<EXEC_PERMITs> lstPermit;
     }
 
     public class EXEC_LOGIN_RESP
@@ -281,6 +316,8 @@ namespace StructNxLib
     {
         public string Key;
         public int CreatedBy;
+        public int MasterID;
+        public ENABLE_DISABLE Status;
     }
 
     public class EXECUTIVE_INFO
@@ -296,11 +333,13 @@ namespace StructNxLib
         public string Reserve1;
         public string Reserve2;
         public string Reserve3;
+        public string Password;
         public List<EXEC_PERMITs> lstPermit;
     }
 
     public class EXECUTIVE_HIER_GET
     {
+        public EXEC_ROLE_TYPE oRole;
         public List<EXEC_PERMIT_RO> lstPermit;
     }
 
@@ -429,7 +468,9 @@ namespace StructNxLib
 
     public enum EXEC_ROLE_TYPE
     {
-        PARTNER = 1
+        PARTNER = 1,
+        ADMIN = 2,
+        EXECUTIVE = 3
     }
 
     public enum FILTER_TYPE
