@@ -516,3 +516,114 @@ VALUES (1, 2, 2, 1, 100000, 1, 1, 1, 1, 2, 1, '', '', '1', CURRENT_TIMESTAMP, 0,
 -- The broker row that the start reads: Support_Email receives the deposit source mails.
 INSERT INTO tbl_Broker_Info ([BrokerName], [Sales_Email], [Support_Email], [Sales_Phone], [Support_Phone])
 VALUES ('Bravifen', 'sales@example.com', 'support@example.com', '', '');
+
+-- AuthenticationAPI (login sessions: SessionKey is the SHA-256 hex of the key handed out, Login a profile or executive id)
+CREATE TABLE tbl_Session (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [Login] INT,
+    [SessionKey] NVARCHAR(64) UNIQUE,
+    [CreatedOn] DATETIME,
+    [ExpiresOn] DATETIME
+);
+
+-- GenerateRefLib (every reference code handed out, Type a REF_TYPE; the database's encryption key, base64, made on first use)
+CREATE TABLE tbl_Ref_Code (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [Type] INT,
+    [Code] NVARCHAR(50) UNIQUE,
+    [CreatedOn] DATETIME
+);
+
+CREATE TABLE tbl_Ref_Secret (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [Secret] NVARCHAR(100),
+    [CreatedOn] DATETIME
+);
+
+-- MailerNxLib (SMTP servers saved by ADD_MAILER_SMTP, the last one is used; a plain template per MailType that src/ sends,
+-- its [#KEY] words replaced by the htTemplate values)
+CREATE TABLE tbl_Mailer_SMTP (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [Host] NVARCHAR(200),
+    [Port] INT,
+    [Email] NVARCHAR(200),
+    [UserName] NVARCHAR(200),
+    [Password] NVARCHAR(200),
+    [SSL] BIT,
+    [CreatedOn] DATETIME
+);
+
+CREATE TABLE tbl_Mailer_Template (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [MailType] NVARCHAR(100) UNIQUE,
+    [Subject] NVARCHAR(300),
+    [Body] NVARCHAR(4000)
+);
+
+INSERT INTO tbl_Mailer_Template ([MailType], [Subject], [Body]) VALUES
+('USER_RESET_LINK', 'Your password reset code', 'Dear [#User_Name],
+
+Your password reset code is [#Reset_Code]. If you did not ask for it, ignore this mail.'),
+('USER_RESET_PWD', 'Your password has been changed', 'Dear [#User_Name],
+
+The password of [#Email] is now: [#NewPass]'),
+('WITHOUT_VERIFY_SIGNUP', 'Your account is active', 'Dear [#User_Name],
+
+Your account is active. Login: [#Email]
+Password: [#Pass]'),
+('VERIFY_EMAIL_OTP', 'Your email verification code', 'Dear [#USER_NAME],
+
+Your email verification code is [#CODE]. It is valid for 10 minutes.'),
+('VERIFY_WITHDRAW_EMAIL_OTP', 'Your withdrawal code', 'Dear [#USER_NAME],
+
+Your code to withdraw [#AMOUNT] from wallet [#WALLET_ID] is [#OTP]. It is valid for 10 minutes.'),
+('VERIFY_ACCOUNT_WITHDRAW_EMAIL_OTP', 'Your withdrawal code', 'Dear [#USER_NAME],
+
+Your code to withdraw [#AMOUNT] from trading account [#TRADNIG_ACC] is [#OTP]. It is valid for 10 minutes.'),
+('VERIFY_GATEWAY_EMAIL_OTP', 'Payment gateway activation code', 'The code to add or change the payment gateway [#GATEWAY_NAME] is [#OTP]. It is valid for 10 minutes.'),
+('OPEN_ACCOUNT', 'Your new trading account [#Account]', 'Your trading account [#Account] is open.
+Master password: [#Master]
+Investor password: [#Investor]'),
+('WALLET_DEP_REQ', 'Deposit request received', 'Your [#TRANS_TYPE] of [#AMOUNT] to wallet [#Walletid] by [#SOURCE] is received. Status: [#STATUS]'),
+('WALLET_DEP_RESP', 'Deposit request [#STATUS]', 'Your [#TRANS_TYPE] of [#AMOUNT] to wallet [#Walletid] by [#SOURCE]: [#STATUS]'),
+('WALLET_WITHDRAW_REQ', 'Withdrawal request received', 'Your withdrawal of [#AMOUNT] from [#Walletid] to [#SOURCE] is received. Status: [#STATUS]'),
+('WALLET_WITHDRAW_RESP', 'Withdrawal request [#STATUS]', 'Your withdrawal ([#TRANS_TYPE]) of [#AMOUNT] from [#Walletid] to [#SOURCE]: [#STATUS]'),
+('KYC_RE_SUBMIT', 'KYC: [#STATUS]', 'Profile [#USER_NAME]: [#STATUS]
+Message: [#ADMIN_MSG]'),
+('DEPT_SRC_ADD', 'Deposit source added: [#DEPT_NAME]', 'Deposit source [#DEPT_NAME] ([#SOURCE]) was added at [#CHANGE_TM] by [#CREATED_BY] from [#IP_ADDR].
+Fee: [#FEE], currency: [#CURRENCY], base currency: [#BASE_CURR], exchange rate: [#EXCH_RATE]'),
+('DEPT_SRC_EXCH_UPDT', 'Exchange rate changed: [#DEPT_NAME]', 'The exchange rate of deposit source [#DEPT_NAME] ([#CURRENCY]) changed from [#OLD_EXCH_RATE] to [#NEW_EXCH_RATE].');
+
+-- CoupanNx (discount coupons: Type a PERC_FIXED, PERCENT 1 or FIXED 2; Coupan upper case; valid from ValidFrom up to ValidTo, UTC)
+CREATE TABLE tbl_Coupan (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [Coupan] NVARCHAR(50) UNIQUE,
+    [Name] NVARCHAR(200),
+    [Type] INT,
+    [Value] DECIMAL(18,4),
+    [MinAmount] DECIMAL(18,4),
+    [ValidFrom] DATETIME,
+    [ValidTo] DATETIME,
+    [CreatedBy] INT,
+    [CreatedOn] DATETIME
+);
+
+-- VerificationAPI (one-time codes: Source a TDK_OTP_SOURCE, Status 1 live, 2 used, 3 dead; profiles whose email was verified)
+CREATE TABLE tbl_OTP (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [ProfileID] INT,
+    [Source] INT,
+    [Type] INT,
+    [Code] NVARCHAR(10),
+    [CreatedOn] DATETIME,
+    [ExpiresOn] DATETIME,
+    [Attempts] INT,
+    [Status] INT
+);
+
+CREATE TABLE tbl_User_Verify (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [ProfileID] INT,
+    [Email] NVARCHAR(200),
+    [VerifiedOn] DATETIME
+);

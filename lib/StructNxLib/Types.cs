@@ -102,6 +102,8 @@ namespace StructNxLib
 
     public class CPUx_PARAM
     {
+        public int CoupanID;
+        public string Coupan;
     }
 
     public class Ret_STRING
@@ -146,7 +148,9 @@ namespace StructNxLib
 
     public class COUPANx_GET
     {
+        public int CoupanID;
         public COUPANx_INFO Coupan;
+        public string Timestamp;
     }
 
     public class CLOSED_ALL
@@ -178,6 +182,12 @@ namespace StructNxLib
 
     public class SMTP_INFO_v2
     {
+        public string Host;
+        public int Port;
+        public string Email;
+        public string UserName;
+        public string Password;
+        public bool SSL;
     }
 
     public class Ret_BIGINT_W
@@ -324,14 +334,23 @@ namespace StructNxLib
 
     public class COUPANx_VALIDATE_GET
     {
+        public bool Result;
+        public double Amount;
+        public double Discount;
+        public double AfterValue;
+        public string MSG_USER;
     }
 
     public class COUPANx_VALIDATE
     {
+        public string Coupan;
+        public double Amount;
     }
 
     public class COUPANx_ADD
     {
+        public string Key;
+        public COUPANx_INFO Coupan;
     }
 
     public class CLNT_STAT_FILTER
@@ -600,6 +619,8 @@ namespace StructNxLib
 
     public enum PERC_FIXED
     {
+        PERCENT = 1,
+        FIXED = 2
     }
 
     public enum REF_TYPE
@@ -650,6 +671,13 @@ namespace StructNxLib
     public class COUPANx_INFO
     {
         public string Coupan;
+        public string Name;
+        public PERC_FIXED Type;
+        public double Value;
+        public double MinAmount;
+        public string dtFrom;
+        public string dtTo;
+        public int CreatedBy;
     }
 
     public class DIGI_USER_ADDR
