@@ -559,6 +559,20 @@ CREATE TABLE tbl_Support_Ticket (
     [ProfileID] INT,
     [Subject] NVARCHAR(500),
     [Status] INT,
+    [CreatedOn] DATETIME,
+    [UpdatedOn] DATETIME
+);
+
+-- the message thread of a ticket: FromAdmin 1 the back office wrote it, 0 the client; IsRead 1 the other side has read it
+CREATE TABLE tbl_Support_Ticket_Msg (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [TicketID] INT,
+    [SenderID] INT,
+    [FromAdmin] INT,
+    [Message] NVARCHAR(4000),
+    [IsRead] INT,
+    [CreatedOn] DATETIME
+);
 
 -- ExecutiveLib
 -- The back office's executives: Email is the login name, Password a salted PBKDF2 hash ("PBKDF2$iterations$salt$hash", NULL: no login until one is set),
@@ -578,17 +592,6 @@ CREATE TABLE tbl_Executives (
     [Password] NVARCHAR(300),
     [CreatedOn] DATETIME,
     [UpdatedOn] DATETIME
-);
-
--- the message thread of a ticket: FromAdmin 1 the back office wrote it, 0 the client; IsRead 1 the other side has read it
-CREATE TABLE tbl_Support_Ticket_Msg (
-    [ID] INT IDENTITY(1,1) PRIMARY KEY,
-    [TicketID] INT,
-    [SenderID] INT,
-    [FromAdmin] INT,
-    [Message] NVARCHAR(4000),
-    [IsRead] INT,
-    [CreatedOn] DATETIME
 );
 
 -- Departments; Status an ENABLE_DISABLE number (a disabled department's permits are not in force).
@@ -624,6 +627,7 @@ CREATE TABLE tbl_Exec_Hier_Permit (
     [Role] INT,
     [MasterID] INT,
     [SubMasterID] INT
+);
 
 -- AuthenticationAPI (login sessions: SessionKey is the SHA-256 hex of the key handed out, Login a profile or executive id)
 CREATE TABLE tbl_Session (
