@@ -177,7 +177,7 @@ CREATE TABLE tbl_User_Accounts (
     [Margin] DECIMAL(18,4)
 );
 
--- src/TRX_LIB_ACCOUNTS/Log/Constructor.cs, src/Bravifen/Bravifen.2.cs, src/Project_Bravifen/Broker/CRM/Bravifen_Deposit.cs, src/source-code/Bravifen/Bravifen.cs (wallet accounts and their limits, LoginId is the profile)
+-- src/TRX_LIB_ACCOUNTS/Log/Constructor.cs, src/Bravifen/Bravifen.2.cs, src/Project_Bravifen/Broker/CRM/Bravifen_Deposit.cs, src/source-code/Bravifen/Bravifen.cs (wallet accounts and their limits, LoginId is the profile; WalletAPI opens the rows and keeps PkgID, the account type, and Curr_Daily_On, the UTC day the Curr_Daily_* counters count)
 CREATE TABLE tbl_User_Account_Lmt (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [LoginId] INT,
@@ -222,7 +222,9 @@ CREATE TABLE tbl_User_Account_Lmt (
     [Process_Recv] INT,
     [Debit] INT,
     [Credit] INT,
-    [Tag] NVARCHAR(50)
+    [Tag] NVARCHAR(50),
+    [PkgID] INT,
+    [Curr_Daily_On] DATETIME
 );
 
 -- src/AccMgmt/Bravifen.cs (client bank details)
@@ -516,3 +518,64 @@ VALUES (1, 2, 2, 1, 100000, 1, 1, 1, 1, 2, 1, '', '', '1', CURRENT_TIMESTAMP, 0,
 -- The broker row that the start reads: Support_Email receives the deposit source mails.
 INSERT INTO tbl_Broker_Info ([BrokerName], [Sales_Email], [Support_Email], [Sales_Phone], [Support_Phone])
 VALUES ('Bravifen', 'sales@example.com', 'support@example.com', '', '');
+
+-- WalletAPI
+-- Wallet account types: the limits, fees and switches that OPEN_AN_ACCOUNT copies into a new tbl_User_Account_Lmt row.
+-- TypeID is the PkgID the opener names. Status_* 1 enabled / 2 disabled, Fee_* a percent of the amount, Process_* 1 internal / 2 external.
+CREATE TABLE tbl_WLT_Account_Type (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [TypeID] INT,
+    [Name] NVARCHAR(100),
+    [Currency] NVARCHAR(20),
+    [Status_Recv] INT,
+    [Lmt_PerTrans_Recv] DECIMAL(18,4),
+    [Lmt_Daily_Recv] DECIMAL(18,4),
+    [Lmt_Overall_Recv] DECIMAL(18,4),
+    [Status_Send] INT,
+    [Lmt_PerTrans_Send] DECIMAL(18,4),
+    [Lmt_Daily_Send] DECIMAL(18,4),
+    [Lmt_Overall_Send] DECIMAL(18,4),
+    [Status_Dept] INT,
+    [Lmt_PerTrans_Dept] DECIMAL(18,4),
+    [Lmt_Daily_Dept] DECIMAL(18,4),
+    [Lmt_Overall_Dept] DECIMAL(18,4),
+    [Status_WDraw] INT,
+    [Lmt_PerTrans_WDraw] DECIMAL(18,4),
+    [Lmt_Daily_WDraw] DECIMAL(18,4),
+    [Lmt_Overall_WDraw] DECIMAL(18,4),
+    [Fee_Dept] DECIMAL(18,4),
+    [Fee_WDraw] DECIMAL(18,4),
+    [Fee_Send] DECIMAL(18,4),
+    [Fee_Recv] DECIMAL(18,4),
+    [Process_Dept] INT,
+    [Process_WDraw] INT,
+    [Process_Send] INT,
+    [Process_Recv] INT,
+    [Debit] INT,
+    [Credit] INT,
+    [CreatedOn] DATETIME
+);
+
+-- Wallet ledger: one row an entry. Status is CMT_STATUS, Source CMT_SOURCE, Trans_Source CMT_DEBIT_CREDIT (1 credit, 2 debit), Trans_Type CMT_TRANS_TYPE.
+CREATE TABLE tbl_WLT_Ledger (
+    [ID] BIGINT IDENTITY(1,1) PRIMARY KEY,
+    [LoginId] INT,
+    [Account] NVARCHAR(50),
+    [Amount] DECIMAL(18,4),
+    [Fee] DECIMAL(18,4),
+    [Status] INT,
+    [Reference] NVARCHAR(50),
+    [Remarks_Admin] NVARCHAR(500),
+    [Remarks_Trans] NVARCHAR(500),
+    [Remarks_Client] NVARCHAR(500),
+    [Source] INT,
+    [Trans_Source] INT,
+    [Trans_Type] INT,
+    [CreatedOn] DATETIME,
+    [UpdatedOn] DATETIME
+);
+
+-- The account type that sign-up opens every wallet with (src/Service/Func_Signup.cs: PkgID 1001, INR): all four ways enabled,
+-- 1,000,000 a transaction, 10,000,000 a day, 1,000,000,000,000 overall, no fees, internal processing, debit and credit allowed.
+INSERT INTO tbl_WLT_Account_Type ([TypeID], [Name], [Currency], [Status_Recv], [Lmt_PerTrans_Recv], [Lmt_Daily_Recv], [Lmt_Overall_Recv], [Status_Send], [Lmt_PerTrans_Send], [Lmt_Daily_Send], [Lmt_Overall_Send], [Status_Dept], [Lmt_PerTrans_Dept], [Lmt_Daily_Dept], [Lmt_Overall_Dept], [Status_WDraw], [Lmt_PerTrans_WDraw], [Lmt_Daily_WDraw], [Lmt_Overall_WDraw], [Fee_Dept], [Fee_WDraw], [Fee_Send], [Fee_Recv], [Process_Dept], [Process_WDraw], [Process_Send], [Process_Recv], [Debit], [Credit], [CreatedOn])
+VALUES (1001, 'Standard', 'INR', 1, 1000000, 10000000, 1000000000000, 1, 1000000, 10000000, 1000000000000, 1, 1000000, 10000000, 1000000000000, 1, 1000000, 10000000, 1000000000000, 0, 0, 0, 0, 1, 1, 1, 1, 1, 1, CURRENT_TIMESTAMP);

@@ -50,10 +50,24 @@ namespace STRUCT_MASTER
 
     public class CMT_ADM_ACT_TYPE
     {
+        public int TypeID;
+        public string Name;
+        public string Currency;
+        public CMT_ADM_LMT oSend;
+        public CMT_ADM_LMT oRecv;
+        public CMT_ADM_LMT oDeposit;
+        public CMT_ADM_LMT oWithdraw;
+        public CMT_ADM_ACT_TRANS Info_Send;
+        public CMT_ADM_ACT_TRANS Info_Recv;
+        public CMT_ADM_ACT_TRANS Info_Dept;
+        public CMT_ADM_ACT_TRANS Info_WDraw;
+        public ENABLE_DISABLE Debit;
+        public ENABLE_DISABLE Credit;
     }
 
     public class CMT_ADM_ACT_TYPE_INFO
     {
+        public string Currency;
     }
 
     public class CMT_ADM_LMT
@@ -62,6 +76,8 @@ namespace STRUCT_MASTER
         public double Lmt_PerTrans;
         public double Lmt_Daily;
         public double Lmt_Overall;
+        public string AccountID;
+        public int Send_Recv;
     }
 
     public class CMT_ADM_PARAM_FILTER
@@ -74,10 +90,21 @@ namespace STRUCT_MASTER
 
     public class CMT_ADM_USER_TRANS_ALL
     {
+        public int Count;
+        public double Total_Credit;
+        public double Total_Debit;
+        public double Total_Fee;
+        public List<CMT_USER_LEDGER> lstTrans;
     }
 
     public class CMT_FILTER_LEDGER
     {
+        public int Profile;
+        public string Account;
+        public string dtFrom;
+        public string dtTo;
+        public int Initial;
+        public int MaxCount;
     }
 
     public class CMT_OPEN_ACCOUNT
@@ -90,10 +117,13 @@ namespace STRUCT_MASTER
 
     public class CMT_PARAM_INFO
     {
+        public int ID;
     }
 
     public class CMT_PARAM_USER_STATUS
     {
+        public string AccountID;
+        public ENABLE_DISABLE Status;
     }
 
     public enum CMT_STATUS
@@ -146,10 +176,25 @@ namespace STRUCT_MASTER
 
     public class CMT_USER_LEDGER_ADM_ALL
     {
+        public int Count;
+        public List<CMT_USER_LEDGER> lstLedger;
     }
 
     public class CMT_USER_LEDGER_ALL
     {
+        public int Count;
+        public List<CMT_USER_LEDGER> lstLedger;
+    }
+
+    public class CMT_USER_LEDGER
+    {
+        public long LedgerID;
+        public string Name;
+        public string Email;
+        public string Currency;
+        public string Tag;
+        public CMT_USER_TRANS oTrans;
+        public TIMESTAMP_INFO oTimestamp;
     }
 
     public class CMT_USER_RISK_LMT
@@ -201,6 +246,14 @@ namespace STRUCT_MASTER
     {
         public string Key;
         public int CreatedBy;
+        public int Profile;
+        public string Account;
+        public string Tag;
+        public int Status;
+        public string dtFrom;
+        public string dtTo;
+        public int Initial;
+        public int MaxCount;
     }
 
     public class CMT_ADM_ACT_TRANS
