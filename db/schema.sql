@@ -516,3 +516,95 @@ VALUES (1, 2, 2, 1, 100000, 1, 1, 1, 1, 2, 1, '', '', '1', CURRENT_TIMESTAMP, 0,
 -- The broker row that the start reads: Support_Email receives the deposit source mails.
 INSERT INTO tbl_Broker_Info ([BrokerName], [Sales_Email], [Support_Email], [Sales_Phone], [Support_Phone])
 VALUES ('Bravifen', 'sales@example.com', 'support@example.com', '', '');
+
+-- CommissionLib
+-- A profile's referrer: MasterID was referred by ReferBy (both tbl_Users.ProfileId); CommissionID is the referral's
+-- commission plan (tbl_IB_Comm_Plan.ID), 0 when it follows the package's commission or else the default plan.
+CREATE TABLE tbl_IB_Referal (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [MasterID] INT,
+    [ReferBy] INT,
+    [CommissionID] INT,
+    [CreatedOn] DATETIME,
+    [UpdatedOn] DATETIME
+);
+
+-- Commission plans: what an IB earns per lot its referred clients trade; IsDefault 1 on at most one plan.
+CREATE TABLE tbl_IB_Comm_Plan (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [Name] NVARCHAR(100),
+    [Comm] DECIMAL(18,4),
+    [IsDefault] INT,
+    [CreatedBy] INT,
+    [CreatedOn] DATETIME
+);
+
+-- Each package's default commission per lot (PkgID is tbl_AccountPkg.AccountPlanId).
+CREATE TABLE tbl_IB_Pkg_Comm (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [PkgID] INT,
+    [Comm] DECIMAL(18,4),
+    [CreatedBy] INT,
+    [CreatedOn] DATETIME
+);
+
+-- The admin's sharing plans, one a symbol category: what the IBs above a client's IB earn per lot.
+CREATE TABLE tbl_IB_Adm_Sharing_Plan (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [Name] NVARCHAR(100),
+    [Category] NVARCHAR(50),
+    [CreatedBy] INT,
+    [CreatedOn] DATETIME
+);
+
+-- A sharing plan's levels: Level 1 is the referrer of the client's IB, 2 the one above, ...; Comm per lot.
+CREATE TABLE tbl_IB_Sharing_Plan (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [SharingID] INT,
+    [Level] INT,
+    [Comm] DECIMAL(18,4),
+    [CreatedBy] INT,
+    [CreatedOn] DATETIME
+);
+
+-- Earnings: IBID earned Amt on ClientID's trade (Ticket on Account); Level 0 the client's own IB (SubIB), 1.. the IBs above it.
+CREATE TABLE tbl_IB_Earn (
+    [ID] BIGINT IDENTITY(1,1) PRIMARY KEY,
+    [IBID] INT,
+    [ClientID] INT,
+    [SubIB] INT,
+    [Level] INT,
+    [Account] BIGINT,
+    [Ticket] BIGINT,
+    [Symbol] NVARCHAR(50),
+    [Lot] DECIMAL(18,4),
+    [Amt] DECIMAL(18,4),
+    [CommissionID] INT,
+    [Remarks] NVARCHAR(500),
+    [TradeOn] DATETIME,
+    [CreatedOn] DATETIME
+);
+
+-- Affiliate reward rules: Reward is due to a profile with at least Referals direct referrals and Lot lots traded by them.
+CREATE TABLE tbl_AFL_Reward (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [Name] NVARCHAR(200),
+    [Referals] INT,
+    [Lot] DECIMAL(18,4),
+    [Reward] DECIMAL(18,4),
+    [CreatedBy] INT,
+    [CreatedOn] DATETIME
+);
+
+-- The profiles that met a reward rule (the rule's name, targets and reward as they were then).
+CREATE TABLE tbl_AFL_Reward_User (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [RewardID] INT,
+    [ProfileID] INT,
+    [Name] NVARCHAR(200),
+    [Referals] INT,
+    [Lot] DECIMAL(18,4),
+    [Reward] DECIMAL(18,4),
+    [Remarks] NVARCHAR(500),
+    [CreatedOn] DATETIME
+);

@@ -22,6 +22,11 @@ namespace StructCRMLib
     {
         public int CreatedBy;
         public string Key;
+        public int CommissionID;
+        public string Name;
+        public double Comm;
+        public ENABLE_DISABLE oDefault;
+        public TIMESTAMP_INFO oCreated;
     }
 
     public class TKTNx_RAISE_TKT
@@ -94,30 +99,58 @@ namespace StructCRMLib
     {
         public string Key;
         public int Profile;
+        public string dtFrom;
+        public string dtTo;
     }
 
     public class IBNx_SHARING_PLAN_ADD
     {
         public int CreatedBy;
         public string Key;
+        public int SharingID;
+        public int Level;
+        public double Comm;
     }
 
     public class IBNx_SHARING_PLAN
     {
+        public int ID;
+        public int SharingID;
+        public string Category;
+        public int Level;
+        public double Comm;
     }
 
     public class IBNx_REFERAL_GET
     {
+        public int ReferalID;
+        public long MasterID;
+        public int ReferBy;
+        public int CommissionID;
+        public string Commission;
+        public string First;
+        public string Last;
+        public string Email;
+        public List<long> lstAccount;
+        public double TtlComm;
+        public TIMESTAMP_INFO oCreated;
     }
 
     public class IBNx_ADM_SHARING_PLAN_GET
     {
+        public int SharingID;
+        public string Name;
+        public string Category;
+        public List<IBNx_SHARING_PLAN> lstLevel;
+        public TIMESTAMP_INFO oCreated;
     }
 
     public class IBNx_ADM_SHARING_PLAN_ADD
     {
         public int CreatedBy;
         public string Key;
+        public string Name;
+        public string Category;
     }
 
     public class ACCOUNT_STATUS
@@ -166,46 +199,91 @@ namespace StructCRMLib
 
     public class AFL_FILTER_REWRDA_TRG
     {
+        public string Key;
+        public int RewardID;
+        public string dtFrom;
+        public string dtTo;
+        public int Initial;
+        public int MaxCount;
     }
 
     public class AFL_REWARD_CFG_ADD
     {
+        public string Key;
+        public int CreatedBy;
+        public string Name;
+        public int Referals;
+        public double Lot;
+        public double Reward;
     }
 
     public class AFL_REWARD_CFG_GET
     {
+        public int RewardID;
+        public string Name;
+        public int Referals;
+        public double Lot;
+        public double Reward;
+        public int Users;
+        public TIMESTAMP_INFO oCreated;
     }
 
     public class AFL_REWARD_USER_ADD
     {
+        public string Key;
+        public int ProfileID;
+        public int RewardID;
+        public string Remarks;
     }
 
     public class AFL_REWARD_USER_GET_ALL
     {
+        public int Count;
+        public List<AFL_REWARD_USER_TRG> lstUser;
     }
 
     public class IBNx_REFERAL_ADM_GET_ALL
     {
+        public int Count;
+        public List<IBNx_REFERAL_GET> lstRef;
     }
 
     public class IBNx_SHARING_PLAN_GET
     {
+        public int SharingID;
+        public string Name;
+        public string Category;
+        public int Count;
+        public List<IBNx_SHARING_PLAN> lstPlan;
     }
 
     public class IB_PKG_COMM_ADD
     {
         public int CreatedBy;
         public string Key;
+        public int PkgID;
+        public double Comm;
     }
 
     public class IB_PKG_COMM_GET
     {
         public int PkgID;
         public string Pkg;
+        public double Comm;
+        public TIMESTAMP_INFO oCreated;
     }
 
     public class IB_REFERAL_CHART
     {
+        public int ProfileID;
+        public string First;
+        public string Email;
+        public int Level;
+        public int Direct;
+        public int Total;
+        public int Levels;
+        public double TtlComm;
+        public List<IB_REFERAL_CHART> lstChild;
     }
 
     public class WDRAW_REQ_ADD

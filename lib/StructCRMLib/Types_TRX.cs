@@ -312,14 +312,31 @@ namespace StructCRMLib
 
     public class TRX_IB_SUBIB_EARN_ALL
     {
+        public int Profile;
+        public int Count;
+        public double TtlLot;
+        public double TtlAmt;
+        public List<TRX_IB_EARN_GET> lstEarn;
     }
 
     public class TRX_IB_SUBIB_EARN_ADD
     {
+        public string Key;
+        public long Account;
+        public long Ticket;
+        public string Symbol;
+        public string Category;
+        public double Lot;
+        public string dtTrade;
+        public string Remarks;
     }
 
     public class TRX_IB_EARN_ADM_GET_ALL
     {
+        public int Count;
+        public double TtlLot;
+        public double TtlAmt;
+        public List<TRX_IB_EARN_GET> lstEarn;
     }
 
     public class TRX_DEPT_ADM_SOURCE_GET_ALL
@@ -384,26 +401,88 @@ namespace StructCRMLib
 
     public class TRX_IB_ADM_EARN_ALL
     {
+        public int Count;
+        public double TtlLot;
+        public double TtlAmt;
+        public List<TRX_IB_EARN_SUM> lstSum;
     }
 
     public class TRX_IB_ADM_PRO_EARN_DAILY_ALL
     {
+        public int Profile;
+        public int Count;
+        public double TtlLot;
+        public double TtlAmt;
+        public List<TRX_IB_EARN_SUM> lstSum;
     }
 
     public class TRX_IB_BY_REFER_ACCOUNT_v2
     {
+        public int Profile;
+        public int Count;
+        public double TtlLot;
+        public double TtlAmt;
+        public List<TRX_IB_EARN_SUM> lstSum;
     }
 
     public class TRX_IB_EARN_ADD
     {
+        public string Key;
+        public long Account;
+        public long Ticket;
+        public string Symbol;
+        public double Lot;
+        public string dtTrade;
+        public string Remarks;
     }
 
     public class TRX_IB_EARN_ALL
     {
+        public int Profile;
+        public int Count;
+        public double TtlLot;
+        public double TtlAmt;
+        public List<TRX_IB_EARN_GET> lstEarn;
     }
 
     public class TRX_IB_EARN_ALL_v2
     {
+        public int Profile;
+        public int Count;
+        public double TtlLot;
+        public double TtlAmt;
+        public List<TRX_IB_EARN_SUM> lstSum;
+    }
+
+    // One commission earning: IBID earned Amt on ClientID's trade (Ticket) on Account; Level 0 is the client's own IB, 1.. the IBs above it (SubIB is the client's own IB).
+    public class TRX_IB_EARN_GET
+    {
+        public long EarnID;
+        public int IBID;
+        public int ClientID;
+        public int SubIB;
+        public int Level;
+        public long Account;
+        public long Ticket;
+        public string Symbol;
+        public double Lot;
+        public double Amt;
+        public string Remarks;
+        public StructNxLib.TIMESTAMP_INFO oTrade;
+    }
+
+    // Earnings totalled over one group: an IB, a client, an account or a day (the fields that do not name the group are 0 or empty).
+    public class TRX_IB_EARN_SUM
+    {
+        public int IBID;
+        public int ClientID;
+        public long Account;
+        public string Day;
+        public string First;
+        public string Email;
+        public int Count;
+        public double Lot;
+        public double Amt;
     }
 
     public class TRX_PARTNER_ADD

@@ -355,6 +355,19 @@ namespace StructNxLib
 
     public class AFL_REWARD_USER_TRG
     {
+        public int TriggerID;
+        public int RewardID;
+        public string Name;
+        public int ProfileID;
+        public string First;
+        public string Email;
+        public int Referals;
+        public double Lot;
+        public double Reward;
+        public int CurReferals;
+        public double CurLot;
+        public ENABLE_DISABLE oStatus;
+        public TIMESTAMP_INFO oTriggered;
     }
 
     public class ADM_STAT_DSH
