@@ -802,3 +802,95 @@ CREATE TABLE tbl_WLT_Ledger (
 -- 1,000,000 a transaction, 10,000,000 a day, 1,000,000,000,000 overall, no fees, internal processing, debit and credit allowed.
 INSERT INTO tbl_WLT_Account_Type ([TypeID], [Name], [Currency], [Status_Recv], [Lmt_PerTrans_Recv], [Lmt_Daily_Recv], [Lmt_Overall_Recv], [Status_Send], [Lmt_PerTrans_Send], [Lmt_Daily_Send], [Lmt_Overall_Send], [Status_Dept], [Lmt_PerTrans_Dept], [Lmt_Daily_Dept], [Lmt_Overall_Dept], [Status_WDraw], [Lmt_PerTrans_WDraw], [Lmt_Daily_WDraw], [Lmt_Overall_WDraw], [Fee_Dept], [Fee_WDraw], [Fee_Send], [Fee_Recv], [Process_Dept], [Process_WDraw], [Process_Send], [Process_Recv], [Debit], [Credit], [CreatedOn])
 VALUES (1001, 'Standard', 'INR', 1, 1000000, 10000000, 1000000000000, 1, 1000000, 10000000, 1000000000000, 1, 1000000, 10000000, 1000000000000, 1, 1000000, 10000000, 1000000000000, 0, 0, 0, 0, 1, 1, 1, 1, 1, 1, CURRENT_TIMESTAMP);
+
+-- CommissionLib
+-- A profile's referrer: MasterID was referred by ReferBy (both tbl_Users.ProfileId); CommissionID is the referral's
+-- commission plan (tbl_IB_Comm_Plan.ID), 0 when it follows the package's commission or else the default plan.
+CREATE TABLE tbl_IB_Referal (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [MasterID] INT,
+    [ReferBy] INT,
+    [CommissionID] INT,
+    [CreatedOn] DATETIME,
+    [UpdatedOn] DATETIME
+);
+
+-- Commission plans: what an IB earns per lot its referred clients trade; IsDefault 1 on at most one plan.
+CREATE TABLE tbl_IB_Comm_Plan (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [Name] NVARCHAR(100),
+    [Comm] DECIMAL(18,4),
+    [IsDefault] INT,
+    [CreatedBy] INT,
+    [CreatedOn] DATETIME
+);
+
+-- Each package's default commission per lot (PkgID is tbl_AccountPkg.AccountPlanId).
+CREATE TABLE tbl_IB_Pkg_Comm (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [PkgID] INT,
+    [Comm] DECIMAL(18,4),
+    [CreatedBy] INT,
+    [CreatedOn] DATETIME
+);
+
+-- The admin's sharing plans, one a symbol category: what the IBs above a client's IB earn per lot.
+CREATE TABLE tbl_IB_Adm_Sharing_Plan (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [Name] NVARCHAR(100),
+    [Category] NVARCHAR(50),
+    [CreatedBy] INT,
+    [CreatedOn] DATETIME
+);
+
+-- A sharing plan's levels: Level 1 is the referrer of the client's IB, 2 the one above, ...; Comm per lot.
+CREATE TABLE tbl_IB_Sharing_Plan (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [SharingID] INT,
+    [Level] INT,
+    [Comm] DECIMAL(18,4),
+    [CreatedBy] INT,
+    [CreatedOn] DATETIME
+);
+
+-- Earnings: IBID earned Amt on ClientID's trade (Ticket on Account); Level 0 the client's own IB (SubIB), 1.. the IBs above it.
+CREATE TABLE tbl_IB_Earn (
+    [ID] BIGINT IDENTITY(1,1) PRIMARY KEY,
+    [IBID] INT,
+    [ClientID] INT,
+    [SubIB] INT,
+    [Level] INT,
+    [Account] BIGINT,
+    [Ticket] BIGINT,
+    [Symbol] NVARCHAR(50),
+    [Lot] DECIMAL(18,4),
+    [Amt] DECIMAL(18,4),
+    [CommissionID] INT,
+    [Remarks] NVARCHAR(500),
+    [TradeOn] DATETIME,
+    [CreatedOn] DATETIME
+);
+
+-- Affiliate reward rules: Reward is due to a profile with at least Referals direct referrals and Lot lots traded by them.
+CREATE TABLE tbl_AFL_Reward (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [Name] NVARCHAR(200),
+    [Referals] INT,
+    [Lot] DECIMAL(18,4),
+    [Reward] DECIMAL(18,4),
+    [CreatedBy] INT,
+    [CreatedOn] DATETIME
+);
+
+-- The profiles that met a reward rule (the rule's name, targets and reward as they were then).
+CREATE TABLE tbl_AFL_Reward_User (
+    [ID] INT IDENTITY(1,1) PRIMARY KEY,
+    [RewardID] INT,
+    [ProfileID] INT,
+    [Name] NVARCHAR(200),
+    [Referals] INT,
+    [Lot] DECIMAL(18,4),
+    [Reward] DECIMAL(18,4),
+    [Remarks] NVARCHAR(500),
+    [CreatedOn] DATETIME
+);
