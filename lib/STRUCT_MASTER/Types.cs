@@ -152,13 +152,15 @@ namespace STRUCT_MASTER
         MOVE_INTERNAL_BALANCE = 4,
         CREDIT_MT5 = 5,
         DEBIT_MT5 = 6,
-        IB_COMM = 7,
-        WALLET = 8,
+        // MAKE_WALLET_TRANS_IT moves these as the operation they name: an IB commission, an accepted
+        // receipt and a refused withdrawal's refund credit the wallet; an accepted withdrawal debits it.
+        IB_COMM = DEPOSIT,
+        WALLET = DEPOSIT,
         RECEIPT = 9,
         TRANSFER_ACTIVE = 10,
         WITHDRAW_ACTIVE = 11,
-        CMT_TRANS_DEPOSIT = 12,
-        CMT_TRANS_MULTI = 13,
+        CMT_TRANS_DEPOSIT = WITHDRAW,
+        CMT_TRANS_MULTI = DEPOSIT,
         CMT_TRANS_WITHDRAW_MANUAL = 14
     }
 

@@ -670,7 +670,7 @@ namespace Bravifen
                         oDeptSource.BankID = Convert.ToInt32(o);
                         oDeptSource.oSource = oSource.oSource;
                         if(!ht_Dept_Info.Contains(oDeptSource.BankID))
-                            ht_Dept_Info.Add(oDeptSource.BankID, oSource);
+                            ht_Dept_Info.Add(oDeptSource.BankID, oDeptSource);
                     }
 
 

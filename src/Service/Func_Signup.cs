@@ -304,11 +304,12 @@ namespace Bravifen
                         oOpenAC.Currency = "INR";
                         oOpenAC.PkgID = 1001;
                         oOpenAC.Profile = (int)oRet.Profile;
-                        oOpenAC.Tag = "BALANCE";
+                        oOpenAC.Tag = "0";
                         CMT_ACCOUNT_INFO oRetAcct = oWalletAPI.OPEN_AN_ACCOUNT(oOpenAC);
                         if (oRetAcct.AccountNo > 0)
                         {
                             oWalletAPI.INITIAL_WALLET_USER(oUserA);
+                            INITIAL_WALLET_PR_v2(new Hashtable { { oUserA.LoginID, oUserA } });
                             oLogMsg.logMsg("User wallet created successfully #" + oRetAcct.AccountNo.ToString(), LogItemSeverity.INFO);
                         }
                         else

@@ -713,7 +713,7 @@ namespace Bravifen
                         _OT_DEPT_SRC.BankID = Convert.ToInt32(oResult);
                         _OT_DEPT_SRC.oSource = oSource.oSource;
                         if (!ht_Dept_Info.Contains(_OT_DEPT_SRC.BankID))
-                            ht_Dept_Info.Add(_OT_DEPT_SRC.BankID, oSource);                       
+                            ht_Dept_Info.Add(_OT_DEPT_SRC.BankID, _OT_DEPT_SRC);                       
 
                         StructNxLib.MAILER_PARAM _OT_MLR = new StructNxLib.MAILER_PARAM();
                         Hashtable htTemplate = new Hashtable();
