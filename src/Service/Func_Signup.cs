@@ -423,7 +423,7 @@ namespace Bravifen
                 string Name = "";
                 string strSql = "";
 
-                strSql = "select ProfileId from tbl_Users with (nolock) where Email = @Email ";
+                strSql = "select ProfileId, [First] from tbl_Users with (nolock) where Email = @Email ";
                 using (SqlCommand sqlCheck = new SqlCommand(strSql, oConnection))
                 {
                     sqlCheck.Parameters.Add("@Email", oReq.Email);
@@ -434,6 +434,7 @@ namespace Bravifen
                         {
                             if (!sqlReader.IsDBNull(0))
                                 Profile = Convert.ToInt32(sqlReader.GetValue(0));
+                            Name = Convert.ToString(sqlReader.GetValue(1));
                         }
                     }
                 }
