@@ -284,6 +284,7 @@ namespace Bravifen
                         if (PkgId > 0)
                         {
                             TRX_ACCOUNT_PKG_GET oG = new TRX_ACCOUNT_PKG_GET();
+                            oG.PkgID = PkgId;
                             oG.oPkg = new TRX_ACCOUNT_PKG();
                             oG.oPkg.Pkg = oPkg.oPkg.Pkg;
                             oG.oPkg.BonusPlan = oPkg.oPkg.BonusPlan;
