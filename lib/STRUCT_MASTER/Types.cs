@@ -132,7 +132,8 @@ namespace STRUCT_MASTER
         APPROVED = 2,
         APPROVED_PAY = 3,
         APPROVED_PAY_CREDIT = 4,
-        MONEY_IN_TRANSIT = 5,
+        // MAKE_WALLET_ADMIN_TRANS hands MAKE_TRANS_ENTRY an admin debit as MONEY_IN_TRANSIT: the debit it moves is APPROVED
+        MONEY_IN_TRANSIT = APPROVED,
         REVERSAL_CREDIT = 6
     }
 

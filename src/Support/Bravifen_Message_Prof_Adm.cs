@@ -340,6 +340,35 @@ namespace Bravifen
             }
         }
 
+        // The wallet cache takes a profile's wallets as the database holds them when another writer than MAKE_TRANS_ENTRY
+        // moved them (WalletAPI's transfers, UPDATE_REQ_AMOUNT) or WalletAPI opened one: MAKE_TRANS_ENTRY writes from the cache.
+        private void SYNC_WALLET_CACHE(int Profile)
+        {
+            foreach (CMT_USER_RISK_LMT oRsk in this.GET_USER_RISK_BY_CURR_v2(new CMT_ADM_PARAM_FILTER { Profile = Profile, Key = "", Currency = "" }))
+            {
+                CMT_USER_ACCOUNT_INFO oInfo = this.ht_User_Account_Info[oRsk.AccountID] as CMT_USER_ACCOUNT_INFO;
+                if (oInfo == null)
+                {
+                    StructCRMLib.TRX_PROFILE oPro = this.ht_User_Info[Profile] as StructCRMLib.TRX_PROFILE;
+                    oInfo = new CMT_USER_ACCOUNT_INFO { Account = oRsk.AccountID, Currency = oRsk.Curr, Login = oRsk.Profile, Profile = Profile, Tag = oRsk.Tag, Email = oPro == null ? "" : oPro.Email };
+                    this.ht_User_Account_Info[oRsk.AccountID] = oInfo;
+                    this.ht_User_Account_Rsk[oRsk.AccountID] = oRsk;
+                    if (!this.ht_User_Account_BY_ID.Contains(Profile))
+                        this.ht_User_Account_BY_ID[Profile] = new ArrayList();
+                    ((ArrayList)this.ht_User_Account_BY_ID[Profile]).Add(oInfo);
+                }
+                oInfo.Balance = oRsk.Balance;
+                oInfo.Pending = oRsk.Pending;
+            }
+        }
+
+        private void SYNC_WALLET_CACHE(string Account1, string Account2)
+        {
+            foreach (string sAccount in new string[] { Account1 ?? "", Account2 ?? "" })
+                if (this.ht_User_Account_Info[sAccount] is CMT_USER_ACCOUNT_INFO oInfo)
+                    SYNC_WALLET_CACHE(oInfo.Profile);
+        }
+
         #endregion
 
         #endregion

@@ -593,6 +593,7 @@ namespace Bravifen
                 }
                 #region Make transc
                 RetValue = oWalletAPI.MAKE_WALLET_TRANS_INSTANT(oReq);
+                SYNC_WALLET_CACHE(oReq.SenderID, oReq.ReceiptID);
                 #endregion
             }
             catch (Exception Exp)
@@ -626,6 +627,7 @@ namespace Bravifen
 
                 #region Make transc
                 RetValue = oWalletAPI.MAKE_WALLET_TRANS_INSTANT(oReq.oReq);
+                SYNC_WALLET_CACHE(oReq.oReq?.SenderID, oReq.oReq?.ReceiptID);
                 #endregion
             }
             catch (Exception Exp)

@@ -598,6 +598,7 @@ namespace Bravifen
 
                     cmd.ExecuteNonQuery();
                 }
+                SYNC_WALLET_CACHE(UserID);
             }
             catch (Exception excp)
             {

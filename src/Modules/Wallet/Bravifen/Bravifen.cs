@@ -3,7 +3,7 @@ namespace Bravifen{public partial class Bravifen{
 public System.Collections.Generic.List<STRUCT_MASTER.CMT_ADM_ACT_TYPE> GET_ADM_ACCOUNT_TYPE(STRUCT_MASTER.CMT_ADM_ACT_TYPE_INFO oCurrency){return oWalletAPI.GET_ADM_ACCOUNT_TYPE(oCurrency);}
 public StructNxLib.Ret_BOOL DEL_ADM_ACCOUNT_TYPE(STRUCT_MASTER.CMT_PARAM_INFO oParam){return oWalletAPI.DEL_ADM_ACCOUNT_TYPE(oParam);}
 public STRUCT_MASTER.CMT_USER_LEDGER_ADM_ALL GET_ADM_LEDGER_BY_TAG(STRUCT_MASTER.WLT_FILTER_INFO oFilter){return oWalletAPI.GET_ADM_LEDGER_BY_TAG(oFilter);}
-public STRUCT_MASTER.CMT_ACCOUNT_INFO OPEN_AN_ACCOUNT(STRUCT_MASTER.CMT_OPEN_ACCOUNT oAccountReq){return oWalletAPI.OPEN_AN_ACCOUNT(oAccountReq);}
+public STRUCT_MASTER.CMT_ACCOUNT_INFO OPEN_AN_ACCOUNT(STRUCT_MASTER.CMT_OPEN_ACCOUNT oAccountReq){STRUCT_MASTER.CMT_ACCOUNT_INFO oRet = oWalletAPI.OPEN_AN_ACCOUNT(oAccountReq);if(oRet.AccountNo > 0)SYNC_WALLET_CACHE(oAccountReq.Profile);return oRet;}
 public StructNxLib.Ret_BOOL MAKE_WITHDRAW_REQ(StructCRMLib.WDRAW_REQ_ADD oWithdraw){StructNxLib.Ret_BOOL oRet = new StructNxLib.Ret_BOOL();try{oRet.Result =false;if(oWithdraw == null)return oRet;
 if(oConnection.State != System.Data.ConnectionState.Open)InitializeDB();
 if(oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE){AuthenticationAPI.SESSION_RET oSession = (AuthenticationAPI.SESSION_RET)oAuthenticateObj.VALIDATE_USER_SESSION(oWithdraw.Key);

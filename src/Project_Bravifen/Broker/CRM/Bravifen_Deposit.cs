@@ -146,7 +146,6 @@ namespace Bravifen
                         }
                         TRX_PROFILE oProfile = (TRX_PROFILE)ht_User_Info[oReceiptObj.oReceipt.UserID];
                         TRX_DEPT_SOURCE_GET oSrcGet = (TRX_DEPT_SOURCE_GET)ht_Dept_Info[oReceiptObj.oReceipt.DeptSourceID];
-                        oSrcGet.oSource = new TRX_DEPT_SOURCE();
                         string szStatus = "";
                         if (oReceiptObj.oReceipt.Status == STATUS.ACTIVE)
                             szStatus = "SUCCESS";
