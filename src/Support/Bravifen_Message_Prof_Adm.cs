@@ -352,13 +352,13 @@ namespace Bravifen
                     StructCRMLib.TRX_PROFILE oPro = this.ht_User_Info[Profile] as StructCRMLib.TRX_PROFILE;
                     oInfo = new CMT_USER_ACCOUNT_INFO { Account = oRsk.AccountID, Currency = oRsk.Curr, Login = oRsk.Profile, Profile = Profile, Tag = oRsk.Tag, Email = oPro == null ? "" : oPro.Email };
                     this.ht_User_Account_Info[oRsk.AccountID] = oInfo;
-                    this.ht_User_Account_Rsk[oRsk.AccountID] = oRsk;
                     if (!this.ht_User_Account_BY_ID.Contains(Profile))
                         this.ht_User_Account_BY_ID[Profile] = new ArrayList();
                     ((ArrayList)this.ht_User_Account_BY_ID[Profile]).Add(oInfo);
                 }
                 oInfo.Balance = oRsk.Balance;
                 oInfo.Pending = oRsk.Pending;
+                this.ht_User_Account_Rsk[oRsk.AccountID] = oRsk;
             }
         }
 

@@ -611,7 +611,11 @@ namespace Bravifen
         public Ret_BOOL ADD_EDIT_USER_RISK(STRUCT_MASTER.CMT_USER_RISK_LMT oRiskLMT)
         {
             Ret_BOOL oRet = oWalletAPI.ADD_EDIT_USER_RISK(oRiskLMT);
-            if (oRet.Result) RELOAD_USER_WALLETS(oRiskLMT.AccountID, oRiskLMT.Profile);
+            if (oRet.Result)
+            {
+                SYNC_WALLET_CACHE(oRiskLMT.AccountID, null);
+                SYNC_WALLET_CACHE(oRiskLMT.Profile);
+            }
             return oRet;
         }
 
@@ -717,17 +721,8 @@ namespace Bravifen
         public Ret_BOOL UPDATE_USER_RISK_LIMIT(STRUCT_MASTER.CMT_ADM_LMT oADMLmt)
         {
             Ret_BOOL oRet = oWalletAPI.UPDATE_USER_RISK_LIMIT(oADMLmt);
-            if (oRet.Result) RELOAD_USER_WALLETS(oADMLmt.AccountID, 0);
+            if (oRet.Result) SYNC_WALLET_CACHE(oADMLmt.AccountID, null);
             return oRet;
-        }
-
-        // The profile's wallets and limits, as saved, into the caches MAKE_WALLET_TRANS_IT reads (as the start loads them).
-        private void RELOAD_USER_WALLETS(string Account, int Profile)
-        {
-            if (Account != null && ht_User_Account_Info.Contains(Account))
-                Profile = ((CMT_USER_ACCOUNT_INFO)ht_User_Account_Info[Account]).Profile;
-            if (ht_All_Users.Contains(Profile))
-                INITIAL_WALLET_PR_v2(new Hashtable { { Profile, ht_All_Users[Profile] } });
         }
 
 
