@@ -214,6 +214,7 @@ namespace Bravifen
                     oManagerInfo.Password = oManager.Password;
                     oManagerInfo.ServerConfig = oManager.Server;
                     oManagerInfo.ServerCODE = "";
+                    oManagerInfo.oDemo = oManager.oDemo;
 
                     Ret_INT oReInt = oMT5Manager.INITIAL_ADD_MANAGER(oManagerInfo);
                     if (oReInt.Result > 0)
