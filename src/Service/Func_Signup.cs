@@ -309,7 +309,7 @@ namespace Bravifen
                         if (oRetAcct.AccountNo > 0)
                         {
                             oWalletAPI.INITIAL_WALLET_USER(oUserA);
-                            INITIAL_WALLET_PR_v2(new Hashtable { { oUserA.LoginID, oUserA } });
+                            SYNC_WALLET_CACHE(oUserA.LoginID);
                             oLogMsg.logMsg("User wallet created successfully #" + oRetAcct.AccountNo.ToString(), LogItemSeverity.INFO);
                         }
                         else
