@@ -295,7 +295,7 @@ namespace Bravifen
                         dT2 = new DateTime(dt.Year, dt.Month, dt.Day, dT2.Hour, dT2.Minute, 0);
                         if (oInfo.oLev.Active == ENABLE_DISABLE.DISABLED)
                         {
-                            if (dT1 > dt)
+                            if (dt >= dT1 && dt < dT2)
                             {
                                 if (oInfo.oLev.lstStr != null)
                                 {
@@ -370,7 +370,7 @@ namespace Bravifen
 
                         if (oInfo.oLev.Active == ENABLE_DISABLE.ENABLED)
                         {
-                            if (dT2 > dt)
+                            if (dt >= dT2 || dt < dT1)
                             {
                                 string sqlx1;
                                 if (oInfo.oLev.GRP_ACCOUNT == 1)
@@ -511,7 +511,7 @@ namespace Bravifen
                         dT2 = new DateTime(dt.Year, dt.Month, dt.Day, dT2.Hour, dT2.Minute, 0);
                         if (oInfo.oSpread.oActive == ENABLE_DISABLE.DISABLED)
                         {
-                            if (dT1 > dt)
+                            if (dt >= dT1 && dt < dT2)
                             {
 
 
@@ -553,7 +553,7 @@ namespace Bravifen
 
                         if (oInfo.oSpread.oActive == ENABLE_DISABLE.ENABLED)
                         {
-                            if (dT2 > dt)
+                            if (dt >= dT2 || dt < dT1)
                             {
                                 // Revert Spread
 

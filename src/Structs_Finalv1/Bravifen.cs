@@ -757,7 +757,7 @@ namespace Bravifen
             try
             {
                 timeStamp.Tm_Str = dtTime.ToString("yyyy-MM-dd HH:mm:ss");
-                TimeSpan diff = dtConstant - dtTime;
+                TimeSpan diff = dtTime - dtConstant;
                 timeStamp.Tm_Secs = (long)diff.TotalSeconds;
 
             }

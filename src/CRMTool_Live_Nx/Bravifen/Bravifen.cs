@@ -125,7 +125,7 @@ namespace Bravifen
                     cmd.Parameters.Add("@Spread", oAdd.oInfo.Spread);
                     cmd.Parameters.Add("@Symbol", oAdd.oInfo.Symbol);
                     cmd.Parameters.Add("@Group", oAdd.oInfo.Group);
-                    cmd.Parameters.Add("@Active", ENABLE_DISABLE.Enable);
+                    cmd.Parameters.Add("@Active", ENABLE_DISABLE.DISABLE);
                     cmd.ExecuteNonQuery();
                     Result.Result = true;
                     Result.MSG_USER = "Dynamic Spread Rule configured";

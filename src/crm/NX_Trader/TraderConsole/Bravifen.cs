@@ -582,7 +582,7 @@ namespace Bravifen
                                     for (int i = 0; i < sGrps.Length; i++)
                                     {
                                         string sGrp = sGrps[i].Trim();
-                                        oInfo.oLev.lstStr.Add(sGrp);
+                                        if (sGrp.Length > 0) oInfo.oLev.lstStr.Add(sGrp);
                                     }
                                 }
                                 oInfo.oLev.Active = (ENABLE_DISABLE)Convert.ToInt32(dbRdr.GetValue(8));
