@@ -23,15 +23,7 @@ namespace AuthenticationAPI
             this.RenewMinutes = RenewMinutes;
             try
             {
-                string connString = new SqlConnectionStringBuilder
-                {
-                    DataSource = oDBConfig.DataSource,
-                    UserID = oDBConfig.UserID,
-                    Password = oDBConfig.Password,
-                    InitialCatalog = oDBConfig.InitialCataLog
-                }.ConnectionString;
-                oConnection = new SqlConnection(connString);
-                oConnection.Open();
+                oConnection = oDBConfig.OpenConnection();
             }
             catch (Exception ex)
             {

@@ -21,15 +21,7 @@ namespace CoupanNx
             oLogMsg = new LoggerNxLib.LoggerNxLib(oLoggerINI, oDBConfig, logFile);
             try
             {
-                string connString = new SqlConnectionStringBuilder
-                {
-                    DataSource = oDBConfig.DataSource,
-                    UserID = oDBConfig.UserID,
-                    Password = oDBConfig.Password,
-                    InitialCatalog = oDBConfig.InitialCataLog
-                }.ConnectionString;
-                oConnection = new SqlConnection(connString);
-                oConnection.Open();
+                oConnection = oDBConfig.OpenConnection();
             }
             catch (Exception ex)
             {

@@ -18,7 +18,6 @@ namespace ExecutiveLib
 
         private readonly LoggerNxLib.LoggerNxLib oLogMsg;
         private readonly SqlConnection oConnection;
-        private readonly string connString;
         private readonly object oAddLock = new object();
 
         public ExecutiveLib(LoggerNxINI oLoggerINI, DBConfigNxINI oDBConfig, string logFile)
@@ -26,15 +25,7 @@ namespace ExecutiveLib
             oLogMsg = new LoggerNxLib.LoggerNxLib(oLoggerINI, oDBConfig, logFile);
             try
             {
-                connString = new SqlConnectionStringBuilder
-                {
-                    DataSource = oDBConfig.DataSource,
-                    UserID = oDBConfig.UserID,
-                    Password = oDBConfig.Password,
-                    InitialCatalog = oDBConfig.InitialCataLog
-                }.ConnectionString;
-                oConnection = new SqlConnection(connString);
-                oConnection.Open();
+                oConnection = oDBConfig.OpenConnection();
             }
             catch (Exception ex)
             {

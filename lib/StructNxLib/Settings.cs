@@ -1,3 +1,5 @@
+using System.Data.SqlClient;
+
 namespace StructNxLib
 {
     // The settings the start reads from config.ini and hands to every library.
@@ -12,6 +14,20 @@ namespace StructNxLib
         public string UserID;
         public string Password;
         public string InitialCataLog;
+
+        // The shared database, the connection string built as src/CommPack/Bravifen.cs builds it: each library opens it so.
+        internal SqlConnection OpenConnection()
+        {
+            SqlConnection oConnection = new SqlConnection(new SqlConnectionStringBuilder
+            {
+                DataSource = DataSource,
+                UserID = UserID,
+                Password = Password,
+                InitialCatalog = InitialCataLog
+            }.ConnectionString);
+            oConnection.Open();
+            return oConnection;
+        }
     }
 
     public class MTDLLPATHINI

@@ -24,15 +24,7 @@ namespace VerificationAPI
             oMailer = new MailerNxLib.MailerNxLib(oLoggerINI, oDBConfig, logFile);
             try
             {
-                string connString = new SqlConnectionStringBuilder
-                {
-                    DataSource = oDBConfig.DataSource,
-                    UserID = oDBConfig.UserID,
-                    Password = oDBConfig.Password,
-                    InitialCatalog = oDBConfig.InitialCataLog
-                }.ConnectionString;
-                oConnection = new SqlConnection(connString);
-                oConnection.Open();
+                oConnection = oDBConfig.OpenConnection();
             }
             catch (Exception ex)
             {
