@@ -11,7 +11,7 @@ CREATE TABLE tbl_Users (
     [ProfileId] INT IDENTITY(1,1) PRIMARY KEY,
     [First] NVARCHAR(100),
     [Last] NVARCHAR(100),
-    [Email] NVARCHAR(200),
+    [Email] NVARCHAR(200) COLLATE SQL_Latin1_General_CP1_CI_AS,
     [Password] NVARCHAR(200),
     [ProfilePic] NVARCHAR(500),
     [Phone] NVARCHAR(50),

@@ -126,6 +126,7 @@ namespace System.Data.SqlClient
             sql = Regex.Replace(sql, @"with\s*\(\s*nolock\s*\)", "", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"(\[dbo\]|\bdbo)\.", "", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\bLEN\s*\(", "LENGTH(", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"COLLATE\s+\w+_CI_\w+", "COLLATE NOCASE", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"('[^']*')\s*\+\s*(?=@\w+)|(?<=@\w+)\s*\+\s*(?=')", m => m.Groups[1].Success ? m.Groups[1].Value + " || " : " || ");
             sql = Regex.Replace(sql, @"\b(big)?int\s+IDENTITY\s*\(\s*1\s*,\s*1\s*\)\s*(NOT\s+NULL\s+)?PRIMARY\s+KEY", "INTEGER PRIMARY KEY AUTOINCREMENT", RegexOptions.IgnoreCase);
             string[] statements = sql.Split(';');
