@@ -1,16 +1,24 @@
 // Stand-in for the MT5 trade server reached through the maker's manager library (MT5ManagerAPI),
-// which can't be had here: it keeps in memory what a trade server keeps, one server per ServerConfig
-// (shared by every manager connected to it, in this process): accounts with their passwords, name and
-// contact, group, leverage, balance, credit, deals and positions; group symbol spreads; ticks and
-// M1 bars; routing rules. Managers and admins connect by index; a call through an index that nobody
+// which can't be had here: it keeps what a trade server keeps, one server per ServerConfig (shared by
+// every manager connected to it): accounts with their passwords, name and contact, group, leverage,
+// balance, credit, deals and positions; group symbol spreads; ticks and M1 bars; routing rules; the last
+// ticket. A trade server outlives the CRM's restarts, so each server's state is one plain JSON file,
+// "mt5-<ServerConfig>.json" in the folder of the database file (DBConfigNxINI.DataSource): read the first
+// time a manager or admin connects to that ServerConfig in the process, written after each change. That
+// file is the trade server's own record: an account, a closed deal or an open position written into it
+// while the program is stopped stands for what traders and the server did outside the CRM, and is read
+// at the next start. Managers and admins connect by index; a call through an index that nobody
 // connected fails, and calls without an index (routing, charts, group symbols) go through the admin
 // connected last. Times are seconds since 1970 (UTC).
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using StructNxLib;
 
@@ -40,8 +48,8 @@ namespace MT5ManagerAPI
             public List<MQ_DEAL> Deals = new List<MQ_DEAL>();
             public List<MQ_POSITION> Positions = new List<MQ_POSITION>();
 
-            public double Equity { get { return Balance + Credit + Positions.Sum(p => p.Profit); } }
-            public double Margin { get { return Positions.Sum(p => p.Margin); } }
+            [JsonIgnore] public double Equity { get { return Balance + Credit + Positions.Sum(p => p.Profit); } }
+            [JsonIgnore] public double Margin { get { return Positions.Sum(p => p.Margin); } }
         }
 
         private class Server
@@ -52,6 +60,7 @@ namespace MT5ManagerAPI
             public Dictionary<string, List<MQ_ADM_TICK>> Ticks = new Dictionary<string, List<MQ_ADM_TICK>>(StringComparer.OrdinalIgnoreCase);
             public Dictionary<string, SortedDictionary<long, MQ_ADM_OHLC>> Bars = new Dictionary<string, SortedDictionary<long, MQ_ADM_OHLC>>(StringComparer.OrdinalIgnoreCase);
             public Dictionary<string, MQ_ROUTING_GET> Routes = new Dictionary<string, MQ_ROUTING_GET>(StringComparer.OrdinalIgnoreCase);
+            [JsonIgnore] public string File;
         }
 
         private class Connection
@@ -60,7 +69,10 @@ namespace MT5ManagerAPI
             public Server Srv;
         }
 
+        // By the server's file: one server per ServerConfig and database folder.
         private static readonly Dictionary<string, Server> servers = new Dictionary<string, Server>(StringComparer.OrdinalIgnoreCase);
+        private static readonly JsonSerializerOptions oJson = new JsonSerializerOptions { IncludeFields = true, WriteIndented = true };
+        private readonly string sFolder;
         private readonly Dictionary<int, Connection> managers = new Dictionary<int, Connection>();
         private readonly Dictionary<int, Connection> admins = new Dictionary<int, Connection>();
         private Connection lastAdmin = null;
@@ -72,6 +84,7 @@ namespace MT5ManagerAPI
         public MT5ManagerAPI(LoggerNxINI oLoggerINI, DBConfigNxINI oDBConfig, MTDLLPATHINI oMTConfigINI, string logFile)
         {
             oLogMsg = new LoggerNxLib.LoggerNxLib(oLoggerINI, oDBConfig, logFile);
+            sFolder = Path.GetDirectoryName(Path.GetFullPath(oDBConfig.DataSource));
             oLogMsg.logMsg("MT5ManagerAPI(): stand-in for the manager library in " + (oMTConfigINI?.DLLPath ?? ""), LogItemSeverity.INFO);
         }
 
@@ -102,9 +115,9 @@ namespace MT5ManagerAPI
                 Server oSrv;
                 lock (servers)
                 {
-                    string sKey = oInfo.ServerConfig.Trim();
-                    if (!servers.TryGetValue(sKey, out oSrv))
-                        servers[sKey] = oSrv = new Server();
+                    string sFile = Path.Combine(sFolder, "mt5-" + string.Join("_", oInfo.ServerConfig.Trim().Split(Path.GetInvalidFileNameChars())) + ".json");
+                    if (!servers.TryGetValue(sFile, out oSrv))
+                        servers[sFile] = oSrv = Load(sFile);
                 }
                 Connection oConn = new Connection { Info = CopyManager(oInfo), Srv = oSrv };
                 lock (managers)
@@ -144,6 +157,27 @@ namespace MT5ManagerAPI
         {
             return new MT_MANAGER_INFO { ManagerID = o.ManagerID, Manager_Index = o.Manager_Index, Password = o.Password, ServerConfig = o.ServerConfig,
                 ServerCODE = o.ServerCODE, oStatus = o.oStatus, oDemo = o.oDemo };
+        }
+
+        // The server's file as a trade server left it (a new server where there is none); dictionaries keep matching without case,
+        // and the next ticket follows every ticket the file holds.
+        private static Server Load(string sFile)
+        {
+            Server oSrv = System.IO.File.Exists(sFile) ? JsonSerializer.Deserialize<Server>(System.IO.File.ReadAllText(sFile), oJson) : new Server();
+            oSrv.File = sFile;
+            oSrv.Spreads = new Dictionary<string, int[]>(oSrv.Spreads, StringComparer.OrdinalIgnoreCase);
+            oSrv.Ticks = new Dictionary<string, List<MQ_ADM_TICK>>(oSrv.Ticks, StringComparer.OrdinalIgnoreCase);
+            oSrv.Bars = new Dictionary<string, SortedDictionary<long, MQ_ADM_OHLC>>(oSrv.Bars, StringComparer.OrdinalIgnoreCase);
+            oSrv.Routes = new Dictionary<string, MQ_ROUTING_GET>(oSrv.Routes, StringComparer.OrdinalIgnoreCase);
+            foreach (Account a in oSrv.Accounts.Values)
+                oSrv.LastTicket = a.Deals.Select(d => d.Ticket).Concat(a.Positions.Select(p => p.Ticket)).Append(oSrv.LastTicket).Max();
+            return oSrv;
+        }
+
+        // Called under the server's lock after each change.
+        private static void Save(Server oSrv)
+        {
+            System.IO.File.WriteAllText(oSrv.File, JsonSerializer.Serialize(oSrv, oJson));
         }
 
         // The manager connected under the index, else the admin.
@@ -250,6 +284,7 @@ namespace MT5ManagerAPI
                         Country = "", State = "", City = "", Address = "", ZipCode = "", Comment = ""
                     };
                     oConn.Srv.Accounts[oAcc.Login] = oAcc;
+                    Save(oConn.Srv);
                     oCreds.MT4Account = oAcc.Login;
                     oCreds.Master_Pwd = oAcc.Master;
                     oCreds.Investor_Pwd = oAcc.Investor;
@@ -310,6 +345,7 @@ namespace MT5ManagerAPI
             {
                 if (bMaster) a.Master = Password;
                 else a.Investor = Password;
+                Save(s);
                 oRet.Result = Password;
                 oRet.MSG_USER = "Password changed";
                 return oRet;
@@ -331,6 +367,7 @@ namespace MT5ManagerAPI
                 a.City = oEdit.C ?? a.City;
                 a.Address = oEdit.A ?? a.Address;
                 a.ZipCode = oEdit.Z ?? a.ZipCode;
+                Save(s);
                 return Done(oRet, "Account updated");
             }, e => Fail(oRet, e));
         }
@@ -342,6 +379,7 @@ namespace MT5ManagerAPI
             return OnAccount("CHANGE_LEVERAGE", ManagerIndex, Login, oRet, (s, a) =>
             {
                 a.Leverage = Leverage;
+                Save(s);
                 return Done(oRet, "Leverage changed");
             }, e => Fail(oRet, e));
         }
@@ -353,6 +391,7 @@ namespace MT5ManagerAPI
             return OnAccount("CHANGE_GROUP", ManagerIndex, Login, oRet, (s, a) =>
             {
                 a.Group = Group;
+                Save(s);
                 return Done(oRet, "Group changed");
             }, e => Fail(oRet, e));
         }
@@ -365,6 +404,7 @@ namespace MT5ManagerAPI
             {
                 if (a.Positions.Count > 0) return Fail(oRet, "MT_RET_ERR_NOTMAIN: account has open positions");
                 s.Accounts.Remove(a.Login);
+                Save(s);
                 return Done(oRet, "Account deleted");
             }, e => Fail(oRet, e));
         }
@@ -484,6 +524,7 @@ namespace MT5ManagerAPI
                 a.Balance = Math.Round(a.Balance + dAmount, 2);
                 MQ_DEAL oDeal = new MQ_DEAL { Ticket = ++s.LastTicket, Login = Login, Tm = Now(), Action = DEAL_BALANCE, Profit = dAmount, Comment = Comment ?? "" };
                 a.Deals.Add(oDeal);
+                Save(s);
                 oRcpt.Ticket = oDeal.Ticket;
                 oLogMsg.logMsg(sName + "(): " + Login + " deal #" + oDeal.Ticket + " " + dAmount + ", balance " + a.Balance, LogItemSeverity.INFO);
                 return oRcpt;
@@ -586,7 +627,10 @@ namespace MT5ManagerAPI
             if (oSpread == null || string.IsNullOrWhiteSpace(oSpread.Group) || string.IsNullOrWhiteSpace(oSpread.Symbol))
                 return Fail(oRet, "MT_RET_ERR_PARAMS: group and symbol required");
             lock (oSrv)
+            {
                 oSrv.Spreads[oSpread.Group + "|" + oSpread.Symbol] = new int[] { oSpread.SpreadDiff, oSpread.BalanceDiff };
+                Save(oSrv);
+            }
             oLogMsg.logMsg("ADD_EDIT_MGR_GRP_SYMBOL_SPREAD_ONLY(): " + oSpread.Group + " " + oSpread.Symbol + " " + oSpread.SpreadDiff, LogItemSeverity.INFO);
             return Done(oRet, "Spread changed");
         }
@@ -627,6 +671,7 @@ namespace MT5ManagerAPI
                     oBar.C = oTick.BID;
                     oBar.V++;
                 }
+                Save(oConn.Srv);
             }
             return Done(oRet, "Tick added");
         }
@@ -688,6 +733,7 @@ namespace MT5ManagerAPI
                     bars[nBar] = new MQ_ADM_OHLC { Tm = nBar, O = b.O, H = b.H, L = b.L, C = b.C, V = b.V };
                     oRet.Result++;
                 }
+                Save(oSrv);
             }
             oLogMsg.logMsg("ADD_ADM_RPT_CHART_OHlC(): " + oAdd.Sy + " " + oRet.Result + " of " + oAdd.lst.Count + " bars", LogItemSeverity.INFO);
             return oRet;
@@ -711,6 +757,7 @@ namespace MT5ManagerAPI
                     if (bars.Remove(nTm - nTm % 60))
                         oRet.Result++;
                 }
+                Save(oSrv);
             }
             return oRet;
         }
@@ -734,6 +781,7 @@ namespace MT5ManagerAPI
             {
                 bNew = !oSrv.Routes.ContainsKey(oRule.Name);
                 oSrv.Routes[oRule.Name] = oRule;
+                Save(oSrv);
             }
             oLogMsg.logMsg("ADD_MODIFY_ADM_ROUTING(): " + oRule.Name + (bNew ? " added" : " modified"), LogItemSeverity.INFO);
             return Done(oRet, bNew ? "Routing added" : "Routing modified");
@@ -759,7 +807,10 @@ namespace MT5ManagerAPI
             if (oReq == null || oReq.Tag == null) return Fail(oRet, "MT_RET_ERR_PARAMS");
             bool bDel;
             lock (oSrv)
+            {
                 bDel = oSrv.Routes.Remove(oReq.Tag);
+                Save(oSrv);
+            }
             return bDel ? Done(oRet, "Routing deleted") : Fail(oRet, "MT_RET_ERR_NOTFOUND: routing " + oReq.Tag);
         }
 
