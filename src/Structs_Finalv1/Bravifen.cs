@@ -215,6 +215,13 @@ namespace Bravifen
                     if (sPackages.Length > 0)
                         sPackages = sPackages.Substring(0, sPackages.Length - 1);
 
+                    using (SqlCommand command = new SqlCommand("select [ProfileID] from tbl_EC_Partner_Clnts with (nolock) where [PartnerID] = @Partner ", oConnection))
+                    {
+                        command.Parameters.AddWithValue("@Partner", ExecID);
+                        using (SqlDataReader oReader = command.ExecuteReader())
+                            while (oReader.Read())
+                                sFilter = sFilter + (sFilter.Length > 0 ? "," : "") + Convert.ToInt32(oReader.GetValue(0)).ToString();
+                    }
                 }
 
             }

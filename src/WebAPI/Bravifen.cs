@@ -411,6 +411,16 @@ namespace Bravifen
                     }
 
                 }
+                // and the v2 sources, as ADD_ADM_DEPT_SOURCE_v2 puts them (Reserve1 without the "_QUITO" the admin read shows)
+                foreach (TRX_DEPT_ADM_SOURCE_GET oAdmGetdp in GET_ADM_DEPT_SOURCE_v2(oInParamDep).lstGet)
+                {
+                    TRX_DEPT_SOURCE_GET oTrxGetdp = new TRX_DEPT_SOURCE_GET();
+                    oTrxGetdp.BankID = oAdmGetdp.BankID;
+                    oTrxGetdp.oSource = oAdmGetdp.oSource;
+                    oTrxGetdp.oSource.Reserve1 = oTrxGetdp.oSource.Reserve1.Substring(0, oTrxGetdp.oSource.Reserve1.Length - 6);
+                    if (!ht_Dept_Info.Contains(oTrxGetdp.BankID))
+                        ht_Dept_Info.Add(oTrxGetdp.BankID, oTrxGetdp);
+                }
 
                 string sQuery2 = "Select ";
 

@@ -148,6 +148,11 @@ namespace Bravifen.Tests
             Assert.Equal(("J10Bank", CMT_DEPT_SOURCE.BANK), (oAdmAnn.DeptName, oAdmAnn.oSource));
             Assert.Equal(("J10Coin", CMT_DEPT_SOURCE.CRYPTO), (oAdm.lstTrans.Single(t => t.PayID == nBobPay).DeptName, oAdm.lstTrans.Single(t => t.PayID == nBobPay).oSource));
 
+            // a new start on the same database knows the v2 source of a receipt added after it
+            Bravifen oAgain = S.Db.Start();
+            Assert.True(oAgain.ADD_CLNT_RECEIPT(new DEPT_TRANS_RECEIPT_ADD { oReceipt = new TRX_TRANS_RECEIPT { UserID = nBob, DeptSourceID = nSrc2, Amount = 5, UTR = "J10-3", Status = STATUS.PENDING } }).Result);
+            Assert.Equal("J10Coin", oAgain.GET_ADM_RECEIPT(new FILTER_INFO { Reserve1 = "0", dtFrom = "2020-01-01", dtTo = "2100-01-01", Initial = 1, MaxCount = 100 }).lstTrans.Single(t => t.oReceipt.Refer == "J10-3").DeptName);
+
             // PROCESS_STAT_CRM: the pending receipt, then its success, land in the source's statistics
             TRX_IN_PARAM oBySrc = new TRX_IN_PARAM { Reserve1 = "0", Reserve2 = nSrc.ToString(), Reserve4 = "2020-01-01", Reserve5 = "2100-01-01", Reserve6 = "1", Reserve7 = "10" };
             TRX_STAT_DEPT_SRC_GET oStat = null;
@@ -178,6 +183,8 @@ namespace Bravifen.Tests
             CMT_USER_ACCOUNT_INFO oDb = B.GET_USER_ACCOUNT_BY_ID(nUser).Single();
             Assert.Equal((200.0, 200.0), (oDb.Balance, oDb.Pending));
             Assert.Equal((200.0, 200.0), (S.Wallet(nUser).Balance, S.Wallet(nUser).Pending));
+            Assert.True(B.UPDATE_REQ_AMOUNT(200, nUser).Result);
+            Assert.Equal(0, S.Wallet(nUser).Pending);
         }
 
         [Fact]

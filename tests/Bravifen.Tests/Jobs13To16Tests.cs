@@ -21,12 +21,12 @@ namespace Bravifen.Tests
         }
 
         // A client signed up from the portal (with another user's ReferCode as AgentCode, or none).
-        public int SignUp(string agentCode = null)
+        public int SignUp(string agentCode = null, string partnerCode = null)
         {
             int n;
             lock (this)
                 n = ++nUser;
-            TRX_USER_SIGNUP_RET oRet = S.MAKE_USER_SIGNUP(new TRX_USER_SIGNUP { First = "U" + n, Email = "j4u" + n + "@example.com", Phone = "55" + n, Country = "IN", AgentCode = agentCode });
+            TRX_USER_SIGNUP_RET oRet = S.MAKE_USER_SIGNUP(new TRX_USER_SIGNUP { First = "U" + n, Email = "j4u" + n + "@example.com", Phone = "55" + n, Country = "IN", AgentCode = agentCode, PartnerCode = partnerCode });
             Assert.True(oRet.Profile > 0);
             return (int)oRet.Profile;
         }
@@ -149,6 +149,10 @@ namespace Bravifen.Tests
             Assert.Equal((client, "J14", 10.0), (oRef.MasterID, oRef.Commission, oRef.TtlComm));
             Assert.Contains(S.GET_ADM_IBNx_REFERAL().lstRef, r => r.MasterID == ib && r.ReferBy == top);
             Assert.Contains(S.GET_ADM_IBNx_REFERAL_v2(P(0)).lstRef, r => r.MasterID == client);
+            Assert.True(S.ADD_PARTNER(new TRX_PARTNER_ADD { oPartner = new TRX_PARTNER_ADD_IN { Name = "J14P", Email = "j14p@example.com" } }).Result);
+            TRX_PARTNER_GET oPartner = Assert.Single(S.GET_PARTNERS(new TRX_IN_PARAM()), p => p.oPartner.Email == "j14p@example.com");
+            int partnered = F.SignUp(F.ReferCode(stray), oPartner.oPartner.Partner_Code);
+            Assert.Equal(partnered, Assert.Single(S.GET_ADM_IBNx_REFERAL_v2(P(oPartner.oPartner.ExecID)).lstRef).MasterID);
             IB_REFERAL_CHART oChart = S.GET_VIEW_REFERAL_CHART(P(top));
             Assert.Equal((1, 2, client), (oChart.Direct, oChart.Total, oChart.lstChild[0].lstChild[0].ProfileID));
 

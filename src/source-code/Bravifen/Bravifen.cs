@@ -597,6 +597,7 @@ namespace Bravifen
                     cmd.Parameters.Add("@total_Pending", SqlDbType.Decimal).Value = total_Pending;
 
                     cmd.ExecuteNonQuery();
+                    oResp.Result = true;
                 }
                 SYNC_WALLET_CACHE(UserID);
             }
