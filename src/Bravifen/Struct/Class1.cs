@@ -639,83 +639,88 @@ namespace Bravifen
         public StructCRMLib.ADM_STAT_DSH_v2 GET_ADM_STAT_DSH_v2(StructCRMLib.TRX_IN_PARAM oParam)
         {
             ADM_STAT_DSH_v2 Dsh = new ADM_STAT_DSH_v2();
+            Dsh.lstDpt_WDraw = new List<ADM_STAT_DSH_D_W>();
+            Dsh.lstLot = new List<ADM_STAT_DSH_Lot>();
             try
             {
-                Dsh.ttlWDraw_W = 100.21;
-                Dsh.tdyWDraw_W = 100191.21;
-                Dsh.tdyDept_W = 99.9;
-                Dsh.ttlDept_W = 281718.9;
-                Dsh.TtlIBs = 216;
-                Dsh.TtlBusiness = 190181.21;
-                Dsh.TtlComm = 190191.91;
-                Dsh.TdyComm = 100.01;
-                Dsh.TtlUsers = 201;
-                Dsh.TdyUsr = 18;
-                Dsh.PendingUsr = 5;
-                Dsh.ActiveUsr = 90;
-                Dsh.TdyClose = 10;
-                Dsh.TdyOpen = 90;
-                
+                if (oConnection.State != System.Data.ConnectionState.Open)
+                    InitializeDB();
+
+                DateTime dtToday = DateTime.UtcNow.Date;
+
+                // wallet ledger: credits (Trans_Source 1) and debits (2) done (CMT_STATUS APPROVED, APPROVED_PAY, APPROVED_PAY_CREDIT); KYC as GET_ADM__PROFILES counts it
+                string sQry = "Select * from (Select CAST(COALESCE(SUM(CASE WHEN [Trans_Source] = 1 THEN [Amount] ELSE 0 END), 0) AS FLOAT) AS ttlDept, CAST(COALESCE(SUM(CASE WHEN [Trans_Source] = 2 THEN [Amount] ELSE 0 END), 0) AS FLOAT) AS ttlWDraw, ";
+                sQry += " CAST(COALESCE(SUM(CASE WHEN [Trans_Source] = 1 AND [CreatedOn] >= @dtToday THEN [Amount] ELSE 0 END), 0) AS FLOAT) AS tdyDept, CAST(COALESCE(SUM(CASE WHEN [Trans_Source] = 2 AND [CreatedOn] >= @dtToday THEN [Amount] ELSE 0 END), 0) AS FLOAT) AS tdyWDraw ";
+                sQry += " from tbl_WLT_Ledger with (nolock) where [Status] in (2, 3, 4)) oLed, ";
+                sQry += " (Select CAST(COALESCE(SUM([Amt]), 0) AS FLOAT) AS ttlComm, CAST(COALESCE(SUM(CASE WHEN [TradeOn] >= @dtToday THEN [Amt] ELSE 0 END), 0) AS FLOAT) AS tdyComm from tbl_IB_Earn with (nolock)) oIB, ";
+                sQry += " (Select COUNT(DISTINCT [ReferBy]) AS IBs from tbl_IB_Referal with (nolock)) oRef, ";
+                sQry += " (Select CAST(COALESCE(SUM([a_Deposit]), 0) AS FLOAT) AS Business from tbl_Stat_Overall_Snap with (nolock)) oSnap, ";
+                sQry += " (Select COUNT(*) AS ttlUsr, COUNT(CASE WHEN [CreatedOn] >= @dtToday THEN 1 END) AS tdyUsr, COUNT(CASE WHEN [Status_KYC] in (1, 3, 4) THEN 1 END) AS Pending, COUNT(CASE WHEN [Status_KYC] = 2 THEN 1 END) AS Approve from tbl_Users with (nolock)) oUsr, ";
+                sQry += " (Select COUNT(*) AS tdyOpen from tbl_User_Accounts with (nolock) where [CreatedOn] >= @dtToday) oAcc ";
+                using (SqlCommand cmd = new SqlCommand(sQry, oConnection))
+                {
+                    cmd.Parameters.Add("@dtToday", dtToday);
+                    using (SqlDataReader rdr = cmd.ExecuteReader())
+                    {
+                        if (rdr.Read())
+                        {
+                            Dsh.ttlDept_W = Convert.ToDouble(rdr["ttlDept"]);
+                            Dsh.ttlWDraw_W = Convert.ToDouble(rdr["ttlWDraw"]);
+                            Dsh.tdyDept_W = Convert.ToDouble(rdr["tdyDept"]);
+                            Dsh.tdyWDraw_W = Convert.ToDouble(rdr["tdyWDraw"]);
+                            Dsh.TtlComm = Convert.ToDouble(rdr["ttlComm"]);
+                            Dsh.TdyComm = Convert.ToDouble(rdr["tdyComm"]);
+                            Dsh.TtlIBs = Convert.ToInt32(rdr["IBs"]);
+                            Dsh.TtlBusiness = Convert.ToDouble(rdr["Business"]);
+                            Dsh.TtlUsers = Convert.ToInt32(rdr["ttlUsr"]);
+                            Dsh.TdyUsr = Convert.ToInt32(rdr["tdyUsr"]);
+                            Dsh.PendingUsr = Convert.ToInt32(rdr["Pending"]);
+                            Dsh.ActiveUsr = Convert.ToInt32(rdr["Approve"]);
+                            Dsh.TdyOpen = Convert.ToInt32(rdr["tdyOpen"]);
+                        }
+                    }
+                }
+
+                // positions closed today: the trade deals (not balance deals, Action 2) of each account since 00:00 UTC
+                string sFrom = dtToday.ToString("yyyy-MM-dd HH:mm:ss");
+                using (SqlCommand cmd = new SqlCommand("Select [Account] from tbl_User_Accounts with (nolock)", oConnection))
+                {
+                    using (SqlDataReader rdr = cmd.ExecuteReader())
+                    {
+                        while (rdr.Read())
+                        {
+                            if (rdr.IsDBNull(0))
+                                continue;
+                            CLOSED_ALL oClosed = GET_CLOSED_ALL(Convert.ToInt64(rdr.GetValue(0)), sFrom, "", 0);
+                            if (oClosed != null && oClosed.lstDeals != null)
+                                Dsh.TdyClose += oClosed.lstDeals.Count(d => d.Action != 2);
+                        }
+                    }
+                }
+
                 Dsh.oLst = GET_TIMESTAMP(DateTime.Now.ToUniversalTime());
-                Dsh.lstDpt_WDraw = new List<ADM_STAT_DSH_D_W>();
-                ADM_STAT_DSH_D_W dpt_wdrw = new ADM_STAT_DSH_D_W();
-                dpt_wdrw.oTmL = new StructNxLib.TIMESTAMP_INFO();
-                dpt_wdrw.oTmL.Tm_Str = "2026-07-17 00:00:00";
-                dpt_wdrw.WDraw = 1000.50;
-                dpt_wdrw.Dept = 59.58;
-                Dsh.lstDpt_WDraw.Add(dpt_wdrw);
-                ADM_STAT_DSH_D_W dpt_wdrw1 = new ADM_STAT_DSH_D_W();
-                dpt_wdrw1.oTmL = new StructNxLib.TIMESTAMP_INFO();
-                dpt_wdrw1.oTmL.Tm_Str = "2026-07-16 00:00:00";
-                dpt_wdrw1.WDraw = 1252.52;
-                dpt_wdrw1.Dept = 352.52;
-                Dsh.lstDpt_WDraw.Add(dpt_wdrw1);
-                ADM_STAT_DSH_D_W dpt_wdrw2 = new ADM_STAT_DSH_D_W();
-                dpt_wdrw2.oTmL = new StructNxLib.TIMESTAMP_INFO();
-                dpt_wdrw2.oTmL.Tm_Str = "2026-07-15 00:00:00";
-                dpt_wdrw2.WDraw = 8052.45;
-                dpt_wdrw2.Dept = 3526.25;
-                Dsh.lstDpt_WDraw.Add(dpt_wdrw2);
-                ADM_STAT_DSH_D_W dpt_wdrw3 = new ADM_STAT_DSH_D_W();
-                dpt_wdrw3.oTmL = new StructNxLib.TIMESTAMP_INFO();
-                dpt_wdrw3.oTmL.Tm_Str = "2026-07-14 00:00:00";
-                dpt_wdrw3.WDraw = 4585.25;
-                dpt_wdrw3.Dept = 1285.22;
-                Dsh.lstDpt_WDraw.Add(dpt_wdrw3);
-                ADM_STAT_DSH_D_W dpt_wdrw4 = new ADM_STAT_DSH_D_W();
-                dpt_wdrw4.oTmL = new StructNxLib.TIMESTAMP_INFO();
-                dpt_wdrw4.oTmL.Tm_Str = "2026-07-13 00:00:00";
-                dpt_wdrw4.WDraw = 8548.87;
-                dpt_wdrw4.Dept = 5000.25;
-                Dsh.lstDpt_WDraw.Add(dpt_wdrw4);
 
+                using (SqlCommand cmd = new SqlCommand("Select top 5 [Timestamp], [a_Deposit], [a_Withdraw], [Lots] from tbl_Stat_Daily_Snap with (nolock) order by [Timestamp] desc", oConnection))
+                {
+                    using (SqlDataReader rdr = cmd.ExecuteReader())
+                    {
+                        while (rdr.Read())
+                        {
+                            if (rdr.IsDBNull(0))
+                                continue;
+                            ADM_STAT_DSH_D_W dpt_wdrw = new ADM_STAT_DSH_D_W();
+                            dpt_wdrw.oTmL = GET_TIMESTAMP(Convert.ToDateTime(rdr.GetValue(0)));
+                            dpt_wdrw.Dept = Convert.ToDouble(rdr.GetValue(1));
+                            dpt_wdrw.WDraw = Convert.ToDouble(rdr.GetValue(2));
+                            Dsh.lstDpt_WDraw.Add(dpt_wdrw);
 
-                Dsh.lstLot = new List<ADM_STAT_DSH_Lot>();
-                ADM_STAT_DSH_Lot lt = new ADM_STAT_DSH_Lot();
-                lt.oTmL = new StructNxLib.TIMESTAMP_INFO();
-                lt.oTmL.Tm_Str = "2026-07-17 00:00:00";
-                lt.Lt = 10.9; 
-                Dsh.lstLot.Add(lt);
-                ADM_STAT_DSH_Lot lt1 = new ADM_STAT_DSH_Lot();
-                lt1.oTmL = new StructNxLib.TIMESTAMP_INFO();
-                lt1.oTmL.Tm_Str = "2026-07-16 00:00:00";
-                lt1.Lt = 52.25; 
-                Dsh.lstLot.Add(lt1);
-                ADM_STAT_DSH_Lot lt2 = new ADM_STAT_DSH_Lot();
-                lt2.oTmL = new StructNxLib.TIMESTAMP_INFO();
-                lt2.oTmL.Tm_Str = "2026-07-15 00:00:00";
-                lt2.Lt = 20.12;
-                Dsh.lstLot.Add(lt2);
-                ADM_STAT_DSH_Lot lt3 = new ADM_STAT_DSH_Lot();
-                lt3.oTmL = new StructNxLib.TIMESTAMP_INFO();
-                lt3.oTmL.Tm_Str = "2026-07-14 00:00:00";
-                lt3.Lt = 12.85; 
-                Dsh.lstLot.Add(lt3);
-                ADM_STAT_DSH_Lot lt4 = new ADM_STAT_DSH_Lot();
-                lt4.oTmL = new StructNxLib.TIMESTAMP_INFO();
-                lt4.oTmL.Tm_Str = "2026-07-13 00:00:00";
-                lt4.Lt = 78.25;
-                Dsh.lstLot.Add(lt4);
+                            ADM_STAT_DSH_Lot lt = new ADM_STAT_DSH_Lot();
+                            lt.oTmL = dpt_wdrw.oTmL;
+                            lt.Lt = Convert.ToDouble(rdr.GetValue(3));
+                            Dsh.lstLot.Add(lt);
+                        }
+                    }
+                }
             }
             catch(Exception err)
             {
