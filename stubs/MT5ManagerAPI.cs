@@ -85,6 +85,7 @@ namespace MT5ManagerAPI
         {
             oLogMsg = new LoggerNxLib.LoggerNxLib(oLoggerINI, oDBConfig, logFile);
             sFolder = Path.GetDirectoryName(Path.GetFullPath(oDBConfig.DataSource));
+            new StatService.StatService(oLoggerINI, oDBConfig, this);
             oLogMsg.logMsg("MT5ManagerAPI(): stand-in for the manager library in " + (oMTConfigINI?.DLLPath ?? ""), LogItemSeverity.INFO);
         }
 
@@ -578,7 +579,7 @@ namespace MT5ManagerAPI
         private static List<MQ_DEAL> Deals(Account a, long nFrom, long nTo)
         {
             return a.Deals.Where(d => d.Tm >= nFrom && d.Tm <= nTo).Select(d => new MQ_DEAL { Ticket = d.Ticket, Login = d.Login, Tm = d.Tm,
-                Action = d.Action, Profit = d.Profit, Comment = d.Comment }).ToList();
+                Action = d.Action, Profit = d.Profit, Comment = d.Comment, Symbol = d.Symbol, Volume = d.Volume }).ToList();
         }
 
         private static long Now()

@@ -200,7 +200,7 @@ namespace StructNxLib
         public string ERR_MSG;
     }
 
-    // A deal on an MT5 account; Action 2 is a balance deal (Profit > 0 deposit, < 0 withdrawal).
+    // A deal on an MT5 account; Action 2 is a balance deal (Profit > 0 deposit, < 0 withdrawal), else a trade's closing deal of Volume lots.
     public class MQ_DEAL
     {
         public long Ticket;
@@ -209,6 +209,8 @@ namespace StructNxLib
         public int Action;
         public double Profit;
         public string Comment;
+        public string Symbol;
+        public double Volume;
     }
 
     // An open position on an MT5 account.

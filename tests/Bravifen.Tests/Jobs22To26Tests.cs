@@ -124,41 +124,38 @@ namespace Bravifen.Tests
             Assert.False(S.DELETE_EDIT_MESSAGE(new MXGNx_IN_PARAM { Reserve1 = nAnn.ToString() }).Result);
         }
 
-        // Nothing in the program writes the tbl_Stat_* tables: the rows stand for what the maker's statistics feed writes.
+        // The statistics service (the stand-in started with MT5) fills the tables from the accounts' deals; only this test moves money here.
         [Fact]
-        public void DashboardsReadTheStatisticsTablesAndMt5()
+        public void DashboardsShowTheMoneyMovedOnTradingAccounts()
         {
-            long nAcc = J6.Open(S, 1, 100);
-            Assert.True(S.a_USER_TRANS_DEPOSIT(new TRX_API_DW_TRANS { Account = nAcc, Amt = 700, Comm = "dep" }).Ticket > 0);
+            long nA = J6.Open(S, 1, 100), nB = J6.Open(S, 2, 100);
+            Assert.True(S.a_USER_TRANS_DEPOSIT(new TRX_API_DW_TRANS { Account = nA, Amt = 1500, Comm = "dep" }).Ticket > 0);
+            Assert.True(S.a_USER_TRANS_DEPOSIT(new TRX_API_DW_TRANS { Account = nB, Amt = 750, Comm = "dep" }).Ticket > 0);
+            Assert.True(S.a_USER_TRANS_WDRAW(new TRX_API_DW_TRANS { Account = nA, Amt = 200, Comm = "wd" }).Ticket > 0);
             DateTime dtDay = DateTime.UtcNow.Date;
-            J6.Scalar(oFix.Db, "insert into tbl_Stat_Overall_Snap (w_Deposit, w_Withdraw, a_Deposit, a_Withdraw, Lots, Profit, Loss, NetPL, Commission, ActiveTrader, InActiveTrader) values (5000, 1200, 4000, 900, 35.5, 2100, 800, 1300, 120.5, 2, 1)");
-            J6.Scalar(oFix.Db, "insert into tbl_Stat_Daily_Snap ([Timestamp], a_Deposit, a_Withdraw, Lots, Profit, Loss, NetPL, Commission) values (@p0, 1500, 300, 12.5, 700, 250, 450, 40)", dtDay.AddHours(1));
-            string sUser = "insert into tbl_Stat_Overall_User (MasterID, Account, Dept, WDraw, TradedLot, Profit, Loss, NetPL, LastUpdatedOn) values (@p0, @p1, @p2, 0, @p3, 0, 0, @p4, @p5)";
-            J6.Scalar(oFix.Db, sUser, 1, nAcc, 3000, 20, 1200, dtDay);
-            J6.Scalar(oFix.Db, sUser, 2, 424242L, 1000, 15.5, -100, dtDay);
-            string sDaily = "insert into tbl_Stat_Daily_User (Profile, Account, [Timestamp], Dept, WDraw, TradedLot, Profit, Loss, NetPL, Balance, Equity, Drawdown) values (@p0, @p1, @p2, 300, 0, @p3, 150, 30, @p4, 700, 690, 3.5)";
-            J6.Scalar(oFix.Db, sDaily, 1, nAcc, dtDay.AddHours(8), 2, 120);
-            J6.Scalar(oFix.Db, sDaily, 2, 424242L, dtDay.AddHours(9), 4, -10);
-
-            ADM_STAT_DSH oDsh = S.GET_ADM_STAT_DSH(new ADM_DSH_CONFIG { dtFrom = dtDay.ToString("yyyy-MM-dd HH:mm:ss"), dtTo = dtDay.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss") });
-            Assert.Equal(5000, oDsh.w_Dept_All);
-            Assert.Equal(1300, oDsh.oOvl_Trade.PL);
-            Assert.Equal(1500, Assert.Single(oDsh.lst_DW).DP);
-            Assert.Equal(40, oDsh.oDaily_IB.Cm);
+            ADM_DSH_CONFIG oToday = new ADM_DSH_CONFIG { dtFrom = dtDay.ToString("yyyy-MM-dd HH:mm:ss"), dtTo = dtDay.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss") };
+            ADM_STAT_DSH oDsh = null;
+            J6.Until(() => (oDsh = S.GET_ADM_STAT_DSH(oToday)).a_WDraw_All == 200);
+            Assert.Equal(2250, oDsh.a_Dept_All);
+            ADM_STAT_DW oDw = Assert.Single(oDsh.lst_DW);
+            Assert.Equal((2250, 200), (oDw.DP, oDw.WD));
             Assert.Empty(S.GET_ADM_STAT_DSH(new ADM_DSH_CONFIG { dtFrom = "2001-01-01", dtTo = "2001-01-02" }).lst_DW);
 
-            CLNT_STAT_CHRT_ALL oChart = S.GET_CLNT_DSH_CHRT(new CLNT_STAT_FILTER { Account = nAcc });
-            Assert.Equal(700, oChart.Bl);
-            Assert.Equal(1200, oChart.Pl);
-            Assert.Equal(690, Assert.Single(oChart.lstChart).Eq);
+            CLNT_STAT_CHRT_ALL oChart = S.GET_CLNT_DSH_CHRT(new CLNT_STAT_FILTER { Account = nA });
+            Assert.Equal(1300, oChart.Bl);
+            Assert.Equal(1300, Assert.Single(oChart.lstChart).Bi);
 
-            List<TRX_STAT_PERFORMER> lstTop = S.GET_RISK_MANAGER_PERFORMER(new TRX_PERFORMER_GET { oType = TRX_STAT_PERFORM_TYPE.Deposit, Cnt = 5 });
-            Assert.Equal(new[] { 1, 2 }, lstTop.Select(p => p.oUserSnap.UserID));
+            List<TRX_STAT_PERFORMER> lstTop = S.GET_RISK_MANAGER_PERFORMER(new TRX_PERFORMER_GET { oType = TRX_STAT_PERFORM_TYPE.Deposit, Cnt = 2 });
+            Assert.Equal(new[] { (nA, 1500.0), (nB, 750.0) }, lstTop.Select(p => (p.Account, p.Value1)));
             Assert.Equal("ann@example.com", lstTop[0].oUserSnap.Email);
-            Assert.Equal(3000, lstTop[0].Value1);
-            TRX_STAT_PERFORM_DAILY oDaily = S.GET_RISK_MANAGER_PERFORMER_DAILY(new TRX_PERFORMER_GET { oType = TRX_STAT_PERFORM_TYPE.Volume, dtTm = dtDay.ToString("yyyy-MM-dd"), Cnt = 1 });
-            Assert.Equal(424242L, Assert.Single(oDaily.lPerform).Account);
+            TRX_STAT_PERFORM_DAILY oDaily = S.GET_RISK_MANAGER_PERFORMER_DAILY(new TRX_PERFORMER_GET { oType = TRX_STAT_PERFORM_TYPE.Deposit, dtTm = dtDay.ToString("yyyy-MM-dd"), Cnt = 2 });
+            Assert.Equal(new[] { nA, nB }, oDaily.lPerform.Select(p => p.Account));
             Assert.Empty(S.GET_RISK_MANAGER_PERFORMER(null));
+
+            ADM_STAT_DSH_v2 oV2 = S.GET_ADM_STAT_DSH_v2(new TRX_IN_PARAM());
+            Assert.Equal((2, 2, 2250.0), (oV2.TtlUsers, oV2.TdyUsr, oV2.TtlBusiness));
+            Assert.True(oV2.TdyOpen >= 2);
+            Assert.Equal(2250, oV2.lstDpt_WDraw[0].Dept);
         }
 
         [Fact]
