@@ -508,7 +508,7 @@ namespace Bravifen
                     SqlCmd.Parameters.Add("@Account", System.Data.SqlDbType.BigInt).Value = oFilter.Account;
                     using (System.Data.SqlClient.SqlDataReader SqlReader = SqlCmd.ExecuteReader())
                     {
-                        if (SqlReader.Read())
+                        while (SqlReader.Read())
                         {
                             if (!SqlReader.IsDBNull(0))
                             {

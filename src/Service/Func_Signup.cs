@@ -320,7 +320,6 @@ namespace Bravifen
                 {
                     oRet.Profile = Profile;
                     oRet.oFlag = SIGN_UP_FLAGS.IN_ACTIVE;
-                    oRet.Password = Str_Msg;
                     oRet.ADM_MSG = "Profile created successfully ";
                 }
 

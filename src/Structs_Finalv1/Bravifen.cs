@@ -222,6 +222,8 @@ namespace Bravifen
                             while (oReader.Read())
                                 sFilter = sFilter + (sFilter.Length > 0 ? "," : "") + Convert.ToInt32(oReader.GetValue(0)).ToString();
                     }
+                    if (sFilter.Length == 0)
+                        sFilter = "0";
                 }
 
             }
@@ -266,7 +268,7 @@ namespace Bravifen
                 {
                     TRX_PARTNER_GET oExec = (TRX_PARTNER_GET)ht_PartnerInfo[oFilter.ExecID];
                     //to get users only when they are a exec
-                   
+                    Execflag = true;
                     string Partner = "select [ProfileID] from tbl_EC_Partner_Clnts with (nolock) where [PartnerID] = @Partner ";
                     using (SqlCommand command = new SqlCommand(Partner, oConnection))
                     {
@@ -279,7 +281,6 @@ namespace Bravifen
                                 {
                                     int profile = System.Convert.ToInt32(oReader.GetValue(0));
                                     UserIds = UserIds + profile.ToString() + ",";
-                                    Execflag = true;
                                 }
                             }
                         }
@@ -287,6 +288,8 @@ namespace Bravifen
                 }
                 if (UserIds.Length > 0)
                     UserIds = UserIds.Substring(0, UserIds.Length - 1);
+                else
+                    UserIds = "0";
 
                 int Type = System.Convert.ToInt32(oFilter.Reserve1);
 

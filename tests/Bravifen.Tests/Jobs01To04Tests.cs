@@ -159,6 +159,7 @@ namespace Bravifen.Tests
             TRX_USER_SIGNUP_RET again = F.Signup("leo");
             Assert.Equal(SIGN_UP_FLAGS.IN_ACTIVE, again.oFlag);
             Assert.Equal(leo.Profile, again.Profile);
+            Assert.NotEqual(leo.Password, again.Password);
             Assert.Equal(0, S.MAKE_USER_SIGNUP(null).Profile);
 
             Assert.Equal(0, Login("leo", "wrong").ProfileId);

@@ -178,6 +178,12 @@ namespace Bravifen.Tests
             Assert.Equal(new[] { Dora }, S.GET_ADM_PROFILES_v2(Filter("3", FILTER_TYPE.FIRST_OR_EMAIL_FILTER, Tag)).lstProfile.Select(p => p.Profile));
             Assert.Equal("dora@" + Tag + ".org", S.GET_ADM_PROFILES_v2(Filter("0", FILTER_TYPE.NAME_FILTER, "Dora" + Tag)).lstProfile.Single().Email);
             Assert.Empty(S.GET_ADM__PROFILES(null).lstProfile);
+            // a partner with no clients yet sees none, in the list and in the counts
+            Assert.True(S.ADD_PARTNER(new TRX_PARTNER_ADD { oPartner = new TRX_PARTNER_ADD_IN { Name = "Pat", Email = "pat@" + Tag + ".org" } }).Result);
+            FILTER_INFO oPat = Filter("0", FILTER_TYPE.NOTHING, "");
+            oPat.ExecID = S.GET_PARTNERS(new TRX_IN_PARAM()).Single(p => p.oPartner.Email == "pat@" + Tag + ".org").oPartner.ExecID;
+            TRX_PROFILE_ALL oNone = S.GET_ADM_PROFILES_v2(oPat);
+            Assert.Equal((0, 0, 0), (oNone.lstProfile.Count, oNone.Count, oNone.TotalUsers));
 
             Assert.Equal(Eli, S.SEARCH_USERS_BYEMAIL(new MXGNx_IN_PARAM { Reserve1 = "ELI@" + Tag + ".org" }).Result);
             Assert.Equal(0, S.SEARCH_USERS_BYEMAIL(new MXGNx_IN_PARAM { Reserve1 = "nobody@" + Tag + ".org" }).Result);

@@ -151,6 +151,7 @@ namespace Bravifen.Tests
             Assert.Contains(S.GET_ADM_IBNx_REFERAL_v2(P(0)).lstRef, r => r.MasterID == client);
             Assert.True(S.ADD_PARTNER(new TRX_PARTNER_ADD { oPartner = new TRX_PARTNER_ADD_IN { Name = "J14P", Email = "j14p@example.com" } }).Result);
             TRX_PARTNER_GET oPartner = Assert.Single(S.GET_PARTNERS(new TRX_IN_PARAM()), p => p.oPartner.Email == "j14p@example.com");
+            Assert.Empty(S.GET_ADM_IBNx_REFERAL_v2(P(oPartner.oPartner.ExecID)).lstRef);
             int partnered = F.SignUp(F.ReferCode(stray), oPartner.oPartner.Partner_Code);
             Assert.Equal(partnered, Assert.Single(S.GET_ADM_IBNx_REFERAL_v2(P(oPartner.oPartner.ExecID)).lstRef).MasterID);
             IB_REFERAL_CHART oChart = S.GET_VIEW_REFERAL_CHART(P(top));

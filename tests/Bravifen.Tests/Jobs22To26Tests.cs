@@ -156,6 +156,10 @@ namespace Bravifen.Tests
             Assert.Equal((2, 2, 2250.0), (oV2.TtlUsers, oV2.TdyUsr, oV2.TtlBusiness));
             Assert.True(oV2.TdyOpen >= 2);
             Assert.Equal(2250, oV2.lstDpt_WDraw[0].Dept);
+
+            // A day the statistics service kept before today: the chart shows every day, newest first.
+            J6.Scalar(oFix.Db, "insert into tbl_Stat_Daily_User ([Profile], [Account], [Timestamp], [NetPL], [Balance], [Equity], [Drawdown], [Profit], [Loss], [TradedLot]) values (1, @p0, @p1, 0, 900, 900, 0, 0, 0, 0)", nA, dtDay.AddDays(-1));
+            Assert.Equal(new[] { 1300.0, 900.0 }, S.GET_CLNT_DSH_CHRT(new CLNT_STAT_FILTER { Account = nA }).lstChart.Select(c => c.Bi));
         }
 
         [Fact]
