@@ -471,6 +471,11 @@ namespace Bravifen
                             return oRet;
                         }
                     }
+                    else
+                    {
+                        oLogMsg.logMsg("GET_CLNT_DSH_CHRT: Invalid account #" + oFilter.Key + " " + oFilter.Account.ToString(), LogItemSeverity.ERROR);
+                        return oRet;
+                    }
                 }
 
                 MQ_ACCOUNT_INFO oMQ = GET_USR_ACCOUNT_INFO(oFilter.Account);
@@ -605,6 +610,17 @@ namespace Bravifen
                     this.InitializeDB();
 
                 int nProfile = System.Convert.ToInt32(oParam.Reserve1);
+                // Session validate: the ticket is one of the session's own
+                if (oAuthenticate == ENABLE_DISABLE.ENABLE)
+                {
+                    var oValidate = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
+                    if (!oTicketObj.GET_CLNT_TKT((int)oValidate.Login, 0).lstTicket.Exists(t => t.TicketID == nProfile))
+                    {
+                        oLogMsg.logMsg("GET_CLNT_TKT_MESSAGE: Invalid sesson #" + oParam.Key + " " + oValidate.Login.ToString(), LogItemSeverity.ERROR);
+                        return oRet;
+                    }
+                }
+
                 oRet = this.oTicketObj.GET_CLNT_TKT_MESSAGE(nProfile);
             }
             catch (Exception eX)
@@ -689,6 +705,20 @@ namespace Bravifen
             try
             {
                 oRet.Result = false;
+                if (oParam == null)
+                    return oRet;
+
+                // Session validate: the back office sets the status
+                if (oAuthenticate == ENABLE_DISABLE.ENABLE)
+                {
+                    var oValidate = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
+                    int abc = System.Convert.ToInt32(oParam.Reserve4);
+                    if (abc != oValidate.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(abc))
+                    {
+                        oLogMsg.logMsg("UPDATE_SUPPORT_TICKET: Invalid sesson #" + oParam.Key + " " + oValidate.Login.ToString(), LogItemSeverity.ERROR);
+                        return oRet;
+                    }
+                }
 
                 int tktid = System.Convert.ToInt32(oParam.Reserve1);
 

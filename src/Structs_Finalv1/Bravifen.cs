@@ -645,7 +645,7 @@ namespace Bravifen
                 {
                     SESSION_RET oRetSession = oAuthenticateObj.VALIDATE_USER_SESSION(oOpenAccount.Key);
 
-                    if (oOpenAccount.CreatedBy != (int)oRetSession.Login)
+                    if (oOpenAccount.CreatedBy != (int)oRetSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(oOpenAccount.CreatedBy))
                     {
                         oCreds.ERR_MSG = "Invalid User session ";
                         oLogMsg.logMsg("OPEN_ACCOUNT: Admin access invalid sesson #" + oOpenAccount.Key + " " + oOpenAccount.Profile.ToString(), LogItemSeverity.ERROR);
@@ -730,7 +730,7 @@ namespace Bravifen
                         SESSION_RET oRetSession = oAuthenticateObj.VALIDATE_USER_SESSION(oReq.Key);
                         if (oReq.CreatedBy > 0)
                         {
-                            if (oReq.CreatedBy != (int)oRetSession.Login)
+                            if (oReq.CreatedBy != (int)oRetSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(oReq.CreatedBy))
                             {
                                 oRet.ERR_DEV = "Inavlid Users session ";
                                 oLogMsg.logMsg("DELETE_ACCOUNT: Admin access invalid sesson #" + oReq.Key + " " + oAcc.ProfileId.ToString(), LogItemSeverity.ERROR);

@@ -24,7 +24,7 @@ namespace Bravifen
                 if (oAuthenticate == StructNxLib.ENABLE_DISABLE.Enable)
                 {
                     AuthenticationAPI.SESSION_RET unTrustedSession = oAuthenticateObj.VALIDATE_USER_SESSION(oStatus.Key);
-                    if (oStatus.CreatedBy != unTrustedSession.Login)
+                    if (oStatus.CreatedBy != unTrustedSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(oStatus.CreatedBy))
                     {
                         this.oLogMsg.logMsg("UPDATE_USER_STATUS: Invalid sesson #" + unTrustedSession.Login.ToString(), StructNxLib.LogItemSeverity.Critical);
                         return oRet_Bool;
@@ -69,6 +69,16 @@ namespace Bravifen
 
                 if (oConnection.State != ConnectionState.Open)
                     InitializeDB();
+
+                if (oAuthenticate == StructNxLib.ENABLE_DISABLE.Enable)
+                {
+                    AuthenticationAPI.SESSION_RET unTrustedSession = oAuthenticateObj.VALIDATE_USER_SESSION(oStatus.Key);
+                    if (oStatus.CreatedBy != unTrustedSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(oStatus.CreatedBy))
+                    {
+                        this.oLogMsg.logMsg("UPDATE_STATUS_WITHOUT_VERIFY: Invalid sesson #" + unTrustedSession.Login.ToString(), StructNxLib.LogItemSeverity.Critical);
+                        return oRet_Bool;
+                    }
+                }
                 string strPass = "";
                 string strEmail = "";
                 string strName = "";
@@ -496,7 +506,7 @@ namespace Bravifen
                     this.oLogMsg.logMsg("UPDATE_USER_STAGE_ADM: " + ProfileId.ToString() + " : Session Login " + unTrustedSession.Login.ToString(), StructNxLib.LogItemSeverity.Information);
                     if (nAdminId > 0)
                     {
-                        if (nAdminId != unTrustedSession.Login)
+                        if (nAdminId != unTrustedSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(nAdminId))
                         {
                             this.oLogMsg.logMsg("UPDATE_USER_STAGE_ADM: Admin access-  Invalid sesson #" + unTrustedSession.Login.ToString(), StructNxLib.LogItemSeverity.Critical);
                             return oRet_Bool;
@@ -620,7 +630,7 @@ namespace Bravifen
                     AuthenticationAPI.SESSION_RET unTrustedSession = oAuthenticateObj.VALIDATE_USER_SESSION(oKYC_Info.Key);
                     if (oKYC_Info.CreatedBy > 0)
                     {
-                        if (oKYC_Info.CreatedBy != unTrustedSession.Login)
+                        if (oKYC_Info.CreatedBy != unTrustedSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(oKYC_Info.CreatedBy))
                         {
                             this.oLogMsg.logMsg("GET_USER_KYC_INFO: Admin access invalid sesson #" + unTrustedSession.Login.ToString(), StructNxLib.LogItemSeverity.Critical);
                             return oRet_KYC;
