@@ -222,6 +222,8 @@ namespace Bravifen
                             while (oReader.Read())
                                 sFilter = sFilter + (sFilter.Length > 0 ? "," : "") + Convert.ToInt32(oReader.GetValue(0)).ToString();
                     }
+                    if (sFilter.Length == 0)
+                        sFilter = "0";
                 }
 
             }
@@ -266,7 +268,7 @@ namespace Bravifen
                 {
                     TRX_PARTNER_GET oExec = (TRX_PARTNER_GET)ht_PartnerInfo[oFilter.ExecID];
                     //to get users only when they are a exec
-                   
+                    Execflag = true;
                     string Partner = "select [ProfileID] from tbl_EC_Partner_Clnts with (nolock) where [PartnerID] = @Partner ";
                     using (SqlCommand command = new SqlCommand(Partner, oConnection))
                     {
@@ -279,7 +281,6 @@ namespace Bravifen
                                 {
                                     int profile = System.Convert.ToInt32(oReader.GetValue(0));
                                     UserIds = UserIds + profile.ToString() + ",";
-                                    Execflag = true;
                                 }
                             }
                         }
@@ -287,6 +288,8 @@ namespace Bravifen
                 }
                 if (UserIds.Length > 0)
                     UserIds = UserIds.Substring(0, UserIds.Length - 1);
+                else
+                    UserIds = "0";
 
                 int Type = System.Convert.ToInt32(oFilter.Reserve1);
 
@@ -642,7 +645,7 @@ namespace Bravifen
                 {
                     SESSION_RET oRetSession = oAuthenticateObj.VALIDATE_USER_SESSION(oOpenAccount.Key);
 
-                    if (oOpenAccount.CreatedBy != (int)oRetSession.Login)
+                    if (oOpenAccount.CreatedBy != (int)oRetSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(oOpenAccount.CreatedBy))
                     {
                         oCreds.ERR_MSG = "Invalid User session ";
                         oLogMsg.logMsg("OPEN_ACCOUNT: Admin access invalid sesson #" + oOpenAccount.Key + " " + oOpenAccount.Profile.ToString(), LogItemSeverity.ERROR);
@@ -727,7 +730,7 @@ namespace Bravifen
                         SESSION_RET oRetSession = oAuthenticateObj.VALIDATE_USER_SESSION(oReq.Key);
                         if (oReq.CreatedBy > 0)
                         {
-                            if (oReq.CreatedBy != (int)oRetSession.Login)
+                            if (oReq.CreatedBy != (int)oRetSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(oReq.CreatedBy))
                             {
                                 oRet.ERR_DEV = "Inavlid Users session ";
                                 oLogMsg.logMsg("DELETE_ACCOUNT: Admin access invalid sesson #" + oReq.Key + " " + oAcc.ProfileId.ToString(), LogItemSeverity.ERROR);
