@@ -38,7 +38,7 @@ namespace Bravifen
             };
             MTDLLPATHINI oMT = new MTDLLPATHINI { DLLPath = cfg["DLLPath"] };
 
-            SqlConnection oConnection = new SqlConnection("Data Source=" + oDB.DataSource);
+            SqlConnection oConnection = new SqlConnection(new SqlConnectionStringBuilder { DataSource = oDB.DataSource, UserID = oDB.UserID, Password = oDB.Password, InitialCatalog = oDB.InitialCataLog }.ConnectionString);
             oConnection.Open();
             try
             {
@@ -76,9 +76,9 @@ namespace Bravifen
                     object[] values = method.GetParameters().Select((p, i) => args[i].ToObject(p.ParameterType)).ToArray();
                     output.WriteLine(JsonConvert.SerializeObject(method.Invoke(oService, values)));
                 }
-                catch (Exception ex) when (ex is JsonException || ex is ArgumentException || ex is FormatException)
+                catch (Exception ex) when (ex is JsonException || ex is ArgumentException || ex is FormatException || ex is TargetInvocationException)
                 {
-                    output.WriteLine(JsonConvert.SerializeObject(new { error = ex.Message }));
+                    output.WriteLine(JsonConvert.SerializeObject(new { error = (ex is TargetInvocationException ? ex.InnerException : ex).Message }));
                 }
             }
         }

@@ -265,6 +265,18 @@ namespace Bravifen.Tests
             Assert.Equal(1, S.GET_USER_INFO((int)quin.Profile).KYC_Stage);
         }
 
+        // Job 1: a command whose method fails answers one error line, and the next command is still read.
+        [Fact]
+        public void Job1_AFailingCommandAnswersAnErrorAndTheLoopGoesOn()
+        {
+            StringWriter output = new StringWriter();
+            Program.Run(S, new StringReader("a_GET_ACCOUNT_INFO [null]\nGET_USER_INFO [0]\n"), output);
+            string[] lines = output.ToString().Split('\n').Where(l => l.Length > 0).ToArray();
+            Assert.Equal(2, lines.Length);
+            Assert.Contains("\"error\"", lines[0]);
+            Assert.Contains("\"Profile\":0", lines[1]);
+        }
+
         // Job 1: what is added before a restart on the same database is loaded by the next start.
         [Fact]
         public void Job1_RestartLoadsSettingsManagersPackagesProfilesWalletsPartnersAndDepositSources()
