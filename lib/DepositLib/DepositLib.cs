@@ -66,10 +66,10 @@ namespace DepositLib
             return oRet;
         }
 
-        // Stores a client's deposit receipt as PENDING with a new reference, the deposit source's exchange rate and the
-        // amount after the source's fee at that rate (AmountUSD), as src/'s ADD_DEPT_MANUAL_RECEIPT does, and adds it
-        // to the source's pending totals. Refused: a user with no snapshot, an unknown source, an amount <= 0, and a
-        // UTR that the same source already holds on a receipt that is not rejected.
+        // Stores a client's deposit receipt as PENDING with a new reference, the deposit source's exchange rate (1 for a
+        // source without one) and the amount after the source's fee at that rate (AmountUSD), as src/'s
+        // ADD_DEPT_MANUAL_RECEIPT does, and adds it to the source's pending totals. Refused: a user with no snapshot, an
+        // unknown source, an amount <= 0, and a UTR that the same source already holds on a receipt that is not rejected.
         public Ret_BOOL ADD_CLNT_RECEIPT(DEPT_TRANS_RECEIPT_ADD oReceiptObj)
         {
             Ret_BOOL oRet = new Ret_BOOL();
@@ -141,7 +141,7 @@ namespace DepositLib
                     return oRet;
                 }
                 if (!(ExchRate > 0))
-                    ExchRate = oReceipt.ExchRate > 0 ? oReceipt.ExchRate : 1;
+                    ExchRate = 1;
 
                 string sUTR = !string.IsNullOrWhiteSpace(oReceipt.UTR) ? oReceipt.UTR.Trim() : (oReceipt.Refer ?? "").Trim();
                 if (sUTR.Length > 0)

@@ -162,6 +162,19 @@ namespace Bravifen.Tests
             Assert.Equal(oAnn.PayID, oStat.lstReceipt.Single().PayID);
         }
 
+        // Job 10: a receipt on an older source, which has no exchange rate of its own, takes no rate from the client.
+        [Fact]
+        public void Job10_AReceiptOnASourceWithoutARateKeepsItsAmount()
+        {
+            Bravifen oOwn = new TestDb(false).Start();
+            Assert.True(oOwn.ADD_ADM_DEPT_SOURCE(new TRX_DEPT_SOURCE_ADD { oSource = new TRX_DEPT_SOURCE { Source = CMT_DEPT_SOURCE.BANK, DeptName = "J10Old", Currency = "INR" } }).Result);
+            int nSrc = oOwn.GET_DEPT_SOURCE(Param("0")).lstGet.Single().BankID;
+            int nUser = (int)oOwn.MAKE_USER_SIGNUP(new TRX_USER_SIGNUP { First = "Old", Email = "old@j10.example", Phone = "1", Country = "IN" }).Profile;
+            Assert.True(oOwn.ADD_CLNT_RECEIPT(new DEPT_TRANS_RECEIPT_ADD { oReceipt = new TRX_TRANS_RECEIPT { UserID = nUser, DeptSourceID = nSrc, Amount = 100, UTR = "J10-OLD", ExchRate = 0.0001 } }).Result);
+            TRX_TRANS_RECEIPT oReceipt = oOwn.GET_CLNT_RECEIPT(Param(nUser)).Single().oReceipt;
+            Assert.Equal((1.0, 100.0), (oReceipt.ExchRate, oReceipt.AmountUSD));
+        }
+
         [Fact]
         public void ReceiptRules_UnknownSourceDuplicateUtrUnknownPaymentAndRejectReleasesPending()
         {
