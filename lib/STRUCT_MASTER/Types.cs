@@ -132,8 +132,8 @@ namespace STRUCT_MASTER
         APPROVED = 2,
         APPROVED_PAY = 3,
         APPROVED_PAY_CREDIT = 4,
-        // MAKE_WALLET_ADMIN_TRANS hands MAKE_TRANS_ENTRY an admin debit as MONEY_IN_TRANSIT: the debit it moves is APPROVED
-        MONEY_IN_TRANSIT = APPROVED,
+        // MAKE_WALLET_ADMIN_TRANS hands MAKE_TRANS_ENTRY an admin debit as MONEY_IN_TRANSIT, taken from the balance as an APPROVED one
+        MONEY_IN_TRANSIT = 5,
         REVERSAL_CREDIT = 6
     }
 
@@ -154,9 +154,9 @@ namespace STRUCT_MASTER
         CREDIT_MT5 = 5,
         DEBIT_MT5 = 6,
         // MAKE_WALLET_TRANS_IT moves these as the operation they name: an IB commission, an accepted
-        // receipt and a refused withdrawal's refund credit the wallet; an accepted withdrawal debits it.
-        IB_COMM = DEPOSIT,
-        WALLET = DEPOSIT,
+        // receipt and a refused withdrawal's refund credit the wallet as a DEPOSIT; an accepted withdrawal debits it.
+        IB_COMM = 7,
+        WALLET = 8,
         RECEIPT = 9,
         TRANSFER_ACTIVE = 10,
         WITHDRAW_ACTIVE = 11,

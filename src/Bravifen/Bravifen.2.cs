@@ -102,7 +102,7 @@ namespace Bravifen
                     }
                 }
 
-                if (oReq.Type == CMT_TRANS_TYPE.DEPOSIT)
+                if (oReq.Type == CMT_TRANS_TYPE.DEPOSIT || oReq.Type == CMT_TRANS_TYPE.IB_COMM || oReq.Type == CMT_TRANS_TYPE.WALLET)
                 {
                     Double fee = 0;
                     Double amount = 0;
@@ -711,7 +711,7 @@ namespace Bravifen
                         {
                             oUserInfo.Pending -= oUserTrans.Amount;
                         }
-                        if (oUserTrans.Status == CMT_STATUS.APPROVED)
+                        if (oUserTrans.Status == CMT_STATUS.APPROVED || oUserTrans.Status == CMT_STATUS.MONEY_IN_TRANSIT)
                         {
                             oUserInfo.Balance -= oUserTrans.Amount;
                         }

@@ -175,6 +175,21 @@ namespace Bravifen.Tests
             Assert.Equal((1.0, 100.0), (oReceipt.ExchRate, oReceipt.AmountUSD));
         }
 
+        // Job 12: a commission, a wallet entry and an entry in transit read back as what they were stored as.
+        [Fact]
+        public void Job12_LedgerTellsCommissionAndWalletFromDepositAndInTransitFromApproved()
+        {
+            int nUser = S.SignUp();
+            string sWallet = S.Wallet(nUser).Account;
+            long Entry(CMT_TRANS_TYPE Type) => B.ADD_USER_LEDGER(new CMT_USER_TRANS { Account = sWallet, LoginId = nUser, Amount = 1, Status = CMT_STATUS.APPROVED, Trans_Source = CMT_DEBIT_CREDIT.CREDIT, Trans_type = Type }).Result;
+            long nDep = Entry(CMT_TRANS_TYPE.DEPOSIT), nComm = Entry(CMT_TRANS_TYPE.IB_COMM), nWlt = Entry(CMT_TRANS_TYPE.WALLET);
+            Assert.True(B.UPDATE_LEDGER_ENTRY_STATUS("", (int)nWlt, CMT_STATUS.MONEY_IN_TRANSIT).Result);
+            var lstLedger = B.GET_ADM_LEDGER(new WLT_FILTER_INFO { Account = sWallet }).lstLedger;
+            CMT_USER_TRANS Read(long nLed) => lstLedger.Single(l => l.LedgerID == nLed).oTrans;
+            Assert.Equal(3, new[] { Read(nDep).Trans_type, Read(nComm).Trans_type, Read(nWlt).Trans_type }.Distinct().Count());
+            Assert.NotEqual(Read(nDep).Status, Read(nWlt).Status);
+        }
+
         [Fact]
         public void ReceiptRules_UnknownSourceDuplicateUtrUnknownPaymentAndRejectReleasesPending()
         {
