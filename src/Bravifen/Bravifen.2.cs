@@ -215,10 +215,10 @@ namespace Bravifen
 
                                 oTrans.Accouunt = oReq.SenderID;
                                 oTrans.Amount = oUserTrans.Amount;
-                                oTrans.Status = CMT_STATUS.APPROVED;
+                                oTrans.Status = CMT_STATUS.APPROVED_PAY;
                                 oTrans.Profile = oInfo.Profile;
                                 oTrans.Trans_Type = CMT_DEBIT_CREDIT.CREDIT;
-                                oTrans.Fee = oUserTrans.Fee;
+                                oTrans.Fee = 0; //Fee already taken from the amount
 
                                 Ret_BOOL oBoolreturn = MAKE_TRANS_ENTRY(oTrans);
 
@@ -298,9 +298,9 @@ namespace Bravifen
 
                                             if (oBoolreturn.Result)
                                             {
-                                                if (oReq.Amount > 0)
+                                                if (txAmnt > 0)
                                                 {
-                                                    TRANS_RECEIPT mr = oMT5Manager.MAKE_DEPOIST_BALANCE(nAccount, oReq.Amount, oReq.Remarks, 101);
+                                                    TRANS_RECEIPT mr = oMT5Manager.MAKE_DEPOIST_BALANCE(nAccount, txAmnt, oReq.Remarks, 101);
                                                     if (mr.Ticket > 0)
                                                     {
                                                         oRet.TransRef = oUserTrans.Reference;
@@ -312,6 +312,14 @@ namespace Bravifen
                                                         oRet.LedgerID = oRetBig.Result;
                                                         oLogMsg.logMsg("MAKE_DEPOIST_BALANCE :" + mr.Ticket.ToString(), LogItemSeverity.INFORMATION);
                                                     }
+                                                }
+                                                if (oRet.LedgerID == 0)
+                                                {
+                                                    //MT5 took no deposit: the wallet gets back what it paid
+                                                    oTrans.Trans_Type = CMT_DEBIT_CREDIT.CREDIT;
+                                                    oTrans.Status = CMT_STATUS.APPROVED_PAY_CREDIT;
+                                                    MAKE_TRANS_ENTRY(oTrans);
+                                                    DEL_LEDGER_ENTRY("", (int)oRetBig.Result);
                                                 }
                                             }
                                         }
@@ -389,10 +397,17 @@ namespace Bravifen
                                                 }
                                             }
                                             else
+                                            {
                                                 oLogMsg.logMsg("MAKE_TRANS_ENTRY_v2 : Failed to make wallet entry ", LogItemSeverity.INFORMATION);
+                                                DEL_LEDGER_ENTRY("", (int)oRetBig.Result);
+                                                oMT5Manager.MAKE_DEPOIST_BALANCE(nAccount, oReq.Amount, oReq.Remarks, 101);
+                                            }
                                         }
                                         else
+                                        {
                                             oLogMsg.logMsg("MAKE_TRANS_ENTRY_v2 : Failed to make ledger entry ", LogItemSeverity.INFORMATION);
+                                            oMT5Manager.MAKE_DEPOIST_BALANCE(nAccount, oReq.Amount, oReq.Remarks, 101);
+                                        }
                                     }
                                     else
                                         oLogMsg.logMsg("MAKE_TRANS_ENTRY_v2 : MT5 Account withdraw failed [" + nAccount.ToString() + "," + oReq.Amount.ToString() + "]", LogItemSeverity.INFORMATION);
@@ -637,10 +652,11 @@ namespace Bravifen
 
                     ht_User_Account_Info[oUserTrans.Accouunt] = oUserInfo;
 
-                    string sqlString = "Update tbl_User_Account_Lmt set Pending = @Pending where Account = @Account and LoginId = @LoginId ";
+                    string sqlString = "Update tbl_User_Account_Lmt set Balance = @Balance, Pending = @Pending where Account = @Account and LoginId = @LoginId ";
 
                     using (SqlCommand oSqlCommand = new SqlCommand(sqlString, oConnection))
                     {
+                        oSqlCommand.Parameters.Add("@Balance", System.Data.SqlDbType.Money).Value = oUserInfo.Balance;
                         oSqlCommand.Parameters.Add("@Pending", System.Data.SqlDbType.Money).Value = oUserInfo.Pending;
                         oSqlCommand.Parameters.Add("@Account", System.Data.SqlDbType.BigInt).Value = oUserTrans.Accouunt;
                         oSqlCommand.Parameters.Add("@LoginId", System.Data.SqlDbType.BigInt).Value = oUserTrans.Profile;
@@ -715,6 +731,7 @@ namespace Bravifen
                         {
                             oUserInfo.Balance -= oUserTrans.Amount;
                         }
+                        oUserInfo.Balance -= oUserTrans.Fee;
                     }
 
                     ht_User_Account_Info[oUserTrans.Accouunt] = oUserInfo;

@@ -229,6 +229,7 @@ namespace Bravifen
                             if (Res.Result == false)
                             {
                                 oLogMsg.logMsg("PROCESS_PROC_USERS: Failed to add to account ", LogItemSeverity.ERROR);
+                                break;
                             }
                             else
                                 PendingAct++;
@@ -237,6 +238,7 @@ namespace Bravifen
                         else
                         {
                             oLogMsg.logMsg("PROCESS_PROC_USERS_DW: Failed to open an account req #" + oInfo.MTAccount.ToString() + " " + Group, LogItemSeverity.ERROR);
+                            break;
                         }
 
                         Thread.Sleep(2000);

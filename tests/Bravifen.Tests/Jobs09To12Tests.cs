@@ -303,5 +303,47 @@ namespace Bravifen.Tests
             Assert.Equal(4, B.GET_ADM_LEDGER(new WLT_FILTER_INFO { Account = sWallet }).Count);
             Assert.Equal(350, B.GET_USER_ACCOUNT_BY_ID(nUser).Single().Balance);
         }
+
+        private static CMT_TRANS_REQ Instant(CMT_TRANS_TYPE Type, string Sender, double Amount, string Receipt = null, string CallBack = null) =>
+            new CMT_TRANS_REQ { Type = Type, SenderID = Sender, ReceiptID = Receipt, Amount = Amount, CallBack = CallBack };
+
+        [Fact]
+        public void WalletFees_AManualFeeIsChargedOnceAndAnInstantDepositLeavesPendingAlone()
+        {
+            TestDb oDb = new TestDb(false);
+            Bravifen A = oDb.Start();
+            Assert.True(A.ADD_CRM_SETTINGS(new TRX_MST_SETTINGS { oFT_Dept = AUTO_MANUAL.MANUAL, oFT_WDRAW = AUTO_MANUAL.MANUAL, DEPO_Comm = 2, WDRAW_Comm = 2, oAlerts = new System.Collections.Generic.List<ALERT_INFO> { (ALERT_INFO)1 } }).Result);
+            Assert.Equal(1, A.MAKE_USER_SIGNUP(new TRX_USER_SIGNUP { First = "Fee", Email = "fee@j3.example", Phone = "7", Country = "IN" }).Profile);
+            A = oDb.Start();
+            string sWallet = A.GET_USER_ACCOUNT_BY_TAG_v2(1, "0").Account;
+            Assert.True(A.MAKE_WALLET_TRANS_INSTANT_v2(Instant(CMT_TRANS_TYPE.DEPOSIT, sWallet, 1000)).TransRef.Length > 0);
+            CMT_TRANS_RESP oDep = A.MAKE_WALLET_TRANS_INSTANT_v2(Instant(CMT_TRANS_TYPE.DEPOSIT_INT, sWallet, 100));
+            Assert.Equal((98.0, 2.0), (oDep.Amount, oDep.Fee));
+            Assert.Equal((1098.0, 0.0), (A.GET_USER_ACCOUNT_BY_ID(1).Single().Balance, A.GET_USER_ACCOUNT_BY_ID(1).Single().Pending));
+            Assert.True(A.MAKE_WALLET_TRANS_INSTANT_v2(Instant(CMT_TRANS_TYPE.WITHDRAW, sWallet, 100)).Fee == 2);
+            Assert.Equal(998, A.GET_USER_ACCOUNT_BY_ID(1).Single().Balance);
+        }
+
+        [Fact]
+        public void WalletToMT5_TheAccountGetsWhatTheWalletPaidOrTheWalletIsRefunded()
+        {
+            TestDb oDb = new TestDb(false);
+            Bravifen A = J6.Configure(oDb, "j12-mt5", false, null);
+            long nAccount = J6.Open(A, 1, 100);
+            MT5ManagerAPI.MT5ManagerAPI oMT5 = new MT5ManagerAPI.MT5ManagerAPI(oDb.Logger, oDb.DB, oDb.MT, "j12-observer.log");
+            oMT5.INITIAL_ADD_ADMIN(new MT_MANAGER_INFO { ManagerID = 9, Manager_Index = 9, Password = "pw", ServerConfig = "j12-mt5" });
+            string sWallet = A.GET_USER_ACCOUNT_BY_TAG_v2(1, "0").Account;
+            Assert.True(A.MAKE_WALLET_TRANS_INSTANT_v2(Instant(CMT_TRANS_TYPE.DEPOSIT, sWallet, 100)).TransRef.Length > 0);
+
+            // the wallet pays 10 (CallBack): the account gets 10, not the 50 the request's Amount names
+            Assert.Equal(10, A.MAKE_WALLET_TRANS_INSTANT_v2(Instant(CMT_TRANS_TYPE.CREDIT_MT5, sWallet, 50, nAccount.ToString(), "10")).Amount);
+            Assert.Equal((90.0, 10.0), (A.GET_USER_ACCOUNT_BY_ID(1).Single().Balance, oMT5.GET_ACCOUNT_INFO(nAccount, 9).Balance));
+
+            // the trade server no longer has the account: the deposit fails and the wallet keeps its money and its ledger
+            Assert.True(oMT5.DELETE_ACCOUNT(new MQ_MGR_DATA_REQ_BY_ID_MID { Account = nAccount, ManagerIndex = 9 }).Result);
+            Assert.Equal(0, A.MAKE_WALLET_TRANS_INSTANT_v2(Instant(CMT_TRANS_TYPE.CREDIT_MT5, sWallet, 10, nAccount.ToString(), "10")).LedgerID);
+            Assert.Equal(90, A.GET_USER_ACCOUNT_BY_ID(1).Single().Balance);
+            Assert.Equal(2, A.GET_ADM_LEDGER(new WLT_FILTER_INFO { Account = sWallet }).Count);
+        }
     }
 }

@@ -208,6 +208,10 @@ namespace Bravifen.Tests
             var oGot = S.GET_CRM_SETTINGS(In(0));
             Assert.Equal(new object[] { 600000L, ENABLE_DISABLE.ENABLED, "https://w", 1.5, SIGNUP_MODE.NO_OTP_SIGNUP }, new object[] { oGot.SeriesACC, oGot.FT_W2W, oGot.oWLT_URL, oGot.DEPO_Comm, oGot.oSignupMode });
             Assert.Equal(new short[] { 1, 3 }, oGot.oAlerts.Select(a => (short)a));
+            oSet.oAlerts.Clear();
+            Assert.True(S.ADD_CRM_SETTINGS(oSet).Result);
+            oGot = S.GET_CRM_SETTINGS(In(0));
+            Assert.Equal((0, 1.5, 600000L), (oGot.oAlerts?.Count ?? -1, oGot.DEPO_Comm, oGot.SeriesACC));
 
             Func<int, int, string, TRX_MANAGER> Mgr = (index, id, pwd) => new TRX_MANAGER { ManagerIndex = index, ManagerID = id, Password = pwd, Server = Srv };
             Assert.True(S.ADD_CRM_MANAGER(Mgr(101, 1001, "pw")).Result);

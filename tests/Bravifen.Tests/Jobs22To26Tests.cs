@@ -221,6 +221,22 @@ namespace Bravifen.Tests
         }
     }
 
+    public class Job26PoolTests
+    {
+        // With no package the pool can open no account: the worker tries once and goes on to its next round.
+        [Fact]
+        public void ThePoolWorkerGivesUpARoundItCannotFill()
+        {
+            TestDb oDb = new TestDb(false);
+            oDb.Start();
+            string sLog = System.IO.Path.Combine(oDb.Folder, "logs", "Bravifen.log");
+            Func<int> fnTries = () => System.IO.File.Exists(sLog) ? System.IO.File.ReadAllText(sLog).Split("PROCESS_PROC_USERS_DW: Failed to open").Length - 1 : 0;
+            J6.Until(() => fnTries() > 0);
+            Thread.Sleep(5000);
+            Assert.Equal(1, fnTries());
+        }
+    }
+
     // The background workers' first pass at start: started once to open accounts and move money, then restarted.
     public class J6Workers
     {

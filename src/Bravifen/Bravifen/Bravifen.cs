@@ -603,7 +603,7 @@ namespace Bravifen
 
                 string alert = Convert.ToString(oReader.GetValue(13));
 
-                oRet.oAlerts = alert.Split(',').Select(value => (StructCRMLib.ALERT_INFO)Enum.Parse(typeof(StructCRMLib.ALERT_INFO), value)).ToList();
+                oRet.oAlerts = alert.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(value => (StructCRMLib.ALERT_INFO)Enum.Parse(typeof(StructCRMLib.ALERT_INFO), value)).ToList();
 
                 System.DateTime dtTime = Convert.ToDateTime(oReader.GetValue(14));
                 oRet.dtTime = dtTime.ToString("yyyy-MM-dd HH:mm:ss");
