@@ -536,6 +536,18 @@ namespace Bravifen
                     }
                 }
 
+                //Debit with MT5 balance: the sender is the MT5 account, its owner has to be the session's
+                if (oReq.Type == CMT_TRANS_TYPE.DEBIT_MT5 && oAuthenticate == ENABLE_DISABLE.ENABLE)
+                {
+                    SESSION_RET oRetSess = oAuthenticateObj.VALIDATE_USER_SESSION(oReq.Key);
+                    StructCRMLib.TRX_PROFILE_ACCOUNT oMT5 = (StructCRMLib.TRX_PROFILE_ACCOUNT)ht_User_Accounts[Convert.ToInt64(oReq.SenderID)];
+                    if (oMT5 == null || oMT5.ProfileId != (int)oRetSess.Login)
+                    {
+                        oLogMsg.logMsg("MAKE_WALLET_TRANS_INSTANT_v2: Invalid sesson #" + oReq.Key + " " + oRetSess.Login.ToString(), LogItemSeverity.CRITICAL);
+                        return oRet;
+                    }
+                }
+
                 oRet = MAKE_WALLET_TRANS_IT(oReq);
             }
             catch (Exception ex)

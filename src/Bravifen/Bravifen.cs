@@ -515,6 +515,9 @@ namespace Bravifen
                 int SourceId = Convert.ToInt32(oParam.Reserve1);
                 double ExchRate = Convert.ToDouble(oParam.Reserve2);
 
+                if (oConnection.State != System.Data.ConnectionState.Open)
+                    InitializeDB();
+
                 if (oAuthenticate == ENABLE_DISABLE.ENABLED)
                 {
 
@@ -620,6 +623,16 @@ namespace Bravifen
 
                 if (oConnection.State != System.Data.ConnectionState.Open)
                     InitializeDB();
+
+                if (oAuthenticate == ENABLE_DISABLE.ENABLED)
+                {
+                    SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oSource.Key);
+                    if (oSource.CreatedBy != oSess.Login || oSess.Login == 0 || !oExecutiveLib.VALIDATE_EXEC_EXIST(oSource.CreatedBy))
+                    {
+                        oLogMsg.logMsg("ADD_ADM_DEPT_SOURCE: Invalid sesson #" + oSess.Login.ToString(), LogItemSeverity.ERROR);
+                        return oRetBool;
+                    }
+                }
 
                 int iCnt = 0;
                 string sSql = "Select count(*) from tbl_Dept_Source with (nolock) where [Type] = @Source and [DeptName] = @DeptName";

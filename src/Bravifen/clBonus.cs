@@ -688,7 +688,7 @@ namespace Bravifen
                 if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE)
                 {
                     AuthenticationAPI.SESSION_RET ret = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    if (User != (int)ret.Login)
+                    if (User != (int)ret.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(User))
                     {
                         oLogMsg.logMsg("GET_CRM_MANAGER: Invalid sesson #" + oParam.Key, StructNxLib.LogItemSeverity.ERROR);
                         return lst;
@@ -741,6 +741,15 @@ namespace Bravifen
 
                 int manager = Convert.ToInt32(oParam.Reserve1);
                 string svr = oParam.Reserve2;
+                if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE)
+                {
+                    AuthenticationAPI.SESSION_RET ret = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
+                    if (!oExecutiveLib.VALIDATE_EXEC_EXIST((int)ret.Login))
+                    {
+                        oLogMsg.logMsg("DEL_CRM_MANAGER: Invalid sesson #" + oParam.Key, StructNxLib.LogItemSeverity.ERROR);
+                        return oBool;
+                    }
+                }
 
                 string sqlCmd = "Delete from tbl_Manager where [ManagerID] = @Manager and [ServerConfig] = @ServerConfig";
 

@@ -121,7 +121,17 @@ namespace Bravifen
 
                 if (!(oConnection.State == ConnectionState.Open))
                     InitializeDB();
-
+                //Check Session
+                if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLED)
+                {
+                    AuthenticationAPI.SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oCfg.Key);
+                    if (!oExecutiveLib.VALIDATE_EXEC_EXIST((int)oSession.Login))
+                    {
+                        Ret.ERR_DEV = "Inavlid Users session ";
+                        oLogMsg.logMsg("CONFIGURE_USER_ACCOUNT_ADM: Invalid sesson #" + oCfg.Key + " " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.FatalError);
+                        return Ret;
+                    }
+                }
 
                 if (ht_User_Pkg.Contains(oCfg.PlanID))
                 {
@@ -396,7 +406,7 @@ namespace Bravifen
                         AuthenticationAPI.SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
                         if (Admin > 0)
                         {
-                            if (Admin != (int)oSession.Login)
+                            if (Admin != (int)oSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(Admin))
                             {
                                 oLogMsg.logMsg("GET_ADM_PROFILE_ACCOUNT: Admin acces invalid sesson #" + oParam.Key + " " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.FatalError);
                                 return oItems;
@@ -437,7 +447,7 @@ namespace Bravifen
                 if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLED)
                 {
                     AuthenticationAPI.SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oStatus.Key);
-                    if (oStatus.CreatedBy != (int)oSession.Login)
+                    if (oStatus.CreatedBy != (int)oSession.Login || (oStatus.ProfileID != (int)oSession.Login && !oExecutiveLib.VALIDATE_EXEC_EXIST(oStatus.CreatedBy)))
                     {
                    
                         oLogMsg.logMsg("UPDATE_ACCOUNT_STATUS: Invalid sesson #" + oStatus.Key + " " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.FatalError);
@@ -662,7 +672,7 @@ namespace Bravifen
                 {
                     int Admin = Convert.ToInt32(oParam.Reserve3);
                     AuthenticationAPI.SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    if (Admin != (int)oSession.Login)
+                    if (Admin != (int)oSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(Admin))
                     {
                         
                         oLogMsg.logMsg("CHANGE_CLIENT_PLAN_ADM: Invalid sesson #" + oParam.Key + " " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.FatalError);

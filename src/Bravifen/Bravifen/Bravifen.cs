@@ -314,6 +314,16 @@ namespace Bravifen
       oRet.Result = false;
       try
       {
+        if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLED)
+        {
+          AuthenticationAPI.SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
+          if (!oExecutiveLib.VALIDATE_EXEC_EXIST((int)oSess.Login))
+          {
+            oLogMsg.logMsg("DEL_PARTNER: Invalid sesson #" + oSess.Login.ToString(), StructNxLib.LogItemSeverity.FATAL);
+            return oRet;
+          }
+        }
+
         int idcount = 0;
         int req_PartnerID = Convert.ToInt32(oParam.Reserve1);
         string checkStr = "Select count(*) from tbl_EC_Partners where PartnerID = @PartnerID ";

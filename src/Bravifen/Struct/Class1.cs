@@ -646,6 +646,16 @@ namespace Bravifen
                 if (oConnection.State != System.Data.ConnectionState.Open)
                     InitializeDB();
 
+                if (oAuthenticate == ENABLE_DISABLE.ENABLED)
+                {
+                    AuthenticationAPI.SESSION_RET s = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
+                    if (!oExecutiveLib.VALIDATE_EXEC_EXIST(s.Login))
+                    {
+                        oLogMsg.logMsg("GET_ADM_STAT_DSH_v2: Invalid sesson #" + oParam.Key + " " + s.Login.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+                        return Dsh;
+                    }
+                }
+
                 DateTime dtToday = DateTime.UtcNow.Date;
 
                 // wallet ledger: credits (Trans_Source 1) and debits (2) done (CMT_STATUS APPROVED, APPROVED_PAY, APPROVED_PAY_CREDIT); KYC as GET_ADM__PROFILES counts it
