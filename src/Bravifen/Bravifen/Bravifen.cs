@@ -314,6 +314,16 @@ namespace Bravifen
       oRet.Result = false;
       try
       {
+        if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLED)
+        {
+          AuthenticationAPI.SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
+          if (!oExecutiveLib.VALIDATE_EXEC_EXIST((int)oSess.Login))
+          {
+            oLogMsg.logMsg("DEL_PARTNER: Invalid sesson #" + oSess.Login.ToString(), StructNxLib.LogItemSeverity.FATAL);
+            return oRet;
+          }
+        }
+
         int idcount = 0;
         int req_PartnerID = Convert.ToInt32(oParam.Reserve1);
         string checkStr = "Select count(*) from tbl_EC_Partners where PartnerID = @PartnerID ";
@@ -603,7 +613,7 @@ namespace Bravifen
 
                 string alert = Convert.ToString(oReader.GetValue(13));
 
-                oRet.oAlerts = alert.Split(',').Select(value => (StructCRMLib.ALERT_INFO)Enum.Parse(typeof(StructCRMLib.ALERT_INFO), value)).ToList();
+                oRet.oAlerts = alert.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(value => (StructCRMLib.ALERT_INFO)Enum.Parse(typeof(StructCRMLib.ALERT_INFO), value)).ToList();
 
                 System.DateTime dtTime = Convert.ToDateTime(oReader.GetValue(14));
                 oRet.dtTime = dtTime.ToString("yyyy-MM-dd HH:mm:ss");
