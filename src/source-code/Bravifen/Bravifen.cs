@@ -192,11 +192,12 @@ namespace Bravifen
                 int oLoginID = 0;
                 double existing_status = 0;
 
-                string sQry = "Select DeptSourceID, AmountUSD, UserID from tbl_Trans_Manual_Recpt_v2 with (nolock) where [PayID] = @PayID";
+                string sQry = "Select DeptSourceID, AmountUSD, UserID from tbl_Trans_Manual_Recpt_v2 with (nolock) where [PayID] = @PayID and [Status] = @Pending";
 
                 using (SqlCommand cmd = new SqlCommand(sQry, oConnection))
                 {
                     cmd.Parameters.Add("@PayID", SqlDbType.BigInt).Value = oStatus.PayID;
+                    cmd.Parameters.Add("@Pending", SqlDbType.Int).Value = (int)STATUS.PENDING;
                     using (SqlDataReader dr = cmd.ExecuteReader())
                     {
                         if (dr.Read())
@@ -222,10 +223,8 @@ namespace Bravifen
                     {
                         if (oStatus.Wallet_Account == 1)
                         {
-                            bResp = true;
-
                             oLogMsg.logMsg("UPDATE_DEPT_RECEIPT_STATUS " + oStatus.Status + " ACTION ", LogItemSeverity.INFORM);
-                            STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oAcInfoAdmin = GET_USER_ACCOUNT_BY_TAG_v2(oStatus.UserID, "0");
+                            STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oAcInfoAdmin = GET_USER_ACCOUNT_BY_TAG_v2(oLoginID, "0");
                             ac_Id = oAcInfoAdmin.Account;
                             STRUCT_MASTER.CMT_TRANS_REQ oTrans = new STRUCT_MASTER.CMT_TRANS_REQ();
                             oTrans.Amount = oStatus.Amount;
@@ -332,7 +331,7 @@ namespace Bravifen
                             SourceD = "WALLET";
                         if (oStatus.Source == 4)
                             SourceD = "GATEWAY";
-                        TRX_PROFILE oPro = (TRX_PROFILE)ht_User_Info[oStatus.UserID];
+                        TRX_PROFILE oPro = (TRX_PROFILE)ht_User_Info[oLoginID];
                         if (oStatus.Status == STATUS.ACCEPTED)
                         {
                             string Status = "SUCCESS";
@@ -415,11 +414,12 @@ namespace Bravifen
                     InitializeDB();
 
                 int count = 0;
-                string sQry = "Select count(*) from tbl_Trans_Manual_Recpt_v2 with (nolock) where [PayID] = @PayID";
+                string sQry = "Select count(*) from tbl_Trans_Manual_Recpt_v2 with (nolock) where [PayID] = @PayID and [Status] = @Pending";
 
                 using (SqlCommand cmd = new SqlCommand(sQry, oConnection))
                 {
                     cmd.Parameters.Add("@PayID", SqlDbType.BigInt).Value = oStatus.PayID;
+                    cmd.Parameters.Add("@Pending", SqlDbType.Int).Value = (int)STATUS.PENDING;
                     using (SqlDataReader dr = cmd.ExecuteReader())
                     {
                         if (dr.Read())
@@ -570,7 +570,7 @@ namespace Bravifen
                     InitializeDB();
 
                 double Pending = 0;
-                string sQry = "Select [Pending] from tbl_User_Account_Lmt with (nolock) where [LoginId] = @UserID";
+                string sQry = "Select [Pending] from tbl_User_Account_Lmt with (nolock) where [LoginId] = @UserID and [Tag] = '0'";
 
                 using (SqlCommand cmd = new SqlCommand(sQry, oConnection))
                 {
@@ -589,7 +589,7 @@ namespace Bravifen
 
                 double total_Pending = Pending - Amount;
 
-                string qry = "UPDATE tbl_User_Account_Lmt SET [Pending] = @total_Pending where [LoginId] = @UserID ";
+                string qry = "UPDATE tbl_User_Account_Lmt SET [Pending] = @total_Pending where [LoginId] = @UserID and [Tag] = '0' ";
 
                 using (SqlCommand cmd = new SqlCommand(qry, oConnection))
                 {

@@ -28,6 +28,16 @@ namespace Bravifen
                 if (oParam == null) return result;
                 if (oConnection.State != ConnectionState.Open) InitializeDB();
                 int SourceId = Convert.ToInt32(oParam.Reserve1);
+                if (oAuthenticate == ENABLE_DISABLE.YES)
+                {
+                    int iAdmin = Convert.ToInt32(oParam.Reserve2);
+                    SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
+                    if (iAdmin != (int)oSession.Login || oSession.Login == 0 || !oExecutiveLib.VALIDATE_EXEC_EXIST(iAdmin))
+                    {
+                        oLogMsg.logMsg("DEL_ADM_DEPT_SOURCE: Invalid sesson #" + oParam.Key + " " + oSession.Login.ToString(), LogItemSeverity.Error);
+                        return result;
+                    }
+                }
                 
                 int iCount = 0;
                 string cmd_sel = "Select count(*)  from tbl_Dept_Source with (nolock) where [DeptID] = @SourceId ";
@@ -90,7 +100,7 @@ namespace Bravifen
                 if(oRet.Result)
                 {
                     double dbPendBal = 0.00;
-                    string cmd_sel = "Select [Pending] from tbl_User_Account_Lmt with (nolock) where [LoginId] = @UserID";
+                    string cmd_sel = "Select [Pending] from tbl_User_Account_Lmt with (nolock) where [LoginId] = @UserID and [Tag] = '0'";
                     using (var cmd = new SqlCommand(cmd_sel, oConnection))
                     {
                         cmd.Parameters.Add("@UserID", oReceiptObj.oReceipt.UserID);
@@ -107,7 +117,7 @@ namespace Bravifen
                     }
                     double dbNewAmt = dbPendBal + oReceiptObj.oReceipt.Amount;
                    
-                    string cmd_upd = "update tbl_User_Account_Lmt set [Pending] = @Amount where [LoginId] = @UserID";
+                    string cmd_upd = "update tbl_User_Account_Lmt set [Pending] = @Amount where [LoginId] = @UserID and [Tag] = '0'";
                     using (var cmd = new SqlCommand(cmd_upd, oConnection))
                     {
                         cmd.Parameters.Add("@UserID", oReceiptObj.oReceipt.UserID);
@@ -144,6 +154,8 @@ namespace Bravifen
                         {
                             ht_User_Account_Info[oInfo.Account] = oInfo;
                         }
+                        if (oUser.Tag != "0")
+                            continue;
                         TRX_PROFILE oProfile = (TRX_PROFILE)ht_User_Info[oReceiptObj.oReceipt.UserID];
                         TRX_DEPT_SOURCE_GET oSrcGet = (TRX_DEPT_SOURCE_GET)ht_Dept_Info[oReceiptObj.oReceipt.DeptSourceID];
                         string szStatus = "";
@@ -432,18 +444,15 @@ namespace Bravifen
                     cmd_cnt += " and oReceipt.[Status] = @Status";
                 if (Status == 2)
                     cmd_cnt += " and oReceipt.[Status] not in(1)";
-                if (ExecID > 0)
+                if (oType == FILTER_TYPE.EMAIL)
                 {
-                    if (oType == FILTER_TYPE.EMAIL)
-                    {
-                        cmd_cnt += " and oUser.[Email] LIKE @Value";
-                        bCntValue = true;
-                    }
-                    if (oType == FILTER_TYPE.NAME)
-                    {
-                        cmd_cnt += " and oUser.[First] LIKE @Value";
-                        bCntValue = true;
-                    }
+                    cmd_cnt += " and oUser.[Email] LIKE @Value";
+                    bCntValue = true;
+                }
+                if (oType == FILTER_TYPE.NAME)
+                {
+                    cmd_cnt += " and oUser.[First] LIKE @Value";
+                    bCntValue = true;
                 }
                 
                 cmd_cnt += " and oReceipt.[Timestamp] > @dtFrom and oReceipt.[Timestamp] < @dtTo  ";
