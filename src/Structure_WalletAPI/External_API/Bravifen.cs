@@ -22,11 +22,12 @@ namespace Bravifen
                 #region Get Wdraw Req and Update Status
                 int iReqID = 0;
                 int iReqSource = 0;
+                int iReqStatus = 0;
                 long Account = 0;
                 int WLT_BAL = 0;
                 double Amount = 0;
                 string Reference = "";
-                string sqlText = "Select [WD_ID], [Source], Account, [WLT_BAL], [Amount], [Reference] from tbl_WDraw_Manual_Req2" +
+                string sqlText = "Select [WD_ID], [Source], Account, [WLT_BAL], [Amount], [Reference], [Status], [UserID] from tbl_WDraw_Manual_Req2" +
                     " with (nolock) where [WD_ID] =@ReqID";
 
                 using (SqlCommand DBCmd = new SqlCommand(sqlText, oConnection))
@@ -46,12 +47,14 @@ namespace Bravifen
                                 WLT_BAL = Convert.ToInt32(DBReader.GetValue(3));
                                 Amount = Convert.ToDouble(DBReader.GetValue(4));
                                 Reference = Convert.ToString(DBReader.GetValue(5));
+                                iReqStatus = Convert.ToInt32(DBReader.GetValue(6));
+                                iUserID = Convert.ToInt32(DBReader.GetValue(7));
                             }
                         }
                     }
                 }
                 #endregion
-                if (iReqID > 0)
+                if (iReqID > 0 && iReqStatus == (int)StructNxLib.STATUS.PENDING)
                 {
                     bool bCanUpdate = false;
                     if (Status.Status == StructNxLib.STATUS.ACCEPT)
@@ -84,9 +87,9 @@ namespace Bravifen
                         #region  Wallet Refund
                         if (WLT_BAL == 1)
                         {
-                            STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oAccInfo = GET_USER_ACCOUNT_BY_TAG_v2((int)Status.UserID, "0");
+                            STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oAccInfo = GET_USER_ACCOUNT_BY_TAG_v2(iUserID, "0");
                             STRUCT_MASTER.CMT_TRANS_REQ oTransReq = new STRUCT_MASTER.CMT_TRANS_REQ();
-                            oTransReq.Amount = Status.Amount;
+                            oTransReq.Amount = Amount;
                             oTransReq.ReceiptID = "";
                             oTransReq.Remarks = "";
                             oTransReq.Type = STRUCT_MASTER.CMT_TRANS_TYPE.CMT_TRANS_MULTI;
@@ -180,7 +183,7 @@ namespace Bravifen
                             Hashtable ht = new Hashtable();
                             ht.Add("[#TRANS_TYPE]", STRUCT_MASTER.CMT_TRANS_TYPE.CMT_TRANS_WITHDRAW_MANUAL);
                             ht.Add("[#Walletid]", sAccount);
-                            ht.Add("[#AMOUNT]", Status.Amount);
+                            ht.Add("[#AMOUNT]", Amount);
                             ht.Add("[#SOURCE]", strType);
                             ht.Add("[#STATUS]", Reqstatus);
                             sMailParam.lstTo = new System.Collections.Generic.List<string>();
@@ -383,7 +386,9 @@ namespace Bravifen
                 #region Get Wdraw Req and Update Status
                 int iReqID = 0;
                 int iReqSource = 0;
-                string sqlText = "Select [WD_ID],[Source] from tbl_WDraw_Manual_Req with (nolock) where [WD_ID] =@ReqID";
+                int iReqStatus = 0;
+                int iReqUserID = 0;
+                string sqlText = "Select [WD_ID],[Source],[Status],[UserID] from tbl_WDraw_Manual_Req with (nolock) where [WD_ID] =@ReqID";
 
                 using (SqlCommand DBCmd = new SqlCommand(sqlText, oConnection))
                 {
@@ -398,17 +403,19 @@ namespace Bravifen
                             {
                                 iReqID = Convert.ToInt32(DBReader.GetValue(0));
                                 iReqSource = Convert.ToInt32(DBReader.GetValue(1));
+                                iReqStatus = Convert.ToInt32(DBReader.GetValue(2));
+                                iReqUserID = Convert.ToInt32(DBReader.GetValue(3));
                             }
                         }
                     }
                 }
                 #endregion
 
-                if (iReqID > 0)
+                if (iReqID > 0 && iReqStatus == (int)StructNxLib.STATUS.PENDING)
                 {
                     #region Wallet to MT5 transfer
                     bool bCanUpdate = false;
-                    int iUserID = Convert.ToInt32(Status.UserID);
+                    int iUserID = iReqUserID;
                     if (Status.Status == StructNxLib.STATUS.ACCEPT)
                     {
                         #region funds Transfer from wallet  to MT5 account
@@ -591,6 +598,12 @@ namespace Bravifen
                         }
                     }
                 }
+                else if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE)
+                {
+                    RetValue.MSG = "Invalid sender account #" + oReq.SenderID;
+                    oLogMsg.logMsg("MAKE_WALLET_TRANS_INSTANT: " + RetValue.MSG, StructNxLib.LogItemSeverity.LOG_MEDIUM);
+                    return RetValue;
+                }
                 #region Make transc
                 RetValue = oWalletAPI.MAKE_WALLET_TRANS_INSTANT(oReq);
                 SYNC_WALLET_CACHE(oReq.SenderID, oReq.ReceiptID);
@@ -618,7 +631,7 @@ namespace Bravifen
                 if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE)
                 {
                     AuthenticationAPI.SESSION_RET oSessResp = oAuthenticateObj.VALIDATE_USER_SESSION(oReq.Key);
-                    if (oReq.Profile != (int)oSessResp.Login)
+                    if (oReq.Profile != (int)oSessResp.Login || !(ht_User_Account_Info[oReq.oReq?.SenderID ?? ""] is STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oSender && oSender.Profile == oReq.Profile))
                     {
                         oLogMsg.logMsg("MAKE_WITHDRAW_REQ_v2: Invalid sesson for " + oSessResp.Login.ToString(), StructNxLib.LogItemSeverity.LOG_MEDIUM);
                         return RetValue;

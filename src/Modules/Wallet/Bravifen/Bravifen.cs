@@ -39,13 +39,14 @@ if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.CASH)strSource1 = "CA
 if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.WALLET)strSource1 = "WALLET";
 if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.GATEWAY)strSource1 = "GATEWAY";
 StructNxLib.MAILER_PARAM oParam; oParam = new StructNxLib.MAILER_PARAM();System.Collections.Hashtable htParam = new System.Collections.Hashtable();
-htParam.Add("[#TRANS_TYPE]", STRUCT_MASTER.CMT_TRANS_TYPE.DEPOSIT);htParam.Add("[#Walletid]", strWalletAcc);
+htParam.Add("[#TRANS_TYPE]", STRUCT_MASTER.CMT_TRANS_TYPE.WITHDRAW);htParam.Add("[#Walletid]", strWalletAcc);
 htParam.Add("[#AMOUNT]", oWithdraw.oReq.Amount);htParam.Add("[#SOURCE]", strSource1);htParam.Add("[#STATUS]", strStatus);
 oParam.lstTo = new System.Collections.Generic.List<string>();oParam.lstCc = new System.Collections.Generic.List<string>();
 oParam.lstBcc = new System.Collections.Generic.List<string>();oParam.lstTo.Add(oProfile.Email);
 oParam.htTemplate = new System.Collections.Hashtable();oParam.htTemplate = htParam;oParam.MailType = "WALLET_WITHDRAW_REQ";oParam.Dealer = 1001;oMailer.MAKE_EMAIL(oParam);}} 
 catch(System.Exception e){oLogMsg.logMsg("MAKE_WITHDRAW_REQ: " + e.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);}return oRet;}
-public StructNxLib.Ret_BOOL MAKE_WITHDRAW_REQ_v2(StructCRMLib.WDRAW_REQ_ADD oWithdraw){StructNxLib.Ret_BOOL oRet = new StructNxLib.Ret_BOOL();try{oRet.Result =false;
+public StructNxLib.Ret_BOOL MAKE_WITHDRAW_REQ_v2(StructCRMLib.WDRAW_REQ_ADD oWithdraw){StructNxLib.Ret_BOOL oRet = new StructNxLib.Ret_BOOL();
+string strWalletAcc  = "";string strRef = "";bool blnProcessed = false;bool blnRecorded = false;try{oRet.Result =false;
 if(oWithdraw == null)return oRet;if(oConnection.State != System.Data.ConnectionState.Open)InitializeDB();
 if(oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE){AuthenticationAPI.SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oWithdraw.Key);
 if(oWithdraw.oReq.UserID != (int)oSession.Login){oLogMsg.logMsg("MAKE_WITHDRAW_REQ_v2: Invalid sesson # " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);
@@ -58,7 +59,7 @@ oOtp.Code = oWithdraw.OTP;oOtp.ProfileId = oWithdraw.oReq.UserID;StructNxLib.Ret
 oOtpRet = (StructNxLib.Ret_BOOL)oVerificationAPI.VALIDATE_OTP_v3(oOtp);if(!oOtpRet.Result){oRet.MSG_USER = "Invalid Withdraw Request OTP ";
 oRet.Result = false;return oRet;}
 int intStatus = 0;int intStatus1 = 1;System.DateTime dtTime = System.DateTime.Now.ToUniversalTime();
-string strWalletAcc  = "";string strRef = GENERATE_REFERENCE();bool blnProcessed = false;
+strRef = GENERATE_REFERENCE();
 int intUserID = oWithdraw.oReq.UserID;
 if(oWithdraw.oReq.WLT_ACC == 1)
 {STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oAccount = (STRUCT_MASTER.CMT_USER_ACCOUNT_INFO)GET_USER_ACCOUNT_BY_TAG_v2(intUserID, "0");
@@ -111,7 +112,7 @@ cmd.Parameters.Add("@Reserve1",  strReserve1);cmd.Parameters.Add("@Reserve2",  s
 cmd.Parameters.Add("@Reserve3",  strReserve3);cmd.Parameters.Add("@Reserve4",  strReserve4);
 cmd.Parameters.Add("@Reserve5",  strReserve5);cmd.Parameters.Add("@Reserve6",  strReserve6);
 cmd.Parameters.Add("@Reserve7",  strReserve7);cmd.Parameters.Add("@Reserve8",  strReserve8);
-cmd.Parameters.Add("@Status",  intStatus1);cmd.Parameters.Add("@dtTime", dtTime);cmd.Parameters.Add("@Reference",  strRef);cmd.ExecuteNonQuery();
+cmd.Parameters.Add("@Status",  intStatus1);cmd.Parameters.Add("@dtTime", dtTime);cmd.Parameters.Add("@Reference",  strRef);cmd.ExecuteNonQuery();blnRecorded = true;
 string strStatus = "";if(intStatus1 == 1)strStatus = "PENDING";string strSource1 = "";
 if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.BANK)strSource1 = "BANK";
 if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.CRYPTO)strSource1 = "CRYPTO";
@@ -121,14 +122,16 @@ if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.GATEWAY)strSource1 = 
 if(ht_User_Info.Contains(oWithdraw.oReq.UserID))
 {StructCRMLib.TRX_PROFILE oProfile = (StructCRMLib.TRX_PROFILE)ht_User_Info[oWithdraw.oReq.UserID];
 StructNxLib.MAILER_PARAM oParam; oParam = new StructNxLib.MAILER_PARAM();System.Collections.Hashtable htParam = new System.Collections.Hashtable();
-htParam.Add("[#TRANS_TYPE]", STRUCT_MASTER.CMT_TRANS_TYPE.DEPOSIT);htParam.Add("[#Walletid]", strWalletAcc);
+htParam.Add("[#TRANS_TYPE]", STRUCT_MASTER.CMT_TRANS_TYPE.WITHDRAW);htParam.Add("[#Walletid]", strWalletAcc);
 htParam.Add("[#AMOUNT]", oWithdraw.oReq.Amount);htParam.Add("[#SOURCE]", strSource1);htParam.Add("[#STATUS]", strStatus);
 oParam.lstTo = new System.Collections.Generic.List<string>();oParam.lstCc = new System.Collections.Generic.List<string>();
 oParam.lstBcc = new System.Collections.Generic.List<string>();oParam.lstTo.Add(oProfile.Email);
 oParam.htTemplate = new System.Collections.Hashtable();oParam.htTemplate = htParam;oParam.MailType = "WALLET_WITHDRAW_REQ";
 oParam.Dealer = 1001;oMailer.MAKE_EMAIL(oParam);}oRet.Result = true;oRet.MSG_USER = "Withdraw added successfully ";
 }}}
-catch(System.Exception e){oLogMsg.logMsg("MAKE_WITHDRAW_REQ: " + e.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);} return oRet;}
+catch(System.Exception e){oLogMsg.logMsg("MAKE_WITHDRAW_REQ: " + e.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);
+if(blnProcessed && !blnRecorded && oWithdraw.oReq.WLT_ACC == 1)MAKE_WALLET_TRANS_IT(new STRUCT_MASTER.CMT_TRANS_REQ{Amount = oWithdraw.oReq.Amount, ReceiptID = "", Remarks = strRef, Type = STRUCT_MASTER.CMT_TRANS_TYPE.CMT_TRANS_MULTI, SenderID = strWalletAcc});
+if(blnProcessed && !blnRecorded && oWithdraw.oReq.WLT_ACC == 2)oMT5Manager.MAKE_DEPOIST_BALANCE(oWithdraw.oReq.Account, oWithdraw.oReq.Amount, "Refund from CRM #" + strRef, ((StructCRMLib.TRX_ACCOUNT_PKG_GET)ht_User_Pkg[((StructCRMLib.TRX_PROFILE_ACCOUNT)ht_User_Accounts[oWithdraw.oReq.Account]).PlanID]).oPkg.Manager);} return oRet;}
 public System.Collections.Generic.List<StructCRMLib.WDRAW_REQ_GET> GET_CLNT_WITHDRAW_REQ_v2(StructCRMLib.TRX_IN_PARAM oParam)
 {System.Collections.Generic.List<StructCRMLib.WDRAW_REQ_GET> lstWithdraw = new System.Collections.Generic.List<StructCRMLib.WDRAW_REQ_GET>();
 try{if(oConnection.State != System.Data.ConnectionState.Open)InitializeDB();
@@ -161,6 +164,7 @@ strQCnt += " oReq.CreatedOn > @dtFrom and oReq.CreatedOn < @dtTo  ";
 if(oFilter.Status == 1)
 strQCnt += " and oReq.[Status] = @Status";if(oFilter.Status == 2)strQCnt += " and oReq.[Status] not in(1) ";
 if(strPartner.Length > 0)strQCnt = strQCnt + " and oReq.[UserID] IN (" + strPartner + ")";
+if(oFilter.lstProfile.Count > 0 && oFilter.lstProfile.TrueForAll(p => Convert.ToInt32(p) > 0))strQCnt += " and oReq.[UserID] IN (" + string.Join(",", oFilter.lstProfile.ConvertAll(p => Convert.ToInt32(p))) + ")";
 using(System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand(strQCnt, oConnection)){
 if(oFilter.Status == 1)cmd.Parameters.Add("@Status", oFilter.Status); 
 cmd.Parameters.Add("@dtFrom", oFilter.dtFrom);cmd.Parameters.Add("@dtTo", oFilter.dtTo);
