@@ -181,12 +181,11 @@ namespace Bravifen
                 if (this.oAuthenticate == ENABLE_DISABLE.ENABLE)
                 {
                     SESSION_RET now = this.oAuthenticateObj.VALIDATE_USER_SESSION(oReq.Key);
-                    if (oReq.CreatedBy != now.Login)
-                        if (!(oReq.CreatedBy > 0))
-                        {
-                            this.oLogMsg.logMsg("MAKE_WALLET_ADMIN_TRANS: Invalid sesson #" + oReq.Key + " " + now.Login.ToString(), LogItemSeverity.ERROR);
-                            return oResp;
-                        }
+                    if (oReq.CreatedBy != now.Login || !(oReq.CreatedBy > 0))
+                    {
+                        this.oLogMsg.logMsg("MAKE_WALLET_ADMIN_TRANS: Invalid sesson #" + oReq.Key + " " + now.Login.ToString(), LogItemSeverity.ERROR);
+                        return oResp;
+                    }
                 }
 
                 CMT_USER_TRANS oLedger = new CMT_USER_TRANS();
@@ -247,6 +246,7 @@ namespace Bravifen
                     }
                     else
                     {
+                        this.DEL_LEDGER_ENTRY(oReq.Key, (int)iRet.Result);
                         this.oLogMsg.logMsg("MAKE_WALLET_ADMIN_TRANS: Failed to make " + logStr + " " + oReq.SenderID + "," + oLedger.Amount + " " + retMake.MSG_USER, LogItemSeverity.ERROR);
                     }
                 }
@@ -355,6 +355,9 @@ namespace Bravifen
                     if (!this.ht_User_Account_BY_ID.Contains(Profile))
                         this.ht_User_Account_BY_ID[Profile] = new ArrayList();
                     ((ArrayList)this.ht_User_Account_BY_ID[Profile]).Add(oInfo);
+                    if (!this.ht_User_Accounts1.Contains(oInfo.Email.ToUpper()))
+                        this.ht_User_Accounts1[oInfo.Email.ToUpper()] = new ArrayList();
+                    ((ArrayList)this.ht_User_Accounts1[oInfo.Email.ToUpper()]).Add(oInfo);
                 }
                 oInfo.Balance = oRsk.Balance;
                 oInfo.Pending = oRsk.Pending;
