@@ -303,5 +303,81 @@ namespace Bravifen.Tests
             Assert.Equal(4, B.GET_ADM_LEDGER(new WLT_FILTER_INFO { Account = sWallet }).Count);
             Assert.Equal(350, B.GET_USER_ACCOUNT_BY_ID(nUser).Single().Balance);
         }
+
+        [Fact]
+        public void ReceiptDecisions_TakeEffectOnceAndOnlyWhenTheWalletIsCredited()
+        {
+            int nSrc = S.AddSourceV2("J10Once", CMT_DEPT_SOURCE.BANK, 0, 1);
+            int nUser = S.SignUp(), nOther = S.SignUp();
+            foreach ((int u, double a) in new[] { (nUser, 100.0), (nUser, 40.0), (nUser, 500.0), (nOther, 7.0) })
+                Assert.True(S.Receipt(u, nSrc, a, "ONCE-" + u + "-" + a));
+            int[] aPay = B.GET_CLNT_RECEIPT(Param(nUser)).OrderBy(r => r.PayID).Select(r => r.PayID).ToArray();
+            TRX_TRANS_RECEIPT_STATUS_v2 oAccept = new TRX_TRANS_RECEIPT_STATUS_v2 { CreatedBy = 1, PayID = aPay[0], UserID = nOther, Status = STATUS.ACCEPTED, Wallet_Account = 1, Amount = 100 };
+            Assert.True(B.UPDATE_DEPT_RECEIPT_STATUS(oAccept).Result);
+            Assert.False(B.UPDATE_DEPT_RECEIPT_STATUS(oAccept).Result);
+            Assert.False(B.UPDATE_DEPT_RECEIPT(new TRX_TRANS_RECEIPT_STATUS { PayID = aPay[0], UserID = nUser, Status = STATUS.ACCEPTED, Amount = 100 }).Result);
+            Assert.Equal((100.0, 0.0), (S.Wallet(nUser).Balance, S.Wallet(nOther).Balance));
+            for (int i = 0; i < 2; i++)
+                Assert.Equal(i == 0, B.UPDATE_DEPT_RECEIPT(new TRX_TRANS_RECEIPT_STATUS { PayID = aPay[1], UserID = nUser, Status = STATUS.REJECTED, Amount = 40 }).Result);
+            Assert.Equal(600, S.Wallet(nUser).Pending);
+
+            // a credit the wallet refuses (over its limit) leaves the receipt pending
+            Assert.True(B.UPDATE_USER_RISK_LIMIT(new CMT_ADM_LMT { AccountID = S.Wallet(nUser).Account, Send_Recv = 1, Status = ENABLE_DISABLE.ENABLE, Lmt_PerTrans = 200, Lmt_Daily = 1000, Lmt_Overall = 1000 }).Result);
+            oAccept.PayID = aPay[2];
+            oAccept.Amount = 500;
+            Assert.False(B.UPDATE_DEPT_RECEIPT_STATUS(oAccept).Result);
+            Assert.Equal((STATUS.PENDING, 100.0), (B.GET_CLNT_RECEIPT(Param(nUser)).Single(r => r.PayID == aPay[2]).oReceipt.Status, S.Wallet(nUser).Balance));
+
+            // the back office count filtered by email counts what the page lists
+            TRX_TRANS_RECEIPT_GET_ALL oAdm = B.GET_ADM_RECEIPT(new FILTER_INFO { Reserve1 = "0", oType = FILTER_TYPE.EMAIL, Value = "u" + nUser + "@", dtFrom = "2020-01-01", dtTo = "2100-01-01", Initial = 1, MaxCount = 100 });
+            Assert.Equal((oAdm.lstTrans.Count, 3), (oAdm.Count, oAdm.lstTrans.Count(t => t.oReceipt.UserID == nUser)));
+        }
+
+        [Fact]
+        public void WithdrawDecisions_TakeEffectOnceOnTheRequestersWalletForTheAmountAsked()
+        {
+            int nUser = S.SignUp(), nOther = S.SignUp();
+            Assert.True(S.AdminTrans(S.Wallet(nUser).Account, nUser, 1000, 1).TransRef.Length > 0);
+            Assert.True(B.GENERATE_OTP(new TDK_GENERATE_OTP { ProfileId = nUser, Source = TDK_OTP_SOURCE.WLT_WITH, Type = TDK_OTP_TYPE.OTP }).Result);
+            Assert.True(B.MAKE_WITHDRAW_REQ_v2(new WDRAW_REQ_ADD { OTP = S.Code(nUser, TDK_OTP_SOURCE.WLT_WITH), oReq = new WDRAW_REQ_INFO { UserID = nUser, Amount = 300, WLT_ACC = 1 } }).Result);
+            WDRAW_TRANS_STATUS oReject = new WDRAW_TRANS_STATUS { UserID = nOther, ReqID = B.GET_CLNT_WITHDRAW_REQ_v2(Param(nUser)).Single().ReqID, Status = STATUS.REJECT, Amount = 900 };
+            Assert.True(B.UPDATE_WDRAW_REQ_STATUS_v2(oReject).Result);
+            Assert.False(B.UPDATE_WDRAW_REQ_STATUS_v2(oReject).Result);
+            oReject.Status = STATUS.ACCEPT;
+            Assert.False(B.UPDATE_WDRAW_REQ_STATUS_v2(oReject).Result);
+            Assert.Equal((1000.0, 0.0), (S.Wallet(nUser).Balance, S.Wallet(nOther).Balance));
+
+            // v1: accepted twice, debited once, from the requester
+            Assert.True(B.MAKE_WITHDRAW_REQ(new WDRAW_REQ_ADD { oReq = new WDRAW_REQ_INFO { UserID = nUser, Amount = 200 } }).Result);
+            WDRAW_TRANS_STATUS oAccept = new WDRAW_TRANS_STATUS { UserID = nOther, ReqID = B.GET_CLNT_WITHDRAW_REQ(nUser).Single().ReqID, Status = STATUS.ACCEPT, Amount = 200 };
+            Assert.True(B.UPDATE_WDRAW_REQ_STATUS(oAccept).Result);
+            Assert.False(B.UPDATE_WDRAW_REQ_STATUS(oAccept).Result);
+            Assert.Equal(800, S.Wallet(nUser).Balance);
+        }
+
+        [Fact]
+        public void AdminWalletMove_ThatMovesNoWalletLeavesNoLedgerEntry()
+        {
+            int nUser = S.SignUp();
+            string sWallet = S.Wallet(nUser).Account;
+            Assert.Equal("", S.AdminTrans(sWallet + " ", nUser, 100, 1).TransRef ?? "");
+            Assert.Equal((0, 0.0), (B.GET_ADM_LEDGER(new WLT_FILTER_INFO { Account = sWallet }).Count, S.Wallet(nUser).Balance));
+        }
+
+        [Fact]
+        public void ReceiptMail_NamesOnlyTheWalletTheDepositGoesTo()
+        {
+            MailSink oMail = new MailSink();
+            Assert.True(B.ADD_MAILER_SMTP(new SMTP_INFO_v2 { Host = "127.0.0.1", Port = oMail.Port, Email = "crm@example.com" }).Result);
+            CMT_ADM_LMT oLmt = new CMT_ADM_LMT { Status = ENABLE_DISABLE.ENABLE, Lmt_PerTrans = 5000, Lmt_Daily = 20000, Lmt_Overall = 100000 };
+            B.ADD_ADM_ACCOUNT_TYPE(new CMT_ADM_ACT_TYPE { TypeID = 2064, Name = "EUR", Currency = "EUR", oSend = oLmt, oRecv = oLmt, oDeposit = oLmt, oWithdraw = oLmt });
+            int nUser = S.SignUp();
+            Assert.True(B.OPEN_AN_ACCOUNT(new CMT_OPEN_ACCOUNT { Profile = nUser, PkgID = 2064, Currency = "EUR", Tag = "eur" }).AccountNo > 0);
+            Assert.True(S.Receipt(nUser, S.AddSourceV2("J10Mail", CMT_DEPT_SOURCE.BANK, 0, 1), 50, "MAIL-1"));
+            string sTo = "u" + nUser + "@j3.example", sWallet = S.Wallet(nUser).Account;
+            Assert.Equal(sWallet, oMail.Find(sTo, @"to wallet (\S+) by"));
+            Assert.Equal("", oMail.Find(sTo, @"to wallet (?!" + sWallet + @" )(\S+) by"));
+            Assert.Equal((50.0, 0.0), (S.Wallet(nUser).Pending, S.Wallet(nUser, "EUR").Pending));
+        }
     }
 }
