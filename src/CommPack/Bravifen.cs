@@ -400,6 +400,8 @@ namespace Bravifen
                                                         }
                                                     }
                                                 }
+                                                if (Leve == 0)
+                                                    continue;
 
                                                 Ret_BOOL oRespLEv = oMT5Manager.CHANGE_LEVERAGE(oRowK.AC, Leve, MGRIndex);
 
@@ -443,6 +445,8 @@ namespace Bravifen
                                                     }
                                                 }
                                             }
+                                            if (Leve == 0)
+                                                continue;
 
                                             Ret_BOOL oRespLEv = oMT5Manager.CHANGE_LEVERAGE(nAc, Leve, MGRIndex);
 
