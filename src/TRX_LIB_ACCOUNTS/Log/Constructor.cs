@@ -250,7 +250,7 @@ namespace Bravifen
                     STRUCT_MASTER.CMT_USER_RISK_LMT oFrom_det = (STRUCT_MASTER.CMT_USER_RISK_LMT)ht_User_Account_Rsk[_AccountFrom];
                     oRsp.Fee_Send = oFrom_det.Info_Send.Fee;
 
-                    if (oFrom_det.Info_Recv.Type == STRUCT_MASTER.CMT_TRANS_PROCESS_TYPE.EXTERNAL)
+                    if (oFrom_det.Info_Send.Type == STRUCT_MASTER.CMT_TRANS_PROCESS_TYPE.EXTERNAL)
                     {
                         oPtype = STRUCT_MASTER.CMT_TRANS_PROCESS_TYPE.EXTERNAL;
                     }
@@ -347,7 +347,7 @@ namespace Bravifen
                                 _LmtRsk.Balance = Convert.ToDouble(dr.GetValue(4));
                                 _LmtRsk.Pending = Convert.ToDouble(dr.GetValue(5));
 
-                                _LmtRsk.oRecv.Lmt_Stat.Status = (ENABLE_DISABLE)Enum.Parse(typeof(STRUCT_MASTER.CMT_TRANS_TYPE), dr.GetValue(6).ToString());
+                                _LmtRsk.oRecv.Lmt_Stat.Status = (ENABLE_DISABLE)Enum.Parse(typeof(ENABLE_DISABLE), dr.GetValue(6).ToString());
                                 _LmtRsk.oRecv.Lmt_Stat.Lmt_PerTrans = Convert.ToDouble(dr.GetValue(7));
                                 _LmtRsk.oRecv.Lmt_Stat.Lmt_Daily = Convert.ToDouble(dr.GetValue(8));
                                 _LmtRsk.oRecv.Curr_Daily = Convert.ToDouble(dr.GetValue(9));
@@ -355,7 +355,7 @@ namespace Bravifen
                                 _LmtRsk.oRecv.Curr_Overall = Convert.ToDouble(dr.GetValue(11));
 
 
-                                _LmtRsk.oSend.Lmt_Stat.Status = (ENABLE_DISABLE)Enum.Parse(typeof(STRUCT_MASTER.CMT_TRANS_TYPE), dr.GetValue(12).ToString());
+                                _LmtRsk.oSend.Lmt_Stat.Status = (ENABLE_DISABLE)Enum.Parse(typeof(ENABLE_DISABLE), dr.GetValue(12).ToString());
                                 _LmtRsk.oSend.Lmt_Stat.Lmt_PerTrans = Convert.ToDouble(dr.GetValue(13));
                                 _LmtRsk.oSend.Lmt_Stat.Lmt_Daily = Convert.ToDouble(dr.GetValue(14));
                                 _LmtRsk.oSend.Curr_Daily = Convert.ToDouble(dr.GetValue(15));
@@ -363,14 +363,14 @@ namespace Bravifen
                                 _LmtRsk.oSend.Curr_Overall = Convert.ToDouble(dr.GetValue(17));
 
 
-                                _LmtRsk.oDeposit.Lmt_Stat.Status = (ENABLE_DISABLE)Enum.Parse(typeof(STRUCT_MASTER.CMT_TRANS_TYPE), dr.GetValue(18).ToString());
+                                _LmtRsk.oDeposit.Lmt_Stat.Status = (ENABLE_DISABLE)Enum.Parse(typeof(ENABLE_DISABLE), dr.GetValue(18).ToString());
                                 _LmtRsk.oDeposit.Lmt_Stat.Lmt_PerTrans = Convert.ToDouble(dr.GetValue(19));
                                 _LmtRsk.oDeposit.Lmt_Stat.Lmt_Daily = Convert.ToDouble(dr.GetValue(20));
                                 _LmtRsk.oDeposit.Curr_Daily = Convert.ToDouble(dr.GetValue(21));
                                 _LmtRsk.oDeposit.Lmt_Stat.Lmt_Overall = Convert.ToDouble(dr.GetValue(22));
                                 _LmtRsk.oDeposit.Curr_Overall = Convert.ToDouble(dr.GetValue(23));
 
-                                _LmtRsk.oWithdraw.Lmt_Stat.Status = (ENABLE_DISABLE)Enum.Parse(typeof(STRUCT_MASTER.CMT_TRANS_TYPE), dr.GetValue(24).ToString());
+                                _LmtRsk.oWithdraw.Lmt_Stat.Status = (ENABLE_DISABLE)Enum.Parse(typeof(ENABLE_DISABLE), dr.GetValue(24).ToString());
                                 _LmtRsk.oWithdraw.Lmt_Stat.Lmt_PerTrans = Convert.ToDouble(dr.GetValue(25));
                                 _LmtRsk.oWithdraw.Lmt_Stat.Lmt_Daily = Convert.ToDouble(dr.GetValue(26));
                                 _LmtRsk.oWithdraw.Curr_Daily = Convert.ToDouble(dr.GetValue(27));
