@@ -284,6 +284,7 @@ namespace Bravifen
             }
             catch( Exception ex)
             {
+                oRes.Result = false;
                 oLogMsg.logMsg("DEL_PGX_RTG " + ex.Message.ToString(), (StructNxLib.LogItemSeverity)3);
             }
             return oRes;
@@ -364,6 +365,7 @@ namespace Bravifen
             }
             catch( Exception ex)
             {
+                oRes.Result = false;
                 oLogMsg.logMsg("ADD_PGX_RTG: " + ex.Message.ToString(), (StructNxLib.LogItemSeverity)3);
             }
             return oRes;
@@ -633,7 +635,7 @@ namespace Bravifen
                     sqlComm.Parameters.Add("@Leverage", SqlDbType.Int).Value = oAdd.oInfo.Leverage;
                     sqlComm.Parameters.Add("@Grp_Acc", SqlDbType.Int).Value = oAdd.oInfo.GRP_ACCOUNT;
                     sqlComm.Parameters.Add("@Value", SqlDbType.VarChar, 250).Value = sVal;
-                    sqlComm.Parameters.Add("@CreatedOn", SqlDbType.DateTime2).Value = dtFrom;
+                    sqlComm.Parameters.Add("@CreatedOn", SqlDbType.DateTime2).Value = DateTime.Now.ToUniversalTime();
                     sqlComm.Parameters.Add("@Active", SqlDbType.Int).Value = 2;
                     sqlComm.ExecuteNonQuery();
                     oRes.Result = true;
