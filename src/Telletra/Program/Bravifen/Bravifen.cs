@@ -693,8 +693,8 @@ namespace Bravifen
                         myCommand.Parameters.Add("@Reserve3", strReserve3);
                         myCommand.Parameters.Add("@Reserve4", strReserve4);
                         myCommand.Parameters.Add("@Reserve5", strReserve5);
-                        myCommand.Parameters.Add("@Reserve6", oSource.oSource.Reserve6);
-                        myCommand.Parameters.Add("@Reserve7", oSource.oSource.Reserve7);
+                        myCommand.Parameters.Add("@Reserve6", oSource.oSource.Reserve6 ?? "");
+                        myCommand.Parameters.Add("@Reserve7", oSource.oSource.Reserve7 ?? "");
                         myCommand.Parameters.Add("@dateTime", dtNow);
                         myCommand.Parameters.Add("@DeptName", oSource.oSource.DeptName);
                         myCommand.Parameters.Add("@BaseCurr", oSource.oSource.BaseCurr);
