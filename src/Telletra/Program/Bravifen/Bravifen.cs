@@ -35,7 +35,7 @@ namespace Bravifen
                 {
                     int iExecID = Convert.ToInt32(oParam.Reserve3);
                     AuthenticationAPI.SESSION_RET oRetAuthenticate = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    if (iExecID != oRetAuthenticate.Login)
+                    if (iExecID != oRetAuthenticate.Login || oRetAuthenticate.Login == 0)
                     {
                         oLogMsg.logMsg("CHANGE_ACCOUNT_LEVERAGE_ADM: Invalid sesson #" + oParam.Key + " " + oRetAuthenticate.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);
                         return oRetAns;
@@ -78,7 +78,7 @@ namespace Bravifen
                     AuthenticationAPI.SESSION_RET oRetAuthenticate = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
                     if (iExecId > 0)
                     {
-                        if (iExecId != oRetAuthenticate.Login)
+                        if (iExecId != oRetAuthenticate.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(iExecId))
                         {
                             oLogMsg.logMsg("GET_IBNx_REFERAL: Admin acess invalid sesson #" + oParam.Key + " " + oRetAuthenticate.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);
                             return lstRef;
@@ -116,6 +116,16 @@ namespace Bravifen
             StructCRMLib.IBNx_REFERAL_ADM_GET_ALL TRANSACTION = new StructCRMLib.IBNx_REFERAL_ADM_GET_ALL();
             try
             {
+                if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE)
+                {
+                    AuthenticationAPI.SESSION_RET oRetAuthenticate = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
+                    if (oRetAuthenticate.Login == 0 || !oExecutiveLib.VALIDATE_EXEC_EXIST(oRetAuthenticate.Login))
+                    {
+                        oLogMsg.logMsg("GET_ADM_IBNx_REFERAL_v2: Invalid sesson #" + oParam.Key + " " + oRetAuthenticate.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);
+                        return TRANSACTION;
+                    }
+                }
+
                 string strProfiles = "";
                 int iPartnerId = 0;
                 if (oParam.Reserve1 != null)
@@ -215,7 +225,7 @@ namespace Bravifen
                 if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE)
                 {
                     AuthenticationAPI.SESSION_RET oRetAuthenticate = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    if (iExecID != oRetAuthenticate.Login)
+                    if (iExecID != oRetAuthenticate.Login || oRetAuthenticate.Login == 0)
                     {
                         oLogMsg.logMsg("DEL_IBNx_SHARING_PLAN: Invalid sesson #" + oParam.Key + " " + oRetAuthenticate.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);
                         return oRetAns;
@@ -250,7 +260,7 @@ namespace Bravifen
                 {
                     int iExecID = oSharingAdd.CreatedBy;
                     AuthenticationAPI.SESSION_RET oRetAuthenticate = oAuthenticateObj.VALIDATE_USER_SESSION(oSharingAdd.Key);
-                    if (iExecID != oRetAuthenticate.Login)
+                    if (iExecID != oRetAuthenticate.Login || oRetAuthenticate.Login == 0)
                     {
                         oLogMsg.logMsg("ADD_IBNx_SHARING_PLAN: Invalid sesson #" + oSharingAdd.Key + " " + oRetAuthenticate.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);
                         return oRetAns;
@@ -284,7 +294,7 @@ namespace Bravifen
                 {
                     int iExecID = oCommissionAdd.CreatedBy;
                     AuthenticationAPI.SESSION_RET oRetAuthenticate = oAuthenticateObj.VALIDATE_USER_SESSION(oCommissionAdd.Key);
-                    if (iExecID != oRetAuthenticate.Login)
+                    if (iExecID != oRetAuthenticate.Login || oRetAuthenticate.Login == 0)
                     {
                         oLogMsg.logMsg("ADD_IBNx_COMMISSION_PLAN: Invalid sesson #" + oCommissionAdd.Key + " " + oRetAuthenticate.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);
                         return oRetAns;
@@ -352,7 +362,7 @@ namespace Bravifen
                 {
                     int iExecID = Convert.ToInt32(oParam.Reserve2);
                     AuthenticationAPI.SESSION_RET oRetAuthenticate = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    if (iExecID != oRetAuthenticate.Login)
+                    if (iExecID != oRetAuthenticate.Login || oRetAuthenticate.Login == 0)
                     {
                         oLogMsg.logMsg("DEL_IBNx_COMMISSION_PLAN: Invalid sesson #" + oParam.Key + " " + oRetAuthenticate.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);
                         return oRetAns;
@@ -387,7 +397,7 @@ namespace Bravifen
                 {
                     int iExecID = Convert.ToInt32(oParam.Reserve2);
                     AuthenticationAPI.SESSION_RET oRetAuthenticate = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    if (iExecID != oRetAuthenticate.Login)
+                    if (iExecID != oRetAuthenticate.Login || oRetAuthenticate.Login == 0)
                     {
                         oLogMsg.logMsg("UPDATE_IBNx_COMMISSION_PLAN_SET_DEF: Invalid sesson #" + oParam.Key + " " + oRetAuthenticate.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);
                         return oRetAns;
@@ -429,7 +439,7 @@ namespace Bravifen
                     }
                     if (iExecID > 0)
                     {
-                        if (iExecID != oRetAuthenticate.Login)
+                        if (iExecID != oRetAuthenticate.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(iExecID))
                         {
                             oLogMsg.logMsg("GET_VIEW_REFERAL_CHART: Admin access invalid sesson #" + oParam.Key + " "
                                                                                     + oRetAuthenticate.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);
