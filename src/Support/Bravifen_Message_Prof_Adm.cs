@@ -218,7 +218,7 @@ namespace Bravifen
                     param.Amount = oLedger.Amount;
 
                     if (oReq.Dept_Wdraw == 1)
-                        param.Status = CMT_STATUS.APPROVED;
+                        param.Status = CMT_STATUS.APPROVED_PAY;
                     if (oReq.Dept_Wdraw == 2)
                         param.Status = CMT_STATUS.MONEY_IN_TRANSIT;
                     param.Profile = (int)oReq.Profile;

@@ -312,7 +312,7 @@ namespace Bravifen.Tests
             string sWallet = S.Wallet(nUser).Account;
             Assert.True(S.AdminTrans(sWallet, nUser, 500, 1).TransRef.Length > 0);
             Assert.True(S.AdminTrans(sWallet, nUser, 120, 2).TransRef.Length > 0);
-            Assert.Equal(380, B.GET_USER_ACCOUNT_BY_ID(nUser).Single().Balance);
+            Assert.Equal((380.0, 0.0), (B.GET_USER_ACCOUNT_BY_ID(nUser).Single().Balance, B.GET_USER_ACCOUNT_BY_ID(nUser).Single().Pending));
             Assert.True(B.MAKE_WALLET_TRANS_INSTANT_v2(new CMT_TRANS_REQ { Type = CMT_TRANS_TYPE.DEPOSIT, SenderID = sWallet, Amount = 20 }).TransRef.Length > 0);
             Assert.True(B.MAKE_WALLET_TRANS_INSTANT_v2(new CMT_TRANS_REQ { Type = CMT_TRANS_TYPE.WITHDRAW, SenderID = sWallet, Amount = 50 }).TransRef.Length > 0);
             Assert.Equal("", B.MAKE_WALLET_TRANS_INSTANT_v2(new CMT_TRANS_REQ { Type = CMT_TRANS_TYPE.DEPOSIT, SenderID = "999", Amount = 5 }).TransRef ?? "");
