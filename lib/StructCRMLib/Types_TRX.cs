@@ -487,6 +487,7 @@ namespace StructCRMLib
 
     public class TRX_PARTNER_ADD
     {
+        public string Key;
         public TRX_PARTNER_ADD_IN oPartner;
     }
 
@@ -517,6 +518,7 @@ namespace StructCRMLib
 
     public class TRX_RL_BONUS_ADD
     {
+        public string Key;
         public int BonusID;
         public TRX_RL_BONUS Bonus;
     }

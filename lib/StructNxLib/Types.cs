@@ -523,6 +523,7 @@ namespace StructNxLib
 
     public class ADM_DSH_CONFIG
     {
+        public string Key;
         public string dtFrom;
         public string dtTo;
     }

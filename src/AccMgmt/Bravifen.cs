@@ -295,6 +295,17 @@ namespace Bravifen
                 if (this.oConnection.State != System.Data.ConnectionState.Open)
                     this.InitializeDB();
 
+                // Session validate: the back office reads the dashboard
+                if (oAuthenticate == ENABLE_DISABLE.ENABLE)
+                {
+                    var oValidate = oAuthenticateObj.VALIDATE_USER_SESSION(oConfig.Key);
+                    if (!oExecutiveLib.VALIDATE_EXEC_EXIST((int)oValidate.Login))
+                    {
+                        oLogMsg.logMsg("GET_ADM_STAT_DSH: Invalid sesson #" + oConfig.Key + " " + oValidate.Login.ToString(), LogItemSeverity.ERROR);
+                        return oRet;
+                    }
+                }
+
 
                 System.DateTime dtFrom = System.Convert.ToDateTime(oConfig.dtFrom);
                 System.DateTime dtTo = System.Convert.ToDateTime(oConfig.dtTo);

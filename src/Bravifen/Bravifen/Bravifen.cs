@@ -116,6 +116,16 @@ namespace Bravifen
       oRet.Result = false;
       try
       {        
+        if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLED)
+        {
+          AuthenticationAPI.SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oAdd.Key);
+          if (!oExecutiveLib.VALIDATE_EXEC_EXIST((int)oSess.Login))
+          {
+            oLogMsg.logMsg("ADD_PARTNER: Invalid sesson #" + oSess.Login.ToString(), StructNxLib.LogItemSeverity.FATAL);
+            return oRet;
+          }
+        }
+
         string sql;
         sql = "Insert into tbl_EC_Partners ([Name], [Email], [Phone], [Group_Assigned], [CommType], [ExecID], [CommValue], [CreatedOn], PartnerCode ) values (@Name, @Email, @Phone, @Group, ";
         sql += " @CommType, @ExecId, @ComV, @CreatedOn, @PartnerCode); SELECT @@IDENTITY as CommID";

@@ -667,6 +667,16 @@ namespace Bravifen
 
                 if (oConnection.State != ConnectionState.Open)
                     InitializeDB();
+
+                if (oAuthenticate == StructNxLib.ENABLE_DISABLE.Enable)
+                {
+                    AuthenticationAPI.SESSION_RET unTrustedSession = oAuthenticateObj.VALIDATE_USER_SESSION(oBonusAdd.Key);
+                    if (!oExecutiveLib.VALIDATE_EXEC_EXIST(unTrustedSession.Login))
+                    {
+                        this.oLogMsg.logMsg("ADD_TRN_BONUS: Invalid sesson #" + unTrustedSession.Login.ToString(), StructNxLib.LogItemSeverity.Critical);
+                        return oRet_Bool;
+                    }
+                }
                 System.DateTime oTRnTime = System.DateTime.Now.ToUniversalTime();
                 int nCount = 0;
                 string MySql = "Select count(*) from tbl_Rule_Bonus with (nolock) where [BonusFID] =@BonusID ";
