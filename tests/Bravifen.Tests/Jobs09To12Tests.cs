@@ -388,7 +388,7 @@ namespace Bravifen.Tests
             Assert.False(B.UPDATE_DEPT_RECEIPT(new TRX_TRANS_RECEIPT_STATUS { PayID = aPay[0], UserID = nUser, Status = STATUS.ACCEPTED, Amount = 100 }).Result);
             Assert.Equal((100.0, 0.0), (S.Wallet(nUser).Balance, S.Wallet(nOther).Balance));
             for (int i = 0; i < 2; i++)
-                Assert.Equal(i == 0, B.UPDATE_DEPT_RECEIPT(new TRX_TRANS_RECEIPT_STATUS { PayID = aPay[1], UserID = nUser, Status = STATUS.REJECTED, Amount = 40 }).Result);
+                Assert.Equal(i == 0, B.UPDATE_DEPT_RECEIPT(new TRX_TRANS_RECEIPT_STATUS { PayID = aPay[1], UserID = nOther, Status = STATUS.REJECTED, Amount = 40 }).Result);
             Assert.Equal(600, S.Wallet(nUser).Pending);
 
             // a credit the wallet refuses (over its limit) leaves the receipt pending

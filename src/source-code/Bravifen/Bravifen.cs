@@ -414,7 +414,7 @@ namespace Bravifen
                     InitializeDB();
 
                 int count = 0;
-                string sQry = "Select count(*) from tbl_Trans_Manual_Recpt_v2 with (nolock) where [PayID] = @PayID and [Status] = @Pending";
+                string sQry = "Select count(*), max([UserID]) from tbl_Trans_Manual_Recpt_v2 with (nolock) where [PayID] = @PayID and [Status] = @Pending";
 
                 using (SqlCommand cmd = new SqlCommand(sQry, oConnection))
                 {
@@ -427,6 +427,8 @@ namespace Bravifen
                             if (!dr.IsDBNull(0))
                             {
                                 count = Convert.ToInt32(dr.GetValue(0));
+                                if (count > 0)
+                                    oStatus.UserID = Convert.ToInt32(dr.GetValue(1)); //the receipt's own user
                             }
                         }
                     }
