@@ -6,7 +6,7 @@
 -- The readers name their columns (the select * readers wrap a named list in ROW_NUMBER paging), so the
 -- index each reader uses follows its own list, the column order here follows the main reader of each table.
 
--- src/Service/Func_Signup.cs, src/SQLAPIs/U2/Bravifen/Bravifen.cs, src/Structs_Finalv1/Bravifen.cs, src/Bravifen/Bravifen.3.cs, src/Bravifen/Struct/Class1.cs, src/Modules/Wallet/Bravifen/Bravifen.cs, src/Structure_WalletAPI/External_API/Bravifen.cs, src/Project_Bravifen/Broker/CRM/Bravifen_Deposit.cs, src/TRX_LIB_ACCOUNTS/Log/Constructor.cs
+-- src/Bravifen.Signup.cs, src/Bravifen.VerificationKyc.cs, src/Bravifen.AccountOpening.cs, src/Bravifen.ReservePool.cs, src/Bravifen.CommissionRewardsHistory.cs, src/Bravifen.WalletAccounts.cs, src/Bravifen.WalletWithdrawals.cs, src/Bravifen.Receipts.cs, src/Bravifen.WalletLimits.cs
 CREATE TABLE tbl_Users (
     [ProfileId] INT IDENTITY(1,1) PRIMARY KEY,
     [First] NVARCHAR(100),
@@ -30,7 +30,7 @@ CREATE TABLE tbl_Users (
     [ReferCode] NVARCHAR(50)
 );
 
--- src/Service/Func_Signup.cs (password reset codes)
+-- src/Bravifen.Signup.cs (password reset codes)
 CREATE TABLE tbl_Quick_Code (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [ProfileID] INT,
@@ -40,7 +40,7 @@ CREATE TABLE tbl_Quick_Code (
     [Status] INT
 );
 
--- src/Bravifen/Bravifen/Bravifen.cs (partners)
+-- src/Bravifen.ExecutivesPartnersSettings.cs (partners)
 CREATE TABLE tbl_EC_Partners (
     [PartnerID] INT IDENTITY(1,1) PRIMARY KEY,
     [Name] NVARCHAR(200),
@@ -54,14 +54,14 @@ CREATE TABLE tbl_EC_Partners (
     [PartnerCode] NVARCHAR(50)
 );
 
--- src/Service/Func_Signup.cs, src/Structs_Finalv1/Bravifen.cs, src/WebAPI/Bravifen.cs (clients of a partner)
+-- src/Bravifen.Signup.cs, src/Bravifen.AccountOpening.cs, src/Bravifen.Startup.cs (clients of a partner)
 CREATE TABLE tbl_EC_Partner_Clnts (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [PartnerID] INT,
     [ProfileID] INT
 );
 
--- src/Bravifen/clBonus.cs, src/Bravifen/Bravifen.3.cs (account packages, AccountPlanId is the package id)
+-- src/Bravifen.ManagersPackagesBonuses.cs, src/Bravifen.ReservePool.cs (account packages, AccountPlanId is the package id)
 CREATE TABLE tbl_AccountPkg (
     [AccountPlanId] INT IDENTITY(1,1) PRIMARY KEY,
     [AccountPlan] NVARCHAR(100),
@@ -78,7 +78,7 @@ CREATE TABLE tbl_AccountPkg (
     [Rule_WDraw] INT
 );
 
--- src/Bravifen/clBonus.cs (MT5 managers)
+-- src/Bravifen.ManagersPackagesBonuses.cs (MT5 managers)
 CREATE TABLE tbl_Manager (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [ManagerIndex] INT,
@@ -88,7 +88,7 @@ CREATE TABLE tbl_Manager (
     [DEMO_LIVE] INT
 );
 
--- src/crm/NX_Trader/TraderConsole/Bravifen.cs (MT5 admin managers)
+-- src/Bravifen.TraderConsole.cs (MT5 admin managers)
 CREATE TABLE tbl_ManagerADM (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [ManagerIndex] INT,
@@ -98,7 +98,7 @@ CREATE TABLE tbl_ManagerADM (
     [DEMO_LIVE] INT
 );
 
--- src/Bravifen/clBonus.cs, src/SQLAPIs/U2/Bravifen/Bravifen.cs (bonus rules)
+-- src/Bravifen.ManagersPackagesBonuses.cs, src/Bravifen.VerificationKyc.cs (bonus rules)
 CREATE TABLE tbl_Rule_Bonus (
     [BonusFID] INT IDENTITY(1,1) PRIMARY KEY,
     [Name] NVARCHAR(100),
@@ -109,7 +109,7 @@ CREATE TABLE tbl_Rule_Bonus (
     [CreatedOn] DATETIME
 );
 
--- src/Bravifen/clBonus.cs (only Path and ProfileID are read by src/, the other columns are for UserKYCAPI: DocType, Status as KYC_STATUS, Remarks of the review)
+-- src/Bravifen.ManagersPackagesBonuses.cs (only Path and ProfileID are read by src/, the other columns are for UserKYCAPI: DocType, Status as KYC_STATUS, Remarks of the review)
 CREATE TABLE tbl_Kyc_Doc (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [ProfileID] INT,
@@ -120,7 +120,7 @@ CREATE TABLE tbl_Kyc_Doc (
     [Remarks] NVARCHAR(1000)
 );
 
--- src/Bravifen/Bravifen.3.cs, src/Bravifen/Bravifen/Bravifen.cs (one row: the CRM settings, see the seed at the end)
+-- src/Bravifen.ReservePool.cs, src/Bravifen.ExecutivesPartnersSettings.cs (one row: the CRM settings, see the seed at the end)
 CREATE TABLE tbl_Settings (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [KycID] INT,
@@ -150,7 +150,7 @@ CREATE TABLE tbl_Settings (
     [DefPlanID] INT DEFAULT 0
 );
 
--- src/WebAPI/Bravifen.cs (broker contacts, read once at start)
+-- src/Bravifen.Startup.cs (broker contacts, read once at start)
 CREATE TABLE tbl_Broker_Info (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [BrokerName] NVARCHAR(200),
@@ -160,7 +160,7 @@ CREATE TABLE tbl_Broker_Info (
     [Support_Phone] NVARCHAR(50)
 );
 
--- src/Bravifen/Bravifen/Bravifen.2.cs, src/Bravifen/Bravifen.3.cs, src/Bravifen/clBonus.cs, src/AccMgmt/Bravifen.cs, src/Structs_Finalv1/Bravifen.cs, src/TRX_LIB_ACCOUNTS/Log/Constructor.cs, src/WebAPI/Bravifen.cs (MT5 trading accounts of a profile)
+-- src/Bravifen.TradingAccounts.cs, src/Bravifen.ReservePool.cs, src/Bravifen.ManagersPackagesBonuses.cs, src/Bravifen.TicketsBanksDashboards.cs, src/Bravifen.AccountOpening.cs, src/Bravifen.WalletLimits.cs, src/Bravifen.Startup.cs (MT5 trading accounts of a profile)
 CREATE TABLE tbl_User_Accounts (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [ProfileId] INT,
@@ -178,7 +178,7 @@ CREATE TABLE tbl_User_Accounts (
     [Margin] DECIMAL(18,4)
 );
 
--- src/TRX_LIB_ACCOUNTS/Log/Constructor.cs, src/Bravifen/Bravifen.2.cs, src/Project_Bravifen/Broker/CRM/Bravifen_Deposit.cs, src/source-code/Bravifen/Bravifen.cs (wallet accounts and their limits, LoginId is the profile; WalletAPI opens the rows and keeps PkgID, the account type, and Curr_Daily_On, the UTC day the Curr_Daily_* counters count)
+-- src/Bravifen.WalletLimits.cs, src/Bravifen.WalletTransfers.cs, src/Bravifen.Receipts.cs, src/Bravifen.LedgerRiskReceipts.cs (wallet accounts and their limits, LoginId is the profile; WalletAPI opens the rows and keeps PkgID, the account type, and Curr_Daily_On, the UTC day the Curr_Daily_* counters count)
 CREATE TABLE tbl_User_Account_Lmt (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [LoginId] INT,
@@ -228,7 +228,7 @@ CREATE TABLE tbl_User_Account_Lmt (
     [Curr_Daily_On] DATETIME
 );
 
--- src/AccMgmt/Bravifen.cs (client bank details)
+-- src/Bravifen.TicketsBanksDashboards.cs (client bank details)
 CREATE TABLE tbl_User_BNK (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [ProfileID] INT,
@@ -240,7 +240,7 @@ CREATE TABLE tbl_User_BNK (
     [Account_Name] NVARCHAR(200)
 );
 
--- src/Bravifen/Bravifen.cs, src/Project_Bravifen/Broker/CRM/Bravifen_Deposit.cs (deposit sources)
+-- src/Bravifen.DepositSources.cs, src/Bravifen.Receipts.cs (deposit sources)
 CREATE TABLE tbl_Dept_Source (
     [DeptID] INT IDENTITY(1,1) PRIMARY KEY,
     [Type] INT,
@@ -258,7 +258,7 @@ CREATE TABLE tbl_Dept_Source (
     [DeptName] NVARCHAR(200)
 );
 
--- src/Bravifen/Bravifen.cs, src/Telletra/Program/Bravifen/Bravifen.cs, src/source-code/Bravifen/Bravifen.cs (deposit sources v2, Reserve1..5 hold encrypted texts)
+-- src/Bravifen.DepositSources.cs, src/Bravifen.IBPlans.cs, src/Bravifen.LedgerRiskReceipts.cs (deposit sources v2, Reserve1..5 hold encrypted texts)
 CREATE TABLE tbl_Dept_Source_v2 (
     [DeptID] INT IDENTITY(1,1) PRIMARY KEY,
     [Type] INT,
@@ -279,7 +279,7 @@ CREATE TABLE tbl_Dept_Source_v2 (
     [Createdby] INT
 );
 
--- src/WebAPI/Bravifen.cs, src/Project_Bravifen/Broker/CRM/Bravifen_Deposit.cs (deposit statistics per source, one row a DeptID)
+-- src/Bravifen.Startup.cs, src/Bravifen.Receipts.cs (deposit statistics per source, one row a DeptID)
 CREATE TABLE tbl_Stat_Dept_Source (
     [DeptID] INT,
     [Pending_Amt] DECIMAL(18,4),
@@ -290,7 +290,7 @@ CREATE TABLE tbl_Stat_Dept_Source (
     [Rejected_Cnt] INT
 );
 
--- src/source-code/Bravifen/Bravifen.cs, src/Project_Bravifen/Broker/CRM/Bravifen_Deposit.cs (manual deposit receipts)
+-- src/Bravifen.LedgerRiskReceipts.cs, src/Bravifen.Receipts.cs (manual deposit receipts)
 CREATE TABLE tbl_Trans_Manual_Recpt_v2 (
     [PayID] INT IDENTITY(1,1) PRIMARY KEY,
     [RemarkID] INT,
@@ -308,7 +308,7 @@ CREATE TABLE tbl_Trans_Manual_Recpt_v2 (
     [AmountUSD] DECIMAL(18,4)
 );
 
--- src/Modules/Wallet/Bravifen/Bravifen.cs, src/Structure_WalletAPI/External_API/Bravifen.cs (withdraw requests)
+-- src/Bravifen.WalletAccounts.cs, src/Bravifen.WalletWithdrawals.cs (withdraw requests)
 CREATE TABLE tbl_WDraw_Manual_Req (
     [WD_ID] INT IDENTITY(1,1) PRIMARY KEY,
     [Source] INT,
@@ -328,7 +328,7 @@ CREATE TABLE tbl_WDraw_Manual_Req (
     [Reference] NVARCHAR(50)
 );
 
--- src/Modules/Wallet/Bravifen/Bravifen.cs, src/Structure_WalletAPI/External_API/Bravifen.cs (withdraw requests v2: WLT_BAL 1 wallet, 2 MT5 account)
+-- src/Bravifen.WalletAccounts.cs, src/Bravifen.WalletWithdrawals.cs (withdraw requests v2: WLT_BAL 1 wallet, 2 MT5 account)
 CREATE TABLE tbl_WDraw_Manual_Req2 (
     [WD_ID] INT IDENTITY(1,1) PRIMARY KEY,
     [Source] INT,
@@ -350,7 +350,7 @@ CREATE TABLE tbl_WDraw_Manual_Req2 (
     [Account] BIGINT
 );
 
--- src/Structure_WalletAPI/External_API/Bravifen.cs (confirmed withdraw requests)
+-- src/Bravifen.WalletWithdrawals.cs (confirmed withdraw requests)
 CREATE TABLE tbl_WDraw_Confirm (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [ReqID] INT,
@@ -361,7 +361,7 @@ CREATE TABLE tbl_WDraw_Confirm (
     [CreatedON] DATETIME
 );
 
--- src/Bravifen/Bravifen.3.cs (reserve MT5 account pool: Status 1 reserve, 2 in use)
+-- src/Bravifen.ReservePool.cs (reserve MT5 account pool: Status 1 reserve, 2 in use)
 CREATE TABLE tbl_Reserve_Account (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [Account] BIGINT,
@@ -381,7 +381,7 @@ CREATE TABLE tbl_Reserve_Account (
     [Phone] NVARCHAR(50)
 );
 
--- src/Bravifen/Bravifen.3.cs (pending MT5 deposits/withdrawals: Type 1 deposit, 2 withdraw, Status 1 pending)
+-- src/Bravifen.ReservePool.cs (pending MT5 deposits/withdrawals: Type 1 deposit, 2 withdraw, Status 1 pending)
 CREATE TABLE tbl_Reserve_Finance (
     [ReqID] BIGINT IDENTITY(1,1) PRIMARY KEY,
     [Account] BIGINT,
@@ -393,7 +393,7 @@ CREATE TABLE tbl_Reserve_Finance (
     [Attempt] INT
 );
 
--- src/AccMgmt/Bravifen.cs (dashboard: overall totals)
+-- src/Bravifen.TicketsBanksDashboards.cs (dashboard: overall totals)
 CREATE TABLE tbl_Stat_Overall_Snap (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [w_Deposit] DECIMAL(18,4),
@@ -409,7 +409,7 @@ CREATE TABLE tbl_Stat_Overall_Snap (
     [InActiveTrader] INT
 );
 
--- src/AccMgmt/Bravifen.cs (dashboard: daily totals)
+-- src/Bravifen.TicketsBanksDashboards.cs (dashboard: daily totals)
 CREATE TABLE tbl_Stat_Daily_Snap (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [Timestamp] DATETIME,
@@ -422,7 +422,7 @@ CREATE TABLE tbl_Stat_Daily_Snap (
     [Commission] DECIMAL(18,4)
 );
 
--- src/AccMgmt/Bravifen.cs, src/CRMTool_Live_Nx/Bravifen/Bravifen.cs (per account overall statistics, MasterID is the profile)
+-- src/Bravifen.TicketsBanksDashboards.cs, src/Bravifen.SpreadAndRiskReports.cs (per account overall statistics, MasterID is the profile)
 CREATE TABLE tbl_Stat_Overall_User (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [MasterID] INT,
@@ -436,7 +436,7 @@ CREATE TABLE tbl_Stat_Overall_User (
     [LastUpdatedOn] DATETIME
 );
 
--- src/AccMgmt/Bravifen.cs, src/CRMTool_Live_Nx/Bravifen/Bravifen.cs (per account daily statistics, Profile is the profile)
+-- src/Bravifen.TicketsBanksDashboards.cs, src/Bravifen.SpreadAndRiskReports.cs (per account daily statistics, Profile is the profile)
 CREATE TABLE tbl_Stat_Daily_User (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [Profile] INT,
@@ -453,7 +453,7 @@ CREATE TABLE tbl_Stat_Daily_User (
     [Drawdown] DECIMAL(18,4)
 );
 
--- src/crm/NX_Trader/TraderConsole/Bravifen.cs (routing plugins per broker)
+-- src/Bravifen.TraderConsole.cs (routing plugins per broker)
 CREATE TABLE tbl_PGX_Cfg (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [Plugin] VARCHAR(50),
@@ -462,7 +462,7 @@ CREATE TABLE tbl_PGX_Cfg (
     [CreatedOn] DATETIME
 );
 
--- src/crm/NX_Trader/TraderConsole/Bravifen.cs, src/CommPack/Bravifen.cs (dynamic leverage rules: Value is a comma list of groups or accounts)
+-- src/Bravifen.TraderConsole.cs, src/Bravifen.cs (dynamic leverage rules: Value is a comma list of groups or accounts)
 CREATE TABLE tbl_PGX_Dynamic_Leverage (
     [DynamicID] INT IDENTITY(1,1) PRIMARY KEY,
     [CreatedBy] INT,
@@ -475,7 +475,7 @@ CREATE TABLE tbl_PGX_Dynamic_Leverage (
     [Active] INT
 );
 
--- src/CommPack/Bravifen.cs (leverage each account had before a dynamic leverage rule changed it)
+-- src/Bravifen.cs (leverage each account had before a dynamic leverage rule changed it)
 CREATE TABLE tbl_PGX_Dynamic_Leverage_Log (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [DynamicID] BIGINT,
@@ -483,7 +483,7 @@ CREATE TABLE tbl_PGX_Dynamic_Leverage_Log (
     [Account] BIGINT
 );
 
--- src/CRMTool_Live_Nx/Bravifen/Bravifen.cs, src/CommPack/Bravifen.cs (dynamic spread rules)
+-- src/Bravifen.SpreadAndRiskReports.cs, src/Bravifen.cs (dynamic spread rules)
 CREATE TABLE tbl_PGX_Dynamic_Spread (
     [DynamicID] INT IDENTITY(1,1) PRIMARY KEY,
     [CreatedBy] INT,
@@ -495,7 +495,7 @@ CREATE TABLE tbl_PGX_Dynamic_Spread (
     [Active] INT
 );
 
--- src/CommPack/Bravifen.cs (spread a symbol had before a dynamic spread rule changed it)
+-- src/Bravifen.cs (spread a symbol had before a dynamic spread rule changed it)
 CREATE TABLE tbl_PGX_Dynamic_Spread_Logs (
     [ID] INT IDENTITY(1,1) PRIMARY KEY,
     [DynamicID] BIGINT,
@@ -798,7 +798,7 @@ CREATE TABLE tbl_WLT_Ledger (
     [UpdatedOn] DATETIME
 );
 
--- The account type that sign-up opens every wallet with (src/Service/Func_Signup.cs: PkgID 1001, INR): all four ways enabled,
+-- The account type that sign-up opens every wallet with (src/Bravifen.Signup.cs: PkgID 1001, INR): all four ways enabled,
 -- 1,000,000 a transaction, 10,000,000 a day, 1,000,000,000,000 overall, no fees, internal processing, debit and credit allowed.
 INSERT INTO tbl_WLT_Account_Type ([TypeID], [Name], [Currency], [Status_Recv], [Lmt_PerTrans_Recv], [Lmt_Daily_Recv], [Lmt_Overall_Recv], [Status_Send], [Lmt_PerTrans_Send], [Lmt_Daily_Send], [Lmt_Overall_Send], [Status_Dept], [Lmt_PerTrans_Dept], [Lmt_Daily_Dept], [Lmt_Overall_Dept], [Status_WDraw], [Lmt_PerTrans_WDraw], [Lmt_Daily_WDraw], [Lmt_Overall_WDraw], [Fee_Dept], [Fee_WDraw], [Fee_Send], [Fee_Recv], [Process_Dept], [Process_WDraw], [Process_Send], [Process_Recv], [Debit], [Credit], [CreatedOn])
 VALUES (1001, 'Standard', 'INR', 1, 1000000, 10000000, 1000000000000, 1, 1000000, 10000000, 1000000000000, 1, 1000000, 10000000, 1000000000000, 1, 1000000, 10000000, 1000000000000, 0, 0, 0, 0, 1, 1, 1, 1, 1, 1, CURRENT_TIMESTAMP);

@@ -15,7 +15,7 @@ namespace StructNxLib
         public string Password;
         public string InitialCataLog;
 
-        // The shared database, the connection string built as src/CommPack/Bravifen.cs builds it: each library opens it so.
+        // The shared database, the connection string built as src/Bravifen.cs builds it: each library opens it so.
         internal SqlConnection OpenConnection()
         {
             SqlConnection oConnection = new SqlConnection(new SqlConnectionStringBuilder

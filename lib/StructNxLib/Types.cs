@@ -598,7 +598,7 @@ namespace StructNxLib
 
     public enum KYC_STATUS
     {
-        // the numbers of tbl_Users.Status_KYC (src/Structs_Finalv1/Bravifen.cs counts 1 pending, 2 approved, 3 rejected, 4 resubmit)
+        // the numbers of tbl_Users.Status_KYC (src/Bravifen.AccountOpening.cs counts 1 pending, 2 approved, 3 rejected, 4 resubmit)
         PENDING = 1,
         APPROVED = 2,
         REJECTED = 3,

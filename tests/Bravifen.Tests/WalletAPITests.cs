@@ -19,7 +19,7 @@ namespace Bravifen.Tests
             oWallet = new WalletAPI.WalletAPI(oDb.Logger, oDb.DB, "WalletAPI.log");
         }
 
-        // src/Service/Func_Signup.cs: INITIAL_WALLET_PR, OPEN_AN_ACCOUNT (INR, PkgID 1001, Tag "BALANCE"), INITIAL_WALLET_USER.
+        // src/Bravifen.Signup.cs: INITIAL_WALLET_PR, OPEN_AN_ACCOUNT (INR, PkgID 1001, Tag "BALANCE"), INITIAL_WALLET_USER.
         private string SignUp(int Profile)
         {
             CMT_USER_INFO oUser = new CMT_USER_INFO { LoginID = Profile, First = "User" + Profile, oContact = new CMT_USER_CONTACT { Email = "u" + Profile + "@example.com" } };
@@ -31,7 +31,7 @@ namespace Bravifen.Tests
             return oRet.AccountNo.ToString();
         }
 
-        // src/Bravifen/Bravifen.2.cs MAKE_TRANS_ENTRY's write.
+        // src/Bravifen.WalletTransfers.cs MAKE_TRANS_ENTRY's write.
         private void SrcSetBalance(string Account, int Profile, double Balance)
         {
             using (SqlConnection oConnection = Open())
@@ -45,7 +45,7 @@ namespace Bravifen.Tests
             }
         }
 
-        // src/source-code/Bravifen/Bravifen.cs GET_USER_ACCOUNT_BY_ID's read.
+        // src/Bravifen.LedgerRiskReceipts.cs GET_USER_ACCOUNT_BY_ID's read.
         private double SrcBalance(string Account)
         {
             using (SqlConnection oConnection = Open())
@@ -114,7 +114,7 @@ namespace Bravifen.Tests
         public void LedgerEntryAddedReadsBack()
         {
             string A = SignUp(1);
-            // src/Bravifen/Bravifen.2.cs MAKE_WALLET_TRANS_IT's entry for a deposit.
+            // src/Bravifen.WalletTransfers.cs MAKE_WALLET_TRANS_IT's entry for a deposit.
             CMT_USER_TRANS oEntry = new CMT_USER_TRANS { Account = A, LoginId = 1, Amount = 25.5, Status = CMT_STATUS.APPROVED, Reference = "REF1", Remarks_Admin = "", Remarks_Trans = "dep", Remarks_Client = "", Source = CMT_SOURCE.MT4, Trans_Source = CMT_DEBIT_CREDIT.CREDIT, Trans_type = CMT_TRANS_TYPE.DEPOSIT_INT };
             Ret_BIGINT_W oAdded = oWallet.ADD_USER_LEDGER(oEntry);
             Assert.True(oAdded.Result > 0);
