@@ -306,17 +306,17 @@ namespace Bravifen
                             this.ht_User_Account_Rsk[(object)oInfo2.Account] = (object)oRsk;
                         }
                         string email = oUser.oContact.Email.ToUpper();
-                        if (!this.ht_User_Accounts1.Contains(email))
+                        if (!this.ht_User_Account_BY_EMAIL.Contains(email))
                         {
                             ArrayList aEmail = new ArrayList();
                             aEmail.Add(oInfo2);
-                            this.ht_User_Accounts1.Add(email, aEmail);
+                            this.ht_User_Account_BY_EMAIL.Add(email, aEmail);
                         }
                         else
                         {
-                            ArrayList aEmail = (ArrayList)this.ht_User_Accounts1[email];
+                            ArrayList aEmail = (ArrayList)this.ht_User_Account_BY_EMAIL[email];
                             aEmail.Add(oInfo2);
-                            this.ht_User_Accounts1[email] = aEmail;
+                            this.ht_User_Account_BY_EMAIL[email] = aEmail;
                         }
                         if (!this.ht_User_Account_BY_ID.Contains(oInfo2.Profile))
                         {
@@ -355,9 +355,9 @@ namespace Bravifen
                     if (!this.ht_User_Account_BY_ID.Contains(Profile))
                         this.ht_User_Account_BY_ID[Profile] = new ArrayList();
                     ((ArrayList)this.ht_User_Account_BY_ID[Profile]).Add(oInfo);
-                    if (!this.ht_User_Accounts1.Contains(oInfo.Email.ToUpper()))
-                        this.ht_User_Accounts1[oInfo.Email.ToUpper()] = new ArrayList();
-                    ((ArrayList)this.ht_User_Accounts1[oInfo.Email.ToUpper()]).Add(oInfo);
+                    if (!this.ht_User_Account_BY_EMAIL.Contains(oInfo.Email.ToUpper()))
+                        this.ht_User_Account_BY_EMAIL[oInfo.Email.ToUpper()] = new ArrayList();
+                    ((ArrayList)this.ht_User_Account_BY_EMAIL[oInfo.Email.ToUpper()]).Add(oInfo);
                 }
                 oInfo.Balance = oRsk.Balance;
                 oInfo.Pending = oRsk.Pending;

@@ -74,7 +74,7 @@ namespace Bravifen
         Hashtable ht_User_Account_Rsk = new Hashtable();
         Hashtable ht_Wallet_Users = new Hashtable();
         Hashtable ht_User_Account_BY_ID = new Hashtable();
-        Hashtable ht_User_Accounts1 = new Hashtable();
+        Hashtable ht_User_Account_BY_EMAIL = new Hashtable();
         private ENABLE_DISABLE oDebug = ENABLE_DISABLE.DISABLED;
         private ENABLE_DISABLE oPartnerAllow = ENABLE_DISABLE.ENABLED;
 
