@@ -176,13 +176,13 @@ namespace Bravifen
                 oGenerateRef.INITIAL_REFER(oReq2);
                 Thread.Sleep(100);
 
-                StructNxLib.GENERATE_REF_CFG oReq4;
-                oReq4 = new GENERATE_REF_CFG();
-                oReq4.oStatus = ENABLE_DISABLE.ENABLED;
-                oReq4.oType = REF_TYPE.COUPAN_CODE;
-                oReq4.Len = 12;
+                StructNxLib.GENERATE_REF_CFG oReq3;
+                oReq3 = new GENERATE_REF_CFG();
+                oReq3.oStatus = ENABLE_DISABLE.ENABLED;
+                oReq3.oType = REF_TYPE.COUPAN_CODE;
+                oReq3.Len = 12;
                 
-                oGenerateRef.INITIAL_REFER(oReq4);
+                oGenerateRef.INITIAL_REFER(oReq3);
 
                 if (oDebug == ENABLE_DISABLE.DISABLED)
                 {
@@ -222,20 +222,20 @@ namespace Bravifen
 
                 
 
-                CMT_USER_ACCOUNT_INFO oReqxz = GET_USER_ACCOUNT_BY_TAG_v2((int)oDeptArgs.oTrans.MasterID,"0");
-                if (oReqxz.Account != null)
+                CMT_USER_ACCOUNT_INFO oIBWallet = GET_USER_ACCOUNT_BY_TAG_v2((int)oDeptArgs.oTrans.MasterID,"0");
+                if (oIBWallet.Account != null)
                 {
-                    if (oReqxz.Account.Length > 0)
+                    if (oIBWallet.Account.Length > 0)
                     {
-                        oReq1.SenderID = oReqxz.Account;
+                        oReq1.SenderID = oIBWallet.Account;
                         oReq1.Type = CMT_TRANS_TYPE.IB_COMM;
 
                         oReq1.Amount = oDeptArgs.oTrans.Amt;
                         oReq1.Remarks = oDeptArgs.oTrans.Remarks;
-                        CMT_TRANS_RESP oRespxs = MAKE_WALLET_TRANS_IT(oReq1);
+                        CMT_TRANS_RESP oIBTransResp = MAKE_WALLET_TRANS_IT(oReq1);
 
-                        if (oRespxs.TransRef.Length > 0)
-                            oLogMsg.logMsg("Evt_IB_WLT_Trans: Credit IB Commission to Wallet " + oRespxs.TransRef +
+                        if (oIBTransResp.TransRef.Length > 0)
+                            oLogMsg.logMsg("Evt_IB_WLT_Trans: Credit IB Commission to Wallet " + oIBTransResp.TransRef +
                                 ", [Wallet: " + oReq1.SenderID + "], Amt: " + oDeptArgs.oTrans.Amt.ToString(), StructNxLib.LogItemSeverity.INFO);
                         else
                             oLogMsg.logMsg("Evt_IB_WLT_Trans: Failed to credit IB Commission to Wallet ",
@@ -283,11 +283,11 @@ namespace Bravifen
                     oReq.Reserve3 = "";
                     oReq.Reserve4 = "";
 
-                    PGX_DYNAMIC_LEVERAGE_GET oRespz = GET_PGX_DYNAMIC_LEVERAGE(oReq);
-                    for (int a = 0; a < oRespz.lstPGX.Count; a++)
+                    PGX_DYNAMIC_LEVERAGE_GET oLevRules = GET_PGX_DYNAMIC_LEVERAGE(oReq);
+                    for (int a = 0; a < oLevRules.lstPGX.Count; a++)
                     {
 
-                        PGX_DYNAMIC_LEVERAGE_INFO oInfo = oRespz.lstPGX[a];
+                        PGX_DYNAMIC_LEVERAGE_INFO oInfo = oLevRules.lstPGX[a];
                         DateTime dT1 = Convert.ToDateTime(oInfo.oLev.dtFrom);
                         dT1 = new DateTime(dt.Year, dt.Month, dt.Day, dT1.Hour, dT1.Minute, 0);
 
@@ -306,16 +306,16 @@ namespace Bravifen
 
                                         for (int b = 0; b < oInfo.oLev.lstStr.Count; b++)
                                         {
-                                            string sAdd3 = oInfo.oLev.lstStr[b];
+                                            string sGroup = oInfo.oLev.lstStr[b];
 
-                                            List<MT_USERS> dsK = oMT5Manager.GET_USERS_BYGRP_1(sAdd3, MGRIndex);
+                                            List<MT_USERS> lstGroupUsers = oMT5Manager.GET_USERS_BYGRP_1(sGroup, MGRIndex);
 
 
-                                            for (int c = 0; c < dsK.Count; c++)
+                                            for (int c = 0; c < lstGroupUsers.Count; c++)
                                             {
-                                                MT_USERS oRowK = dsK[c];
+                                                MT_USERS oMTUser = lstGroupUsers[c];
                                                
-                                                Ret_BOOL oRespLEv = oMT5Manager.CHANGE_LEVERAGE(oRowK.AC, oInfo.oLev.Leverage, MGRIndex);
+                                                Ret_BOOL oRespLEv = oMT5Manager.CHANGE_LEVERAGE(oMTUser.AC, oInfo.oLev.Leverage, MGRIndex);
 
                                                 if (oRespLEv.Result == true)
                                                 {
@@ -323,9 +323,9 @@ namespace Bravifen
                                                     string sql4 = "Insert into tbl_PGX_Dynamic_Leverage_Log ([DynamicID], [Leverage], [Account] ) values (@ID, @Lever, @Account)";
                                                     using (SqlCommand ocmd = new SqlCommand(sql4, oConnection))
                                                     {
-                                                        ocmd.Parameters.Add("@Account", SqlDbType.BigInt).Value = oRowK.AC;
+                                                        ocmd.Parameters.Add("@Account", SqlDbType.BigInt).Value = oMTUser.AC;
                                                         ocmd.Parameters.Add("@ID", SqlDbType.BigInt).Value = oInfo.DynamicID;
-                                                        ocmd.Parameters.Add("@Lever", SqlDbType.Int).Value = oRowK.LV;
+                                                        ocmd.Parameters.Add("@Lever", SqlDbType.Int).Value = oMTUser.LV;
                                                         ocmd.ExecuteNonQuery();
                                                     }
                                                 }
@@ -337,7 +337,7 @@ namespace Bravifen
                                         for (int b = 0; b < oInfo.oLev.lstStr.Count; b++)
                                         {
                                             long nAc = Convert.ToInt64(oInfo.oLev.lstStr[b]);
-                                            MT_USER_INFO oRowK = oMT5Manager.GET_USER_INFO(nAc, MGRIndex);
+                                            MT_USER_INFO oMTUser = oMT5Manager.GET_USER_INFO(nAc, MGRIndex);
 
                                             Ret_BOOL oRespLEv = oMT5Manager.CHANGE_LEVERAGE(nAc, oInfo.oLev.Leverage, MGRIndex);
 
@@ -349,7 +349,7 @@ namespace Bravifen
                                                 {
                                                     ocmd.Parameters.Add("@Account", SqlDbType.BigInt).Value = nAc;
                                                     ocmd.Parameters.Add("@ID", SqlDbType.BigInt).Value = oInfo.DynamicID;
-                                                    ocmd.Parameters.Add("@Lever", SqlDbType.Int).Value = oRowK.Leverage;
+                                                    ocmd.Parameters.Add("@Lever", SqlDbType.Int).Value = oMTUser.Leverage;
                                                     ocmd.ExecuteNonQuery();
                                                 }
                                             }
@@ -379,18 +379,18 @@ namespace Bravifen
                                     {
                                         if (oInfo.oLev.lstStr[b].Length > 0)
                                         {
-                                            string sAdd3 = oInfo.oLev.lstStr[b];
-                                            List<MT_USERS> dsK = oMT5Manager.GET_USERS_BYGRP_1(sAdd3, MGRIndex);
-                                            for (int c = 0; c < dsK.Count; c++)
+                                            string sGroup = oInfo.oLev.lstStr[b];
+                                            List<MT_USERS> lstGroupUsers = oMT5Manager.GET_USERS_BYGRP_1(sGroup, MGRIndex);
+                                            for (int c = 0; c < lstGroupUsers.Count; c++)
                                             {
-                                                MT_USERS oRowK = dsK[c];
+                                                MT_USERS oMTUser = lstGroupUsers[c];
                                                 int Leve = 0;
 
                                                 string sqlx21 = "Select [Leverage] from [tbl_PGX_Dynamic_Leverage_Log] where [DynamicID] = @ID and [Account] = @Account";
                                                 using (SqlCommand ocmd1 = new SqlCommand(sqlx21, oConnection))
                                                 {
                                                     ocmd1.Parameters.Add("@ID", SqlDbType.BigInt).Value = oInfo.DynamicID;
-                                                    ocmd1.Parameters.Add("@Account", SqlDbType.BigInt).Value = oRowK.AC;
+                                                    ocmd1.Parameters.Add("@Account", SqlDbType.BigInt).Value = oMTUser.AC;
 
                                                     using (SqlDataReader oDR = ocmd1.ExecuteReader())
                                                     {
@@ -403,7 +403,7 @@ namespace Bravifen
                                                 if (Leve == 0)
                                                     continue;
 
-                                                Ret_BOOL oRespLEv = oMT5Manager.CHANGE_LEVERAGE(oRowK.AC, Leve, MGRIndex);
+                                                Ret_BOOL oRespLEv = oMT5Manager.CHANGE_LEVERAGE(oMTUser.AC, Leve, MGRIndex);
 
                                                 if (oRespLEv.Result == true)
                                                 {
@@ -413,7 +413,7 @@ namespace Bravifen
                                                     using (SqlCommand ocmd = new SqlCommand(sql4, oConnection))
                                                     {
                                                         ocmd.Parameters.Add("@ID", SqlDbType.BigInt).Value = oInfo.DynamicID;
-                                                        ocmd.Parameters.Add("@Account", SqlDbType.BigInt).Value = oRowK.AC;
+                                                        ocmd.Parameters.Add("@Account", SqlDbType.BigInt).Value = oMTUser.AC;
                                                         ocmd.ExecuteNonQuery();
                                                     }
                                                 }
@@ -502,11 +502,11 @@ namespace Bravifen
                     oReq.Reserve4 = "";
 
 
-                    List<PGX_DYNAMIC_SPREAD_GET> oRepsx = GET_PGX_DYNAMIC_SPREAD(oReq);
+                    List<PGX_DYNAMIC_SPREAD_GET> lstSpreadRules = GET_PGX_DYNAMIC_SPREAD(oReq);
 
-                    for (int a = 0; a < oRepsx.Count; a++)
+                    for (int a = 0; a < lstSpreadRules.Count; a++)
                     {
-                        PGX_DYNAMIC_SPREAD_GET oInfo = oRepsx[a];
+                        PGX_DYNAMIC_SPREAD_GET oInfo = lstSpreadRules[a];
 
                         DateTime dT1 = Convert.ToDateTime(oInfo.oSpread.dtFrom);
                         dT1 = new DateTime(dt.Year, dt.Month, dt.Day, dT1.Hour, dT1.Minute, 0);
@@ -525,11 +525,11 @@ namespace Bravifen
                                 oMX.Group = oInfo.oSpread.Group;
                                 oMX.Symbol = oInfo.oSpread.Symbol;
 
-                                MT_PARAM oRequest4 = new MT_PARAM();
-                                oRequest4.Reserve1 = oMX.Group;
-                                oRequest4.Reserve2 = oMX.Symbol;
+                                MT_PARAM oSymbolParam = new MT_PARAM();
+                                oSymbolParam.Reserve1 = oMX.Group;
+                                oSymbolParam.Reserve2 = oMX.Symbol;
 
-                                MQ_GRP_SYMBOL_INFO oinfo = oMT5Manager.GET_GRP_SYMBOL_INFO(oRequest4);
+                                MQ_GRP_SYMBOL_INFO oSymbolInfo = oMT5Manager.GET_GRP_SYMBOL_INFO(oSymbolParam);
 
                                 Ret_BOOL oRespSPX = oMT5Manager.ADD_EDIT_MGR_GRP_SYMBOL_SPREAD_ONLY(oMX);
 
@@ -538,7 +538,7 @@ namespace Bravifen
                                     string sql1 = "Insert into tbl_PGX_Dynamic_Spread_Logs ([DynamicID], [Spread], [Symbol]) values (@ID, @Sprd, @Symbol)";
                                     using (SqlCommand ocmd = new SqlCommand(sql1, oConnection))
                                     {
-                                        ocmd.Parameters.Add("@Sprd", SqlDbType.Int).Value = oinfo.sSpread_Diff;
+                                        ocmd.Parameters.Add("@Sprd", SqlDbType.Int).Value = oSymbolInfo.sSpread_Diff;
                                         ocmd.Parameters.Add("@Symbol", SqlDbType.VarChar).Value = oMX.Symbol;
                                         ocmd.Parameters.Add("@ID", SqlDbType.BigInt).Value = oInfo.DynamicID;
                                         ocmd.ExecuteNonQuery();
