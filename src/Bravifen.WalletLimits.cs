@@ -19,12 +19,12 @@ namespace Bravifen
             try
             {
                 DateTime _nowTime = DateTime.Now.ToUniversalTime();
-                string Ref = ((long)(_nowTime - dtConstant).TotalMilliseconds).ToString() + Constant_Trade.ToString();
+                string Ref = ((long)(_nowTime - dtConstant).TotalMilliseconds).ToString() + nTransRefSeq.ToString();
                 _ref = Ref;
-                Constant_Trade++;
-                if (Constant_Trade > 9900)
+                nTransRefSeq++;
+                if (nTransRefSeq > 9900)
                 {
-                    Constant_Trade = 1000;
+                    nTransRefSeq = 1000;
                 }
             }
             catch (Exception ex)

@@ -88,7 +88,7 @@ namespace Bravifen
 
 
         ENABLE_DISABLE oAuthenticate = ENABLE_DISABLE.DISABLED;
-        private int Constant_Trade = 1000;
+        private int nTransRefSeq = 1000;
         TC_BROKER_INFO oBrok = new TC_BROKER_INFO();
 
         System.Collections.Queue quCRM_Stat = new System.Collections.Queue();
