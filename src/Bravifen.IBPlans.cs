@@ -113,7 +113,7 @@ namespace Bravifen
 
         public StructCRMLib.IBNx_REFERAL_ADM_GET_ALL GET_ADM_IBNx_REFERAL_v2(TRX_IN_PARAM oParam)
         {
-            StructCRMLib.IBNx_REFERAL_ADM_GET_ALL TRANSACTION = new StructCRMLib.IBNx_REFERAL_ADM_GET_ALL();
+            StructCRMLib.IBNx_REFERAL_ADM_GET_ALL oReferalsAll = new StructCRMLib.IBNx_REFERAL_ADM_GET_ALL();
             try
             {
                 if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE)
@@ -122,7 +122,7 @@ namespace Bravifen
                     if (oRetAuthenticate.Login == 0 || !oExecutiveLib.VALIDATE_EXEC_EXIST(oRetAuthenticate.Login))
                     {
                         oLogMsg.logMsg("GET_ADM_IBNx_REFERAL_v2: Invalid sesson #" + oParam.Key + " " + oRetAuthenticate.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);
-                        return TRANSACTION;
+                        return oReferalsAll;
                     }
                 }
 
@@ -135,13 +135,13 @@ namespace Bravifen
                 }
                 strProfiles = GET_PROFILES_BY_PARTNER(iPartnerId);
                 oParam.Reserve2 = strProfiles;
-                TRANSACTION = oCommissionLib.GET_ADM_IBNx_REFERAL(oParam);
+                oReferalsAll = oCommissionLib.GET_ADM_IBNx_REFERAL(oParam);
             }
             catch (Exception ex)
             {
                 oLogMsg.logMsg("GET_ADM_IBNx_REFERAL_v2 " + ex.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);
             }
-            return TRANSACTION;
+            return oReferalsAll;
         }
 
         public StructCRMLib.IBNx_SHARING_PLAN_GET GET_IBNx_SHARING_PLAN(TRX_IN_PARAM oParam)
@@ -718,14 +718,14 @@ namespace Bravifen
                         oAns.Result = true;
                         oAns.MSG_USER = "Source Added successfully";
 
-                        StructCRMLib.TRX_DEPT_SOURCE_GET _OT_DEPT_SRC = new StructCRMLib.TRX_DEPT_SOURCE_GET();
-                        _OT_DEPT_SRC.oSource = new StructCRMLib.TRX_DEPT_SOURCE();
-                        _OT_DEPT_SRC.BankID = Convert.ToInt32(oResult);
-                        _OT_DEPT_SRC.oSource = oSource.oSource;
-                        if (!ht_Dept_Info.Contains(_OT_DEPT_SRC.BankID))
-                            ht_Dept_Info.Add(_OT_DEPT_SRC.BankID, _OT_DEPT_SRC);                       
+                        StructCRMLib.TRX_DEPT_SOURCE_GET oNewDeptSrc = new StructCRMLib.TRX_DEPT_SOURCE_GET();
+                        oNewDeptSrc.oSource = new StructCRMLib.TRX_DEPT_SOURCE();
+                        oNewDeptSrc.BankID = Convert.ToInt32(oResult);
+                        oNewDeptSrc.oSource = oSource.oSource;
+                        if (!ht_Dept_Info.Contains(oNewDeptSrc.BankID))
+                            ht_Dept_Info.Add(oNewDeptSrc.BankID, oNewDeptSrc);                       
 
-                        StructNxLib.MAILER_PARAM _OT_MLR = new StructNxLib.MAILER_PARAM();
+                        StructNxLib.MAILER_PARAM oSrcMailParam = new StructNxLib.MAILER_PARAM();
                         Hashtable htTemplate = new Hashtable();
                         htTemplate.Add("[#SOURCE]", oSource.oSource.Source.ToString());
                         htTemplate.Add("[#FEE]", oSource.oSource.Fee);
@@ -743,17 +743,17 @@ namespace Bravifen
                         htTemplate.Add("[#CREATED_BY]", strCreatedBy);
                         htTemplate.Add("[#IP_ADDR]", strIPAddr);
                         htTemplate.Add("[#DEPT_NAME]", oSource.oSource.DeptName);
-                        _OT_MLR.lstTo = new List<string>();
-                        _OT_MLR.lstCc = new List<string>();
-                        _OT_MLR.lstBcc = new List<string>();
-                        _OT_MLR.lstTo.Add(oBrok.Support_Email);               
+                        oSrcMailParam.lstTo = new List<string>();
+                        oSrcMailParam.lstCc = new List<string>();
+                        oSrcMailParam.lstBcc = new List<string>();
+                        oSrcMailParam.lstTo.Add(oBrok.Support_Email);               
                             
-                        _OT_MLR.htTemplate = new Hashtable();
-                        _OT_MLR.htTemplate = htTemplate;
-                        _OT_MLR.MailType = "DEPT_SRC_ADD";
-                        _OT_MLR.Dealer = 1001;
+                        oSrcMailParam.htTemplate = new Hashtable();
+                        oSrcMailParam.htTemplate = htTemplate;
+                        oSrcMailParam.MailType = "DEPT_SRC_ADD";
+                        oSrcMailParam.Dealer = 1001;
 
-                        oMailer.MAKE_EMAIL(_OT_MLR);
+                        oMailer.MAKE_EMAIL(oSrcMailParam);
                         oLogMsg.logMsg("ADD_ADM_DEPT_SOURCE_v2: New deposit source been added " + oSource.oSource.DeptName, StructNxLib.LogItemSeverity.INFORMATION);
                     }
                 }

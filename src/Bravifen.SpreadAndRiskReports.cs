@@ -176,8 +176,8 @@ namespace Bravifen
         public TRX_STAT_PERFORM_DAILY GET_RISK_MANAGER_PERFORMER_DAILY(TRX_PERFORMER_GET oRept)
         {
             TRX_STAT_PERFORM_DAILY oPerform = new TRX_STAT_PERFORM_DAILY();
-            List<TRX_STAT_PERFORMER> lPrint = new List<TRX_STAT_PERFORMER>();
-            oPerform.lPerform = lPrint;
+            List<TRX_STAT_PERFORMER> lstPerformers = new List<TRX_STAT_PERFORMER>();
+            oPerform.lPerform = lstPerformers;
             try
             {
                 string strFe = "";
@@ -234,7 +234,7 @@ namespace Bravifen
 
         public List<TRX_STAT_PERFORMER> GET_RISK_MANAGER_PERFORMER(TRX_PERFORMER_GET oRept)
         {
-            List<TRX_STAT_PERFORMER> lPrint = new List<TRX_STAT_PERFORMER>();
+            List<TRX_STAT_PERFORMER> lstPerformers = new List<TRX_STAT_PERFORMER>();
             try
             {
                 string strFe = "";
@@ -267,7 +267,7 @@ namespace Bravifen
                                     oPf.oUserSnap.UserID = intUserID;
                                     oPf.Account = Convert.ToInt64(dr.GetValue(1));
                                     oPf.Value1 = Convert.ToDouble(dr.GetValue(2));
-                                    lPrint.Add(oPf);
+                                    lstPerformers.Add(oPf);
                                 }
                             }
                         }
@@ -279,7 +279,7 @@ namespace Bravifen
             {
                 oLogMsg.logMsg("GET_RISK_MANAGER_PERFORMER " + e.Message.ToString(), LogItemSeverity.Error);
             }
-            return lPrint;
+            return lstPerformers;
         }
         #endregion
         #region "MAILER - SMTP"

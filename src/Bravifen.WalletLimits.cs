@@ -206,7 +206,7 @@ namespace Bravifen
             return oVal;
         }
 
-        private void UPDATE_RL_TRANS_LIMIT(string Account, double Overall, double Limit)
+        private void UPDATE_RL_TRANS_LIMIT(string Account, double Overall, double CurrDaily)
         {
             try
             {
@@ -214,7 +214,7 @@ namespace Bravifen
                 {
                     STRUCT_MASTER.CMT_USER_RISK_LMT oUserInfo = (STRUCT_MASTER.CMT_USER_RISK_LMT)ht_User_Account_Rsk[Account];
                     oUserInfo.oSend.Curr_Overall = Overall;
-                    oUserInfo.oSend.Curr_Daily = Limit;
+                    oUserInfo.oSend.Curr_Daily = CurrDaily;
                     ht_User_Account_Rsk[Account] = oUserInfo;
                 }
             }
@@ -527,7 +527,7 @@ namespace Bravifen
                 {
                     if (oConnection.State != System.Data.ConnectionState.Open) InitializeDB();
 
-                    Hashtable oLtRisk = new Hashtable();
+                    Hashtable htPkgAccounts = new Hashtable();
                     string selCmd = "select Account, PlanId from tbl_User_Accounts WITH (NOLOCK)  ";
                     using (SqlCommand cmd = new SqlCommand(selCmd, oConnection))
                     {
@@ -538,19 +538,19 @@ namespace Bravifen
                                 long _acc = Convert.ToInt64(dr.GetValue(0));
                                 int _pkg = Convert.ToInt32(dr.GetValue(1));
 
-                                if (!oLtRisk.Contains(_pkg))
+                                if (!htPkgAccounts.Contains(_pkg))
                                 {
                                     ArrayList aAccs = new ArrayList();
                                     aAccs.Add(_acc);
-                                    oLtRisk.Add(_pkg, aAccs);
+                                    htPkgAccounts.Add(_pkg, aAccs);
                                 }
                                 else
                                 {
-                                    ArrayList aAccs = (ArrayList)oLtRisk[_pkg];
+                                    ArrayList aAccs = (ArrayList)htPkgAccounts[_pkg];
                                     if (!aAccs.Contains(_acc))
                                     {
                                         aAccs.Add(_acc);
-                                        oLtRisk[_pkg] = aAccs;
+                                        htPkgAccounts[_pkg] = aAccs;
                                     }
                                 }
                             }
@@ -558,7 +558,7 @@ namespace Bravifen
                     }
                     string updCmd = " Update tbl_User_Accounts set [Credit] = @Credit, [Equity] = @Equity, [Balance] = @Balance, [Margin] = @Margin where [Account] = @Account  ";
 
-                    foreach (DictionaryEntry de in oLtRisk)
+                    foreach (DictionaryEntry de in htPkgAccounts)
                     {
                         int Pkg = (int)de.Key;
                         ArrayList Accounts = (ArrayList)de.Value;
