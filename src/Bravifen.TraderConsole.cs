@@ -38,7 +38,7 @@ namespace Bravifen
                 oInfo.Password = oManager.Password;
                 oInfo.oDemo = oManager.oDemo;
                 Ret_INT oRet = oMT5Manager.INITIAL_ADD_ADMIN(oInfo);
-                oLogMsg.logMsg("ADD_CRM_ADM_MANAGER " + oRet.Result.ToString(), (StructNxLib.LogItemSeverity)3);
+                oLogMsg.logMsg("ADD_CRM_ADM_MANAGER " + oRet.Result.ToString(), StructNxLib.LogItemSeverity.ERROR);
                 if (oRet.Result > 0)
                 {
                     int iCount = 0;
@@ -132,7 +132,7 @@ namespace Bravifen
             }
             catch( Exception ex)
             {
-                oLogMsg.logMsg("ADD_CRM_MANAGER " + ex.Message.ToString(), (StructNxLib.LogItemSeverity)3);
+                oLogMsg.logMsg("ADD_CRM_MANAGER " + ex.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);
             }
             return oRes;
         }
@@ -169,7 +169,7 @@ namespace Bravifen
             }
             catch( Exception ex)
             {
-                oLogMsg.logMsg("GET_CRM_ADM_MANAGER " + ex.Message.ToString(), (StructNxLib.LogItemSeverity)3);
+                oLogMsg.logMsg("GET_CRM_ADM_MANAGER " + ex.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);
             }
             return lstManager;
         }
@@ -196,7 +196,7 @@ namespace Bravifen
             }
             catch (Exception ex)
             {
-                oLogMsg.logMsg("DEL_CRM_ADM_MANAGER " + ex.Message.ToString(), (StructNxLib.LogItemSeverity)3);
+                oLogMsg.logMsg("DEL_CRM_ADM_MANAGER " + ex.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);
             }
             return oRes;
         }
@@ -247,7 +247,7 @@ namespace Bravifen
             }
             catch (Exception ex)
             {
-                oLogMsg.logMsg("GET_PGX_RGT " + ex.Message.ToString(), (StructNxLib.LogItemSeverity)3);
+                oLogMsg.logMsg("GET_PGX_RGT " + ex.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);
             }
             return oRtg;
         }
@@ -267,11 +267,11 @@ namespace Bravifen
                 string sTag = sPlugin + "_" + iManager.ToString() + "_" + iBroker.ToString();
                 oReq.Tag = sTag;
               
-                oLogMsg.logMsg("DEL_PGX_RTG " + sTag, (StructNxLib.LogItemSeverity)1);
+                oLogMsg.logMsg("DEL_PGX_RTG " + sTag, StructNxLib.LogItemSeverity.INFO);
                 oRes = oMT5Manager.DEL_ADM_ROUTING_TAG(oReq);
                 if (oRes.Result)
                 {
-                    oLogMsg.logMsg("DEL_PGX_RTG: deleted" + sTag, (StructNxLib.LogItemSeverity)1);
+                    oLogMsg.logMsg("DEL_PGX_RTG: deleted" + sTag, StructNxLib.LogItemSeverity.INFO);
                     string sQuery = "Delete from tbl_PGX_Cfg  where [Plugin] = @Plugin and BrokerID = @BrokerID ";
                     using (SqlCommand sqlComm = new SqlCommand(sQuery, oConnection))
                     {
@@ -280,12 +280,12 @@ namespace Bravifen
                         sqlComm.ExecuteNonQuery();
                     }
                 }
-                else oLogMsg.logMsg("DEL_PGX_RTG: Failed to delete " + sTag, (StructNxLib.LogItemSeverity)1);
+                else oLogMsg.logMsg("DEL_PGX_RTG: Failed to delete " + sTag, StructNxLib.LogItemSeverity.INFO);
             }
             catch( Exception ex)
             {
                 oRes.Result = false;
-                oLogMsg.logMsg("DEL_PGX_RTG " + ex.Message.ToString(), (StructNxLib.LogItemSeverity)3);
+                oLogMsg.logMsg("DEL_PGX_RTG " + ex.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);
             }
             return oRes;
         }
@@ -345,7 +345,7 @@ namespace Bravifen
                 oRes = oMT5Manager.ADD_MODIFY_ADM_ROUTING(oRtg);
                 if (oRes.Result)
                 {
-                    oLogMsg.logMsg("ADD_PGX_RTG: added " + iCount.ToString(), (StructNxLib.LogItemSeverity)3);
+                    oLogMsg.logMsg("ADD_PGX_RTG: added " + iCount.ToString(), StructNxLib.LogItemSeverity.ERROR);
 
                     if (iCount <= 0)
                     {
@@ -361,12 +361,12 @@ namespace Bravifen
                         }
                     }
                 }
-                else oLogMsg.logMsg("ADD_PGX_RTG: Not added ", (StructNxLib.LogItemSeverity)3);
+                else oLogMsg.logMsg("ADD_PGX_RTG: Not added ", StructNxLib.LogItemSeverity.ERROR);
             }
             catch( Exception ex)
             {
                 oRes.Result = false;
-                oLogMsg.logMsg("ADD_PGX_RTG: " + ex.Message.ToString(), (StructNxLib.LogItemSeverity)3);
+                oLogMsg.logMsg("ADD_PGX_RTG: " + ex.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);
             }
             return oRes;
         }
@@ -385,15 +385,15 @@ namespace Bravifen
                 Ret_BOOL ret = oMT5Manager.ADD_TICK(oAdd);
                 if (ret.Result)
                 {
-                    oLogMsg.logMsg("ADD_MQ_SYMBOL_TICK: Tick added for " + oAdd.Symbol.ToString() + "," + oAdd.BID.ToString(), (StructNxLib.LogItemSeverity)1);
+                    oLogMsg.logMsg("ADD_MQ_SYMBOL_TICK: Tick added for " + oAdd.Symbol.ToString() + "," + oAdd.BID.ToString(), StructNxLib.LogItemSeverity.INFO);
                     oRes.Result = true;
                     oRes.MSG_USER = "Tick for " + oAdd.Symbol + " added [" + oAdd.BID.ToString() + "," + oAdd.ASK.ToString() + "]"; 
                 }
-                else oLogMsg.logMsg("ADD_MQ_SYMBOL_TICK: Failed to add " + oAdd.Symbol.ToString() + "," + oAdd.BID.ToString(), (StructNxLib.LogItemSeverity)1);
+                else oLogMsg.logMsg("ADD_MQ_SYMBOL_TICK: Failed to add " + oAdd.Symbol.ToString() + "," + oAdd.BID.ToString(), StructNxLib.LogItemSeverity.INFO);
             }
             catch( Exception ex)
             {
-                oLogMsg.logMsg("ADD_MQ_SYMBOL_TICK " + ex.Message.ToString(), (StructNxLib.LogItemSeverity)3);
+                oLogMsg.logMsg("ADD_MQ_SYMBOL_TICK " + ex.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);
             }
             return oRes;
         }
@@ -411,7 +411,7 @@ namespace Bravifen
             }
             catch( Exception ex)
             {
-                oLogMsg.logMsg("GET_ADM_RPT_CHART_TICK " + ex.Message.ToString(), (StructNxLib.LogItemSeverity)3);
+                oLogMsg.logMsg("GET_ADM_RPT_CHART_TICK " + ex.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);
             }
             return lstTick;
         }
@@ -429,7 +429,7 @@ namespace Bravifen
             }
             catch (Exception ex)
             {
-                oLogMsg.logMsg("GET_ADM_RPT_CHART_OHlC " + ex.Message.ToString(), (StructNxLib.LogItemSeverity)3);
+                oLogMsg.logMsg("GET_ADM_RPT_CHART_OHlC " + ex.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);
             }
             return lstOhLC; 
         }
@@ -446,7 +446,7 @@ namespace Bravifen
             }
             catch (Exception ex)
             {
-                oLogMsg.logMsg("GET_ADM_RPT_CHART_OHlC " + ex.Message.ToString(), (StructNxLib.LogItemSeverity)3);
+                oLogMsg.logMsg("GET_ADM_RPT_CHART_OHlC " + ex.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);
             }
             return oRes;
         }
@@ -463,7 +463,7 @@ namespace Bravifen
             }
             catch (Exception ex)
             {
-                oLogMsg.logMsg("DEL_ADM_RPT_CHART_OHLC " + ex.Message.ToString(), (StructNxLib.LogItemSeverity)3);
+                oLogMsg.logMsg("DEL_ADM_RPT_CHART_OHLC " + ex.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);
             }
             return oRes;
         }
@@ -478,7 +478,7 @@ namespace Bravifen
             }
             catch( Exception ex)
             {
-                oLogMsg.logMsg("GET_HIER_DEFAULT_ROLES " + ex.Message.ToString(), (StructNxLib.LogItemSeverity)3);
+                oLogMsg.logMsg("GET_HIER_DEFAULT_ROLES " + ex.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);
             }
             return lstRoles;
         }
@@ -492,7 +492,7 @@ namespace Bravifen
             }
             catch( Exception ex)
             {
-                oLogMsg.logMsg("ADD_HIER_PERMIT " + ex.Message.ToString(), (StructNxLib.LogItemSeverity)3);
+                oLogMsg.logMsg("ADD_HIER_PERMIT " + ex.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);
             }
             return oRes;
         }
@@ -506,7 +506,7 @@ namespace Bravifen
             }
             catch( Exception ex)
             {
-                oLogMsg.logMsg("LOGIN_EXECUTIVE_v2 " + ex.Message.ToString(), (StructNxLib.LogItemSeverity)3);
+                oLogMsg.logMsg("LOGIN_EXECUTIVE_v2 " + ex.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);
             }
             return oLoginRes;
         }
@@ -534,7 +534,7 @@ namespace Bravifen
             }
             catch (Exception ex)
             {
-                oLogMsg.logMsg("DEL_PGX_DYNAMIC_LEVERAGE " + ex.Message.ToString(), (StructNxLib.LogItemSeverity)3);
+                oLogMsg.logMsg("DEL_PGX_DYNAMIC_LEVERAGE " + ex.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);
             }
             return oRes;
         }
@@ -596,7 +596,7 @@ namespace Bravifen
             }
             catch (Exception ex)
             {
-                oLogMsg.logMsg("GET_PGX_DYNAMIC_LEVERAGE " + ex.Message.ToString(), (StructNxLib.LogItemSeverity)3);
+                oLogMsg.logMsg("GET_PGX_DYNAMIC_LEVERAGE " + ex.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);
             }
             return oLeverage;
         }
@@ -636,7 +636,7 @@ namespace Bravifen
                     sqlComm.Parameters.Add("@Grp_Acc", SqlDbType.Int).Value = oAdd.oInfo.GRP_ACCOUNT;
                     sqlComm.Parameters.Add("@Value", SqlDbType.VarChar, 250).Value = sVal;
                     sqlComm.Parameters.Add("@CreatedOn", SqlDbType.DateTime2).Value = DateTime.Now.ToUniversalTime();
-                    sqlComm.Parameters.Add("@Active", SqlDbType.Int).Value = 2;
+                    sqlComm.Parameters.Add("@Active", SqlDbType.Int).Value = (int)ENABLE_DISABLE.DISABLED;
                     sqlComm.ExecuteNonQuery();
                     oRes.Result = true;
                     oRes.MSG_USER = "Dynamic Leverage Rule been configured ";
@@ -644,7 +644,7 @@ namespace Bravifen
             }
             catch (Exception ex)
             {
-                oLogMsg.logMsg("ADD_PGX_DYNAMIC_LEVERAGE " + ex.Message.ToString(), (StructNxLib.LogItemSeverity)3);
+                oLogMsg.logMsg("ADD_PGX_DYNAMIC_LEVERAGE " + ex.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);
             }
             return oRes;
         }
