@@ -536,7 +536,7 @@ namespace Bravifen
                 Enumerable.Repeat(chars, 10).
                  Select(s => s[random.Next(s.Length)]).ToArray());
 
-            return result.ToString().ToLower();
+            return result.ToLower();
         }
 
 
@@ -565,7 +565,7 @@ namespace Bravifen
                 {
                     SESSION_RET oRetSes = oAuthenticateObj.VALIDATE_USER_SESSION(oExecMaster.Key);
 
-                    if (oExecMaster.CreatedBy != (int)oRetSes.Login)
+                    if (oExecMaster.CreatedBy != oRetSes.Login)
                     {
                         oLogMsg.logMsg("ADD_EXECH_MASTER: Invalid sesson #" + oRetSes.Login.ToString(), LogItemSeverity.Error);
                         return oRet_BOOL;
@@ -598,7 +598,7 @@ namespace Bravifen
                 {
                     SESSION_RET oRetSes = oAuthenticateObj.VALIDATE_USER_SESSION(oMasterStat.Key);
 
-                    if (oMasterStat.CreatedBy != (int)oRetSes.Login)
+                    if (oMasterStat.CreatedBy != oRetSes.Login)
                     {
                         oLogMsg.logMsg("UPDATE_EXECH_MASTER: Invalid sesson #" + oRetSes.Login.ToString(), LogItemSeverity.Error);
                         return oRet_BOOL;
@@ -635,7 +635,7 @@ namespace Bravifen
                 {
                     SESSION_RET oRetSes = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
 
-                    if (CreatedBy != (int)oRetSes.Login)
+                    if (CreatedBy != oRetSes.Login)
                     {
                         oLogMsg.logMsg("UPDATE_EXECH_MASTER: Invalid sesson #" + oRetSes.Login.ToString(), LogItemSeverity.Error);
                         return oRet_BOOL;
@@ -669,7 +669,7 @@ namespace Bravifen
                 {
                     SESSION_RET oRetSes = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
 
-                    if (CreatedBy != (int)oRetSes.Login)
+                    if (CreatedBy != oRetSes.Login)
                     {
                         oLogMsg.logMsg("GET_EXECH_MASTER: Invalid sesson #" + oRetSes.Login.ToString(), LogItemSeverity.Error);
                         return lstExecMaster;
@@ -705,7 +705,7 @@ namespace Bravifen
                 {
                     SESSION_RET oRetSes = oAuthenticateObj.VALIDATE_USER_SESSION(oExecSub.Key);
 
-                    if (oExecSub.CreatedBy != (int)oRetSes.Login)
+                    if (oExecSub.CreatedBy != oRetSes.Login)
                     {
                         oLogMsg.logMsg("ADD_EXECH_MASTER: Invalid sesson #" + oRetSes.Login.ToString(), LogItemSeverity.Error);
                         return oRet_BOOL;
@@ -739,7 +739,7 @@ namespace Bravifen
                 {
                     SESSION_RET oRetSes = oAuthenticateObj.VALIDATE_USER_SESSION(oExecStat.Key);
 
-                    if (oExecStat.CreatedBy != (int)oRetSes.Login)
+                    if (oExecStat.CreatedBy != oRetSes.Login)
                     {
                         oLogMsg.logMsg("UPDATE_EXECH_SUB_PERMIT: Invalid sesson #" + oRetSes.Login.ToString(), LogItemSeverity.Error);
                         return oRet_BOOL;
@@ -776,7 +776,7 @@ namespace Bravifen
                 {
                     SESSION_RET oRetSes = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
 
-                    if (CreatedBy != (int)oRetSes.Login)
+                    if (CreatedBy != oRetSes.Login)
                     {
                         oLogMsg.logMsg("DEL_EXECH_SUB_MASTER: Invalid sesson #" + oRetSes.Login.ToString(), LogItemSeverity.Error);
                         return oRet_BOOL;
@@ -811,7 +811,7 @@ namespace Bravifen
                 {
                     SESSION_RET oRetSes = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
 
-                    if (CreatedBy != (int)oRetSes.Login)
+                    if (CreatedBy != oRetSes.Login)
                     {
                         oLogMsg.logMsg("GET_EXECH_SUB_MASTER: Invalid sesson #" + oRetSes.Login.ToString(), LogItemSeverity.Error);
                         return lstExecSub;
