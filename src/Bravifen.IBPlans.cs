@@ -232,7 +232,6 @@ namespace Bravifen
                     }
                 }
 
-                oRetAns.Result = false;
                 oRetAns = oCommissionLib.DEL_IBNx_SHARING_PLAN(oParam);
             }
             catch (Exception ex)
@@ -267,7 +266,6 @@ namespace Bravifen
                     }
                 }
 
-                oRetAns.Result = false;
                 oRetAns = oCommissionLib.ADD_IBNx_SHARING_PLAN(oSharingAdd);
             }
             catch (Exception ex)
@@ -301,7 +299,6 @@ namespace Bravifen
                     }
                 }
 
-                oRetAns.Result = false;
                 oRetAns = oCommissionLib.ADD_IBNx_COMMISSION_PLAN(oCommissionAdd);
             }
             catch (Exception ex)
@@ -369,7 +366,6 @@ namespace Bravifen
                     }
                 }
 
-                oRetAns.Result = false;
                 oRetAns = oCommissionLib.DEL_IBNx_COMMISSION_PLAN(oParam);
             }
             catch (Exception ex)
@@ -404,7 +400,6 @@ namespace Bravifen
                     }
                 }
 
-                oRetAns.Result = false;
                 oRetAns = oCommissionLib.UPDATE_IBNx_COMMISSION_PLAN_SET_DEF(oParam);
             }
             catch (Exception ex)
@@ -719,7 +714,6 @@ namespace Bravifen
                         oAns.MSG_USER = "Source Added successfully";
 
                         StructCRMLib.TRX_DEPT_SOURCE_GET oNewDeptSrc = new StructCRMLib.TRX_DEPT_SOURCE_GET();
-                        oNewDeptSrc.oSource = new StructCRMLib.TRX_DEPT_SOURCE();
                         oNewDeptSrc.BankID = Convert.ToInt32(oResult);
                         oNewDeptSrc.oSource = oSource.oSource;
                         if (!ht_Dept_Info.Contains(oNewDeptSrc.BankID))
@@ -748,7 +742,6 @@ namespace Bravifen
                         oSrcMailParam.lstBcc = new List<string>();
                         oSrcMailParam.lstTo.Add(oBrok.Support_Email);               
                             
-                        oSrcMailParam.htTemplate = new Hashtable();
                         oSrcMailParam.htTemplate = htTemplate;
                         oSrcMailParam.MailType = "DEPT_SRC_ADD";
                         oSrcMailParam.Dealer = 1001;

@@ -19,8 +19,7 @@ namespace Bravifen
             try
             {
                 DateTime _nowTime = DateTime.Now.ToUniversalTime();
-                string Ref = ((long)(_nowTime - dtConstant).TotalMilliseconds).ToString() + nTransRefSeq.ToString();
-                _ref = Ref;
+                _ref = ((long)(_nowTime - dtConstant).TotalMilliseconds).ToString() + nTransRefSeq.ToString();
                 nTransRefSeq++;
                 if (nTransRefSeq > 9900)
                 {
@@ -230,7 +229,7 @@ namespace Bravifen
 
             if (oType == STRUCT_MASTER.CMT_TRANS_TYPE.TRANSFER_ACTIVE)
             {
-                STRUCT_MASTER.CMT_TRANS_PROCESS_TYPE oPtype = default(STRUCT_MASTER.CMT_TRANS_PROCESS_TYPE);
+                STRUCT_MASTER.CMT_TRANS_PROCESS_TYPE oPtype;
                 oPtype = STRUCT_MASTER.CMT_TRANS_PROCESS_TYPE.INTERNAL;
 
                 if (ht_User_Account_Rsk.Contains(_AccountTo))
@@ -262,7 +261,7 @@ namespace Bravifen
 
             if (oType == STRUCT_MASTER.CMT_TRANS_TYPE.WITHDRAW_ACTIVE)
             {
-                STRUCT_MASTER.CMT_TRANS_PROCESS_TYPE oPtype = default(STRUCT_MASTER.CMT_TRANS_PROCESS_TYPE);
+                STRUCT_MASTER.CMT_TRANS_PROCESS_TYPE oPtype;
                 oPtype = STRUCT_MASTER.CMT_TRANS_PROCESS_TYPE.INTERNAL;
                 if (ht_User_Account_Rsk.Contains(_AccountTo))
                 {
