@@ -11,8 +11,6 @@ namespace Bravifen
     {
         #region Quick Triangle
 
-        #region Quick Triangle
-
         private string GET_TRANS_REFERENCE()
         {
             string _ref = "";
@@ -591,8 +589,6 @@ namespace Bravifen
                 System.Threading.Thread.Sleep(Inter);
             }
         }
-
-        #endregion
 
         #endregion
 
