@@ -22,7 +22,7 @@ namespace Bravifen
         if(oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLED)
         {
           AuthenticationAPI.SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oExec.Key);
-          if(oExec.CreatedBy != (int)oSess.Login)
+          if(oExec.CreatedBy != oSess.Login)
           {
             oLogMsg.logMsg("ADD_EXECUTVE: Invalid sesson #" + oSess.Login.ToString(), StructNxLib.LogItemSeverity.FATAL);
             return oRet;
@@ -53,7 +53,7 @@ namespace Bravifen
         {
           AuthenticationAPI.SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oPermit.Key);
           oLogMsg.logMsg("ADD_EXEC_PERMIT [" + oPermit.CreatedBy.ToString()+ "," + oSess.Login.ToString(), StructNxLib.LogItemSeverity.INFORM);
-          if (oPermit.CreatedBy != (int)oSess.Login)
+          if (oPermit.CreatedBy != oSess.Login)
           {
             oLogMsg.logMsg("ADD_EXEC_PERMIT: Invalid sesson #" + oSess.Login.ToString(), StructNxLib.LogItemSeverity.FATAL);
             return oRet;
@@ -93,7 +93,7 @@ namespace Bravifen
         {
           AuthenticationAPI.SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
           oLogMsg.logMsg("ADD_EXEC_PERMIT [" + req_createby.ToString() + "," + oSess.Login.ToString(), StructNxLib.LogItemSeverity.INFORM);
-          if (req_createby != (int)oSess.Login)
+          if (req_createby != oSess.Login)
           {
             oLogMsg.logMsg("ADD_EXEC_PERMIT: Invalid sesson #" + oSess.Login.ToString(), StructNxLib.LogItemSeverity.FATAL);
             return oRet;
@@ -119,7 +119,7 @@ namespace Bravifen
         if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLED)
         {
           AuthenticationAPI.SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oAdd.Key);
-          if (!oExecutiveLib.VALIDATE_EXEC_EXIST((int)oSess.Login))
+          if (!oExecutiveLib.VALIDATE_EXEC_EXIST(oSess.Login))
           {
             oLogMsg.logMsg("ADD_PARTNER: Invalid sesson #" + oSess.Login.ToString(), StructNxLib.LogItemSeverity.FATAL);
             return oRet;
@@ -327,7 +327,7 @@ namespace Bravifen
         if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLED)
         {
           AuthenticationAPI.SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-          if (!oExecutiveLib.VALIDATE_EXEC_EXIST((int)oSess.Login))
+          if (!oExecutiveLib.VALIDATE_EXEC_EXIST(oSess.Login))
           {
             oLogMsg.logMsg("DEL_PARTNER: Invalid sesson #" + oSess.Login.ToString(), StructNxLib.LogItemSeverity.FATAL);
             return oRet;
@@ -446,7 +446,7 @@ namespace Bravifen
         if(oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLED)
         {
           AuthenticationAPI.SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oPermit.Key);
-          if (oPermit.CreatedBy != (int)oSess.Login)
+          if (oPermit.CreatedBy != oSess.Login)
           {
             oLogMsg.logMsg("GET_EXECUTIVE_BYID: Invalid sesson #" + oSess.Login.ToString(), StructNxLib.LogItemSeverity.FATAL);
             return oRet;
@@ -477,7 +477,7 @@ namespace Bravifen
         if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLED)
         {
           AuthenticationAPI.SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oChangePwd.Key);
-          if (oChangePwd.CreatedBy != (int)oSess.Login)
+          if (oChangePwd.CreatedBy != oSess.Login)
           {
             oLogMsg.logMsg("CHANGE_EXEC_PWD: Invalid sesson #" + oSess.Login.ToString(), StructNxLib.LogItemSeverity.FATAL);
             return oRet;

@@ -359,7 +359,7 @@ namespace Bravifen
                 if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE)
                 {
                     AuthenticationAPI.SESSION_RET ret = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    if (User != (int)ret.Login)
+                    if (User != ret.Login)
                     { 
                         oLogMsg.logMsg("GET_CRM_PKG: Invalid sesson #" + oParam.Key + " " + ret.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);
                         return lst ;
@@ -468,7 +468,7 @@ namespace Bravifen
                 if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE)
                 {
                     AuthenticationAPI.SESSION_RET ret = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    if (User != (int)ret.Login)
+                    if (User != ret.Login)
                     {
                         oLogMsg.logMsg("DEL_CRM_PKG: Invalid sesson #" + oParam.Key + " " + ret.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);
                         return oBool;
@@ -688,7 +688,7 @@ namespace Bravifen
                 if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE)
                 {
                     AuthenticationAPI.SESSION_RET ret = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    if (User != (int)ret.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(User))
+                    if (User != ret.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(User))
                     {
                         oLogMsg.logMsg("GET_CRM_MANAGER: Invalid sesson #" + oParam.Key, StructNxLib.LogItemSeverity.ERROR);
                         return lst;
@@ -744,7 +744,7 @@ namespace Bravifen
                 if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE)
                 {
                     AuthenticationAPI.SESSION_RET ret = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    if (!oExecutiveLib.VALIDATE_EXEC_EXIST((int)ret.Login))
+                    if (!oExecutiveLib.VALIDATE_EXEC_EXIST(ret.Login))
                     {
                         oLogMsg.logMsg("DEL_CRM_MANAGER: Invalid sesson #" + oParam.Key, StructNxLib.LogItemSeverity.ERROR);
                         return oBool;

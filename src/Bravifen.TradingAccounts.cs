@@ -125,7 +125,7 @@ namespace Bravifen
                 if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLED)
                 {
                     AuthenticationAPI.SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oCfg.Key);
-                    if (!oExecutiveLib.VALIDATE_EXEC_EXIST((int)oSession.Login))
+                    if (!oExecutiveLib.VALIDATE_EXEC_EXIST(oSession.Login))
                     {
                         Ret.ERR_DEV = "Inavlid Users session ";
                         oLogMsg.logMsg("CONFIGURE_USER_ACCOUNT_ADM: Invalid sesson #" + oCfg.Key + " " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.FatalError);
@@ -354,7 +354,7 @@ namespace Bravifen
                     if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLED)
                     {
                         AuthenticationAPI.SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                        if (Profile != (int)oSession.Login)
+                        if (Profile != oSession.Login)
                         {
                             oLogMsg.logMsg("GET_PROFILE_ACCOUNT: Invalid sesson #" + oParam.Key + " " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.FatalError);
                             return oItems;
@@ -406,7 +406,7 @@ namespace Bravifen
                         AuthenticationAPI.SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
                         if (Admin > 0)
                         {
-                            if (Admin != (int)oSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(Admin))
+                            if (Admin != oSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(Admin))
                             {
                                 oLogMsg.logMsg("GET_ADM_PROFILE_ACCOUNT: Admin acces invalid sesson #" + oParam.Key + " " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.FatalError);
                                 return oItems;
@@ -414,7 +414,7 @@ namespace Bravifen
                         }
                         else
                         {
-                            if (Profile != (int)oSession.Login)
+                            if (Profile != oSession.Login)
                             {
                                 oLogMsg.logMsg("GET_ADM_PROFILE_ACCOUNT: Invalid sesson #" + oParam.Key + " " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.FatalError);
                                 return oItems;
@@ -447,7 +447,7 @@ namespace Bravifen
                 if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLED)
                 {
                     AuthenticationAPI.SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oStatus.Key);
-                    if (oStatus.CreatedBy != (int)oSession.Login || (oStatus.ProfileID != (int)oSession.Login && !oExecutiveLib.VALIDATE_EXEC_EXIST(oStatus.CreatedBy)))
+                    if (oStatus.CreatedBy != oSession.Login || (oStatus.ProfileID != oSession.Login && !oExecutiveLib.VALIDATE_EXEC_EXIST(oStatus.CreatedBy)))
                     {
                    
                         oLogMsg.logMsg("UPDATE_ACCOUNT_STATUS: Invalid sesson #" + oStatus.Key + " " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.FatalError);
@@ -544,7 +544,7 @@ namespace Bravifen
                     if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLED)
                     {
                         AuthenticationAPI.SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                        if (Item.ProfileId != (int)oSession.Login)
+                        if (Item.ProfileId != oSession.Login)
                         {
                             Ret.ERR_DEV= "Invalid/Expired session ";
                             oLogMsg.logMsg("CHANGE_ACCOUNT_PWD: Invalid sesson #" + oParam.Key + " " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.FatalError);
@@ -610,7 +610,7 @@ namespace Bravifen
 
                 if (ht_User_Accounts.Contains(Account))
                 {
-                    TRX_PROFILE_ACCOUNT Item = (TRX_PROFILE_ACCOUNT)ht_User_Accounts[(long)Account];
+                    TRX_PROFILE_ACCOUNT Item = (TRX_PROFILE_ACCOUNT)ht_User_Accounts[Account];
                     //Change PKG
                     if (ht_User_Pkg.Contains(PlanID))
                     {
@@ -672,7 +672,7 @@ namespace Bravifen
                 {
                     int Admin = Convert.ToInt32(oParam.Reserve3);
                     AuthenticationAPI.SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    if (Admin != (int)oSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(Admin))
+                    if (Admin != oSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(Admin))
                     {
                         
                         oLogMsg.logMsg("CHANGE_CLIENT_PLAN_ADM: Invalid sesson #" + oParam.Key + " " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.FatalError);
@@ -713,9 +713,9 @@ namespace Bravifen
                 {
                     if (ht_User_Accounts.Contains(Account))
                     {
-                        TRX_PROFILE_ACCOUNT Item = (TRX_PROFILE_ACCOUNT)ht_User_Accounts[(long)Account];
+                        TRX_PROFILE_ACCOUNT Item = (TRX_PROFILE_ACCOUNT)ht_User_Accounts[Account];
                         AuthenticationAPI.SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                        if (Item.ProfileId != (int)oSession.Login)
+                        if (Item.ProfileId != oSession.Login)
                         {
                             oLogMsg.logMsg("CHANGE_CLIENT_PLAN: Invalid sesson #" + oParam.Key + " " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.FatalError);
                             return Ret;
@@ -798,7 +798,7 @@ namespace Bravifen
                     {
                         TRX_PROFILE_ACCOUNT Item = (TRX_PROFILE_ACCOUNT)ht_User_Accounts[Account];
                         AuthenticationAPI.SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                        if (Item.ProfileId != (int)oSession.Login)
+                        if (Item.ProfileId != oSession.Login)
                         {
                             oLogMsg.logMsg("CHANGE_ACCOUNT_PWD: Invalid sesson #" + oParam.Key + " " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.FatalError);
                             return Ret;

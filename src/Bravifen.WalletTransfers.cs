@@ -528,7 +528,7 @@ namespace Bravifen
                     if (oAuthenticate == ENABLE_DISABLE.ENABLE)
                     {
                         SESSION_RET oRetSess = oAuthenticateObj.VALIDATE_USER_SESSION(oReq.Key);
-                        if (oInfo.Login != (int)oRetSess.Login)
+                        if (oInfo.Login != oRetSess.Login)
                         {
                             oLogMsg.logMsg("MAKE_WALLET_TRANS_INSTANT_v2: Invalid sesson #" + oReq.Key + " " + oRetSess.Login.ToString(), LogItemSeverity.CRITICAL);
                             return oRet;
@@ -541,7 +541,7 @@ namespace Bravifen
                 {
                     SESSION_RET oRetSess = oAuthenticateObj.VALIDATE_USER_SESSION(oReq.Key);
                     StructCRMLib.TRX_PROFILE_ACCOUNT oMT5 = (StructCRMLib.TRX_PROFILE_ACCOUNT)ht_User_Accounts[Convert.ToInt64(oReq.SenderID)];
-                    if (oMT5 == null || oMT5.ProfileId != (int)oRetSess.Login)
+                    if (oMT5 == null || oMT5.ProfileId != oRetSess.Login)
                     {
                         oLogMsg.logMsg("MAKE_WALLET_TRANS_INSTANT_v2: Invalid sesson #" + oReq.Key + " " + oRetSess.Login.ToString(), LogItemSeverity.CRITICAL);
                         return oRet;
