@@ -533,7 +533,7 @@ namespace Bravifen
 
                 int SourceCnt = 0;
                 double OldExchRate = 0.0;
-                string sDeptName = "", sCurrency = "", sMerchName="";
+                string sDeptName = "", sCurrency = "";
 
                 string sSql = "Select DeptID, DeptName, ExchRate, Currency from tbl_Dept_Source_v2 with (nolock) where [DeptID] = @DeptID  ";
                 using (SqlCommand cmd = new SqlCommand(sSql, oConnection))
@@ -585,7 +585,6 @@ namespace Bravifen
 
                         oMailerParam.lstTo.Add(oBrok.Support_Email);
 
-                        oMailerParam.htTemplate = new Hashtable();
                         oMailerParam.htTemplate = htMailer;
                         oMailerParam.MailType = "DEPT_SRC_EXCH_UPDT";
                         oMailerParam.Dealer = 1001;
@@ -679,7 +678,6 @@ namespace Bravifen
                         oRetBool.MSG_USER = "Source Added successfully";
 
                         TRX_DEPT_SOURCE_GET oDeptSource = new TRX_DEPT_SOURCE_GET();
-                        oDeptSource.oSource = new TRX_DEPT_SOURCE();
                         oDeptSource.BankID = Convert.ToInt32(o);
                         oDeptSource.oSource = oSource.oSource;
                         if(!ht_Dept_Info.Contains(oDeptSource.BankID))

@@ -182,7 +182,6 @@ namespace Bravifen
           oGet.oPartner.CommVal =  oAdd.oPartner.CommVal;
           oGet.oPartner.CommType = oAdd.oPartner.CommType;
 
-          oGet.oCreated = new StructNxLib.TIMESTAMP_INFO();
           oGet.oCreated = GET_TIMESTAMP(dtTime);
 
           StructNxLib.EXECUTIVE_INFO oInfo = new StructNxLib.EXECUTIVE_INFO();

@@ -79,7 +79,7 @@ namespace Bravifen
                 string cmdStr = "Update tbl_Settings set DefPlanID = " + oSettings.DefPlaNid.ToString();
                 using (SqlCommand cmd = new SqlCommand(cmdStr, oConnection))
                 {
-                    int iRes = cmd.ExecuteNonQuery();
+                    cmd.ExecuteNonQuery();
                     if (ht_User_Pkg.Contains(oSettings.DefPlaNid))
                     {
                         TRX_ACCOUNT_PKG_GET oPlan = (TRX_ACCOUNT_PKG_GET)ht_User_Pkg[oSettings.DefPlaNid];
@@ -511,8 +511,6 @@ namespace Bravifen
             SRet.Result = false;
             try
             {
-                DateTime oT = DateTime.Now.ToUniversalTime();
-
                 string cmdStr = "delete from tbl_Reserve_Finance where ReqID = " + ReQid.ToString();
                 using (SqlCommand cmd = new SqlCommand(cmdStr, oConnection))
                 {

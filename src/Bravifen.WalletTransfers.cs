@@ -41,7 +41,6 @@ namespace Bravifen
                 if (oReq.Type == CMT_TRANS_TYPE.MOVE_INTERNAL_BALANCE)
                 {
                     Double fee = 0;
-                    Double amount = 0;
                     if (ht_User_Account_Info.Contains(oReq.SenderID))
                     {
                         CMT_USER_ACCOUNT_INFO oInfo = (CMT_USER_ACCOUNT_INFO)ht_User_Account_Info[oReq.SenderID];
@@ -58,9 +57,6 @@ namespace Bravifen
                             oUserTrans.Amount = oReq.Amount;
                             oUserTrans.Status = CMT_STATUS.APPROVED;
                             oUserTrans.Reference = GET_TRANS_REFERENCE();
-
-                            amount = oUserTrans.Amount;
-
 
                             oUserTrans.LoginId = oInfo.Profile;
                             oUserTrans.Remarks_Admin = "";
@@ -105,7 +101,6 @@ namespace Bravifen
                 if (oReq.Type == CMT_TRANS_TYPE.DEPOSIT || oReq.Type == CMT_TRANS_TYPE.IB_COMM || oReq.Type == CMT_TRANS_TYPE.WALLET)
                 {
                     Double fee = 0;
-                    Double amount = 0;
                     if (ht_User_Account_Info.Contains(oReq.SenderID))
                     {
                         CMT_USER_ACCOUNT_INFO oInfo = (CMT_USER_ACCOUNT_INFO)ht_User_Account_Info[oReq.SenderID];
@@ -122,9 +117,6 @@ namespace Bravifen
                             oUserTrans.Amount = oReq.Amount;
                             oUserTrans.Status = CMT_STATUS.APPROVED;
                             oUserTrans.Reference = GET_TRANS_REFERENCE();
-
-                            amount = oUserTrans.Amount;
-
 
                             oUserTrans.LoginId = oInfo.Profile;
                             oUserTrans.Remarks_Admin = "";
@@ -169,7 +161,6 @@ namespace Bravifen
                 if (oReq.Type == CMT_TRANS_TYPE.DEPOSIT_INT)
                 {
                     Double fee = 0;
-                    Double amount = 0;
                     if (ht_User_Account_Info.Contains(oReq.SenderID))
                     {
                         CMT_USER_ACCOUNT_INFO oInfo = (CMT_USER_ACCOUNT_INFO)ht_User_Account_Info[oReq.SenderID];
@@ -195,9 +186,6 @@ namespace Bravifen
 
                                 fee = oUserTrans.Fee;
                             }
-
-                            amount = oUserTrans.Amount;
-
 
                             oUserTrans.LoginId = oInfo.Profile;
                             oUserTrans.Remarks_Admin = "";
@@ -243,7 +231,6 @@ namespace Bravifen
                 if (oReq.Type == CMT_TRANS_TYPE.CREDIT_MT5)
                 {
                     Double fee = 0;
-                    Double amount = 0;
                     Int64 nAccount = Convert.ToInt64(oReq.ReceiptID);
                     Double txAmnt = Convert.ToDouble(oReq.CallBack);
 
@@ -269,9 +256,6 @@ namespace Bravifen
                                         oUserTrans.Amount = txAmnt;
                                         oUserTrans.Status = CMT_STATUS.APPROVED;
                                         oUserTrans.Reference = GET_TRANS_REFERENCE();
-
-                                        amount = oUserTrans.Amount;
-
 
                                         oUserTrans.LoginId = oInfo.Profile;
                                         oUserTrans.Remarks_Admin = "";
@@ -430,7 +414,6 @@ namespace Bravifen
                 if (oReq.Type == CMT_TRANS_TYPE.WITHDRAW)
                 {
                     Double fee = 0;
-                    Double amount = 0;
 
                     if (ht_User_Account_Info.Contains(oReq.SenderID))
                     {
@@ -457,9 +440,6 @@ namespace Bravifen
 
                                 fee = oUserTrans.Fee;
                             }
-
-                            amount = oUserTrans.Amount;
-
 
                             oUserTrans.LoginId = oInfo.Profile;
                             oUserTrans.Remarks_Admin = "";
