@@ -153,7 +153,7 @@ namespace Bravifen
           }
         }
         string refcode = oGenerateRef.GET_REF_ALPHA_NUMERIC_SHORT();
-        System.DateTime dtTime = System.DateTime.Now.ToUniversalTime(); ;
+        System.DateTime dtTime = System.DateTime.Now.ToUniversalTime();
       
         using (SqlCommand command = new SqlCommand(sql, oConnection))
         {

@@ -284,13 +284,13 @@ namespace Bravifen
                                     tmp.Plan = oPkg.oPkg.Pkg;
                                     tmp.ManagerIndex = oPkg.oPkg.Manager;
                                     tmp.AccountType = oPkg.oPkg.AccountType;
-                                    tmp.sTrade = (StructNxLib.ENABLE_DISABLE)Convert.ToInt32(reader.GetValue(2)); ;
+                                    tmp.sTrade = (StructNxLib.ENABLE_DISABLE)Convert.ToInt32(reader.GetValue(2));
                                     string Permission = Convert.ToString(reader.GetValue(3));
                                     DateTime CreatedOn = Convert.ToDateTime(reader.GetValue(4));
                                     tmp.cTm = GET_TIMESTAMP(CreatedOn);
-                                    tmp.sDept = (StructNxLib.ENABLE_DISABLE)Convert.ToInt32(reader.GetValue(5)); ;
-                                    tmp.sWDraw = (StructNxLib.ENABLE_DISABLE)Convert.ToInt32(reader.GetValue(6)); ;
-                                    tmp.sAccount = (StructNxLib.ENABLE_DISABLE)Convert.ToInt32(reader.GetValue(7)); ;
+                                    tmp.sDept = (StructNxLib.ENABLE_DISABLE)Convert.ToInt32(reader.GetValue(5));
+                                    tmp.sWDraw = (StructNxLib.ENABLE_DISABLE)Convert.ToInt32(reader.GetValue(6));
+                                    tmp.sAccount = (StructNxLib.ENABLE_DISABLE)Convert.ToInt32(reader.GetValue(7));
                                     tmp.ProfileId = Profile;
                                     oItems.Add(tmp);
 
