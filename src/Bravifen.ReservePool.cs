@@ -157,10 +157,10 @@ namespace Bravifen
 
                     }
                     
-                    List<TRX_RESERVE_ACCOUNT> olistt = GET_ACCOUNT_RESERVE_ALL();
-                    for ( int i = 0; i < olistt.Count; i++)
+                    List<TRX_RESERVE_ACCOUNT> olistAccount = GET_ACCOUNT_RESERVE_ALL();
+                    for ( int i = 0; i < olistAccount.Count; i++)
                     {
-                        TRX_RESERVE_ACCOUNT oAct = olistt[i];
+                        TRX_RESERVE_ACCOUNT oAct = olistAccount[i];
                         if ( ht_User_Pkg.Contains( oAct.PlanID ) )
                         {
                             TRX_ACCOUNT_PKG_GET oPlan = (TRX_ACCOUNT_PKG_GET)ht_User_Pkg[oAct.PlanID];
@@ -505,13 +505,13 @@ namespace Bravifen
             }
             return SRet;
         }
-        private Ret_BOOL DELETE_RESERVE_PENDING_FINANCE(long ReQid)
+        private Ret_BOOL DELETE_RESERVE_PENDING_FINANCE(long ReqID)
         {
             Ret_BOOL SRet = new Ret_BOOL();
             SRet.Result = false;
             try
             {
-                string cmdStr = "delete from tbl_Reserve_Finance where ReqID = " + ReQid.ToString();
+                string cmdStr = "delete from tbl_Reserve_Finance where ReqID = " + ReqID.ToString();
                 using (SqlCommand cmd = new SqlCommand(cmdStr, oConnection))
                 {
                     cmd.ExecuteNonQuery();
@@ -831,8 +831,8 @@ namespace Bravifen
             MQ_ACCOUNT_INFO oInfo = new MQ_ACCOUNT_INFO();
             try
             {
-                int EquityCommand = 101;
-                oInfo = oMT5Manager.GET_ACCOUNT_INFO(Account, EquityCommand);
+                int MT5ManagerIndex = 101;
+                oInfo = oMT5Manager.GET_ACCOUNT_INFO(Account, MT5ManagerIndex);
 
             }
             catch (Exception ex)
