@@ -239,7 +239,7 @@ namespace Bravifen
 
                 DateTime currTime = DateTime.Now.ToUniversalTime();
 
-                int tmp_PKG_ID = 0;
+                int pkgCount = 0;
 
                 string sqlCmdI = "Select count(*) from tbl_AccountPkg with (nolock) where AccountPlan = @oPkg ";
                 using (SqlCommand cmd = new SqlCommand(sqlCmdI, oConnection))
@@ -253,12 +253,12 @@ namespace Bravifen
                         {
                             if (!(sqlReader.IsDBNull(0)))
                             {
-                                tmp_PKG_ID = Convert.ToInt32(sqlReader.GetValue(0));
+                                pkgCount = Convert.ToInt32(sqlReader.GetValue(0));
                             }
                         }
                     }
                 }
-                if (tmp_PKG_ID <= 0)
+                if (pkgCount <= 0)
                 {
                     string sqlCmd = "Insert into tbl_AccountPkg ([AccountPlan], [AccountType], [BonusPlan], [MinDepoist], [MaxDepoist], [Manager], [Group], [Leverage], [Timestamp], [MaxAllowOpen], [Rule_Dept], [Rule_WDraw])";
                     sqlCmd += " values (@Pkg,@AccountType,@BonusPlan,@Min,@Max,@Manager,@Group,@Leverage,@dtTime,@MaxAllow,@Rule_Dept,@Rule_WDraw); SELECT @@IDENTITY as PkgId ";
@@ -563,7 +563,7 @@ namespace Bravifen
                 {
                     #region <<==============
                     //  checn if Manager exist
-                    int addtion = 0;
+                    int count = 0;
 
                     string sqlCmdI = "Select count(*) from tbl_Manager with (nolock) where [ManagerID] = @ManagerID";
                     using (SqlCommand cmd = new SqlCommand(sqlCmdI, oConnection))
@@ -575,12 +575,12 @@ namespace Bravifen
                             {
                                 if (!(sqlReader.IsDBNull(0)))
                                 {
-                                    addtion = Convert.ToInt32(sqlReader.GetValue(0));
+                                    count = Convert.ToInt32(sqlReader.GetValue(0));
                                 }
                             }
                         }
                     }
-                    if (addtion <= 0)
+                    if (count <= 0)
                     {
                         string sqlCmd = "Insert into tbl_Manager([ManagerIndex], [ManagerID], [Password], [ServerConfig], [DEMO_LIVE] ) values (@ManagerIndex, @ManagerID, @Password, @ServerConfig, @DEMO_LIVE)";
 
@@ -621,7 +621,7 @@ namespace Bravifen
                 {
                     //  Check if Manager exist
                     #region << ==========
-                    int addtion = 0;
+                    int count = 0;
 
                     string sqlCmdI = "Select count(*) from tbl_Manager with (nolock) where [ManagerID] = @ManagerID and ManagerIndex = @ManagerIndex ";
                     using (SqlCommand cmd = new SqlCommand(sqlCmdI, oConnection))
@@ -634,12 +634,12 @@ namespace Bravifen
                             {
                                 if (!(sqlReader.IsDBNull(0)))
                                 {
-                                    addtion = Convert.ToInt32(sqlReader.GetValue(0));
+                                    count = Convert.ToInt32(sqlReader.GetValue(0));
                                 }
                             }
                         }
                     }
-                    if (addtion > 0)
+                    if (count > 0)
                     {
                         string sqlCmd = "Update tbl_Manager set [Password] = @Password where [ManagerID] = @ManagerID and ManagerIndex = @ManagerIndex ";
 
