@@ -223,8 +223,8 @@ namespace Bravifen
 
                     if (NewSignup.First.Length > 0)
                     {
-                        TRX_USER_SIGNUP_RET SingupRet = MAKE_USER_SIGNUP(NewSignup);
-                        if (SingupRet.Profile > 0)
+                        TRX_USER_SIGNUP_RET SignupRet = MAKE_USER_SIGNUP(NewSignup);
+                        if (SignupRet.Profile > 0)
                         {
                             for (int J = 0; J < ListInfo.Count; J++)
                             {
@@ -232,17 +232,17 @@ namespace Bravifen
                                 TRX_CFG_ACCOUNT CFG = new TRX_CFG_ACCOUNT();
                                 CFG.Password = "No password";
                                 CFG.PlanID = _info.PlanID;
-                                CFG.Profile = SingupRet.Profile;
+                                CFG.Profile = SignupRet.Profile;
                                 CFG.Account = _info.oUserInfo.AC;
 
                                 Ret_BOOL RetBool = CONFIGURE_USER_ACCOUNT_ADM(CFG);
                                 if (RetBool.Result)
                                 {
                                     Console.WriteLine(Email + ", " + CFG.Account.ToString() + " configured ");
-                                    oLogMsg.logMsg("IMPORT_USERS_RPT - Profile: " + SingupRet.Profile.ToString() + ", Account: " + CFG.Account.ToString(), StructNxLib.LogItemSeverity.NORMAL);
+                                    oLogMsg.logMsg("IMPORT_USERS_RPT - Profile: " + SignupRet.Profile.ToString() + ", Account: " + CFG.Account.ToString(), StructNxLib.LogItemSeverity.NORMAL);
                                     Ret.Result++;
                                 }
-                                else oLogMsg.logMsg("IMPORT_USERS_RPT - Failed to configure Profile: " + SingupRet.Profile.ToString() + ", Account: " + CFG.Account.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
+                                else oLogMsg.logMsg("IMPORT_USERS_RPT - Failed to configure Profile: " + SignupRet.Profile.ToString() + ", Account: " + CFG.Account.ToString(), StructNxLib.LogItemSeverity.CRITICAL);
                             }
                         }
                         else oLogMsg.logMsg("IMPORT_USERS_RPT - Failed to create profile: " + Email.ToString() , StructNxLib.LogItemSeverity.CRITICAL);
@@ -361,12 +361,12 @@ namespace Bravifen
                 List<IB_PKG_COMM_GET> get = oCommissionLib.GET_ADM_DEF_PLG_COMM(oParam);
                 for(int I = 0; I < get.Count; I++)
                 {
-                    IB_PKG_COMM_GET Gget = get[I];
-                    if (ht_User_Pkg.Contains(Gget.PkgID))
+                    IB_PKG_COMM_GET PkgComm = get[I];
+                    if (ht_User_Pkg.Contains(PkgComm.PkgID))
                     {
-                        TRX_ACCOUNT_PKG_GET GetPkg = (TRX_ACCOUNT_PKG_GET)ht_User_Pkg[Gget.PkgID];
-                        Gget.Pkg = GetPkg.oPkg.Pkg;
-                        Ret.Add(Gget);
+                        TRX_ACCOUNT_PKG_GET GetPkg = (TRX_ACCOUNT_PKG_GET)ht_User_Pkg[PkgComm.PkgID];
+                        PkgComm.Pkg = GetPkg.oPkg.Pkg;
+                        Ret.Add(PkgComm);
                     }
                 }
             }
@@ -446,11 +446,11 @@ namespace Bravifen
                 if (Ret.Result)
                 {
                     string SQL = "Update tbl_users set Refer_By = @Refer where ProfileID = @Profile ";
-                    using (SqlCommand VerifyCmd = new SqlCommand(SQL, oConnection))
+                    using (SqlCommand UpdateCmd = new SqlCommand(SQL, oConnection))
                     {
-                        VerifyCmd.Parameters.Add("@Refer", Refer_By);
-                        VerifyCmd.Parameters.Add("@Profile", Profile);
-                        VerifyCmd.ExecuteNonQuery();
+                        UpdateCmd.Parameters.Add("@Refer", Refer_By);
+                        UpdateCmd.Parameters.Add("@Profile", Profile);
+                        UpdateCmd.ExecuteNonQuery();
                     }
                 }
 
