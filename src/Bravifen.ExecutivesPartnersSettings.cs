@@ -132,7 +132,7 @@ namespace Bravifen
 
         string partner = "";
         int ret_id = 0;
-        List<StructCRMLib.TRX_PARTNER_INFO> lstParter = new List<StructCRMLib.TRX_PARTNER_INFO>();
+        List<StructCRMLib.TRX_PARTNER_INFO> lstPartner = new List<StructCRMLib.TRX_PARTNER_INFO>();
 
         if (oAdd.oPartner.lstGrp != null)
         {
@@ -147,7 +147,7 @@ namespace Bravifen
               StructCRMLib.TRX_PARTNER_INFO oInf = new StructCRMLib.TRX_PARTNER_INFO();
               oInf.PkgID = id;
               oInf.Pkg = oPK.oPkg.Pkg;
-              lstParter.Add(oInf);
+              lstPartner.Add(oInf);
             }
             partner = partner + pkgid + ",";
           }
@@ -178,7 +178,7 @@ namespace Bravifen
 
           oGet.oPartner.Email = oAdd.oPartner.Email;
           oGet.oPartner.Phone = oAdd.oPartner.Phone;
-          oGet.oPartner.lstGrp = lstParter;
+          oGet.oPartner.lstGrp = lstPartner;
           oGet.oPartner.CommVal =  oAdd.oPartner.CommVal;
           oGet.oPartner.CommType = oAdd.oPartner.CommType;
 
@@ -284,10 +284,10 @@ namespace Bravifen
                     if (ht_User_Pkg.Contains(grpid))
                     {
                       StructCRMLib.TRX_ACCOUNT_PKG_GET oPK = (StructCRMLib.TRX_ACCOUNT_PKG_GET)ht_User_Pkg[grpid];
-                      StructCRMLib.TRX_PARTNER_INFO oInfoParter = new StructCRMLib.TRX_PARTNER_INFO();
-                      oInfoParter.PkgID = grpid;
-                      oInfoParter.Pkg = oPK.oPkg.Pkg;
-                      oInfo.oPartner.lstGrp.Add(oInfoParter);
+                      StructCRMLib.TRX_PARTNER_INFO oInfoPartner = new StructCRMLib.TRX_PARTNER_INFO();
+                      oInfoPartner.PkgID = grpid;
+                      oInfoPartner.Pkg = oPK.oPkg.Pkg;
+                      oInfo.oPartner.lstGrp.Add(oInfoPartner);
                     }
                   }
                 }
