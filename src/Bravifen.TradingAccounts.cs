@@ -270,37 +270,37 @@ namespace Bravifen
                         {
                             if (reader.IsDBNull(0) == false)
                             {
-                                TRX_PROFILE_ACCOUNT tmp = new TRX_PROFILE_ACCOUNT();
-                                tmp.oAccount = new StructNxLib.MQ_ACCOUNT_INFO();
-                                tmp.Account = Convert.ToInt64(reader.GetValue(0));
-                                tmp.PlanID = Convert.ToInt32(reader.GetValue(1));
-                                tmp.Account_Number = Convert.ToString(tmp.Account);
-                                if (ht_User_Pkg.Contains(tmp.PlanID))
+                                TRX_PROFILE_ACCOUNT Item = new TRX_PROFILE_ACCOUNT();
+                                Item.oAccount = new StructNxLib.MQ_ACCOUNT_INFO();
+                                Item.Account = Convert.ToInt64(reader.GetValue(0));
+                                Item.PlanID = Convert.ToInt32(reader.GetValue(1));
+                                Item.Account_Number = Convert.ToString(Item.Account);
+                                if (ht_User_Pkg.Contains(Item.PlanID))
                                 {
-                                    TRX_ACCOUNT_PKG_GET oPkg = (TRX_ACCOUNT_PKG_GET)ht_User_Pkg[tmp.PlanID];
-                                    tmp.oAccount = oMT5Manager.GET_ACCOUNT_INFO(tmp.Account, oPkg.oPkg.Manager);
-                                    StructNxLib.MT_USER_INFO user_info  = oMT5Manager.GET_USER_INFO(tmp.Account, oPkg.oPkg.Manager);
-                                    tmp.Leverage = user_info.Leverage;
-                                    tmp.Plan = oPkg.oPkg.Pkg;
-                                    tmp.ManagerIndex = oPkg.oPkg.Manager;
-                                    tmp.AccountType = oPkg.oPkg.AccountType;
-                                    tmp.sTrade = (StructNxLib.ENABLE_DISABLE)Convert.ToInt32(reader.GetValue(2));
+                                    TRX_ACCOUNT_PKG_GET oPkg = (TRX_ACCOUNT_PKG_GET)ht_User_Pkg[Item.PlanID];
+                                    Item.oAccount = oMT5Manager.GET_ACCOUNT_INFO(Item.Account, oPkg.oPkg.Manager);
+                                    StructNxLib.MT_USER_INFO user_info  = oMT5Manager.GET_USER_INFO(Item.Account, oPkg.oPkg.Manager);
+                                    Item.Leverage = user_info.Leverage;
+                                    Item.Plan = oPkg.oPkg.Pkg;
+                                    Item.ManagerIndex = oPkg.oPkg.Manager;
+                                    Item.AccountType = oPkg.oPkg.AccountType;
+                                    Item.sTrade = (StructNxLib.ENABLE_DISABLE)Convert.ToInt32(reader.GetValue(2));
                                     string Permission = Convert.ToString(reader.GetValue(3));
                                     DateTime CreatedOn = Convert.ToDateTime(reader.GetValue(4));
-                                    tmp.cTm = GET_TIMESTAMP(CreatedOn);
-                                    tmp.sDept = (StructNxLib.ENABLE_DISABLE)Convert.ToInt32(reader.GetValue(5));
-                                    tmp.sWDraw = (StructNxLib.ENABLE_DISABLE)Convert.ToInt32(reader.GetValue(6));
-                                    tmp.sAccount = (StructNxLib.ENABLE_DISABLE)Convert.ToInt32(reader.GetValue(7));
-                                    tmp.ProfileId = Profile;
-                                    oItems.Add(tmp);
+                                    Item.cTm = GET_TIMESTAMP(CreatedOn);
+                                    Item.sDept = (StructNxLib.ENABLE_DISABLE)Convert.ToInt32(reader.GetValue(5));
+                                    Item.sWDraw = (StructNxLib.ENABLE_DISABLE)Convert.ToInt32(reader.GetValue(6));
+                                    Item.sAccount = (StructNxLib.ENABLE_DISABLE)Convert.ToInt32(reader.GetValue(7));
+                                    Item.ProfileId = Profile;
+                                    oItems.Add(Item);
 
                                     //Add User Account to Dictionary for faster Access
-                                    if (!ht_User_Accounts.Contains(tmp.Account))
-                                        ht_User_Accounts.Add(tmp.Account, tmp);
-                                    if (tmp.oAccount.ERR_MSG != null)
+                                    if (!ht_User_Accounts.Contains(Item.Account))
+                                        ht_User_Accounts.Add(Item.Account, Item);
+                                    if (Item.oAccount.ERR_MSG != null)
                                     {
-                                        if (tmp.oAccount.ERR_MSG.IndexOf("MT_RET_ERR_NOTFOUND") > -1)
-                                            RemList = RemList + tmp.Account.ToString() + ",";
+                                        if (Item.oAccount.ERR_MSG.IndexOf("MT_RET_ERR_NOTFOUND") > -1)
+                                            RemList = RemList + Item.Account.ToString() + ",";
                                     }
                                 }
 
