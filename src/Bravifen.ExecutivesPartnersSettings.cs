@@ -22,7 +22,7 @@ namespace Bravifen
         if(oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLED)
         {
           AuthenticationAPI.SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oExec.Key);
-          if(oExec.CreatedBy != (int)oSess.Login)
+          if(oExec.CreatedBy != oSess.Login)
           {
             oLogMsg.logMsg("ADD_EXECUTVE: Invalid sesson #" + oSess.Login.ToString(), StructNxLib.LogItemSeverity.FATAL);
             return oRet;
@@ -53,7 +53,7 @@ namespace Bravifen
         {
           AuthenticationAPI.SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oPermit.Key);
           oLogMsg.logMsg("ADD_EXEC_PERMIT [" + oPermit.CreatedBy.ToString()+ "," + oSess.Login.ToString(), StructNxLib.LogItemSeverity.INFORM);
-          if (oPermit.CreatedBy != (int)oSess.Login)
+          if (oPermit.CreatedBy != oSess.Login)
           {
             oLogMsg.logMsg("ADD_EXEC_PERMIT: Invalid sesson #" + oSess.Login.ToString(), StructNxLib.LogItemSeverity.FATAL);
             return oRet;
@@ -93,7 +93,7 @@ namespace Bravifen
         {
           AuthenticationAPI.SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
           oLogMsg.logMsg("ADD_EXEC_PERMIT [" + req_createby.ToString() + "," + oSess.Login.ToString(), StructNxLib.LogItemSeverity.INFORM);
-          if (req_createby != (int)oSess.Login)
+          if (req_createby != oSess.Login)
           {
             oLogMsg.logMsg("ADD_EXEC_PERMIT: Invalid sesson #" + oSess.Login.ToString(), StructNxLib.LogItemSeverity.FATAL);
             return oRet;
@@ -119,7 +119,7 @@ namespace Bravifen
         if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLED)
         {
           AuthenticationAPI.SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oAdd.Key);
-          if (!oExecutiveLib.VALIDATE_EXEC_EXIST((int)oSess.Login))
+          if (!oExecutiveLib.VALIDATE_EXEC_EXIST(oSess.Login))
           {
             oLogMsg.logMsg("ADD_PARTNER: Invalid sesson #" + oSess.Login.ToString(), StructNxLib.LogItemSeverity.FATAL);
             return oRet;
@@ -132,7 +132,7 @@ namespace Bravifen
 
         string partner = "";
         int ret_id = 0;
-        List<StructCRMLib.TRX_PARTNER_INFO> lstParter = new List<StructCRMLib.TRX_PARTNER_INFO>();
+        List<StructCRMLib.TRX_PARTNER_INFO> lstPartner = new List<StructCRMLib.TRX_PARTNER_INFO>();
 
         if (oAdd.oPartner.lstGrp != null)
         {
@@ -147,13 +147,13 @@ namespace Bravifen
               StructCRMLib.TRX_PARTNER_INFO oInf = new StructCRMLib.TRX_PARTNER_INFO();
               oInf.PkgID = id;
               oInf.Pkg = oPK.oPkg.Pkg;
-              lstParter.Add(oInf);
+              lstPartner.Add(oInf);
             }
             partner = partner + pkgid + ",";
           }
         }
         string refcode = oGenerateRef.GET_REF_ALPHA_NUMERIC_SHORT();
-        System.DateTime dtTime = System.DateTime.Now.ToUniversalTime(); ;
+        System.DateTime dtTime = System.DateTime.Now.ToUniversalTime();
       
         using (SqlCommand command = new SqlCommand(sql, oConnection))
         {
@@ -178,11 +178,10 @@ namespace Bravifen
 
           oGet.oPartner.Email = oAdd.oPartner.Email;
           oGet.oPartner.Phone = oAdd.oPartner.Phone;
-          oGet.oPartner.lstGrp = lstParter;
+          oGet.oPartner.lstGrp = lstPartner;
           oGet.oPartner.CommVal =  oAdd.oPartner.CommVal;
           oGet.oPartner.CommType = oAdd.oPartner.CommType;
 
-          oGet.oCreated = new StructNxLib.TIMESTAMP_INFO();
           oGet.oCreated = GET_TIMESTAMP(dtTime);
 
           StructNxLib.EXECUTIVE_INFO oInfo = new StructNxLib.EXECUTIVE_INFO();
@@ -285,10 +284,10 @@ namespace Bravifen
                     if (ht_User_Pkg.Contains(grpid))
                     {
                       StructCRMLib.TRX_ACCOUNT_PKG_GET oPK = (StructCRMLib.TRX_ACCOUNT_PKG_GET)ht_User_Pkg[grpid];
-                      StructCRMLib.TRX_PARTNER_INFO oInfoParter = new StructCRMLib.TRX_PARTNER_INFO();
-                      oInfoParter.PkgID = grpid;
-                      oInfoParter.Pkg = oPK.oPkg.Pkg;
-                      oInfo.oPartner.lstGrp.Add(oInfoParter);
+                      StructCRMLib.TRX_PARTNER_INFO oInfoPartner = new StructCRMLib.TRX_PARTNER_INFO();
+                      oInfoPartner.PkgID = grpid;
+                      oInfoPartner.Pkg = oPK.oPkg.Pkg;
+                      oInfo.oPartner.lstGrp.Add(oInfoPartner);
                     }
                   }
                 }
@@ -327,7 +326,7 @@ namespace Bravifen
         if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLED)
         {
           AuthenticationAPI.SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-          if (!oExecutiveLib.VALIDATE_EXEC_EXIST((int)oSess.Login))
+          if (!oExecutiveLib.VALIDATE_EXEC_EXIST(oSess.Login))
           {
             oLogMsg.logMsg("DEL_PARTNER: Invalid sesson #" + oSess.Login.ToString(), StructNxLib.LogItemSeverity.FATAL);
             return oRet;
@@ -446,7 +445,7 @@ namespace Bravifen
         if(oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLED)
         {
           AuthenticationAPI.SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oPermit.Key);
-          if (oPermit.CreatedBy != (int)oSess.Login)
+          if (oPermit.CreatedBy != oSess.Login)
           {
             oLogMsg.logMsg("GET_EXECUTIVE_BYID: Invalid sesson #" + oSess.Login.ToString(), StructNxLib.LogItemSeverity.FATAL);
             return oRet;
@@ -477,7 +476,7 @@ namespace Bravifen
         if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLED)
         {
           AuthenticationAPI.SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oChangePwd.Key);
-          if (oChangePwd.CreatedBy != (int)oSess.Login)
+          if (oChangePwd.CreatedBy != oSess.Login)
           {
             oLogMsg.logMsg("CHANGE_EXEC_PWD: Invalid sesson #" + oSess.Login.ToString(), StructNxLib.LogItemSeverity.FATAL);
             return oRet;
