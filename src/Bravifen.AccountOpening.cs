@@ -47,7 +47,7 @@ namespace Bravifen
                 {
                     SESSION_RET oRetSession = oAuthenticateObj.VALIDATE_USER_SESSION(oFilter.Key);
 
-                    if (oFilter.UserID != (int)oRetSession.Login)
+                    if (oFilter.UserID != oRetSession.Login)
                     {
                         oLogMsg.logMsg("GET_ADM__PROFILES: Invalid sesson #" + oFilter.Key + " " + oRetSession.Login.ToString() + "," + oFilter.UserID.ToString(), LogItemSeverity.ERROR);
                         return oProfiles;
@@ -255,7 +255,7 @@ namespace Bravifen
                 {
                     SESSION_RET oRetSession = oAuthenticateObj.VALIDATE_USER_SESSION(oFilter.Key);
 
-                    if (oFilter.UserID != (int)oRetSession.Login)
+                    if (oFilter.UserID != oRetSession.Login)
                     {
                         oLogMsg.logMsg("GET_ADM__PROFILES: Invalid sesson #" + oFilter.Key + " " + oRetSession.Login.ToString() + "," + oFilter.UserID.ToString(), LogItemSeverity.ERROR);
                         return oProfiles;
@@ -610,7 +610,7 @@ namespace Bravifen
                 {
                     SESSION_RET oRetSession = oAuthenticateObj.VALIDATE_USER_SESSION(oOpenAccount.Key);
 
-                    if (oOpenAccount.Profile != (int)oRetSession.Login)
+                    if (oOpenAccount.Profile != oRetSession.Login)
                     {
                         oCreds.ERR_MSG = "Invalid User session ";
                         oLogMsg.logMsg("OPEN_ACCOUNT: Invalid sesson #" + oOpenAccount.Key + " " + oOpenAccount.Profile.ToString(), LogItemSeverity.ERROR);
@@ -645,7 +645,7 @@ namespace Bravifen
                 {
                     SESSION_RET oRetSession = oAuthenticateObj.VALIDATE_USER_SESSION(oOpenAccount.Key);
 
-                    if (oOpenAccount.CreatedBy != (int)oRetSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(oOpenAccount.CreatedBy))
+                    if (oOpenAccount.CreatedBy != oRetSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(oOpenAccount.CreatedBy))
                     {
                         oCreds.ERR_MSG = "Invalid User session ";
                         oLogMsg.logMsg("OPEN_ACCOUNT: Admin access invalid sesson #" + oOpenAccount.Key + " " + oOpenAccount.Profile.ToString(), LogItemSeverity.ERROR);
@@ -730,7 +730,7 @@ namespace Bravifen
                         SESSION_RET oRetSession = oAuthenticateObj.VALIDATE_USER_SESSION(oReq.Key);
                         if (oReq.CreatedBy > 0)
                         {
-                            if (oReq.CreatedBy != (int)oRetSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(oReq.CreatedBy))
+                            if (oReq.CreatedBy != oRetSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(oReq.CreatedBy))
                             {
                                 oRet.ERR_DEV = "Inavlid Users session ";
                                 oLogMsg.logMsg("DELETE_ACCOUNT: Admin access invalid sesson #" + oReq.Key + " " + oAcc.ProfileId.ToString(), LogItemSeverity.ERROR);
@@ -739,7 +739,7 @@ namespace Bravifen
                         }
                         else
                         {
-                            if (oAcc.ProfileId != (int)oRetSession.Login)
+                            if (oAcc.ProfileId != oRetSession.Login)
                             {
                                 oRet.ERR_DEV = "Inavlid Users session ";
                                 oLogMsg.logMsg("DELETE_ACCOUNT: Invalid sesson #" + oReq.Key + " " + oAcc.ProfileId.ToString(), LogItemSeverity.ERROR);

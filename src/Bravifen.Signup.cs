@@ -27,7 +27,7 @@ namespace Bravifen
                     result[i] = chars[(int)(BitConverter.ToUInt32(buffer, 0) % (uint)chars.Length)];
                 }
             }
-            return new string(result).ToString().ToLower();
+            return new string(result).ToLower();
         }
         public TRX_USER_SIGNUP_RET MAKE_USER_SIGNUP(TRX_USER_SIGNUP oUserSignup)
         {
@@ -417,7 +417,7 @@ namespace Bravifen
                     InitializeDB();
 
 
-                int Type = (int)oReq.Type;
+                int Type = oReq.Type;
                 int Profile = 0;
                 string Name = "";
                 string strSql = "";
@@ -712,7 +712,7 @@ namespace Bravifen
                 if (oAuthenticate == ENABLE_DISABLE.ENABLE)
                 {
                     AuthenticationAPI.SESSION_RET oRetA = oAuthenticateObj.VALIDATE_USER_SESSION(oUserAddr.Key);
-                    if (oUserAddr.ProfileId != (int)oRetA.Login)
+                    if (oUserAddr.ProfileId != oRetA.Login)
                     {
                         oLogMsg.logMsg("UPDATE_PROFILE_ADDR_DOB: Invalid sesson #" + oUserAddr.Key + " " + oRetA.Login.ToString(), LogItemSeverity.ERROR);
                         return oRet;

@@ -299,7 +299,7 @@ namespace Bravifen
                 if (oAuthenticate == ENABLE_DISABLE.ENABLE)
                 {
                     var oValidate = oAuthenticateObj.VALIDATE_USER_SESSION(oConfig.Key);
-                    if (!oExecutiveLib.VALIDATE_EXEC_EXIST((int)oValidate.Login))
+                    if (!oExecutiveLib.VALIDATE_EXEC_EXIST(oValidate.Login))
                     {
                         oLogMsg.logMsg("GET_ADM_STAT_DSH: Invalid sesson #" + oConfig.Key + " " + oValidate.Login.ToString(), LogItemSeverity.ERROR);
                         return oRet;
@@ -625,7 +625,7 @@ namespace Bravifen
                 if (oAuthenticate == ENABLE_DISABLE.ENABLE)
                 {
                     var oValidate = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    if (!oTicketObj.GET_CLNT_TKT((int)oValidate.Login, 0).lstTicket.Exists(t => t.TicketID == nProfile))
+                    if (!oTicketObj.GET_CLNT_TKT(oValidate.Login, 0).lstTicket.Exists(t => t.TicketID == nProfile))
                     {
                         oLogMsg.logMsg("GET_CLNT_TKT_MESSAGE: Invalid sesson #" + oParam.Key + " " + oValidate.Login.ToString(), LogItemSeverity.ERROR);
                         return oRet;
