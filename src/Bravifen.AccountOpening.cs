@@ -556,7 +556,6 @@ namespace Bravifen
                                     oPara.lstBcc = new List<string>();
                                     oPara.lstTo.Add(oProf.Email);
 
-                                    oPara.htTemplate = new Hashtable();
                                     oPara.htTemplate = ht;
                                     oPara.MailType = "OPEN_ACCOUNT";
                                     oPara.Dealer = 1001;

@@ -486,7 +486,6 @@ namespace Bravifen
                     oMail.lstCc = new List<string>();
                     oMail.lstBcc = new List<string>();
                     oMail.lstTo.Add(oReq.Email);
-                    oMail.htTemplate = new Hashtable();
                     oMail.htTemplate = ht;
                     oMail.MailType = "USER_RESET_LINK";
                     oMail.Dealer = 1001;
@@ -592,7 +591,6 @@ namespace Bravifen
                                 oMail.lstCc = new List<string>();
                                 oMail.lstBcc = new List<string>();
                                 oMail.lstTo.Add(Email);
-                                oMail.htTemplate = new Hashtable();
                                 oMail.htTemplate = ht;
                                 oMail.MailType = "USER_RESET_PWD";
                                 oMail.Dealer = 1001;

@@ -374,13 +374,11 @@ namespace Bravifen
                                 oPl.Pr = Convert.ToDouble(SqlReader.GetValue(4));
                                 oPl.Ls = Convert.ToDouble(SqlReader.GetValue(5));
                                 oPl.PL = Convert.ToDouble(SqlReader.GetValue(6));
-                                oPl.Tm = new TIMESTAMP_INFO();
                                 oPl.Tm = oDw.Tm;
                                 oRet.lst_PL.Add(oPl);
 
                                 ADM_STAT_COMM oComm = new ADM_STAT_COMM();
                                 oComm.Cm = Convert.ToDouble(SqlReader.GetValue(7));
-                                oComm.Tm = new TIMESTAMP_INFO();
                                 oComm.Tm = oDw.Tm;
                                 oRet.lst_Comm.Add(oComm);
 

@@ -118,7 +118,6 @@ namespace Bravifen
                     mailParam.lstBcc = new System.Collections.Generic.List<string>();
 
                     mailParam.lstTo.Add(strEmail);
-                    mailParam.htTemplate = new System.Collections.Hashtable();
                     mailParam.htTemplate = htCc;
                     mailParam.MailType = "WITHOUT_VERIFY_SIGNUP";
                     mailParam.Dealer = 1001;
@@ -298,7 +297,6 @@ namespace Bravifen
                         mailParam.lstBcc = new System.Collections.Generic.List<string>();
 
                         mailParam.lstTo.Add(strEmail);
-                        mailParam.htTemplate = new System.Collections.Hashtable();
                         mailParam.htTemplate = htCc;
                         mailParam.MailType = "VERIFY_EMAIL_OTP";
                         mailParam.Dealer = 1001;
@@ -321,7 +319,6 @@ namespace Bravifen
                         mailParam.lstBcc = new System.Collections.Generic.List<string>();
 
                         mailParam.lstTo.Add(strEmail);
-                        mailParam.htTemplate = new System.Collections.Hashtable();
                         mailParam.htTemplate = htCc;
                         mailParam.MailType = "VERIFY_WITHDRAW_EMAIL_OTP";
                         mailParam.Dealer = 1001;
@@ -342,7 +339,6 @@ namespace Bravifen
                         mailParam.lstCc = new System.Collections.Generic.List<string>();
                         mailParam.lstBcc = new System.Collections.Generic.List<string>();
                         mailParam.lstTo.Add(strEmail);
-                        mailParam.htTemplate = new System.Collections.Hashtable();
                         mailParam.htTemplate = htCc;
                         mailParam.MailType = "VERIFY_ACCOUNT_WITHDRAW_EMAIL_OTP";
                         mailParam.Dealer = 1001;
@@ -361,7 +357,6 @@ namespace Bravifen
                             mailParam.lstCc = new System.Collections.Generic.List<string>();
                             mailParam.lstBcc = new System.Collections.Generic.List<string>();
                             mailParam.lstTo.Add(oBrok.Support_Email);
-                            mailParam.htTemplate = new System.Collections.Hashtable();
                             mailParam.htTemplate = htCc;
                             mailParam.MailType = "VERIFY_GATEWAY_EMAIL_OTP";
                             mailParam.Dealer = 1001;
@@ -410,7 +405,6 @@ namespace Bravifen
                         mailParam.lstCc = new System.Collections.Generic.List<string>();
                         mailParam.lstBcc = new System.Collections.Generic.List<string>();
                         mailParam.lstTo.Add(oBrok.Support_Email);
-                        mailParam.htTemplate = new System.Collections.Hashtable();
                         mailParam.htTemplate = htCc;
                         mailParam.MailType = "VERIFY_GATEWAY_EMAIL_OTP";
                         mailParam.Dealer = 1001;
@@ -597,7 +591,6 @@ namespace Bravifen
                             mailParam.lstBcc = new System.Collections.Generic.List<string>();
 
                             mailParam.lstTo.Add(oBrok.Support_Email);
-                            mailParam.htTemplate = new System.Collections.Hashtable();
                             mailParam.htTemplate = htCc;
                             mailParam.MailType = "KYC_RE_SUBMIT";
                             mailParam.Dealer = 1001;
