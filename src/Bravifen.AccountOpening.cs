@@ -206,9 +206,9 @@ namespace Bravifen
                     string sPackages = "";
                     for (int j = 0; j < oDB.oPartner.lstGrp.Count; j++)
                     {
-                        int iClusterID = oDB.oPartner.lstGrp[j].PkgID;
+                        int iPkgID = oDB.oPartner.lstGrp[j].PkgID;
 
-                        sPackages = sPackages + iClusterID.ToString() + ",";
+                        sPackages = sPackages + iPkgID.ToString() + ",";
 
                     }
 
@@ -524,18 +524,18 @@ namespace Bravifen
                                 ADD_ACCOUNT_RESERVE(oRes);
 
                                 DateTime oTime = System.DateTime.Now.ToUniversalTime();
-                                TRX_ACCOUNT_DB oDead = new TRX_ACCOUNT_DB();
-                                oDead.Trade = ENABLE_DISABLE.ENABLE;
-                                oDead.Dept = ENABLE_DISABLE.ENABLE;
-                                oDead.WDRaw = ENABLE_DISABLE.ENABLE;
-                                oDead.sAccount = ENABLE_DISABLE.ENABLE;
-                                oDead.Account = oMT.MT4Account;
-                                oDead.dtTm = oTime;
-                                oDead.Plan = oDB.PkgID;
-                                oDead.Permission = "";
-                                oDead.Profile = oOpenAccount.Profile;
+                                TRX_ACCOUNT_DB oAccountDB = new TRX_ACCOUNT_DB();
+                                oAccountDB.Trade = ENABLE_DISABLE.ENABLE;
+                                oAccountDB.Dept = ENABLE_DISABLE.ENABLE;
+                                oAccountDB.WDRaw = ENABLE_DISABLE.ENABLE;
+                                oAccountDB.sAccount = ENABLE_DISABLE.ENABLE;
+                                oAccountDB.Account = oMT.MT4Account;
+                                oAccountDB.dtTm = oTime;
+                                oAccountDB.Plan = oDB.PkgID;
+                                oAccountDB.Permission = "";
+                                oAccountDB.Profile = oOpenAccount.Profile;
 
-                                bool bRet = ADD_USER_ACCOUNT_DB(oDead);
+                                bool bRet = ADD_USER_ACCOUNT_DB(oAccountDB);
 
                                 if (bRet)
                                 {
@@ -566,7 +566,7 @@ namespace Bravifen
                                 }
                                 else
                                 {
-                                    oLogMsg.logMsg("OPEN_ACCOUNT: Failed to create account " + oDead.Account.ToString(), LogItemSeverity.INFO);
+                                    oLogMsg.logMsg("OPEN_ACCOUNT: Failed to create account " + oAccountDB.Account.ToString(), LogItemSeverity.INFO);
 
                                 }
 

@@ -43,7 +43,7 @@ namespace Bravifen
 
                 int Profile = 0;
                 int Status_User = 0;
-                string Str_Msg = "";
+                string Str_Password = "";
                 string strSql = "Select ProfileID, [Status_Login], [Password] from tbl_Users with (nolock) where [Email] = @Email ";
                 using (SqlCommand sqlCheck = new SqlCommand(strSql, oConnection))
                 {
@@ -59,7 +59,7 @@ namespace Bravifen
                                 Status_User = Convert.ToInt32(sqlReader.GetValue(1));
 
                             if (!sqlReader.IsDBNull(2))
-                                Str_Msg = Convert.ToString(sqlReader.GetValue(2));
+                                Str_Password = Convert.ToString(sqlReader.GetValue(2));
                         }
                     }
                 }
@@ -344,8 +344,8 @@ namespace Bravifen
                     InitializeDB();
 
 
-                string strSq = "Select [First], Status_Login, Status_KYC, Stage,[ProfileId] from tbl_Users with (nolock) where [Email] = @Email and [Password] = @Password ";
-                using (SqlCommand sqlCheck = new SqlCommand(strSq, oConnection))
+                string strSql = "Select [First], Status_Login, Status_KYC, Stage,[ProfileId] from tbl_Users with (nolock) where [Email] = @Email and [Password] = @Password ";
+                using (SqlCommand sqlCheck = new SqlCommand(strSql, oConnection))
                 {
                     sqlCheck.Parameters.AddWithValue("@Email", oLoginReq.Email);
                     sqlCheck.Parameters.AddWithValue("@Password", oLoginReq.Password);

@@ -219,13 +219,13 @@ namespace Bravifen
 
                 if (this.oConnection.State != System.Data.ConnectionState.Open)
                     this.InitializeDB();
-                int bProfileId = Convert.ToInt32(oParam.Reserve1);
+                int nProfileId = Convert.ToInt32(oParam.Reserve1);
 
                 // Session validate
                 if (oAuthenticate == ENABLE_DISABLE.ENABLE)
                 {
                     var oValidate = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    if (bProfileId != oValidate.Login)
+                    if (nProfileId != oValidate.Login)
                     {
                         oRet.ERR_DEV = "Invalid session ";
                         oLogMsg.logMsg("DELETE_USER_BNK: Invalid sesson #" + oParam.Key + " " + oValidate.Login.ToString(), LogItemSeverity.ERROR);
@@ -238,7 +238,7 @@ namespace Bravifen
                 
                 using (System.Data.SqlClient.SqlCommand SqlCmd = new System.Data.SqlClient.SqlCommand(sQry, this.oConnection))
                 {
-                    SqlCmd.Parameters.Add("@ProfileId", System.Data.SqlDbType.Int).Value = bProfileId;
+                    SqlCmd.Parameters.Add("@ProfileId", System.Data.SqlDbType.Int).Value = nProfileId;
                     SqlCmd.Parameters.Add("@Account", System.Data.SqlDbType.VarChar).Value = oParam.Reserve2;
                     using (System.Data.SqlClient.SqlDataReader SqlReader = SqlCmd.ExecuteReader())
                     {
@@ -257,7 +257,7 @@ namespace Bravifen
                     string sQry1 = " DELETE FROM [dbo].[tbl_User_BNK] where [ProfileID] = @ProfileId and [Account] =@Account";
                     using (System.Data.SqlClient.SqlCommand SqlCmd1 = new System.Data.SqlClient.SqlCommand(sQry1, this.oConnection))
                     {
-                        SqlCmd1.Parameters.Add("@ProfileId", System.Data.SqlDbType.Int).Value = bProfileId;
+                        SqlCmd1.Parameters.Add("@ProfileId", System.Data.SqlDbType.Int).Value = nProfileId;
                         SqlCmd1.Parameters.Add("@Account", System.Data.SqlDbType.VarChar).Value = oParam.Reserve2;
                         SqlCmd1.ExecuteNonQuery();
                         oRet.Result = true;
@@ -345,13 +345,13 @@ namespace Bravifen
                 oRet.oDaily_Trade = new ADM_STAT_TRADE();
                 oRet.oDaily_IB = new ADM_STAT_IB();
 
-                string sQry3 = "Select [Timestamp], [a_Deposit], [a_Withdraw], [Lots], [Profit], [Loss], [NetPL], [Commission] from tbl_Stat_Daily_Snap with (nolock) ";
-                sQry3 += " where [Timestamp] > @dtFrom and [Timestamp] <= @dtTo order by [Timestamp] asc ";
-                using (SqlCommand oCmd3 = new SqlCommand(sQry3, this.oConnection))
+                string sQry2 = "Select [Timestamp], [a_Deposit], [a_Withdraw], [Lots], [Profit], [Loss], [NetPL], [Commission] from tbl_Stat_Daily_Snap with (nolock) ";
+                sQry2 += " where [Timestamp] > @dtFrom and [Timestamp] <= @dtTo order by [Timestamp] asc ";
+                using (SqlCommand oCmd2 = new SqlCommand(sQry2, this.oConnection))
                 {
-                    oCmd3.Parameters.Add("@dtFrom", SqlDbType.DateTime).Value = dtFrom;
-                    oCmd3.Parameters.Add("@dtTo", SqlDbType.DateTime).Value = dtTo;
-                    using (SqlDataReader SqlReader = oCmd3.ExecuteReader())
+                    oCmd2.Parameters.Add("@dtFrom", SqlDbType.DateTime).Value = dtFrom;
+                    oCmd2.Parameters.Add("@dtTo", SqlDbType.DateTime).Value = dtTo;
+                    using (SqlDataReader SqlReader = oCmd2.ExecuteReader())
                     {
                         while (SqlReader.Read())
                         {
@@ -495,8 +495,8 @@ namespace Bravifen
                 oRet.r_Pl = 0;
                 oRet.Le = 0;
 
-                string oQry1 = "select [TradedLot], [Profit], [Loss], [NetPL], [LastUpdatedOn] from tbl_Stat_Overall_User with (nolock) where Account = @Account ";
-                using (System.Data.SqlClient.SqlCommand SqlCmd = new System.Data.SqlClient.SqlCommand(oQry1, this.oConnection))
+                string sQry1 = "select [TradedLot], [Profit], [Loss], [NetPL], [LastUpdatedOn] from tbl_Stat_Overall_User with (nolock) where Account = @Account ";
+                using (System.Data.SqlClient.SqlCommand SqlCmd = new System.Data.SqlClient.SqlCommand(sQry1, this.oConnection))
                 {
                     SqlCmd.Parameters.Add("@Account", System.Data.SqlDbType.BigInt).Value = oFilter.Account;
                     using (System.Data.SqlClient.SqlDataReader SqlReader = SqlCmd.ExecuteReader())
@@ -618,19 +618,19 @@ namespace Bravifen
                 if (this.oConnection.State != System.Data.ConnectionState.Open)
                     this.InitializeDB();
 
-                int nProfile = System.Convert.ToInt32(oParam.Reserve1);
+                int nTicketID = System.Convert.ToInt32(oParam.Reserve1);
                 // Session validate: the ticket is one of the session's own
                 if (oAuthenticate == ENABLE_DISABLE.ENABLE)
                 {
                     var oValidate = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    if (!oTicketObj.GET_CLNT_TKT(oValidate.Login, 0).lstTicket.Exists(t => t.TicketID == nProfile))
+                    if (!oTicketObj.GET_CLNT_TKT(oValidate.Login, 0).lstTicket.Exists(t => t.TicketID == nTicketID))
                     {
                         oLogMsg.logMsg("GET_CLNT_TKT_MESSAGE: Invalid sesson #" + oParam.Key + " " + oValidate.Login.ToString(), LogItemSeverity.ERROR);
                         return oRet;
                     }
                 }
 
-                oRet = this.oTicketObj.GET_CLNT_TKT_MESSAGE(nProfile);
+                oRet = this.oTicketObj.GET_CLNT_TKT_MESSAGE(nTicketID);
             }
             catch (Exception eX)
             {
@@ -655,8 +655,8 @@ namespace Bravifen
                 if (oAuthenticate == ENABLE_DISABLE.ENABLE)
                 {
                     var oValidate = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    int abc = System.Convert.ToInt32(oParam.Reserve4);
-                    if (abc != oValidate.Login)
+                    int nLogin = System.Convert.ToInt32(oParam.Reserve4);
+                    if (nLogin != oValidate.Login)
                     {
                         oLogMsg.logMsg("GET_ADM_TKT: Invalid sesson #" + oParam.Key + " " + oValidate.Login.ToString(), LogItemSeverity.ERROR);
                         return oRet;
@@ -689,8 +689,8 @@ namespace Bravifen
                 if (oAuthenticate == ENABLE_DISABLE.ENABLE)
                 {
                     var oValidate = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    int abc = System.Convert.ToInt32(oParam.Reserve4);
-                    if (abc != oValidate.Login)
+                    int nLogin = System.Convert.ToInt32(oParam.Reserve4);
+                    if (nLogin != oValidate.Login)
                     {
                         oLogMsg.logMsg("UPDATE_SUPPORT_TICKET_READ_STATUS: Invalid sesson #" + oParam.Key + " " + oValidate.Login.ToString(), LogItemSeverity.ERROR);
                         return oRet;
@@ -721,8 +721,8 @@ namespace Bravifen
                 if (oAuthenticate == ENABLE_DISABLE.ENABLE)
                 {
                     var oValidate = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    int abc = System.Convert.ToInt32(oParam.Reserve4);
-                    if (abc != oValidate.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(abc))
+                    int nExecID = System.Convert.ToInt32(oParam.Reserve4);
+                    if (nExecID != oValidate.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(nExecID))
                     {
                         oLogMsg.logMsg("UPDATE_SUPPORT_TICKET: Invalid sesson #" + oParam.Key + " " + oValidate.Login.ToString(), LogItemSeverity.ERROR);
                         return oRet;
@@ -757,8 +757,8 @@ namespace Bravifen
                 if (oAuthenticate == ENABLE_DISABLE.ENABLE)
                 {
                     var oValidate = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    int abc = System.Convert.ToInt32(oParam.Reserve2);
-                    if (abc != oValidate.Login)
+                    int nAdminId = System.Convert.ToInt32(oParam.Reserve2);
+                    if (nAdminId != oValidate.Login)
                     {
                         oLogMsg.logMsg("DELETE_EDIT_MESSAGE: Invalid sesson #" + oParam.Key + " " + oValidate.Login.ToString(), LogItemSeverity.ERROR);
                         return oRet;

@@ -670,7 +670,7 @@ namespace Bravifen
                         return oRet_Bool;
                     }
                 }
-                System.DateTime oTRnTime = System.DateTime.Now.ToUniversalTime();
+                System.DateTime dtTrnTime = System.DateTime.Now.ToUniversalTime();
                 int nCount = 0;
                 string MySql = "Select count(*) from tbl_Rule_Bonus with (nolock) where [BonusFID] =@BonusID ";
                 SqlCommand cmd1 = new SqlCommand(MySql, oConnection);
@@ -695,7 +695,7 @@ namespace Bravifen
                     cmd.Parameters.Add("@Max", oBonusAdd.Bonus.MAX);
                     cmd.Parameters.Add("@Type", (int)oBonusAdd.Bonus.Type);
                     cmd.Parameters.Add("@value", oBonusAdd.Bonus.Value);
-                    cmd.Parameters.Add("@dtTime", oTRnTime);
+                    cmd.Parameters.Add("@dtTime", dtTrnTime);
                     cmd.ExecuteNonQuery();
                     oRet_Bool.Result = true;
                     oRet_Bool.MSG_USER = "Bonus Added Sucecssfully ";
@@ -709,7 +709,7 @@ namespace Bravifen
                     cmd.Parameters.Add("@Max", oBonusAdd.Bonus.MAX);
                     cmd.Parameters.Add("@Type", (int)oBonusAdd.Bonus.Type);
                     cmd.Parameters.Add("@value", oBonusAdd.Bonus.Value);
-                    cmd.Parameters.Add("@dtTime", oTRnTime);
+                    cmd.Parameters.Add("@dtTime", dtTrnTime);
                     cmd.ExecuteNonQuery();
                     oRet_Bool.Result = true;
                     oRet_Bool.MSG_USER = "Bonus Updated Sucecssfully ";
