@@ -71,7 +71,6 @@ namespace Bravifen
                     string Str_Constant = "";
                     int Refer_By = 0;
                     string Str_Pwd_Orginal = GENERATE_PWD();
-                    string Password = GENERATE_PWD();
                     int LoginStatus = 1;
                     int KYCStatus = 1;
                     int Stage = 1;
@@ -273,7 +272,6 @@ namespace Bravifen
 
 
 
-                        string Str_Constantt = "";
                         #region User Info 
 
                         CMT_USER_INFO oUserA = new CMT_USER_INFO();
@@ -283,11 +281,11 @@ namespace Bravifen
                         oUserA.oContact.Phone = oUserSignup.Phone;
                         oUserA.oContact.Email = oUserSignup.Email;
                         oUserA.oAddr = new CMT_USER_ADDR();
-                        oUserA.oAddr.Address = Str_Constantt;
-                        oUserA.oAddr.City = Str_Constantt;
-                        oUserA.oAddr.State = Str_Constantt;
+                        oUserA.oAddr.Address = Str_Constant;
+                        oUserA.oAddr.City = Str_Constant;
+                        oUserA.oAddr.State = Str_Constant;
                         oUserA.oAddr.Country = oUserSignup.Country;
-                        oUserA.oAddr.Zipcode = Str_Constantt;
+                        oUserA.oAddr.Zipcode = Str_Constant;
                         oUserA.First = oUserSignup.First;
                         oUserA.Last = "";
                         oUserA.ReferCode = oUserSignup.AgentCode;
