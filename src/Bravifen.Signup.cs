@@ -76,8 +76,8 @@ namespace Bravifen
                     int Stage = 1;
                     string profile_Image = "demo_Image";
                     strSql = "Insert into tbl_Users ([First],[Last], [Email], [Password], [ProfilePic], [Phone], [Addr], [City], [Country], [State], [ZipCode], [CreatedOn], [UpdatedOn], [Refer_By], [Stage],[Plan], [Status_Login], [Status_KYC], [ReferCode] )";
-                    strSql += " values(@First,@Last,@Email,@Password,@profile_Image,@Phone,@Addr,@City,@Country,@Str_Constant,@Zipcode,";
-                    strSql += "@CreatedOn,@ModifiedOn,@ReferBy,@State,@Plane,@LoginStatus,@KYCStatus,@ReferCode); SELECT @@IDENTITY as UserId ";
+                    strSql += " values(@First,@Last,@Email,@Password,@profile_Image,@Phone,@Addr,@City,@Country,@State,@Zipcode,";
+                    strSql += "@CreatedOn,@ModifiedOn,@ReferBy,@Stage,@Plan,@LoginStatus,@KYCStatus,@ReferCode); SELECT @@IDENTITY as UserId ";
                     using (SqlCommand sqlCommand = new SqlCommand(strSql, oConnection))
                     {
                         string TMP_First = "";
@@ -110,13 +110,13 @@ namespace Bravifen
                         sqlCommand.Parameters.Add("@Addr", Str_Constant);
                         sqlCommand.Parameters.Add("@City", Str_Constant);
                         sqlCommand.Parameters.Add("@Country", TMP_Country);
-                        sqlCommand.Parameters.Add("@Str_Constant", Str_Constant);
+                        sqlCommand.Parameters.Add("@State", Str_Constant);
                         sqlCommand.Parameters.Add("@Zipcode", Str_Constant);
                         sqlCommand.Parameters.Add("@CreatedOn", tm_Current);
                         sqlCommand.Parameters.Add("@ModifiedOn", tm_Current);
                         sqlCommand.Parameters.Add("@ReferBy", Refer_By);
-                        sqlCommand.Parameters.Add("@State", Stage);
-                        sqlCommand.Parameters.Add("@Plane", Stage);
+                        sqlCommand.Parameters.Add("@Stage", Stage);
+                        sqlCommand.Parameters.Add("@Plan", Stage);
                         sqlCommand.Parameters.Add("@LoginStatus", LoginStatus);
                         sqlCommand.Parameters.Add("@KYCStatus", KYCStatus);
 
