@@ -71,8 +71,8 @@ namespace Bravifen
                     string Str_Constant = "";
                     int Refer_By = 0;
                     string Str_Pwd_Orginal = GENERATE_PWD();
-                    int LoginStatus = 1;
-                    int KYCStatus = 1;
+                    int LoginStatus = (int)STATUS.ENABLED;
+                    int KYCStatus = (int)STATUS.ENABLED;
                     int Stage = 1;
                     string profile_Image = "demo_Image";
                     strSql = "Insert into tbl_Users ([First],[Last], [Email], [Password], [ProfilePic], [Phone], [Addr], [City], [Country], [State], [ZipCode], [CreatedOn], [UpdatedOn], [Refer_By], [Stage],[Plan], [Status_Login], [Status_KYC], [ReferCode] )";
@@ -470,7 +470,7 @@ namespace Bravifen
                         }
                     }
 
-                    int Status = 1;
+                    int Status = (int)STATUS.ENABLED;
                     DateTime tm_Current = DateTime.Now.ToUniversalTime();
                     string Str_Pwd = GENERATE_PWD();
                     strSql = "Insert into tbl_Quick_Code ([ProfileID], [Code], [Type], [CreatedOn], [Status]) values (@Profile, @Code,";
@@ -595,7 +595,7 @@ namespace Bravifen
 
                                 oMailer.MAKE_EMAIL(oMail);
                             }
-                            int Status = 5;
+                            int Status = (int)STATUS.EXPIRED;
                             string strSqll = "Update tbl_Quick_Code set [Status] = @Status where ProfileID =@Profile and [Type] = @Type";
                             using (SqlCommand objSql = new SqlCommand(strSqll, oConnection))
                             {
