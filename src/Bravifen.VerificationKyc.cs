@@ -108,17 +108,17 @@ namespace Bravifen
 
                     StructNxLib.MAILER_PARAM mailParam;
                     mailParam = new StructNxLib.MAILER_PARAM();
-                    System.Collections.Hashtable htCc = new System.Collections.Hashtable();
-                    htCc.Add("[#User_Name]", strName);
-                    htCc.Add("[#Email]", strEmail);
-                    htCc.Add("[#Pass]", strPass);
+                    System.Collections.Hashtable htTemplate = new System.Collections.Hashtable();
+                    htTemplate.Add("[#User_Name]", strName);
+                    htTemplate.Add("[#Email]", strEmail);
+                    htTemplate.Add("[#Pass]", strPass);
 
                     mailParam.lstTo = new System.Collections.Generic.List<string>();
                     mailParam.lstCc = new System.Collections.Generic.List<string>();
                     mailParam.lstBcc = new System.Collections.Generic.List<string>();
 
                     mailParam.lstTo.Add(strEmail);
-                    mailParam.htTemplate = htCc;
+                    mailParam.htTemplate = htTemplate;
                     mailParam.MailType = "WITHOUT_VERIFY_SIGNUP";
                     mailParam.Dealer = 1001;
                     this.oMailer.MAKE_EMAIL(mailParam);
@@ -288,16 +288,16 @@ namespace Bravifen
                         {                           
                     StructNxLib.MAILER_PARAM mailParam;
                         mailParam = new StructNxLib.MAILER_PARAM();
-                        System.Collections.Hashtable htCc = new System.Collections.Hashtable();
-                        htCc.Add("[#USER_NAME]", strName);
-                        htCc.Add("[#CODE]", otp_status.Result);
+                        System.Collections.Hashtable htTemplate = new System.Collections.Hashtable();
+                        htTemplate.Add("[#USER_NAME]", strName);
+                        htTemplate.Add("[#CODE]", otp_status.Result);
 
                         mailParam.lstTo = new System.Collections.Generic.List<string>();
                         mailParam.lstCc = new System.Collections.Generic.List<string>();
                         mailParam.lstBcc = new System.Collections.Generic.List<string>();
 
                         mailParam.lstTo.Add(strEmail);
-                        mailParam.htTemplate = htCc;
+                        mailParam.htTemplate = htTemplate;
                         mailParam.MailType = "VERIFY_EMAIL_OTP";
                         mailParam.Dealer = 1001;
                         this.oMailer.MAKE_EMAIL(mailParam);
@@ -308,18 +308,18 @@ namespace Bravifen
                         {
                         StructNxLib.MAILER_PARAM mailParam;
                         mailParam = new StructNxLib.MAILER_PARAM();
-                        System.Collections.Hashtable htCc = new System.Collections.Hashtable();
-                        htCc.Add("[#USER_NAME]", strName);
-                        htCc.Add("[#WALLET_ID]", oGenerateOTP.Reserve1);
-                        htCc.Add("[#AMOUNT]", oGenerateOTP.Reserve2);
-                        htCc.Add("[#OTP]", otp_status.Result);
+                        System.Collections.Hashtable htTemplate = new System.Collections.Hashtable();
+                        htTemplate.Add("[#USER_NAME]", strName);
+                        htTemplate.Add("[#WALLET_ID]", oGenerateOTP.Reserve1);
+                        htTemplate.Add("[#AMOUNT]", oGenerateOTP.Reserve2);
+                        htTemplate.Add("[#OTP]", otp_status.Result);
 
                         mailParam.lstTo = new System.Collections.Generic.List<string>();
                         mailParam.lstCc = new System.Collections.Generic.List<string>();
                         mailParam.lstBcc = new System.Collections.Generic.List<string>();
 
                         mailParam.lstTo.Add(strEmail);
-                        mailParam.htTemplate = htCc;
+                        mailParam.htTemplate = htTemplate;
                         mailParam.MailType = "VERIFY_WITHDRAW_EMAIL_OTP";
                         mailParam.Dealer = 1001;
                         this.oMailer.MAKE_EMAIL(mailParam);
@@ -330,16 +330,16 @@ namespace Bravifen
                         {
                         StructNxLib.MAILER_PARAM mailParam;
                         mailParam = new StructNxLib.MAILER_PARAM();
-                        System.Collections.Hashtable htCc = new System.Collections.Hashtable();
-                        htCc.Add("[#USER_NAME]", strName);
-                        htCc.Add("[#TRADNIG_ACC]", oGenerateOTP.Reserve1);
-                        htCc.Add("[#AMOUNT]", oGenerateOTP.Reserve2);
-                        htCc.Add("[#OTP]", otp_status.Result);
+                        System.Collections.Hashtable htTemplate = new System.Collections.Hashtable();
+                        htTemplate.Add("[#USER_NAME]", strName);
+                        htTemplate.Add("[#TRADNIG_ACC]", oGenerateOTP.Reserve1);
+                        htTemplate.Add("[#AMOUNT]", oGenerateOTP.Reserve2);
+                        htTemplate.Add("[#OTP]", otp_status.Result);
                         mailParam.lstTo = new System.Collections.Generic.List<string>();
                         mailParam.lstCc = new System.Collections.Generic.List<string>();
                         mailParam.lstBcc = new System.Collections.Generic.List<string>();
                         mailParam.lstTo.Add(strEmail);
-                        mailParam.htTemplate = htCc;
+                        mailParam.htTemplate = htTemplate;
                         mailParam.MailType = "VERIFY_ACCOUNT_WITHDRAW_EMAIL_OTP";
                         mailParam.Dealer = 1001;
                         this.oMailer.MAKE_EMAIL(mailParam);
@@ -350,14 +350,14 @@ namespace Bravifen
                         {
                             StructNxLib.MAILER_PARAM mailParam;
                             mailParam = new StructNxLib.MAILER_PARAM();
-                            System.Collections.Hashtable htCc = new System.Collections.Hashtable();
-                            htCc.Add("[#OTP]", otp_status.Result);
-                            htCc.Add("[#GATEWAY_NAME]", oGenerateOTP.Reserve1);
+                            System.Collections.Hashtable htTemplate = new System.Collections.Hashtable();
+                            htTemplate.Add("[#OTP]", otp_status.Result);
+                            htTemplate.Add("[#GATEWAY_NAME]", oGenerateOTP.Reserve1);
                             mailParam.lstTo = new System.Collections.Generic.List<string>();
                             mailParam.lstCc = new System.Collections.Generic.List<string>();
                             mailParam.lstBcc = new System.Collections.Generic.List<string>();
                             mailParam.lstTo.Add(oBrok.Support_Email);
-                            mailParam.htTemplate = htCc;
+                            mailParam.htTemplate = htTemplate;
                             mailParam.MailType = "VERIFY_GATEWAY_EMAIL_OTP";
                             mailParam.Dealer = 1001;
                             this.oMailer.MAKE_EMAIL(mailParam);
@@ -398,14 +398,14 @@ namespace Bravifen
                     {
                         StructNxLib.MAILER_PARAM mailParam;
                         mailParam = new StructNxLib.MAILER_PARAM();
-                        System.Collections.Hashtable htCc = new System.Collections.Hashtable();
-                        htCc.Add("[#OTP]", otp_status.Result);
-                        htCc.Add("[#GATEWAY_NAME]", oGenerateOTP.Reserve1);
+                        System.Collections.Hashtable htTemplate = new System.Collections.Hashtable();
+                        htTemplate.Add("[#OTP]", otp_status.Result);
+                        htTemplate.Add("[#GATEWAY_NAME]", oGenerateOTP.Reserve1);
                         mailParam.lstTo = new System.Collections.Generic.List<string>();
                         mailParam.lstCc = new System.Collections.Generic.List<string>();
                         mailParam.lstBcc = new System.Collections.Generic.List<string>();
                         mailParam.lstTo.Add(oBrok.Support_Email);
-                        mailParam.htTemplate = htCc;
+                        mailParam.htTemplate = htTemplate;
                         mailParam.MailType = "VERIFY_GATEWAY_EMAIL_OTP";
                         mailParam.Dealer = 1001;
                         this.oMailer.MAKE_EMAIL(mailParam);
@@ -581,17 +581,17 @@ namespace Bravifen
                             StructCRMLib.TRX_PROFILE oProfile = (StructCRMLib.TRX_PROFILE)ht_User_Info[(int)oKYC_DOC_Status.ProfileId];
                             StructNxLib.MAILER_PARAM mailParam;
                             mailParam = new StructNxLib.MAILER_PARAM();
-                            System.Collections.Hashtable htCc = new System.Collections.Hashtable();
-                            htCc.Add("[#USER_NAME]", oProfile.Email);
-                            htCc.Add("[#STATUS]", "RE SUBMIT KYC");
-                            htCc.Add("[#ADMIN_MSG]", oKYC_DOC_Status.Remarks);
+                            System.Collections.Hashtable htTemplate = new System.Collections.Hashtable();
+                            htTemplate.Add("[#USER_NAME]", oProfile.Email);
+                            htTemplate.Add("[#STATUS]", "RE SUBMIT KYC");
+                            htTemplate.Add("[#ADMIN_MSG]", oKYC_DOC_Status.Remarks);
 
                             mailParam.lstTo = new System.Collections.Generic.List<string>();
                             mailParam.lstCc = new System.Collections.Generic.List<string>();
                             mailParam.lstBcc = new System.Collections.Generic.List<string>();
 
                             mailParam.lstTo.Add(oBrok.Support_Email);
-                            mailParam.htTemplate = htCc;
+                            mailParam.htTemplate = htTemplate;
                             mailParam.MailType = "KYC_RE_SUBMIT";
                             mailParam.Dealer = 1001;
                             this.oMailer.MAKE_EMAIL(mailParam);
