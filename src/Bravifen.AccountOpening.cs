@@ -47,7 +47,7 @@ namespace Bravifen
                 {
                     SESSION_RET oRetSession = oAuthenticateObj.VALIDATE_USER_SESSION(oFilter.Key);
 
-                    if (oFilter.UserID != (int)oRetSession.Login)
+                    if (oFilter.UserID != oRetSession.Login)
                     {
                         oLogMsg.logMsg("GET_ADM__PROFILES: Invalid sesson #" + oFilter.Key + " " + oRetSession.Login.ToString() + "," + oFilter.UserID.ToString(), LogItemSeverity.ERROR);
                         return oProfiles;
@@ -206,9 +206,9 @@ namespace Bravifen
                     string sPackages = "";
                     for (int j = 0; j < oDB.oPartner.lstGrp.Count; j++)
                     {
-                        int iClusterID = oDB.oPartner.lstGrp[j].PkgID;
+                        int iPkgID = oDB.oPartner.lstGrp[j].PkgID;
 
-                        sPackages = sPackages + iClusterID.ToString() + ",";
+                        sPackages = sPackages + iPkgID.ToString() + ",";
 
                     }
 
@@ -255,7 +255,7 @@ namespace Bravifen
                 {
                     SESSION_RET oRetSession = oAuthenticateObj.VALIDATE_USER_SESSION(oFilter.Key);
 
-                    if (oFilter.UserID != (int)oRetSession.Login)
+                    if (oFilter.UserID != oRetSession.Login)
                     {
                         oLogMsg.logMsg("GET_ADM__PROFILES: Invalid sesson #" + oFilter.Key + " " + oRetSession.Login.ToString() + "," + oFilter.UserID.ToString(), LogItemSeverity.ERROR);
                         return oProfiles;
@@ -524,18 +524,18 @@ namespace Bravifen
                                 ADD_ACCOUNT_RESERVE(oRes);
 
                                 DateTime oTime = System.DateTime.Now.ToUniversalTime();
-                                TRX_ACCOUNT_DB oDead = new TRX_ACCOUNT_DB();
-                                oDead.Trade = ENABLE_DISABLE.ENABLE;
-                                oDead.Dept = ENABLE_DISABLE.ENABLE;
-                                oDead.WDRaw = ENABLE_DISABLE.ENABLE;
-                                oDead.sAccount = ENABLE_DISABLE.ENABLE;
-                                oDead.Account = oMT.MT4Account;
-                                oDead.dtTm = oTime;
-                                oDead.Plan = oDB.PkgID;
-                                oDead.Permission = "";
-                                oDead.Profile = oOpenAccount.Profile;
+                                TRX_ACCOUNT_DB oAccountDB = new TRX_ACCOUNT_DB();
+                                oAccountDB.Trade = ENABLE_DISABLE.ENABLE;
+                                oAccountDB.Dept = ENABLE_DISABLE.ENABLE;
+                                oAccountDB.WDRaw = ENABLE_DISABLE.ENABLE;
+                                oAccountDB.sAccount = ENABLE_DISABLE.ENABLE;
+                                oAccountDB.Account = oMT.MT4Account;
+                                oAccountDB.dtTm = oTime;
+                                oAccountDB.Plan = oDB.PkgID;
+                                oAccountDB.Permission = "";
+                                oAccountDB.Profile = oOpenAccount.Profile;
 
-                                bool bRet = ADD_USER_ACCOUNT_DB(oDead);
+                                bool bRet = ADD_USER_ACCOUNT_DB(oAccountDB);
 
                                 if (bRet)
                                 {
@@ -556,7 +556,6 @@ namespace Bravifen
                                     oPara.lstBcc = new List<string>();
                                     oPara.lstTo.Add(oProf.Email);
 
-                                    oPara.htTemplate = new Hashtable();
                                     oPara.htTemplate = ht;
                                     oPara.MailType = "OPEN_ACCOUNT";
                                     oPara.Dealer = 1001;
@@ -567,7 +566,7 @@ namespace Bravifen
                                 }
                                 else
                                 {
-                                    oLogMsg.logMsg("OPEN_ACCOUNT: Failed to create account " + oDead.Account.ToString(), LogItemSeverity.INFO);
+                                    oLogMsg.logMsg("OPEN_ACCOUNT: Failed to create account " + oAccountDB.Account.ToString(), LogItemSeverity.INFO);
 
                                 }
 
@@ -610,7 +609,7 @@ namespace Bravifen
                 {
                     SESSION_RET oRetSession = oAuthenticateObj.VALIDATE_USER_SESSION(oOpenAccount.Key);
 
-                    if (oOpenAccount.Profile != (int)oRetSession.Login)
+                    if (oOpenAccount.Profile != oRetSession.Login)
                     {
                         oCreds.ERR_MSG = "Invalid User session ";
                         oLogMsg.logMsg("OPEN_ACCOUNT: Invalid sesson #" + oOpenAccount.Key + " " + oOpenAccount.Profile.ToString(), LogItemSeverity.ERROR);
@@ -645,7 +644,7 @@ namespace Bravifen
                 {
                     SESSION_RET oRetSession = oAuthenticateObj.VALIDATE_USER_SESSION(oOpenAccount.Key);
 
-                    if (oOpenAccount.CreatedBy != (int)oRetSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(oOpenAccount.CreatedBy))
+                    if (oOpenAccount.CreatedBy != oRetSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(oOpenAccount.CreatedBy))
                     {
                         oCreds.ERR_MSG = "Invalid User session ";
                         oLogMsg.logMsg("OPEN_ACCOUNT: Admin access invalid sesson #" + oOpenAccount.Key + " " + oOpenAccount.Profile.ToString(), LogItemSeverity.ERROR);
@@ -730,7 +729,7 @@ namespace Bravifen
                         SESSION_RET oRetSession = oAuthenticateObj.VALIDATE_USER_SESSION(oReq.Key);
                         if (oReq.CreatedBy > 0)
                         {
-                            if (oReq.CreatedBy != (int)oRetSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(oReq.CreatedBy))
+                            if (oReq.CreatedBy != oRetSession.Login || !oExecutiveLib.VALIDATE_EXEC_EXIST(oReq.CreatedBy))
                             {
                                 oRet.ERR_DEV = "Inavlid Users session ";
                                 oLogMsg.logMsg("DELETE_ACCOUNT: Admin access invalid sesson #" + oReq.Key + " " + oAcc.ProfileId.ToString(), LogItemSeverity.ERROR);
@@ -739,7 +738,7 @@ namespace Bravifen
                         }
                         else
                         {
-                            if (oAcc.ProfileId != (int)oRetSession.Login)
+                            if (oAcc.ProfileId != oRetSession.Login)
                             {
                                 oRet.ERR_DEV = "Inavlid Users session ";
                                 oLogMsg.logMsg("DELETE_ACCOUNT: Invalid sesson #" + oReq.Key + " " + oAcc.ProfileId.ToString(), LogItemSeverity.ERROR);

@@ -27,7 +27,7 @@ namespace Bravifen
                     result[i] = chars[(int)(BitConverter.ToUInt32(buffer, 0) % (uint)chars.Length)];
                 }
             }
-            return new string(result).ToString().ToLower();
+            return new string(result).ToLower();
         }
         public TRX_USER_SIGNUP_RET MAKE_USER_SIGNUP(TRX_USER_SIGNUP oUserSignup)
         {
@@ -43,7 +43,7 @@ namespace Bravifen
 
                 int Profile = 0;
                 int Status_User = 0;
-                string Str_Msg = "";
+                string Str_Password = "";
                 string strSql = "Select ProfileID, [Status_Login], [Password] from tbl_Users with (nolock) where [Email] = @Email ";
                 using (SqlCommand sqlCheck = new SqlCommand(strSql, oConnection))
                 {
@@ -59,7 +59,7 @@ namespace Bravifen
                                 Status_User = Convert.ToInt32(sqlReader.GetValue(1));
 
                             if (!sqlReader.IsDBNull(2))
-                                Str_Msg = Convert.ToString(sqlReader.GetValue(2));
+                                Str_Password = Convert.ToString(sqlReader.GetValue(2));
                         }
                     }
                 }
@@ -71,14 +71,13 @@ namespace Bravifen
                     string Str_Constant = "";
                     int Refer_By = 0;
                     string Str_Pwd_Orginal = GENERATE_PWD();
-                    string Password = GENERATE_PWD();
-                    int LoginStatus = 1;
-                    int KYCStatus = 1;
+                    int LoginStatus = (int)STATUS.ENABLED;
+                    int KYCStatus = (int)STATUS.ENABLED;
                     int Stage = 1;
                     string profile_Image = "demo_Image";
                     strSql = "Insert into tbl_Users ([First],[Last], [Email], [Password], [ProfilePic], [Phone], [Addr], [City], [Country], [State], [ZipCode], [CreatedOn], [UpdatedOn], [Refer_By], [Stage],[Plan], [Status_Login], [Status_KYC], [ReferCode] )";
-                    strSql += " values(@First,@Last,@Email,@Password,@profile_Image,@Phone,@Addr,@City,@Country,@Str_Constant,@Zipcode,";
-                    strSql += "@CreatedOn,@ModifiedOn,@ReferBy,@State,@Plane,@LoginStatus,@KYCStatus,@ReferCode); SELECT @@IDENTITY as UserId ";
+                    strSql += " values(@First,@Last,@Email,@Password,@profile_Image,@Phone,@Addr,@City,@Country,@State,@Zipcode,";
+                    strSql += "@CreatedOn,@ModifiedOn,@ReferBy,@Stage,@Plan,@LoginStatus,@KYCStatus,@ReferCode); SELECT @@IDENTITY as UserId ";
                     using (SqlCommand sqlCommand = new SqlCommand(strSql, oConnection))
                     {
                         string TMP_First = "";
@@ -111,13 +110,13 @@ namespace Bravifen
                         sqlCommand.Parameters.Add("@Addr", Str_Constant);
                         sqlCommand.Parameters.Add("@City", Str_Constant);
                         sqlCommand.Parameters.Add("@Country", TMP_Country);
-                        sqlCommand.Parameters.Add("@Str_Constant", Str_Constant);
+                        sqlCommand.Parameters.Add("@State", Str_Constant);
                         sqlCommand.Parameters.Add("@Zipcode", Str_Constant);
                         sqlCommand.Parameters.Add("@CreatedOn", tm_Current);
                         sqlCommand.Parameters.Add("@ModifiedOn", tm_Current);
                         sqlCommand.Parameters.Add("@ReferBy", Refer_By);
-                        sqlCommand.Parameters.Add("@State", Stage);
-                        sqlCommand.Parameters.Add("@Plane", Stage);
+                        sqlCommand.Parameters.Add("@Stage", Stage);
+                        sqlCommand.Parameters.Add("@Plan", Stage);
                         sqlCommand.Parameters.Add("@LoginStatus", LoginStatus);
                         sqlCommand.Parameters.Add("@KYCStatus", KYCStatus);
 
@@ -273,7 +272,6 @@ namespace Bravifen
 
 
 
-                        string Str_Constantt = "";
                         #region User Info 
 
                         CMT_USER_INFO oUserA = new CMT_USER_INFO();
@@ -283,11 +281,11 @@ namespace Bravifen
                         oUserA.oContact.Phone = oUserSignup.Phone;
                         oUserA.oContact.Email = oUserSignup.Email;
                         oUserA.oAddr = new CMT_USER_ADDR();
-                        oUserA.oAddr.Address = Str_Constantt;
-                        oUserA.oAddr.City = Str_Constantt;
-                        oUserA.oAddr.State = Str_Constantt;
+                        oUserA.oAddr.Address = Str_Constant;
+                        oUserA.oAddr.City = Str_Constant;
+                        oUserA.oAddr.State = Str_Constant;
                         oUserA.oAddr.Country = oUserSignup.Country;
-                        oUserA.oAddr.Zipcode = Str_Constantt;
+                        oUserA.oAddr.Zipcode = Str_Constant;
                         oUserA.First = oUserSignup.First;
                         oUserA.Last = "";
                         oUserA.ReferCode = oUserSignup.AgentCode;
@@ -344,8 +342,8 @@ namespace Bravifen
                     InitializeDB();
 
 
-                string strSq = "Select [First], Status_Login, Status_KYC, Stage,[ProfileId] from tbl_Users with (nolock) where [Email] = @Email and [Password] = @Password ";
-                using (SqlCommand sqlCheck = new SqlCommand(strSq, oConnection))
+                string strSql = "Select [First], Status_Login, Status_KYC, Stage,[ProfileId] from tbl_Users with (nolock) where [Email] = @Email and [Password] = @Password ";
+                using (SqlCommand sqlCheck = new SqlCommand(strSql, oConnection))
                 {
                     sqlCheck.Parameters.AddWithValue("@Email", oLoginReq.Email);
                     sqlCheck.Parameters.AddWithValue("@Password", oLoginReq.Password);
@@ -417,7 +415,7 @@ namespace Bravifen
                     InitializeDB();
 
 
-                int Type = (int)oReq.Type;
+                int Type = oReq.Type;
                 int Profile = 0;
                 string Name = "";
                 string strSql = "";
@@ -472,7 +470,7 @@ namespace Bravifen
                         }
                     }
 
-                    int Status = 1;
+                    int Status = (int)STATUS.ENABLED;
                     DateTime tm_Current = DateTime.Now.ToUniversalTime();
                     string Str_Pwd = GENERATE_PWD();
                     strSql = "Insert into tbl_Quick_Code ([ProfileID], [Code], [Type], [CreatedOn], [Status]) values (@Profile, @Code,";
@@ -486,7 +484,6 @@ namespace Bravifen
                     oMail.lstCc = new List<string>();
                     oMail.lstBcc = new List<string>();
                     oMail.lstTo.Add(oReq.Email);
-                    oMail.htTemplate = new Hashtable();
                     oMail.htTemplate = ht;
                     oMail.MailType = "USER_RESET_LINK";
                     oMail.Dealer = 1001;
@@ -592,14 +589,13 @@ namespace Bravifen
                                 oMail.lstCc = new List<string>();
                                 oMail.lstBcc = new List<string>();
                                 oMail.lstTo.Add(Email);
-                                oMail.htTemplate = new Hashtable();
                                 oMail.htTemplate = ht;
                                 oMail.MailType = "USER_RESET_PWD";
                                 oMail.Dealer = 1001;
 
                                 oMailer.MAKE_EMAIL(oMail);
                             }
-                            int Status = 5;
+                            int Status = (int)STATUS.EXPIRED;
                             string strSqll = "Update tbl_Quick_Code set [Status] = @Status where ProfileID =@Profile and [Type] = @Type";
                             using (SqlCommand objSql = new SqlCommand(strSqll, oConnection))
                             {
@@ -712,7 +708,7 @@ namespace Bravifen
                 if (oAuthenticate == ENABLE_DISABLE.ENABLE)
                 {
                     AuthenticationAPI.SESSION_RET oRetA = oAuthenticateObj.VALIDATE_USER_SESSION(oUserAddr.Key);
-                    if (oUserAddr.ProfileId != (int)oRetA.Login)
+                    if (oUserAddr.ProfileId != oRetA.Login)
                     {
                         oLogMsg.logMsg("UPDATE_PROFILE_ADDR_DOB: Invalid sesson #" + oUserAddr.Key + " " + oRetA.Login.ToString(), LogItemSeverity.ERROR);
                         return oRet;

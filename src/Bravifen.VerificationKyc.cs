@@ -108,18 +108,17 @@ namespace Bravifen
 
                     StructNxLib.MAILER_PARAM mailParam;
                     mailParam = new StructNxLib.MAILER_PARAM();
-                    System.Collections.Hashtable htCc = new System.Collections.Hashtable();
-                    htCc.Add("[#User_Name]", strName);
-                    htCc.Add("[#Email]", strEmail);
-                    htCc.Add("[#Pass]", strPass);
+                    System.Collections.Hashtable htTemplate = new System.Collections.Hashtable();
+                    htTemplate.Add("[#User_Name]", strName);
+                    htTemplate.Add("[#Email]", strEmail);
+                    htTemplate.Add("[#Pass]", strPass);
 
                     mailParam.lstTo = new System.Collections.Generic.List<string>();
                     mailParam.lstCc = new System.Collections.Generic.List<string>();
                     mailParam.lstBcc = new System.Collections.Generic.List<string>();
 
                     mailParam.lstTo.Add(strEmail);
-                    mailParam.htTemplate = new System.Collections.Hashtable();
-                    mailParam.htTemplate = htCc;
+                    mailParam.htTemplate = htTemplate;
                     mailParam.MailType = "WITHOUT_VERIFY_SIGNUP";
                     mailParam.Dealer = 1001;
                     this.oMailer.MAKE_EMAIL(mailParam);
@@ -289,17 +288,16 @@ namespace Bravifen
                         {                           
                     StructNxLib.MAILER_PARAM mailParam;
                         mailParam = new StructNxLib.MAILER_PARAM();
-                        System.Collections.Hashtable htCc = new System.Collections.Hashtable();
-                        htCc.Add("[#USER_NAME]", strName);
-                        htCc.Add("[#CODE]", otp_status.Result);
+                        System.Collections.Hashtable htTemplate = new System.Collections.Hashtable();
+                        htTemplate.Add("[#USER_NAME]", strName);
+                        htTemplate.Add("[#CODE]", otp_status.Result);
 
                         mailParam.lstTo = new System.Collections.Generic.List<string>();
                         mailParam.lstCc = new System.Collections.Generic.List<string>();
                         mailParam.lstBcc = new System.Collections.Generic.List<string>();
 
                         mailParam.lstTo.Add(strEmail);
-                        mailParam.htTemplate = new System.Collections.Hashtable();
-                        mailParam.htTemplate = htCc;
+                        mailParam.htTemplate = htTemplate;
                         mailParam.MailType = "VERIFY_EMAIL_OTP";
                         mailParam.Dealer = 1001;
                         this.oMailer.MAKE_EMAIL(mailParam);
@@ -310,19 +308,18 @@ namespace Bravifen
                         {
                         StructNxLib.MAILER_PARAM mailParam;
                         mailParam = new StructNxLib.MAILER_PARAM();
-                        System.Collections.Hashtable htCc = new System.Collections.Hashtable();
-                        htCc.Add("[#USER_NAME]", strName);
-                        htCc.Add("[#WALLET_ID]", oGenerateOTP.Reserve1);
-                        htCc.Add("[#AMOUNT]", oGenerateOTP.Reserve2);
-                        htCc.Add("[#OTP]", otp_status.Result);
+                        System.Collections.Hashtable htTemplate = new System.Collections.Hashtable();
+                        htTemplate.Add("[#USER_NAME]", strName);
+                        htTemplate.Add("[#WALLET_ID]", oGenerateOTP.Reserve1);
+                        htTemplate.Add("[#AMOUNT]", oGenerateOTP.Reserve2);
+                        htTemplate.Add("[#OTP]", otp_status.Result);
 
                         mailParam.lstTo = new System.Collections.Generic.List<string>();
                         mailParam.lstCc = new System.Collections.Generic.List<string>();
                         mailParam.lstBcc = new System.Collections.Generic.List<string>();
 
                         mailParam.lstTo.Add(strEmail);
-                        mailParam.htTemplate = new System.Collections.Hashtable();
-                        mailParam.htTemplate = htCc;
+                        mailParam.htTemplate = htTemplate;
                         mailParam.MailType = "VERIFY_WITHDRAW_EMAIL_OTP";
                         mailParam.Dealer = 1001;
                         this.oMailer.MAKE_EMAIL(mailParam);
@@ -333,17 +330,16 @@ namespace Bravifen
                         {
                         StructNxLib.MAILER_PARAM mailParam;
                         mailParam = new StructNxLib.MAILER_PARAM();
-                        System.Collections.Hashtable htCc = new System.Collections.Hashtable();
-                        htCc.Add("[#USER_NAME]", strName);
-                        htCc.Add("[#TRADNIG_ACC]", oGenerateOTP.Reserve1);
-                        htCc.Add("[#AMOUNT]", oGenerateOTP.Reserve2);
-                        htCc.Add("[#OTP]", otp_status.Result);
+                        System.Collections.Hashtable htTemplate = new System.Collections.Hashtable();
+                        htTemplate.Add("[#USER_NAME]", strName);
+                        htTemplate.Add("[#TRADNIG_ACC]", oGenerateOTP.Reserve1);
+                        htTemplate.Add("[#AMOUNT]", oGenerateOTP.Reserve2);
+                        htTemplate.Add("[#OTP]", otp_status.Result);
                         mailParam.lstTo = new System.Collections.Generic.List<string>();
                         mailParam.lstCc = new System.Collections.Generic.List<string>();
                         mailParam.lstBcc = new System.Collections.Generic.List<string>();
                         mailParam.lstTo.Add(strEmail);
-                        mailParam.htTemplate = new System.Collections.Hashtable();
-                        mailParam.htTemplate = htCc;
+                        mailParam.htTemplate = htTemplate;
                         mailParam.MailType = "VERIFY_ACCOUNT_WITHDRAW_EMAIL_OTP";
                         mailParam.Dealer = 1001;
                         this.oMailer.MAKE_EMAIL(mailParam);
@@ -354,15 +350,14 @@ namespace Bravifen
                         {
                             StructNxLib.MAILER_PARAM mailParam;
                             mailParam = new StructNxLib.MAILER_PARAM();
-                            System.Collections.Hashtable htCc = new System.Collections.Hashtable();
-                            htCc.Add("[#OTP]", otp_status.Result);
-                            htCc.Add("[#GATEWAY_NAME]", oGenerateOTP.Reserve1);
+                            System.Collections.Hashtable htTemplate = new System.Collections.Hashtable();
+                            htTemplate.Add("[#OTP]", otp_status.Result);
+                            htTemplate.Add("[#GATEWAY_NAME]", oGenerateOTP.Reserve1);
                             mailParam.lstTo = new System.Collections.Generic.List<string>();
                             mailParam.lstCc = new System.Collections.Generic.List<string>();
                             mailParam.lstBcc = new System.Collections.Generic.List<string>();
                             mailParam.lstTo.Add(oBrok.Support_Email);
-                            mailParam.htTemplate = new System.Collections.Hashtable();
-                            mailParam.htTemplate = htCc;
+                            mailParam.htTemplate = htTemplate;
                             mailParam.MailType = "VERIFY_GATEWAY_EMAIL_OTP";
                             mailParam.Dealer = 1001;
                             this.oMailer.MAKE_EMAIL(mailParam);
@@ -403,15 +398,14 @@ namespace Bravifen
                     {
                         StructNxLib.MAILER_PARAM mailParam;
                         mailParam = new StructNxLib.MAILER_PARAM();
-                        System.Collections.Hashtable htCc = new System.Collections.Hashtable();
-                        htCc.Add("[#OTP]", otp_status.Result);
-                        htCc.Add("[#GATEWAY_NAME]", oGenerateOTP.Reserve1);
+                        System.Collections.Hashtable htTemplate = new System.Collections.Hashtable();
+                        htTemplate.Add("[#OTP]", otp_status.Result);
+                        htTemplate.Add("[#GATEWAY_NAME]", oGenerateOTP.Reserve1);
                         mailParam.lstTo = new System.Collections.Generic.List<string>();
                         mailParam.lstCc = new System.Collections.Generic.List<string>();
                         mailParam.lstBcc = new System.Collections.Generic.List<string>();
                         mailParam.lstTo.Add(oBrok.Support_Email);
-                        mailParam.htTemplate = new System.Collections.Hashtable();
-                        mailParam.htTemplate = htCc;
+                        mailParam.htTemplate = htTemplate;
                         mailParam.MailType = "VERIFY_GATEWAY_EMAIL_OTP";
                         mailParam.Dealer = 1001;
                         this.oMailer.MAKE_EMAIL(mailParam);
@@ -587,18 +581,17 @@ namespace Bravifen
                             StructCRMLib.TRX_PROFILE oProfile = (StructCRMLib.TRX_PROFILE)ht_User_Info[(int)oKYC_DOC_Status.ProfileId];
                             StructNxLib.MAILER_PARAM mailParam;
                             mailParam = new StructNxLib.MAILER_PARAM();
-                            System.Collections.Hashtable htCc = new System.Collections.Hashtable();
-                            htCc.Add("[#USER_NAME]", oProfile.Email);
-                            htCc.Add("[#STATUS]", "RE SUBMIT KYC");
-                            htCc.Add("[#ADMIN_MSG]", oKYC_DOC_Status.Remarks);
+                            System.Collections.Hashtable htTemplate = new System.Collections.Hashtable();
+                            htTemplate.Add("[#USER_NAME]", oProfile.Email);
+                            htTemplate.Add("[#STATUS]", "RE SUBMIT KYC");
+                            htTemplate.Add("[#ADMIN_MSG]", oKYC_DOC_Status.Remarks);
 
                             mailParam.lstTo = new System.Collections.Generic.List<string>();
                             mailParam.lstCc = new System.Collections.Generic.List<string>();
                             mailParam.lstBcc = new System.Collections.Generic.List<string>();
 
                             mailParam.lstTo.Add(oBrok.Support_Email);
-                            mailParam.htTemplate = new System.Collections.Hashtable();
-                            mailParam.htTemplate = htCc;
+                            mailParam.htTemplate = htTemplate;
                             mailParam.MailType = "KYC_RE_SUBMIT";
                             mailParam.Dealer = 1001;
                             this.oMailer.MAKE_EMAIL(mailParam);
@@ -677,7 +670,7 @@ namespace Bravifen
                         return oRet_Bool;
                     }
                 }
-                System.DateTime oTRnTime = System.DateTime.Now.ToUniversalTime();
+                System.DateTime dtTrnTime = System.DateTime.Now.ToUniversalTime();
                 int nCount = 0;
                 string MySql = "Select count(*) from tbl_Rule_Bonus with (nolock) where [BonusFID] =@BonusID ";
                 SqlCommand cmd1 = new SqlCommand(MySql, oConnection);
@@ -702,7 +695,7 @@ namespace Bravifen
                     cmd.Parameters.Add("@Max", oBonusAdd.Bonus.MAX);
                     cmd.Parameters.Add("@Type", (int)oBonusAdd.Bonus.Type);
                     cmd.Parameters.Add("@value", oBonusAdd.Bonus.Value);
-                    cmd.Parameters.Add("@dtTime", oTRnTime);
+                    cmd.Parameters.Add("@dtTime", dtTrnTime);
                     cmd.ExecuteNonQuery();
                     oRet_Bool.Result = true;
                     oRet_Bool.MSG_USER = "Bonus Added Sucecssfully ";
@@ -716,7 +709,7 @@ namespace Bravifen
                     cmd.Parameters.Add("@Max", oBonusAdd.Bonus.MAX);
                     cmd.Parameters.Add("@Type", (int)oBonusAdd.Bonus.Type);
                     cmd.Parameters.Add("@value", oBonusAdd.Bonus.Value);
-                    cmd.Parameters.Add("@dtTime", oTRnTime);
+                    cmd.Parameters.Add("@dtTime", dtTrnTime);
                     cmd.ExecuteNonQuery();
                     oRet_Bool.Result = true;
                     oRet_Bool.MSG_USER = "Bonus Updated Sucecssfully ";
