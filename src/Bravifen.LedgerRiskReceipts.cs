@@ -43,7 +43,7 @@ namespace Bravifen
                 if (oAuthenticate == ENABLE_DISABLE.ENABLED)
                 {
                     SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oDeptReq.Key);
-                    if (oDeptReq.oReceipt.UserID != (int)(oSess.Login))
+                    if (oDeptReq.oReceipt.UserID != oSess.Login)
                     {
                         oResp.ERR_DEV = "Inavlid Users session ";
                         oLogMsg.logMsg("ADD_DEPT_MANUAL_RECEIPT: Invalid sesson #" + oSess.Login.ToString(), LogItemSeverity.ERROR);
@@ -101,7 +101,7 @@ namespace Bravifen
                             cmd.Parameters.Add("@LedgerID", SqlDbType.BigInt).Value = RemarkID;
                             cmd.Parameters.Add("@ExchRate", SqlDbType.Decimal).Value = ExchRate;
 
-                            double AmtUSD = (double)oDeptReq.oReceipt.Amount;
+                            double AmtUSD = oDeptReq.oReceipt.Amount;
                             if (FeePer > 0)
                             {
                                 double DebitAmt = AmtUSD * FeePer / 100;
@@ -109,7 +109,7 @@ namespace Bravifen
                                 AmtUSD -= DebitAmt;
                             }
 
-                            double AmtUSDTrac = (double)AmtUSD / (double)ExchRate;
+                            double AmtUSDTrac = AmtUSD / ExchRate;
                             AmtUSDTrac = Math.Round(AmtUSDTrac, 2);
 
                             cmd.Parameters.Add("@AmountUSD", SqlDbType.Decimal).Value = AmtUSDTrac;
@@ -173,7 +173,7 @@ namespace Bravifen
                     oLogMsg.logMsg("UPDATE_DEPT_RECEIPT_STATUS: [" + oStatus.CreatedBy + "," + oSess.Login, LogItemSeverity.INFORM);
                     if (oSess.Login > 0)
                     {
-                        if (oStatus.CreatedBy != (int)(oSess.Login))
+                        if (oStatus.CreatedBy != oSess.Login)
                         {
                             oResp.ERR_DEV = "Inavlid Users session ";
                             oLogMsg.logMsg("UPDATE_DEPT_RECEIPT_STATUS: Invalid sesson #" + oSess.Login.ToString(), LogItemSeverity.ERROR);
@@ -694,7 +694,7 @@ namespace Bravifen
                 if (oAuthenticate == ENABLE_DISABLE.ENABLED)
                 {
                     SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oFilterObj.Key);
-                    if (oFilterObj.CreatedBy != (int)(oSess.Login))
+                    if (oFilterObj.CreatedBy != oSess.Login)
                     {
                         oLogMsg.logMsg("ADD_CRM_MANAGER: Invalid sesson #" + oSess.Login.ToString(), LogItemSeverity.ERROR);
                         return lstResp;

@@ -266,7 +266,7 @@ namespace Bravifen
             try
             {
                 this.ht_Wallet_Users = ht_Users;
-                foreach (DictionaryEntry entry2 in (IEnumerable)this.ht_Wallet_Users)
+                foreach (DictionaryEntry entry2 in this.ht_Wallet_Users)
                 {
                     CMT_USER_INFO oUser = (CMT_USER_INFO)entry2.Value;
                     CMT_ADM_PARAM_FILTER param = new CMT_ADM_PARAM_FILTER();
@@ -290,20 +290,20 @@ namespace Bravifen
                       
                           if (!this.ht_User_Account_Info.Contains(oInfo2.Account))
                         {
-                            this.ht_User_Account_Info.Add((object)oInfo2.Account, (object)oInfo2);
+                            this.ht_User_Account_Info.Add(oInfo2.Account, oInfo2);
                         }
                         else
                         {
-                            this.ht_User_Account_Info[(object)oInfo2.Account] = (object)oInfo2;
+                            this.ht_User_Account_Info[oInfo2.Account] = oInfo2;
                         }
 
                         if (!this.ht_User_Account_Rsk.Contains(oInfo2.Account))
                         {
-                            this.ht_User_Account_Rsk.Add((object)oInfo2.Account, (object)oRsk);
+                            this.ht_User_Account_Rsk.Add(oInfo2.Account, oRsk);
                         }
                         else
                         {
-                            this.ht_User_Account_Rsk[(object)oInfo2.Account] = (object)oRsk;
+                            this.ht_User_Account_Rsk[oInfo2.Account] = oRsk;
                         }
                         string email = oUser.oContact.Email.ToUpper();
                         if (!this.ht_User_Accounts1.Contains(email))

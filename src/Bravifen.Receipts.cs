@@ -32,7 +32,7 @@ namespace Bravifen
                 {
                     int iAdmin = Convert.ToInt32(oParam.Reserve2);
                     SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    if (iAdmin != (int)oSession.Login || oSession.Login == 0 || !oExecutiveLib.VALIDATE_EXEC_EXIST(iAdmin))
+                    if (iAdmin != oSession.Login || oSession.Login == 0 || !oExecutiveLib.VALIDATE_EXEC_EXIST(iAdmin))
                     {
                         oLogMsg.logMsg("DEL_ADM_DEPT_SOURCE: Invalid sesson #" + oParam.Key + " " + oSession.Login.ToString(), LogItemSeverity.Error);
                         return result;
@@ -89,7 +89,7 @@ namespace Bravifen
                 if(oAuthenticate == ENABLE_DISABLE.YES)
                 {
                     SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oReceiptObj.Key);
-                    if(oReceiptObj.oReceipt.UserID != (int)oSession.Login)
+                    if(oReceiptObj.oReceipt.UserID != oSession.Login)
                     {
                         oRetVal.ERR_DEV = "Inavlid Users session ";
                         oLogMsg.logMsg("ADD_CLNT_RECEIPT: Invalid sesson #" + oReceiptObj.Key + " "+oSession.Login.ToString(), LogItemSeverity.Error);
@@ -238,7 +238,7 @@ namespace Bravifen
                 if (oAuthenticate == ENABLE_DISABLE.YES)
                 {
                     SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    if (UserID != (int)oSession.Login)
+                    if (UserID != oSession.Login)
                     {
                         oLogMsg.logMsg("GET_CLNT_RECEIPT_BY_SRC: Invalid sesson #" + oParam.Key + " " + oSession.Login.ToString(), LogItemSeverity.Error);
                         return oRetVal;
@@ -359,7 +359,7 @@ namespace Bravifen
                 if (oAuthenticate == ENABLE_DISABLE.YES)
                 {
                     SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    if(UserID != (int)oSession.Login)
+                    if(UserID != oSession.Login)
                     {
                         oLogMsg.logMsg("GET_CLNT_RECEIPT: Invalid sesson #" + oParam.Key + " " + oSession.Login.ToString(), LogItemSeverity.Error);
                         return oRetVal;
@@ -425,7 +425,7 @@ namespace Bravifen
                 if (oAuthenticate == ENABLE_DISABLE.YES)
                 {
                     SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oFilter.Key);
-                    if (oFilter.UserID != (int)oSession.Login)
+                    if (oFilter.UserID != oSession.Login)
                     {
                         oLogMsg.logMsg("GET_ADM_RECEIPT: Invalid sesson #" + oFilter.Key + " " + oSession.Login.ToString(), LogItemSeverity.Error);
                         return oRetVal;

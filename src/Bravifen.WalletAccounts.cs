@@ -6,8 +6,8 @@ public STRUCT_MASTER.CMT_USER_LEDGER_ADM_ALL GET_ADM_LEDGER_BY_TAG(STRUCT_MASTER
 public STRUCT_MASTER.CMT_ACCOUNT_INFO OPEN_AN_ACCOUNT(STRUCT_MASTER.CMT_OPEN_ACCOUNT oAccountReq){STRUCT_MASTER.CMT_ACCOUNT_INFO oRet = oWalletAPI.OPEN_AN_ACCOUNT(oAccountReq);if(oRet.AccountNo > 0)SYNC_WALLET_CACHE(oAccountReq.Profile);return oRet;}
 public StructNxLib.Ret_BOOL MAKE_WITHDRAW_REQ(StructCRMLib.WDRAW_REQ_ADD oWithdraw){StructNxLib.Ret_BOOL oRet = new StructNxLib.Ret_BOOL();try{oRet.Result =false;if(oWithdraw == null)return oRet;
 if(oConnection.State != System.Data.ConnectionState.Open)InitializeDB();
-if(oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE){AuthenticationAPI.SESSION_RET oSession = (AuthenticationAPI.SESSION_RET)oAuthenticateObj.VALIDATE_USER_SESSION(oWithdraw.Key);
-if(oWithdraw.oReq.UserID != (int)oSession.Login){oLogMsg.logMsg("MAKE_WITHDRAW_REQ: Invalid sesson # " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);return oRet;}
+if(oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE){AuthenticationAPI.SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oWithdraw.Key);
+if(oWithdraw.oReq.UserID != oSession.Login){oLogMsg.logMsg("MAKE_WITHDRAW_REQ: Invalid sesson # " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);return oRet;}
 }
 int intStatus = 0;int intStatus1 = 1;System.DateTime dtTime = System.DateTime.Now.ToUniversalTime();
 string strRef = GENERATE_REFERENCE();
@@ -19,7 +19,7 @@ if(oWithdraw.oReq.Reserve7 != null)strReserve7 = oWithdraw.oReq.Reserve7;if(oWit
 string strQ = "insert into tbl_WDraw_Manual_Req ([Source],[UserID], [Amount], [Amount_WDraw], [Reserve1], [Reserve2], [Reserve3], [Reserve4], [Reserve5], [Reserve6], [Reserve7], [Reserve8], [Status], [CreatedOn],[Reference])"; 
 strQ += "values(@Source,@UserID,@Amount,@Amount_WDraw,@Reserve1,@Reserve2,@Reserve3,@Reserve4,@Reserve5,@Reserve6,@Reserve7,@Reserve8,@Status,@dtTime,@Reference)";
 using (System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand(strQ, oConnection)){cmd.Parameters.Add("@Source", oWithdraw.oReq.Source);
-cmd.Parameters.Add("@UserID", (object)oWithdraw.oReq.UserID);cmd.Parameters.Add("@Amount", oWithdraw.oReq.Amount);
+cmd.Parameters.Add("@UserID", oWithdraw.oReq.UserID);cmd.Parameters.Add("@Amount", oWithdraw.oReq.Amount);
 cmd.Parameters.Add("@Amount_WDraw",  intStatus);cmd.Parameters.Add("@Reserve1",  strReserve1);cmd.Parameters.Add("@Reserve2",  strReserve2);
 cmd.Parameters.Add("@Reserve3",  strReserve3);cmd.Parameters.Add("@Reserve4",  strReserve4);
 cmd.Parameters.Add("@Reserve5",  strReserve5);cmd.Parameters.Add("@Reserve6",  strReserve6);
@@ -27,7 +27,7 @@ cmd.Parameters.Add("@Reserve7",  strReserve7);cmd.Parameters.Add("@Reserve8",  s
 cmd.Parameters.Add("@Status",  intStatus1);cmd.Parameters.Add("@dtTime", dtTime);cmd.Parameters.Add("@Reference",  strRef);cmd.ExecuteNonQuery();
 oRet.Result = true;oRet.MSG_USER = "Withdraw added successfully ";
 StructCRMLib.TRX_PROFILE oProfile = (StructCRMLib.TRX_PROFILE)ht_User_Info[oWithdraw.oReq.UserID];
-STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oAccount = (STRUCT_MASTER.CMT_USER_ACCOUNT_INFO)GET_USER_ACCOUNT_BY_TAG_v2(oWithdraw.oReq.UserID, "0");
+STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oAccount = GET_USER_ACCOUNT_BY_TAG_v2(oWithdraw.oReq.UserID, "0");
 string strWalletAcc = oAccount.Account;
 string strStatus = "";
 if(intStatus1 == 1)
@@ -49,20 +49,20 @@ public StructNxLib.Ret_BOOL MAKE_WITHDRAW_REQ_v2(StructCRMLib.WDRAW_REQ_ADD oWit
 string strWalletAcc  = "";string strRef = "";bool blnProcessed = false;bool blnRecorded = false;try{oRet.Result =false;
 if(oWithdraw == null)return oRet;if(oConnection.State != System.Data.ConnectionState.Open)InitializeDB();
 if(oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE){AuthenticationAPI.SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oWithdraw.Key);
-if(oWithdraw.oReq.UserID != (int)oSession.Login){oLogMsg.logMsg("MAKE_WITHDRAW_REQ_v2: Invalid sesson # " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);
+if(oWithdraw.oReq.UserID != oSession.Login){oLogMsg.logMsg("MAKE_WITHDRAW_REQ_v2: Invalid sesson # " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);
 return oRet;}}
 if(oWithdraw.OTP == null)return oRet;if(oWithdraw.OTP.Length <= 0)return oRet;
 StructNxLib.TDK_VALIDATE_OTP oOtp = new StructNxLib.TDK_VALIDATE_OTP();
 oOtp.Type = StructNxLib.TDK_OTP_TYPE.OTP;if(oWithdraw.oReq.WLT_ACC == 1)oOtp.Source = StructNxLib.TDK_OTP_SOURCE.WLT_WITH;
 if(oWithdraw.oReq.WLT_ACC == 2)oOtp.Source = StructNxLib.TDK_OTP_SOURCE.MT5_WITH;
 oOtp.Code = oWithdraw.OTP;oOtp.ProfileId = oWithdraw.oReq.UserID;StructNxLib.Ret_BOOL oOtpRet;
-oOtpRet = (StructNxLib.Ret_BOOL)oVerificationAPI.VALIDATE_OTP_v3(oOtp);if(!oOtpRet.Result){oRet.MSG_USER = "Invalid Withdraw Request OTP ";
+oOtpRet = oVerificationAPI.VALIDATE_OTP_v3(oOtp);if(!oOtpRet.Result){oRet.MSG_USER = "Invalid Withdraw Request OTP ";
 oRet.Result = false;return oRet;}
 int intStatus = 0;int intStatus1 = 1;System.DateTime dtTime = System.DateTime.Now.ToUniversalTime();
 strRef = GENERATE_REFERENCE();
 int intUserID = oWithdraw.oReq.UserID;
 if(oWithdraw.oReq.WLT_ACC == 1)
-{STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oAccount = (STRUCT_MASTER.CMT_USER_ACCOUNT_INFO)GET_USER_ACCOUNT_BY_TAG_v2(intUserID, "0");
+{STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oAccount = GET_USER_ACCOUNT_BY_TAG_v2(intUserID, "0");
 if(oWithdraw.oReq.Amount <= oAccount.Balance)
 {STRUCT_MASTER.CMT_TRANS_REQ oReq = new STRUCT_MASTER.CMT_TRANS_REQ();oReq.Amount = oWithdraw.oReq.Amount;
 oReq.ReceiptID = "";oReq.Remarks = strRef;oReq.Type = STRUCT_MASTER.CMT_TRANS_TYPE.WITHDRAW;
@@ -105,8 +105,8 @@ strQ += "[Reserve5], [Reserve6], [Reserve7], [Reserve8], [Status], [CreatedOn],[
 strQ += "values(@Source,@UserID,@Amount,@Amount_WDraw,@Reserve1,@Reserve2,@Reserve3,@Reserve4,@Reserve5,@Reserve6,";
 strQ += "@Reserve7,@Reserve8,@Status,@dtTime,@Reference, @WLT_BAL, @Account)";
 using (System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand(strQ, oConnection)){
-cmd.Parameters.Add("@WLT_BAL", (object)oWithdraw.oReq.WLT_ACC);cmd.Parameters.Add("@Account", oWithdraw.oReq.Account);
-cmd.Parameters.Add("@Source", oWithdraw.oReq.Source);cmd.Parameters.Add("@UserID", (object)oWithdraw.oReq.UserID);
+cmd.Parameters.Add("@WLT_BAL", oWithdraw.oReq.WLT_ACC);cmd.Parameters.Add("@Account", oWithdraw.oReq.Account);
+cmd.Parameters.Add("@Source", oWithdraw.oReq.Source);cmd.Parameters.Add("@UserID", oWithdraw.oReq.UserID);
 cmd.Parameters.Add("@Amount", oWithdraw.oReq.Amount);cmd.Parameters.Add("@Amount_WDraw",  intStatus);
 cmd.Parameters.Add("@Reserve1",  strReserve1);cmd.Parameters.Add("@Reserve2",  strReserve2);
 cmd.Parameters.Add("@Reserve3",  strReserve3);cmd.Parameters.Add("@Reserve4",  strReserve4);
@@ -136,8 +136,8 @@ public System.Collections.Generic.List<StructCRMLib.WDRAW_REQ_GET> GET_CLNT_WITH
 {System.Collections.Generic.List<StructCRMLib.WDRAW_REQ_GET> lstWithdraw = new System.Collections.Generic.List<StructCRMLib.WDRAW_REQ_GET>();
 try{if(oConnection.State != System.Data.ConnectionState.Open)InitializeDB();
 int intProfileID = System.Convert.ToInt32(oParam.Reserve1);
-if(oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE){AuthenticationAPI.SESSION_RET oSession = (AuthenticationAPI.SESSION_RET)oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-if(intProfileID != (int)oSession.Login){oLogMsg.logMsg("GET_CLNT_WITHDRAW_REQ_v2: Invalid sesson # " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);return lstWithdraw;}
+if(oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE){AuthenticationAPI.SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
+if(intProfileID != oSession.Login){oLogMsg.logMsg("GET_CLNT_WITHDRAW_REQ_v2: Invalid sesson # " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);return lstWithdraw;}
 }string strQuery = "Select [WD_ID],[Source], [Amount], [Reserve1], [Reserve2], [Reserve3], [Reserve4], [Reserve5], [Reserve6], [Reserve7], [Reserve8], [Status], [CreatedOn],[UserID],[Reference],[WLT_BAL], [Account] from tbl_WDraw_Manual_Req2 ";
 if(intProfileID > 0)strQuery +=" where [UserID] = @UserId";
 using(System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand(strQuery, oConnection)){

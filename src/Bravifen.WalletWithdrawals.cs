@@ -590,7 +590,7 @@ namespace Bravifen
                     if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE)
                     {
                         AuthenticationAPI.SESSION_RET oSessResp = oAuthenticateObj.VALIDATE_USER_SESSION(oReq.Key);
-                        if (oAccInfo.Profile != (int)oSessResp.Login)
+                        if (oAccInfo.Profile != oSessResp.Login)
                         {
                             RetValue.MSG = "Invalid sesson #" + oReq.Key;
                             oLogMsg.logMsg("MAKE_WALLET_TRANS_INSTANT: Invalid sesson for " + oSessResp.Login.ToString(), StructNxLib.LogItemSeverity.LOG_MEDIUM);
@@ -631,7 +631,7 @@ namespace Bravifen
                 if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE)
                 {
                     AuthenticationAPI.SESSION_RET oSessResp = oAuthenticateObj.VALIDATE_USER_SESSION(oReq.Key);
-                    if (oReq.Profile != (int)oSessResp.Login || !(ht_User_Account_Info[oReq.oReq?.SenderID ?? ""] is STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oSender && oSender.Profile == oReq.Profile))
+                    if (oReq.Profile != oSessResp.Login || !(ht_User_Account_Info[oReq.oReq?.SenderID ?? ""] is STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oSender && oSender.Profile == oReq.Profile))
                     {
                         oLogMsg.logMsg("MAKE_WITHDRAW_REQ_v2: Invalid sesson for " + oSessResp.Login.ToString(), StructNxLib.LogItemSeverity.LOG_MEDIUM);
                         return RetValue;
@@ -660,7 +660,7 @@ namespace Bravifen
                 if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE)
                 {
                     AuthenticationAPI.SESSION_RET oSessResp = oAuthenticateObj.VALIDATE_USER_SESSION(oFilter.Key);
-                    if (oFilter.CreatedBy != (int)oSessResp.Login)
+                    if (oFilter.CreatedBy != oSessResp.Login)
                     {
                         oLogMsg.logMsg("GET_ADM_LEDGER: Invalid sesson for " + oSessResp.Login.ToString(), StructNxLib.LogItemSeverity.LOG_MEDIUM);
                         return RetValue;
@@ -686,7 +686,7 @@ namespace Bravifen
                 if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE)
                 {
                     AuthenticationAPI.SESSION_RET oSessResp = oAuthenticateObj.VALIDATE_USER_SESSION(oFilter.Key);
-                    if (ProfileId != (int)oSessResp.Login)
+                    if (ProfileId != oSessResp.Login)
                     {
                         oLogMsg.logMsg("GET_CLNT_IB_COMM: Invalid sesson for " + oSessResp.Login.ToString(), StructNxLib.LogItemSeverity.LOG_MEDIUM);
                         return RetValue;
