@@ -35,10 +35,10 @@ namespace Bravifen
 
                 if (this.oAuthenticate == ENABLE_DISABLE.ENABLE)
                 {
-                    SESSION_RET now = this.oAuthenticateObj.VALIDATE_USER_SESSION(oMessage.Key);
-                    if (oMessage.CreatedBy != now.Login)
+                    SESSION_RET oSessResp = this.oAuthenticateObj.VALIDATE_USER_SESSION(oMessage.Key);
+                    if (oMessage.CreatedBy != oSessResp.Login)
                     {
-                        this.oLogMsg.logMsg("ADD_EDIT_MESSAGE_CENTER: Invalid sesson #" + oMessage.Key + " " + now.Login.ToString(), LogItemSeverity.ERROR);
+                        this.oLogMsg.logMsg("ADD_EDIT_MESSAGE_CENTER: Invalid sesson #" + oMessage.Key + " " + oSessResp.Login.ToString(), LogItemSeverity.ERROR);
                         return Ret;
                     }                    
                 }
@@ -63,11 +63,11 @@ namespace Bravifen
                     this.InitializeDB();
                 if (this.oAuthenticate == ENABLE_DISABLE.ENABLE)
                 {
-                    SESSION_RET now = this.oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    int num = Convert.ToInt32(oParam.Reserve2);
-                    if (num != now.Login)
+                    SESSION_RET oSessResp = this.oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
+                    int iLogin = Convert.ToInt32(oParam.Reserve2);
+                    if (iLogin != oSessResp.Login)
                     {
-                        this.oLogMsg.logMsg("ADD_CRM_MANAGER: Invalid sesson #" + oParam.Key + " " + now.Login.ToString(), LogItemSeverity.ERROR);
+                        this.oLogMsg.logMsg("ADD_CRM_MANAGER: Invalid sesson #" + oParam.Key + " " + oSessResp.Login.ToString(), LogItemSeverity.ERROR);
                         return oInfo;
                     }                   
                 }
@@ -97,11 +97,11 @@ namespace Bravifen
 
                 if (this.oAuthenticate == ENABLE_DISABLE.ENABLE)
                 {
-                    SESSION_RET now = this.oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    int num = Convert.ToInt32(oParam.Reserve4);
-                    if (num != now.Login)
+                    SESSION_RET oSessResp = this.oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
+                    int iLogin = Convert.ToInt32(oParam.Reserve4);
+                    if (iLogin != oSessResp.Login)
                     {
-                        this.oLogMsg.logMsg("GET_ADM_PROFILE_MESSAGES: Invalid sesson #" + oParam.Key + " " + now.Login.ToString(), LogItemSeverity.ERROR);
+                        this.oLogMsg.logMsg("GET_ADM_PROFILE_MESSAGES: Invalid sesson #" + oParam.Key + " " + oSessResp.Login.ToString(), LogItemSeverity.ERROR);
                         return ret;
                     }
                 }
@@ -126,11 +126,11 @@ namespace Bravifen
 
                 if (this.oAuthenticate == ENABLE_DISABLE.ENABLE)
                 {
-                    SESSION_RET now = this.oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
-                    int num = Convert.ToInt32(oParam.Reserve4);
-                    if (num != now.Login)
+                    SESSION_RET oSessResp = this.oAuthenticateObj.VALIDATE_USER_SESSION(oParam.Key);
+                    int iLogin = Convert.ToInt32(oParam.Reserve4);
+                    if (iLogin != oSessResp.Login)
                     {
-                        this.oLogMsg.logMsg("UPDATE_USER_READ: Invalid sesson #" + oParam.Key + " " + now.Login.ToString(), LogItemSeverity.ERROR);
+                        this.oLogMsg.logMsg("UPDATE_USER_READ: Invalid sesson #" + oParam.Key + " " + oSessResp.Login.ToString(), LogItemSeverity.ERROR);
                         return Ret;
                     }
                 }
@@ -180,10 +180,10 @@ namespace Bravifen
 
                 if (this.oAuthenticate == ENABLE_DISABLE.ENABLE)
                 {
-                    SESSION_RET now = this.oAuthenticateObj.VALIDATE_USER_SESSION(oReq.Key);
-                    if (oReq.CreatedBy != now.Login || !(oReq.CreatedBy > 0))
+                    SESSION_RET oSessResp = this.oAuthenticateObj.VALIDATE_USER_SESSION(oReq.Key);
+                    if (oReq.CreatedBy != oSessResp.Login || !(oReq.CreatedBy > 0))
                     {
-                        this.oLogMsg.logMsg("MAKE_WALLET_ADMIN_TRANS: Invalid sesson #" + oReq.Key + " " + now.Login.ToString(), LogItemSeverity.ERROR);
+                        this.oLogMsg.logMsg("MAKE_WALLET_ADMIN_TRANS: Invalid sesson #" + oReq.Key + " " + oSessResp.Login.ToString(), LogItemSeverity.ERROR);
                         return oResp;
                     }
                 }
@@ -266,9 +266,9 @@ namespace Bravifen
             try
             {
                 this.ht_Wallet_Users = ht_Users;
-                foreach (DictionaryEntry entry2 in this.ht_Wallet_Users)
+                foreach (DictionaryEntry entry in this.ht_Wallet_Users)
                 {
-                    CMT_USER_INFO oUser = (CMT_USER_INFO)entry2.Value;
+                    CMT_USER_INFO oUser = (CMT_USER_INFO)entry.Value;
                     CMT_ADM_PARAM_FILTER param = new CMT_ADM_PARAM_FILTER();
                     param.Profile = oUser.LoginID;
                     param.Key = "";
@@ -277,58 +277,58 @@ namespace Bravifen
                     for (int j = 0; j < otWalUserRisk.Count; j++)
                     {
                         CMT_USER_RISK_LMT oRsk = otWalUserRisk[j];
-                        CMT_USER_ACCOUNT_INFO oInfo2 = new CMT_USER_ACCOUNT_INFO();
-                        oInfo2.Balance = oRsk.Balance;
-                        oInfo2.Pending = oRsk.Pending;
-                        oInfo2.Account = oRsk.AccountID;
-                        oInfo2.Currency = oRsk.Curr;
-                        oInfo2.Login = oRsk.Profile;
-                        oInfo2.Profile = oUser.LoginID;
-                        oInfo2.Email = oUser.oContact.Email;
-                        oInfo2.Tag = oRsk.Tag;
+                        CMT_USER_ACCOUNT_INFO oInfo = new CMT_USER_ACCOUNT_INFO();
+                        oInfo.Balance = oRsk.Balance;
+                        oInfo.Pending = oRsk.Pending;
+                        oInfo.Account = oRsk.AccountID;
+                        oInfo.Currency = oRsk.Curr;
+                        oInfo.Login = oRsk.Profile;
+                        oInfo.Profile = oUser.LoginID;
+                        oInfo.Email = oUser.oContact.Email;
+                        oInfo.Tag = oRsk.Tag;
 
                       
-                          if (!this.ht_User_Account_Info.Contains(oInfo2.Account))
+                          if (!this.ht_User_Account_Info.Contains(oInfo.Account))
                         {
-                            this.ht_User_Account_Info.Add(oInfo2.Account, oInfo2);
+                            this.ht_User_Account_Info.Add(oInfo.Account, oInfo);
                         }
                         else
                         {
-                            this.ht_User_Account_Info[oInfo2.Account] = oInfo2;
+                            this.ht_User_Account_Info[oInfo.Account] = oInfo;
                         }
 
-                        if (!this.ht_User_Account_Rsk.Contains(oInfo2.Account))
+                        if (!this.ht_User_Account_Rsk.Contains(oInfo.Account))
                         {
-                            this.ht_User_Account_Rsk.Add(oInfo2.Account, oRsk);
+                            this.ht_User_Account_Rsk.Add(oInfo.Account, oRsk);
                         }
                         else
                         {
-                            this.ht_User_Account_Rsk[oInfo2.Account] = oRsk;
+                            this.ht_User_Account_Rsk[oInfo.Account] = oRsk;
                         }
                         string email = oUser.oContact.Email.ToUpper();
                         if (!this.ht_User_Accounts1.Contains(email))
                         {
                             ArrayList aEmail = new ArrayList();
-                            aEmail.Add(oInfo2);
+                            aEmail.Add(oInfo);
                             this.ht_User_Accounts1.Add(email, aEmail);
                         }
                         else
                         {
                             ArrayList aEmail = (ArrayList)this.ht_User_Accounts1[email];
-                            aEmail.Add(oInfo2);
+                            aEmail.Add(oInfo);
                             this.ht_User_Accounts1[email] = aEmail;
                         }
-                        if (!this.ht_User_Account_BY_ID.Contains(oInfo2.Profile))
+                        if (!this.ht_User_Account_BY_ID.Contains(oInfo.Profile))
                         {
-                            ArrayList aAcc1 = new ArrayList();
-                            aAcc1.Add(oInfo2);
-                            this.ht_User_Account_BY_ID.Add(oInfo2.Profile, aAcc1);
+                            ArrayList aAcc = new ArrayList();
+                            aAcc.Add(oInfo);
+                            this.ht_User_Account_BY_ID.Add(oInfo.Profile, aAcc);
                         }
                         else
                         {
-                            ArrayList aAcc1 = (ArrayList)this.ht_User_Account_BY_ID[oInfo2.Profile];
-                            aAcc1.Add(oInfo2);
-                            this.ht_User_Account_BY_ID[oInfo2.Profile] = aAcc1;
+                            ArrayList aAcc = (ArrayList)this.ht_User_Account_BY_ID[oInfo.Profile];
+                            aAcc.Add(oInfo);
+                            this.ht_User_Account_BY_ID[oInfo.Profile] = aAcc;
                         }
                     }
                 }
