@@ -9,7 +9,7 @@ if(oConnection.State != System.Data.ConnectionState.Open)InitializeDB();
 if(oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE){AuthenticationAPI.SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oWithdraw.Key);
 if(oWithdraw.oReq.UserID != oSession.Login){oLogMsg.logMsg("MAKE_WITHDRAW_REQ: Invalid sesson # " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);return oRet;}
 }
-int intStatus = 0;int intStatus1 = 1;System.DateTime dtTime = System.DateTime.Now.ToUniversalTime();
+int intAmountWDraw = 0;int intStatus = 1;System.DateTime dtTime = System.DateTime.Now.ToUniversalTime();
 string strRef = GENERATE_REFERENCE();
 string strReserve1 = "";string strReserve2 = "";string strReserve3 = "";string strReserve4 = "";string strReserve5 = "";string strReserve6 = "";string strReserve7 = "";string strReserve8 = ""; 
 if(oWithdraw.oReq.Reserve1 != null)strReserve1 = oWithdraw.oReq.Reserve1;if(oWithdraw.oReq.Reserve2 != null)strReserve2 = oWithdraw.oReq.Reserve2;
@@ -20,27 +20,27 @@ string strQ = "insert into tbl_WDraw_Manual_Req ([Source],[UserID], [Amount], [A
 strQ += "values(@Source,@UserID,@Amount,@Amount_WDraw,@Reserve1,@Reserve2,@Reserve3,@Reserve4,@Reserve5,@Reserve6,@Reserve7,@Reserve8,@Status,@dtTime,@Reference)";
 using (System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand(strQ, oConnection)){cmd.Parameters.Add("@Source", oWithdraw.oReq.Source);
 cmd.Parameters.Add("@UserID", oWithdraw.oReq.UserID);cmd.Parameters.Add("@Amount", oWithdraw.oReq.Amount);
-cmd.Parameters.Add("@Amount_WDraw",  intStatus);cmd.Parameters.Add("@Reserve1",  strReserve1);cmd.Parameters.Add("@Reserve2",  strReserve2);
+cmd.Parameters.Add("@Amount_WDraw",  intAmountWDraw);cmd.Parameters.Add("@Reserve1",  strReserve1);cmd.Parameters.Add("@Reserve2",  strReserve2);
 cmd.Parameters.Add("@Reserve3",  strReserve3);cmd.Parameters.Add("@Reserve4",  strReserve4);
 cmd.Parameters.Add("@Reserve5",  strReserve5);cmd.Parameters.Add("@Reserve6",  strReserve6);
 cmd.Parameters.Add("@Reserve7",  strReserve7);cmd.Parameters.Add("@Reserve8",  strReserve8);
-cmd.Parameters.Add("@Status",  intStatus1);cmd.Parameters.Add("@dtTime", dtTime);cmd.Parameters.Add("@Reference",  strRef);cmd.ExecuteNonQuery();
+cmd.Parameters.Add("@Status",  intStatus);cmd.Parameters.Add("@dtTime", dtTime);cmd.Parameters.Add("@Reference",  strRef);cmd.ExecuteNonQuery();
 oRet.Result = true;oRet.MSG_USER = "Withdraw added successfully ";
 StructCRMLib.TRX_PROFILE oProfile = (StructCRMLib.TRX_PROFILE)ht_User_Info[oWithdraw.oReq.UserID];
 STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oAccount = GET_USER_ACCOUNT_BY_TAG_v2(oWithdraw.oReq.UserID, "0");
 string strWalletAcc = oAccount.Account;
 string strStatus = "";
-if(intStatus1 == 1)
+if(intStatus == 1)
 strStatus = "PENDING";
-string strSource1  = "";
-if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.BANK)strSource1 = "BANK";
-if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.CRYPTO)strSource1 = "CRYPTO";
-if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.CASH)strSource1 = "CASH ";
-if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.WALLET)strSource1 = "WALLET";
-if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.GATEWAY)strSource1 = "GATEWAY";
+string strSource  = "";
+if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.BANK)strSource = "BANK";
+if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.CRYPTO)strSource = "CRYPTO";
+if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.CASH)strSource = "CASH ";
+if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.WALLET)strSource = "WALLET";
+if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.GATEWAY)strSource = "GATEWAY";
 StructNxLib.MAILER_PARAM oParam; oParam = new StructNxLib.MAILER_PARAM();System.Collections.Hashtable htParam = new System.Collections.Hashtable();
 htParam.Add("[#TRANS_TYPE]", STRUCT_MASTER.CMT_TRANS_TYPE.WITHDRAW);htParam.Add("[#Walletid]", strWalletAcc);
-htParam.Add("[#AMOUNT]", oWithdraw.oReq.Amount);htParam.Add("[#SOURCE]", strSource1);htParam.Add("[#STATUS]", strStatus);
+htParam.Add("[#AMOUNT]", oWithdraw.oReq.Amount);htParam.Add("[#SOURCE]", strSource);htParam.Add("[#STATUS]", strStatus);
 oParam.lstTo = new System.Collections.Generic.List<string>();oParam.lstCc = new System.Collections.Generic.List<string>();
 oParam.lstBcc = new System.Collections.Generic.List<string>();oParam.lstTo.Add(oProfile.Email);
 oParam.htTemplate = new System.Collections.Hashtable();oParam.htTemplate = htParam;oParam.MailType = "WALLET_WITHDRAW_REQ";oParam.Dealer = 1001;oMailer.MAKE_EMAIL(oParam);}} 
@@ -58,7 +58,7 @@ if(oWithdraw.oReq.WLT_ACC == 2)oOtp.Source = StructNxLib.TDK_OTP_SOURCE.MT5_WITH
 oOtp.Code = oWithdraw.OTP;oOtp.ProfileId = oWithdraw.oReq.UserID;StructNxLib.Ret_BOOL oOtpRet;
 oOtpRet = oVerificationAPI.VALIDATE_OTP_v3(oOtp);if(!oOtpRet.Result){oRet.MSG_USER = "Invalid Withdraw Request OTP ";
 oRet.Result = false;return oRet;}
-int intStatus = 0;int intStatus1 = 1;System.DateTime dtTime = System.DateTime.Now.ToUniversalTime();
+int intAmountWDraw = 0;int intStatus = 1;System.DateTime dtTime = System.DateTime.Now.ToUniversalTime();
 strRef = GENERATE_REFERENCE();
 int intUserID = oWithdraw.oReq.UserID;
 if(oWithdraw.oReq.WLT_ACC == 1)
@@ -76,9 +76,9 @@ if(oWithdraw.oReq.WLT_ACC == 2)
 if(ht_User_Pkg.Contains(oUserAccount.PlanID))
 {StructCRMLib.TRX_ACCOUNT_PKG_GET oPackage  = (StructCRMLib.TRX_ACCOUNT_PKG_GET)ht_User_Pkg[oUserAccount.PlanID];
 StructNxLib.MQ_ACCOUNT_INFO oAccount = oMT5Manager.GET_ACCOUNT_INFO(oWithdraw.oReq.Account, oPackage.oPkg.Manager);
-if(oWithdraw.oReq.Amount <= oAccount.Balance){StructNxLib.TRANS_RECEIPT oReq = oMT5Manager.MAKE_WITHDRAW_BALANCE(oWithdraw.oReq.Account, 
+if(oWithdraw.oReq.Amount <= oAccount.Balance){StructNxLib.TRANS_RECEIPT oReceipt = oMT5Manager.MAKE_WITHDRAW_BALANCE(oWithdraw.oReq.Account, 
 oWithdraw.oReq.Amount, "Withdraw from CRM #" + strRef, oPackage.oPkg.Manager);
-if(oReq.Ticket > 0){blnProcessed = true;strWalletAcc = oWithdraw.oReq.Account.ToString();
+if(oReceipt.Ticket > 0){blnProcessed = true;strWalletAcc = oWithdraw.oReq.Account.ToString();
 oLogMsg.logMsg("MAKE_WITHDRAW_REQ_v2: Withdraw from " + intUserID.ToString() + " :account " + 
 oWithdraw.oReq.Account.ToString() + " , Amt: " + oWithdraw.oReq.Amount.ToString(), StructNxLib.LogItemSeverity.INFO);
 }else{oRet.MSG_USER = "Failed to make Withdraw from " + intUserID.ToString() + " :account " + oWithdraw.oReq.Account.ToString();
@@ -107,23 +107,23 @@ strQ += "@Reserve7,@Reserve8,@Status,@dtTime,@Reference, @WLT_BAL, @Account)";
 using (System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand(strQ, oConnection)){
 cmd.Parameters.Add("@WLT_BAL", oWithdraw.oReq.WLT_ACC);cmd.Parameters.Add("@Account", oWithdraw.oReq.Account);
 cmd.Parameters.Add("@Source", oWithdraw.oReq.Source);cmd.Parameters.Add("@UserID", oWithdraw.oReq.UserID);
-cmd.Parameters.Add("@Amount", oWithdraw.oReq.Amount);cmd.Parameters.Add("@Amount_WDraw",  intStatus);
+cmd.Parameters.Add("@Amount", oWithdraw.oReq.Amount);cmd.Parameters.Add("@Amount_WDraw",  intAmountWDraw);
 cmd.Parameters.Add("@Reserve1",  strReserve1);cmd.Parameters.Add("@Reserve2",  strReserve2);
 cmd.Parameters.Add("@Reserve3",  strReserve3);cmd.Parameters.Add("@Reserve4",  strReserve4);
 cmd.Parameters.Add("@Reserve5",  strReserve5);cmd.Parameters.Add("@Reserve6",  strReserve6);
 cmd.Parameters.Add("@Reserve7",  strReserve7);cmd.Parameters.Add("@Reserve8",  strReserve8);
-cmd.Parameters.Add("@Status",  intStatus1);cmd.Parameters.Add("@dtTime", dtTime);cmd.Parameters.Add("@Reference",  strRef);cmd.ExecuteNonQuery();blnRecorded = true;
-string strStatus = "";if(intStatus1 == 1)strStatus = "PENDING";string strSource1 = "";
-if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.BANK)strSource1 = "BANK";
-if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.CRYPTO)strSource1 = "CRYPTO";
-if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.CASH)strSource1 = "CASH ";
-if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.WALLET)strSource1 = "WALLET";
-if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.GATEWAY)strSource1 = "GATEWAY";
+cmd.Parameters.Add("@Status",  intStatus);cmd.Parameters.Add("@dtTime", dtTime);cmd.Parameters.Add("@Reference",  strRef);cmd.ExecuteNonQuery();blnRecorded = true;
+string strStatus = "";if(intStatus == 1)strStatus = "PENDING";string strSource = "";
+if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.BANK)strSource = "BANK";
+if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.CRYPTO)strSource = "CRYPTO";
+if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.CASH)strSource = "CASH ";
+if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.WALLET)strSource = "WALLET";
+if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.GATEWAY)strSource = "GATEWAY";
 if(ht_User_Info.Contains(oWithdraw.oReq.UserID))
 {StructCRMLib.TRX_PROFILE oProfile = (StructCRMLib.TRX_PROFILE)ht_User_Info[oWithdraw.oReq.UserID];
 StructNxLib.MAILER_PARAM oParam; oParam = new StructNxLib.MAILER_PARAM();System.Collections.Hashtable htParam = new System.Collections.Hashtable();
 htParam.Add("[#TRANS_TYPE]", STRUCT_MASTER.CMT_TRANS_TYPE.WITHDRAW);htParam.Add("[#Walletid]", strWalletAcc);
-htParam.Add("[#AMOUNT]", oWithdraw.oReq.Amount);htParam.Add("[#SOURCE]", strSource1);htParam.Add("[#STATUS]", strStatus);
+htParam.Add("[#AMOUNT]", oWithdraw.oReq.Amount);htParam.Add("[#SOURCE]", strSource);htParam.Add("[#STATUS]", strStatus);
 oParam.lstTo = new System.Collections.Generic.List<string>();oParam.lstCc = new System.Collections.Generic.List<string>();
 oParam.lstBcc = new System.Collections.Generic.List<string>();oParam.lstTo.Add(oProfile.Email);
 oParam.htTemplate = new System.Collections.Hashtable();oParam.htTemplate = htParam;oParam.MailType = "WALLET_WITHDRAW_REQ";
@@ -171,7 +171,7 @@ cmd.Parameters.Add("@dtFrom", oFilter.dtFrom);cmd.Parameters.Add("@dtTo", oFilte
 using (System.Data.SqlClient.SqlDataReader rdr = cmd.ExecuteReader()){if (rdr.Read()){if(!rdr.IsDBNull(0))
 oWithdraw.Count = Convert.ToInt32(rdr[0]);}}}
 for(int i = 0; i < oFilter.lstProfile.Count;i++)
-{int intWithdrawID = Convert.ToInt32(oFilter.lstProfile[i]);
+{int intProfileID = Convert.ToInt32(oFilter.lstProfile[i]);
 string strQ = "SELECT * FROM(SELECT ROW_NUMBER() OVER(ORDER BY oReq.CreatedOn desc) RowNr, oReq.[WD_ID], oReq.[Source], ";
 strQ += "oReq.[Amount], oReq.[Reserve1], oReq.[Reserve2], oReq.[Reserve3], oReq.[Reserve4], ";
 strQ += " oReq.[Reserve5], oReq.[Reserve6], oReq.[Reserve7], oReq.[Reserve8], oReq.[Status], ";
@@ -180,14 +180,14 @@ strQ += " oReq.[WLT_BAL], oReq.[Account] ";strQ += " from tbl_WDraw_Manual_Req2 
 strQ += "oReq.CreatedOn > @dtFrom and oReq.CreatedOn < @dtTo";
 if(oFilter.Status == 1)strQ += " and oReq.[Status] = @Status";
 if(oFilter.Status == 2)strQ += " and oReq.[Status] not in(1) ";
-if(intWithdrawID > 0)strQ += " and oReq.UserID =@UserId ";
+if(intProfileID > 0)strQ += " and oReq.UserID =@UserId ";
 if(strPartner.Length > 0)strQ = strQ + " and oReq.[UserID] IN (" + strPartner + ")";
 strQ = strQ + " ) t WHERE RowNr BETWEEN " + oFilter.Initial.ToString() + " AND " + oFilter.Maxcount.ToString();
 using(System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand(strQ, oConnection)){
 if(oFilter.Status == 1)cmd.Parameters.Add("@Status", oFilter.Status); 
 cmd.Parameters.Add("@dtFrom", oFilter.dtFrom);
-cmd.Parameters.Add("@dtTo", oFilter.dtTo);if(intWithdrawID > 0)
-cmd.Parameters.Add("@UserId", intWithdrawID);
+cmd.Parameters.Add("@dtTo", oFilter.dtTo);if(intProfileID > 0)
+cmd.Parameters.Add("@UserId", intProfileID);
 using (System.Data.SqlClient.SqlDataReader rdr = cmd.ExecuteReader()){
 while (rdr.Read()){if(!rdr.IsDBNull(0)){StructCRMLib.WDRAW_REQ_ADM_GET oWDraw = new StructCRMLib.WDRAW_REQ_ADM_GET();
 oWDraw.oGet = new StructCRMLib.WDRAW_REQ_GET();oWDraw.oGet.oReq = new StructCRMLib.WDRAW_REQ_INFO();
