@@ -117,8 +117,8 @@ namespace Bravifen
                             cmd.ExecuteNonQuery();
                             oResp.Result = true;
 
-                            string sRefID = "Thanks for the deposit, your deposit for " + oDeptReq.oReceipt.Amount + " " + oDeptReq.oReceipt.Curr + " at Exchange Rate: " + oDeptReq.oReceipt.ExchRate;
-                            oLogMsg.logMsg("ADD_DEPT_MANUAL_RECEIPT: " + sRefID, LogItemSeverity.INFORM);
+                            string sMsg = "Thanks for the deposit, your deposit for " + oDeptReq.oReceipt.Amount + " " + oDeptReq.oReceipt.Curr + " at Exchange Rate: " + oDeptReq.oReceipt.ExchRate;
+                            oLogMsg.logMsg("ADD_DEPT_MANUAL_RECEIPT: " + sMsg, LogItemSeverity.INFORM);
 
                             TRX_STAT_DEPT_SRC objNew = new TRX_STAT_DEPT_SRC();
                             objNew.Type = (int)STATUS.PENDING;
@@ -139,8 +139,8 @@ namespace Bravifen
                     }
                     else
                     {
-                        string sRefID = "Invalid exchange rate " + ExchRate;
-                        oLogMsg.logMsg("ADD_DEPT_MANUAL_RECEIPT: " + sRefID, LogItemSeverity.INFORM);
+                        string sMsg = "Invalid exchange rate " + ExchRate;
+                        oLogMsg.logMsg("ADD_DEPT_MANUAL_RECEIPT: " + sMsg, LogItemSeverity.INFORM);
                     }
                 }
                 catch (Exception excp)
@@ -190,7 +190,7 @@ namespace Bravifen
 
                 int Dept_SourceID = 0;
                 int oLoginID = 0;
-                double existing_status = 0;
+                double existing_amount = 0;
 
                 string sQry = "Select DeptSourceID, AmountUSD, UserID from tbl_Trans_Manual_Recpt_v2 with (nolock) where [PayID] = @PayID and [Status] = @Pending";
 
@@ -205,7 +205,7 @@ namespace Bravifen
                             if (!dr.IsDBNull(0))
                             {
                                 Dept_SourceID = Convert.ToInt32(dr.GetValue(0));
-                                existing_status = Convert.ToDouble(dr.GetValue(1));
+                                existing_amount = Convert.ToDouble(dr.GetValue(1));
                                 oLoginID = Convert.ToInt32(dr.GetValue(2));
 
                             }
@@ -224,16 +224,16 @@ namespace Bravifen
                         if (oStatus.Wallet_Account == 1)
                         {
                             oLogMsg.logMsg("UPDATE_DEPT_RECEIPT_STATUS " + oStatus.Status + " ACTION ", LogItemSeverity.INFORM);
-                            STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oAcInfoAdmin = GET_USER_ACCOUNT_BY_TAG_v2(oLoginID, "0");
-                            ac_Id = oAcInfoAdmin.Account;
+                            STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oAcInfo = GET_USER_ACCOUNT_BY_TAG_v2(oLoginID, "0");
+                            ac_Id = oAcInfo.Account;
                             STRUCT_MASTER.CMT_TRANS_REQ oTrans = new STRUCT_MASTER.CMT_TRANS_REQ();
                             oTrans.Amount = oStatus.Amount;
                             oTrans.ReceiptID = "";
                             oTrans.Remarks = "";
                             oTrans.Type = STRUCT_MASTER.CMT_TRANS_TYPE.WALLET;
-                            oTrans.SenderID = oAcInfoAdmin.Account;
+                            oTrans.SenderID = oAcInfo.Account;
                             oTrans.ReceiptID = "";
-                            oLogMsg.logMsg("Account " + oAcInfoAdmin.Account, LogItemSeverity.ERROR);
+                            oLogMsg.logMsg("Account " + oAcInfo.Account, LogItemSeverity.ERROR);
                             STRUCT_MASTER.CMT_TRANS_RESP oResp2 = MAKE_WALLET_TRANS_IT(oTrans);
                             oLogMsg.logMsg("TransRef " + oResp2.TransRef, LogItemSeverity.ERROR);
                             if (oResp2.TransRef.Length > 0)
@@ -302,7 +302,7 @@ namespace Bravifen
 
                             TRX_STAT_DEPT_SRC objNew = new TRX_STAT_DEPT_SRC();
                             objNew.Amt = oStatus.Amount;
-                            objNew.Amt_Old = existing_status;
+                            objNew.Amt_Old = existing_amount;
                             objNew.DeptID = Dept_SourceID;
                             objNew.Amt_Old = oStatus.Amount_Org;
                             objNew.Direct = (int)(DIRECT.ADD);
