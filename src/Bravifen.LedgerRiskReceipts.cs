@@ -129,7 +129,6 @@ namespace Bravifen
 
                             TRX_CRM_STAT objUptStat = new TRX_CRM_STAT();
 
-                            objUptStat.objStat = new object();
                             objUptStat.oStat = TRX_STAT_TYPE.DEPT;
                             objUptStat.objStat = objNew;
 
@@ -310,7 +309,6 @@ namespace Bravifen
 
                             TRX_CRM_STAT objUptStat = new TRX_CRM_STAT();
 
-                            objUptStat.objStat = new object();
                             objUptStat.oStat = TRX_STAT_TYPE.DEPT;
                             objUptStat.objStat = objNew;
 
@@ -350,7 +348,6 @@ namespace Bravifen
                             oParam.lstBcc = new List<string>();
                             oParam.lstTo.Add(oPro.Email);
 
-                            oParam.htTemplate = new Hashtable();
                             oParam.htTemplate = htBody;
                             oParam.MailType = "WALLET_DEP_RESP";
                             oParam.Dealer = 1001;
@@ -375,7 +372,6 @@ namespace Bravifen
                             oParam.lstBcc = new List<string>();
                             oParam.lstTo.Add(oPro.Email);
 
-                            oParam.htTemplate = new Hashtable();
                             oParam.htTemplate = htBody;
                             oParam.MailType = "WALLET_DEP_RESP";
                             oParam.Dealer = 1001;
@@ -508,7 +504,6 @@ namespace Bravifen
                             oParam.lstBcc = new List<string>();
                             oParam.lstTo.Add(oPro.Email);
 
-                            oParam.htTemplate = new Hashtable();
                             oParam.htTemplate = htBody;
                             oParam.MailType = "WALLET_DEP_RESP";
                             oParam.Dealer = 1001;
@@ -535,7 +530,6 @@ namespace Bravifen
                             oParam.lstBcc = new List<string>();
                             oParam.lstTo.Add(oPro.Email);
 
-                            oParam.htTemplate = new Hashtable();
                             oParam.htTemplate = htBody;
                             oParam.MailType = "WALLET_DEP_RESP";
                             oParam.Dealer = 1001;
@@ -630,7 +624,7 @@ namespace Bravifen
             try
             {
                 int ProfileID = Convert.ToInt32(Profile);
-                string sQry = string.Empty;
+                string sQry;
                 sQry = "Select [LoginId],[Account],[Tag],[Currency],[Balance],[Pending] from tbl_User_Account_Lmt with (nolock) where LoginId =@UserId";
 
                 using (SqlCommand cmd = new SqlCommand(sQry, oConnection))

@@ -192,7 +192,6 @@ namespace Bravifen
                         oParam.lstCc = new List<string>();
                         oParam.lstBcc = new List<string>();
                         oParam.lstTo.Add(oProfile.Email);
-                        oParam.htTemplate = new System.Collections.Hashtable();
                         oParam.htTemplate = htData;
                         oParam.MailType = "WALLET_DEP_REQ";
                         oParam.Dealer = 1001;

@@ -43,7 +43,7 @@ htParam.Add("[#TRANS_TYPE]", STRUCT_MASTER.CMT_TRANS_TYPE.WITHDRAW);htParam.Add(
 htParam.Add("[#AMOUNT]", oWithdraw.oReq.Amount);htParam.Add("[#SOURCE]", strSource);htParam.Add("[#STATUS]", strStatus);
 oParam.lstTo = new System.Collections.Generic.List<string>();oParam.lstCc = new System.Collections.Generic.List<string>();
 oParam.lstBcc = new System.Collections.Generic.List<string>();oParam.lstTo.Add(oProfile.Email);
-oParam.htTemplate = new System.Collections.Hashtable();oParam.htTemplate = htParam;oParam.MailType = "WALLET_WITHDRAW_REQ";oParam.Dealer = 1001;oMailer.MAKE_EMAIL(oParam);}} 
+oParam.htTemplate = htParam;oParam.MailType = "WALLET_WITHDRAW_REQ";oParam.Dealer = 1001;oMailer.MAKE_EMAIL(oParam);}} 
 catch(System.Exception e){oLogMsg.logMsg("MAKE_WITHDRAW_REQ: " + e.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);}return oRet;}
 public StructNxLib.Ret_BOOL MAKE_WITHDRAW_REQ_v2(StructCRMLib.WDRAW_REQ_ADD oWithdraw){StructNxLib.Ret_BOOL oRet = new StructNxLib.Ret_BOOL();
 string strWalletAcc  = "";string strRef = "";bool blnProcessed = false;bool blnRecorded = false;try{oRet.Result =false;
@@ -126,7 +126,7 @@ htParam.Add("[#TRANS_TYPE]", STRUCT_MASTER.CMT_TRANS_TYPE.WITHDRAW);htParam.Add(
 htParam.Add("[#AMOUNT]", oWithdraw.oReq.Amount);htParam.Add("[#SOURCE]", strSource);htParam.Add("[#STATUS]", strStatus);
 oParam.lstTo = new System.Collections.Generic.List<string>();oParam.lstCc = new System.Collections.Generic.List<string>();
 oParam.lstBcc = new System.Collections.Generic.List<string>();oParam.lstTo.Add(oProfile.Email);
-oParam.htTemplate = new System.Collections.Hashtable();oParam.htTemplate = htParam;oParam.MailType = "WALLET_WITHDRAW_REQ";
+oParam.htTemplate = htParam;oParam.MailType = "WALLET_WITHDRAW_REQ";
 oParam.Dealer = 1001;oMailer.MAKE_EMAIL(oParam);}oRet.Result = true;oRet.MSG_USER = "Withdraw added successfully ";
 }}}
 catch(System.Exception e){oLogMsg.logMsg("MAKE_WITHDRAW_REQ: " + e.Message.ToString(), StructNxLib.LogItemSeverity.ERROR);

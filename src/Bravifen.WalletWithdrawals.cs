@@ -191,7 +191,6 @@ namespace Bravifen
                             sMailParam.lstBcc = new System.Collections.Generic.List<string>();
                             sMailParam.lstTo.Add(oProfileInfo.Email);
 
-                            sMailParam.htTemplate = new Hashtable();
                             sMailParam.htTemplate = ht;
                             sMailParam.MailType = "WALLET_WITHDRAW_RESP";
                             sMailParam.Dealer = 1001;
@@ -509,7 +508,6 @@ namespace Bravifen
                             sMailParam.lstBcc = new System.Collections.Generic.List<string>();
                             sMailParam.lstTo.Add(oProfileInfo.Email);
 
-                            sMailParam.htTemplate = new Hashtable();
                             sMailParam.htTemplate = ht;
                             sMailParam.MailType = "WALLET_WITHDRAW_RESP";
                             sMailParam.Dealer = 1001;
