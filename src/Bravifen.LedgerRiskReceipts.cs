@@ -319,15 +319,15 @@ namespace Bravifen
                         }
 
                         string SourceD = "";
-                        if (oStatus.Source == 0)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.BANK)
                             SourceD = "BANK";
-                        if (oStatus.Source == 1)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.CRYPTO)
                             SourceD = "CRYPTO";
-                        if (oStatus.Source == 2)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.CASH)
                             SourceD = "CASH ";
-                        if (oStatus.Source == 3)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.WALLET)
                             SourceD = "WALLET";
-                        if (oStatus.Source == 4)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.GATEWAY)
                             SourceD = "GATEWAY";
                         TRX_PROFILE oPro = (TRX_PROFILE)ht_User_Info[oLoginID];
                         if (oStatus.Status == STATUS.ACCEPTED)
@@ -475,15 +475,15 @@ namespace Bravifen
                         }
 
                         string SourceD = "";
-                        if (oStatus.Source == 0)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.BANK)
                             SourceD = "BANK";
-                        if (oStatus.Source == 1)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.CRYPTO)
                             SourceD = "CRYPTO";
-                        if (oStatus.Source == 2)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.CASH)
                             SourceD = "CASH ";
-                        if (oStatus.Source == 3)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.WALLET)
                             SourceD = "WALLET";
-                        if (oStatus.Source == 4)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.GATEWAY)
                             SourceD = "GATEWAY";
                         TRX_PROFILE oPro = (TRX_PROFILE)ht_User_Info[oStatus.UserID];
                         if (oStatus.Status == STATUS.ACCEPTED)

@@ -9,7 +9,7 @@ if(oConnection.State != System.Data.ConnectionState.Open)InitializeDB();
 if(oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE){AuthenticationAPI.SESSION_RET oSession = oAuthenticateObj.VALIDATE_USER_SESSION(oWithdraw.Key);
 if(oWithdraw.oReq.UserID != oSession.Login){oLogMsg.logMsg("MAKE_WITHDRAW_REQ: Invalid sesson # " + oSession.Login.ToString(), StructNxLib.LogItemSeverity.ERROR);return oRet;}
 }
-int intAmountWDraw = 0;int intStatus = 1;System.DateTime dtTime = System.DateTime.Now.ToUniversalTime();
+int intAmountWDraw = 0;int intStatus = (int)StructNxLib.STATUS.PENDING;System.DateTime dtTime = System.DateTime.Now.ToUniversalTime();
 string strRef = GENERATE_REFERENCE();
 string strReserve1 = "";string strReserve2 = "";string strReserve3 = "";string strReserve4 = "";string strReserve5 = "";string strReserve6 = "";string strReserve7 = "";string strReserve8 = ""; 
 if(oWithdraw.oReq.Reserve1 != null)strReserve1 = oWithdraw.oReq.Reserve1;if(oWithdraw.oReq.Reserve2 != null)strReserve2 = oWithdraw.oReq.Reserve2;
@@ -30,7 +30,7 @@ StructCRMLib.TRX_PROFILE oProfile = (StructCRMLib.TRX_PROFILE)ht_User_Info[oWith
 STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oAccount = GET_USER_ACCOUNT_BY_TAG_v2(oWithdraw.oReq.UserID, "0");
 string strWalletAcc = oAccount.Account;
 string strStatus = "";
-if(intStatus == 1)
+if(intStatus == (int)StructNxLib.STATUS.PENDING)
 strStatus = "PENDING";
 string strSource  = "";
 if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.BANK)strSource = "BANK";
@@ -58,7 +58,7 @@ if(oWithdraw.oReq.WLT_ACC == 2)oOtp.Source = StructNxLib.TDK_OTP_SOURCE.MT5_WITH
 oOtp.Code = oWithdraw.OTP;oOtp.ProfileId = oWithdraw.oReq.UserID;StructNxLib.Ret_BOOL oOtpRet;
 oOtpRet = oVerificationAPI.VALIDATE_OTP_v3(oOtp);if(!oOtpRet.Result){oRet.MSG_USER = "Invalid Withdraw Request OTP ";
 oRet.Result = false;return oRet;}
-int intAmountWDraw = 0;int intStatus = 1;System.DateTime dtTime = System.DateTime.Now.ToUniversalTime();
+int intAmountWDraw = 0;int intStatus = (int)StructNxLib.STATUS.PENDING;System.DateTime dtTime = System.DateTime.Now.ToUniversalTime();
 strRef = GENERATE_REFERENCE();
 int intUserID = oWithdraw.oReq.UserID;
 if(oWithdraw.oReq.WLT_ACC == 1)
@@ -113,7 +113,7 @@ cmd.Parameters.Add("@Reserve3",  strReserve3);cmd.Parameters.Add("@Reserve4",  s
 cmd.Parameters.Add("@Reserve5",  strReserve5);cmd.Parameters.Add("@Reserve6",  strReserve6);
 cmd.Parameters.Add("@Reserve7",  strReserve7);cmd.Parameters.Add("@Reserve8",  strReserve8);
 cmd.Parameters.Add("@Status",  intStatus);cmd.Parameters.Add("@dtTime", dtTime);cmd.Parameters.Add("@Reference",  strRef);cmd.ExecuteNonQuery();blnRecorded = true;
-string strStatus = "";if(intStatus == 1)strStatus = "PENDING";string strSource = "";
+string strStatus = "";if(intStatus == (int)StructNxLib.STATUS.PENDING)strStatus = "PENDING";string strSource = "";
 if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.BANK)strSource = "BANK";
 if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.CRYPTO)strSource = "CRYPTO";
 if(oWithdraw.oReq.Source == StructCRMLib.DEPT_SOURCE_INDEX.CASH)strSource = "CASH ";

@@ -168,15 +168,15 @@ namespace Bravifen
                             if (Status.Status == StructNxLib.STATUS.REJECT)
                                 Reqstatus = "REJECTED";
                             string strType = "";
-                            if (iReqSource == 0)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.BANK)
                                 strType = "BANK";
-                            if (iReqSource == 1)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.CRYPTO)
                                 strType = "CRYPTO";
-                            if (iReqSource == 2)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.CASH)
                                 strType = "CASH ";
-                            if (iReqSource == 3)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.WALLET)
                                 strType = "WALLET";
-                            if (iReqSource == 4)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.GATEWAY)
                                 strType = "GATEWAY";
 
                             StructNxLib.MAILER_PARAM sMailParam = new StructNxLib.MAILER_PARAM();
@@ -485,15 +485,15 @@ namespace Bravifen
                             if (Status.Status == StructNxLib.STATUS.REJECT)
                                 Reqstatus = "REJECTED";
                             string strType = "";
-                            if (iReqSource == 0)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.BANK)
                                 strType = "BANK";
-                            if (iReqSource == 1)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.CRYPTO)
                                 strType = "CRYPTO";
-                            if (iReqSource == 2)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.CASH)
                                 strType = "CASH ";
-                            if (iReqSource == 3)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.WALLET)
                                 strType = "WALLET";
-                            if (iReqSource == 4)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.GATEWAY)
                                 strType = "GATEWAY";
 
                             StructNxLib.MAILER_PARAM sMailParam = new StructNxLib.MAILER_PARAM();
