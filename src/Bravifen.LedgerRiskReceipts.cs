@@ -43,7 +43,7 @@ namespace Bravifen
                 if (oAuthenticate == ENABLE_DISABLE.ENABLED)
                 {
                     SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oDeptReq.Key);
-                    if (oDeptReq.oReceipt.UserID != (int)(oSess.Login))
+                    if (oDeptReq.oReceipt.UserID != oSess.Login)
                     {
                         oResp.ERR_DEV = "Inavlid Users session ";
                         oLogMsg.logMsg("ADD_DEPT_MANUAL_RECEIPT: Invalid sesson #" + oSess.Login.ToString(), LogItemSeverity.ERROR);
@@ -101,7 +101,7 @@ namespace Bravifen
                             cmd.Parameters.Add("@LedgerID", SqlDbType.BigInt).Value = RemarkID;
                             cmd.Parameters.Add("@ExchRate", SqlDbType.Decimal).Value = ExchRate;
 
-                            double AmtUSD = (double)oDeptReq.oReceipt.Amount;
+                            double AmtUSD = oDeptReq.oReceipt.Amount;
                             if (FeePer > 0)
                             {
                                 double DebitAmt = AmtUSD * FeePer / 100;
@@ -109,7 +109,7 @@ namespace Bravifen
                                 AmtUSD -= DebitAmt;
                             }
 
-                            double AmtUSDTrac = (double)AmtUSD / (double)ExchRate;
+                            double AmtUSDTrac = AmtUSD / ExchRate;
                             AmtUSDTrac = Math.Round(AmtUSDTrac, 2);
 
                             cmd.Parameters.Add("@AmountUSD", SqlDbType.Decimal).Value = AmtUSDTrac;
@@ -117,8 +117,8 @@ namespace Bravifen
                             cmd.ExecuteNonQuery();
                             oResp.Result = true;
 
-                            string sRefID = "Thanks for the deposit, your deposit for " + oDeptReq.oReceipt.Amount + " " + oDeptReq.oReceipt.Curr + " at Exchange Rate: " + oDeptReq.oReceipt.ExchRate;
-                            oLogMsg.logMsg("ADD_DEPT_MANUAL_RECEIPT: " + sRefID, LogItemSeverity.INFORM);
+                            string sMsg = "Thanks for the deposit, your deposit for " + oDeptReq.oReceipt.Amount + " " + oDeptReq.oReceipt.Curr + " at Exchange Rate: " + oDeptReq.oReceipt.ExchRate;
+                            oLogMsg.logMsg("ADD_DEPT_MANUAL_RECEIPT: " + sMsg, LogItemSeverity.INFORM);
 
                             TRX_STAT_DEPT_SRC objNew = new TRX_STAT_DEPT_SRC();
                             objNew.Type = (int)STATUS.PENDING;
@@ -129,7 +129,6 @@ namespace Bravifen
 
                             TRX_CRM_STAT objUptStat = new TRX_CRM_STAT();
 
-                            objUptStat.objStat = new object();
                             objUptStat.oStat = TRX_STAT_TYPE.DEPT;
                             objUptStat.objStat = objNew;
 
@@ -139,8 +138,8 @@ namespace Bravifen
                     }
                     else
                     {
-                        string sRefID = "Invalid exchange rate " + ExchRate;
-                        oLogMsg.logMsg("ADD_DEPT_MANUAL_RECEIPT: " + sRefID, LogItemSeverity.INFORM);
+                        string sMsg = "Invalid exchange rate " + ExchRate;
+                        oLogMsg.logMsg("ADD_DEPT_MANUAL_RECEIPT: " + sMsg, LogItemSeverity.INFORM);
                     }
                 }
                 catch (Exception excp)
@@ -173,7 +172,7 @@ namespace Bravifen
                     oLogMsg.logMsg("UPDATE_DEPT_RECEIPT_STATUS: [" + oStatus.CreatedBy + "," + oSess.Login, LogItemSeverity.INFORM);
                     if (oSess.Login > 0)
                     {
-                        if (oStatus.CreatedBy != (int)(oSess.Login))
+                        if (oStatus.CreatedBy != oSess.Login)
                         {
                             oResp.ERR_DEV = "Inavlid Users session ";
                             oLogMsg.logMsg("UPDATE_DEPT_RECEIPT_STATUS: Invalid sesson #" + oSess.Login.ToString(), LogItemSeverity.ERROR);
@@ -190,7 +189,7 @@ namespace Bravifen
 
                 int Dept_SourceID = 0;
                 int oLoginID = 0;
-                double existing_status = 0;
+                double existing_amount = 0;
 
                 string sQry = "Select DeptSourceID, AmountUSD, UserID from tbl_Trans_Manual_Recpt_v2 with (nolock) where [PayID] = @PayID and [Status] = @Pending";
 
@@ -205,7 +204,7 @@ namespace Bravifen
                             if (!dr.IsDBNull(0))
                             {
                                 Dept_SourceID = Convert.ToInt32(dr.GetValue(0));
-                                existing_status = Convert.ToDouble(dr.GetValue(1));
+                                existing_amount = Convert.ToDouble(dr.GetValue(1));
                                 oLoginID = Convert.ToInt32(dr.GetValue(2));
 
                             }
@@ -224,16 +223,16 @@ namespace Bravifen
                         if (oStatus.Wallet_Account == 1)
                         {
                             oLogMsg.logMsg("UPDATE_DEPT_RECEIPT_STATUS " + oStatus.Status + " ACTION ", LogItemSeverity.INFORM);
-                            STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oAcInfoAdmin = GET_USER_ACCOUNT_BY_TAG_v2(oLoginID, "0");
-                            ac_Id = oAcInfoAdmin.Account;
+                            STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oAcInfo = GET_USER_ACCOUNT_BY_TAG_v2(oLoginID, "0");
+                            ac_Id = oAcInfo.Account;
                             STRUCT_MASTER.CMT_TRANS_REQ oTrans = new STRUCT_MASTER.CMT_TRANS_REQ();
                             oTrans.Amount = oStatus.Amount;
                             oTrans.ReceiptID = "";
                             oTrans.Remarks = "";
                             oTrans.Type = STRUCT_MASTER.CMT_TRANS_TYPE.WALLET;
-                            oTrans.SenderID = oAcInfoAdmin.Account;
+                            oTrans.SenderID = oAcInfo.Account;
                             oTrans.ReceiptID = "";
-                            oLogMsg.logMsg("Account " + oAcInfoAdmin.Account, LogItemSeverity.ERROR);
+                            oLogMsg.logMsg("Account " + oAcInfo.Account, LogItemSeverity.ERROR);
                             STRUCT_MASTER.CMT_TRANS_RESP oResp2 = MAKE_WALLET_TRANS_IT(oTrans);
                             oLogMsg.logMsg("TransRef " + oResp2.TransRef, LogItemSeverity.ERROR);
                             if (oResp2.TransRef.Length > 0)
@@ -302,7 +301,7 @@ namespace Bravifen
 
                             TRX_STAT_DEPT_SRC objNew = new TRX_STAT_DEPT_SRC();
                             objNew.Amt = oStatus.Amount;
-                            objNew.Amt_Old = existing_status;
+                            objNew.Amt_Old = existing_amount;
                             objNew.DeptID = Dept_SourceID;
                             objNew.Amt_Old = oStatus.Amount_Org;
                             objNew.Direct = (int)(DIRECT.ADD);
@@ -310,7 +309,6 @@ namespace Bravifen
 
                             TRX_CRM_STAT objUptStat = new TRX_CRM_STAT();
 
-                            objUptStat.objStat = new object();
                             objUptStat.oStat = TRX_STAT_TYPE.DEPT;
                             objUptStat.objStat = objNew;
 
@@ -321,15 +319,15 @@ namespace Bravifen
                         }
 
                         string SourceD = "";
-                        if (oStatus.Source == 0)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.BANK)
                             SourceD = "BANK";
-                        if (oStatus.Source == 1)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.CRYPTO)
                             SourceD = "CRYPTO";
-                        if (oStatus.Source == 2)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.CASH)
                             SourceD = "CASH ";
-                        if (oStatus.Source == 3)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.WALLET)
                             SourceD = "WALLET";
-                        if (oStatus.Source == 4)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.GATEWAY)
                             SourceD = "GATEWAY";
                         TRX_PROFILE oPro = (TRX_PROFILE)ht_User_Info[oLoginID];
                         if (oStatus.Status == STATUS.ACCEPTED)
@@ -350,7 +348,6 @@ namespace Bravifen
                             oParam.lstBcc = new List<string>();
                             oParam.lstTo.Add(oPro.Email);
 
-                            oParam.htTemplate = new Hashtable();
                             oParam.htTemplate = htBody;
                             oParam.MailType = "WALLET_DEP_RESP";
                             oParam.Dealer = 1001;
@@ -375,7 +372,6 @@ namespace Bravifen
                             oParam.lstBcc = new List<string>();
                             oParam.lstTo.Add(oPro.Email);
 
-                            oParam.htTemplate = new Hashtable();
                             oParam.htTemplate = htBody;
                             oParam.MailType = "WALLET_DEP_RESP";
                             oParam.Dealer = 1001;
@@ -479,15 +475,15 @@ namespace Bravifen
                         }
 
                         string SourceD = "";
-                        if (oStatus.Source == 0)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.BANK)
                             SourceD = "BANK";
-                        if (oStatus.Source == 1)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.CRYPTO)
                             SourceD = "CRYPTO";
-                        if (oStatus.Source == 2)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.CASH)
                             SourceD = "CASH ";
-                        if (oStatus.Source == 3)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.WALLET)
                             SourceD = "WALLET";
-                        if (oStatus.Source == 4)
+                        if (oStatus.Source == (int)CMT_DEPT_SOURCE.GATEWAY)
                             SourceD = "GATEWAY";
                         TRX_PROFILE oPro = (TRX_PROFILE)ht_User_Info[oStatus.UserID];
                         if (oStatus.Status == STATUS.ACCEPTED)
@@ -508,7 +504,6 @@ namespace Bravifen
                             oParam.lstBcc = new List<string>();
                             oParam.lstTo.Add(oPro.Email);
 
-                            oParam.htTemplate = new Hashtable();
                             oParam.htTemplate = htBody;
                             oParam.MailType = "WALLET_DEP_RESP";
                             oParam.Dealer = 1001;
@@ -535,7 +530,6 @@ namespace Bravifen
                             oParam.lstBcc = new List<string>();
                             oParam.lstTo.Add(oPro.Email);
 
-                            oParam.htTemplate = new Hashtable();
                             oParam.htTemplate = htBody;
                             oParam.MailType = "WALLET_DEP_RESP";
                             oParam.Dealer = 1001;
@@ -630,7 +624,7 @@ namespace Bravifen
             try
             {
                 int ProfileID = Convert.ToInt32(Profile);
-                string sQry = string.Empty;
+                string sQry;
                 sQry = "Select [LoginId],[Account],[Tag],[Currency],[Balance],[Pending] from tbl_User_Account_Lmt with (nolock) where LoginId =@UserId";
 
                 using (SqlCommand cmd = new SqlCommand(sQry, oConnection))
@@ -694,7 +688,7 @@ namespace Bravifen
                 if (oAuthenticate == ENABLE_DISABLE.ENABLED)
                 {
                     SESSION_RET oSess = oAuthenticateObj.VALIDATE_USER_SESSION(oFilterObj.Key);
-                    if (oFilterObj.CreatedBy != (int)(oSess.Login))
+                    if (oFilterObj.CreatedBy != oSess.Login)
                     {
                         oLogMsg.logMsg("ADD_CRM_MANAGER: Invalid sesson #" + oSess.Login.ToString(), LogItemSeverity.ERROR);
                         return lstResp;

@@ -168,15 +168,15 @@ namespace Bravifen
                             if (Status.Status == StructNxLib.STATUS.REJECT)
                                 Reqstatus = "REJECTED";
                             string strType = "";
-                            if (iReqSource == 0)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.BANK)
                                 strType = "BANK";
-                            if (iReqSource == 1)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.CRYPTO)
                                 strType = "CRYPTO";
-                            if (iReqSource == 2)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.CASH)
                                 strType = "CASH ";
-                            if (iReqSource == 3)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.WALLET)
                                 strType = "WALLET";
-                            if (iReqSource == 4)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.GATEWAY)
                                 strType = "GATEWAY";
 
                             StructNxLib.MAILER_PARAM sMailParam = new StructNxLib.MAILER_PARAM();
@@ -191,7 +191,6 @@ namespace Bravifen
                             sMailParam.lstBcc = new System.Collections.Generic.List<string>();
                             sMailParam.lstTo.Add(oProfileInfo.Email);
 
-                            sMailParam.htTemplate = new Hashtable();
                             sMailParam.htTemplate = ht;
                             sMailParam.MailType = "WALLET_WITHDRAW_RESP";
                             sMailParam.Dealer = 1001;
@@ -486,15 +485,15 @@ namespace Bravifen
                             if (Status.Status == StructNxLib.STATUS.REJECT)
                                 Reqstatus = "REJECTED";
                             string strType = "";
-                            if (iReqSource == 0)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.BANK)
                                 strType = "BANK";
-                            if (iReqSource == 1)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.CRYPTO)
                                 strType = "CRYPTO";
-                            if (iReqSource == 2)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.CASH)
                                 strType = "CASH ";
-                            if (iReqSource == 3)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.WALLET)
                                 strType = "WALLET";
-                            if (iReqSource == 4)
+                            if (iReqSource == (int)StructCRMLib.DEPT_SOURCE_INDEX.GATEWAY)
                                 strType = "GATEWAY";
 
                             StructNxLib.MAILER_PARAM sMailParam = new StructNxLib.MAILER_PARAM();
@@ -509,7 +508,6 @@ namespace Bravifen
                             sMailParam.lstBcc = new System.Collections.Generic.List<string>();
                             sMailParam.lstTo.Add(oProfileInfo.Email);
 
-                            sMailParam.htTemplate = new Hashtable();
                             sMailParam.htTemplate = ht;
                             sMailParam.MailType = "WALLET_WITHDRAW_RESP";
                             sMailParam.Dealer = 1001;
@@ -590,7 +588,7 @@ namespace Bravifen
                     if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE)
                     {
                         AuthenticationAPI.SESSION_RET oSessResp = oAuthenticateObj.VALIDATE_USER_SESSION(oReq.Key);
-                        if (oAccInfo.Profile != (int)oSessResp.Login)
+                        if (oAccInfo.Profile != oSessResp.Login)
                         {
                             RetValue.MSG = "Invalid sesson #" + oReq.Key;
                             oLogMsg.logMsg("MAKE_WALLET_TRANS_INSTANT: Invalid sesson for " + oSessResp.Login.ToString(), StructNxLib.LogItemSeverity.LOG_MEDIUM);
@@ -631,7 +629,7 @@ namespace Bravifen
                 if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE)
                 {
                     AuthenticationAPI.SESSION_RET oSessResp = oAuthenticateObj.VALIDATE_USER_SESSION(oReq.Key);
-                    if (oReq.Profile != (int)oSessResp.Login || !(ht_User_Account_Info[oReq.oReq?.SenderID ?? ""] is STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oSender && oSender.Profile == oReq.Profile))
+                    if (oReq.Profile != oSessResp.Login || !(ht_User_Account_Info[oReq.oReq?.SenderID ?? ""] is STRUCT_MASTER.CMT_USER_ACCOUNT_INFO oSender && oSender.Profile == oReq.Profile))
                     {
                         oLogMsg.logMsg("MAKE_WITHDRAW_REQ_v2: Invalid sesson for " + oSessResp.Login.ToString(), StructNxLib.LogItemSeverity.LOG_MEDIUM);
                         return RetValue;
@@ -660,7 +658,7 @@ namespace Bravifen
                 if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE)
                 {
                     AuthenticationAPI.SESSION_RET oSessResp = oAuthenticateObj.VALIDATE_USER_SESSION(oFilter.Key);
-                    if (oFilter.CreatedBy != (int)oSessResp.Login)
+                    if (oFilter.CreatedBy != oSessResp.Login)
                     {
                         oLogMsg.logMsg("GET_ADM_LEDGER: Invalid sesson for " + oSessResp.Login.ToString(), StructNxLib.LogItemSeverity.LOG_MEDIUM);
                         return RetValue;
@@ -686,7 +684,7 @@ namespace Bravifen
                 if (oAuthenticate == StructNxLib.ENABLE_DISABLE.ENABLE)
                 {
                     AuthenticationAPI.SESSION_RET oSessResp = oAuthenticateObj.VALIDATE_USER_SESSION(oFilter.Key);
-                    if (ProfileId != (int)oSessResp.Login)
+                    if (ProfileId != oSessResp.Login)
                     {
                         oLogMsg.logMsg("GET_CLNT_IB_COMM: Invalid sesson for " + oSessResp.Login.ToString(), StructNxLib.LogItemSeverity.LOG_MEDIUM);
                         return RetValue;
