@@ -66,12 +66,12 @@ namespace Bravifen.Tests
         }
     }
 
-    public class Jobs01To04Fixture
+    public class SignupOtpAndProfileStatusFixture
     {
         public readonly Bravifen Service = new TestDb(false).Start();
         public readonly MailSink Mail = new MailSink();
 
-        public Jobs01To04Fixture()
+        public SignupOtpAndProfileStatusFixture()
         {
             Service.ADD_MAILER_SMTP(new SMTP_INFO_v2 { Host = "127.0.0.1", Port = Mail.Port, Email = "crm@example.com" });
         }
@@ -83,12 +83,12 @@ namespace Bravifen.Tests
         }
     }
 
-    public class Jobs01To04Tests : IClassFixture<Jobs01To04Fixture>
+    public class SignupOtpAndProfileStatusTests : IClassFixture<SignupOtpAndProfileStatusFixture>
     {
-        private readonly Jobs01To04Fixture F;
+        private readonly SignupOtpAndProfileStatusFixture F;
         private readonly Bravifen S;
 
-        public Jobs01To04Tests(Jobs01To04Fixture fixture)
+        public SignupOtpAndProfileStatusTests(SignupOtpAndProfileStatusFixture fixture)
         {
             F = fixture;
             S = fixture.Service;
@@ -100,7 +100,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job2_SignupOpensWalletLogsInResetsPasswordAndUpdatesAddress()
+        public void SignupOpensWalletLogsInResetsPasswordAndUpdatesAddress()
         {
             TRX_USER_SIGNUP_RET ann = F.Signup("ann2");
             Assert.Equal(SIGN_UP_FLAGS.EMAIL_OTP_DISABLED, ann.oFlag);
@@ -134,7 +134,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job2_ReferCodeAndPartnerCodeBindTheNewClient()
+        public void ReferCodeAndPartnerCodeBindTheNewClient()
         {
             Assert.True(S.ADD_PARTNER(new TRX_PARTNER_ADD { oPartner = new TRX_PARTNER_ADD_IN { Name = "Pat", Email = "pat2@example.com", Phone = "7" } }).Result);
             TRX_PARTNER_GET partner = S.GET_PARTNERS(new TRX_IN_PARAM()).Single(p => p.oPartner.Email == "pat2@example.com");
@@ -153,7 +153,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job2_MistakesAreRefused()
+        public void SignupMistakesAreRefused()
         {
             TRX_USER_SIGNUP_RET leo = F.Signup("leo");
             TRX_USER_SIGNUP_RET again = F.Signup("leo");
@@ -179,7 +179,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job3_OtpsAreMailedGoodOnceAndVerifyTheEmail()
+        public void OtpsAreMailedGoodOnceAndVerifyTheEmail()
         {
             TRX_USER_SIGNUP_RET mia = F.Signup("mia");
             TRX_USER_SIGNUP_RET ned = F.Signup("ned");
@@ -211,7 +211,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job3_MistakesAreRefused()
+        public void OtpMistakesAreRefused()
         {
             Assert.False(S.GENERATE_OTP(null).Result);
             Assert.Equal("Invalid OTP Generated", S.GENERATE_OTP(new TDK_GENERATE_OTP { ProfileId = 0, Type = TDK_OTP_TYPE.EMAIL, Source = TDK_OTP_SOURCE.SIGNUP }).MSG_USER);
@@ -223,7 +223,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job4_StatusStageAndPasswordChange()
+        public void StatusStageAndPasswordChange()
         {
             TRX_USER_SIGNUP_RET oli = F.Signup("oli");
             TRX_USER_SIGNUP_RET pia = F.Signup("pia");
@@ -248,7 +248,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job4_MistakesAreRefused()
+        public void StatusStageAndPasswordMistakesAreRefused()
         {
             TRX_USER_SIGNUP_RET quin = F.Signup("quin");
             Assert.False(S.UPDATE_USER_STATUS(new TRX_USER_STATUS { LoginID = 99999, Status_Login = STATUS.APPROVED }).Result);
@@ -266,9 +266,9 @@ namespace Bravifen.Tests
             Assert.Equal(1, S.GET_USER_INFO((int)quin.Profile).KYC_Stage);
         }
 
-        // Job 1: a command whose method fails answers one error line, and the next command is still read.
+        // A command whose method fails answers one error line, and the next command is still read.
         [Fact]
-        public void Job1_AFailingCommandAnswersAnErrorAndTheLoopGoesOn()
+        public void AFailingCommandAnswersAnErrorAndTheLoopGoesOn()
         {
             StringWriter output = new StringWriter();
             Program.Run(S, new StringReader("a_GET_ACCOUNT_INFO [null]\nGET_USER_INFO [0]\n"), output);
@@ -278,13 +278,13 @@ namespace Bravifen.Tests
             Assert.Contains("\"Profile\":0", lines[1]);
         }
 
-        // Job 1: what is added before a restart on the same database is loaded by the next start.
+        // What is added before a restart on the same database is loaded by the next start.
         [Fact]
-        public void Job1_RestartLoadsSettingsManagersPackagesProfilesWalletsPartnersAndDepositSources()
+        public void RestartLoadsSettingsManagersPackagesProfilesWalletsPartnersAndDepositSources()
         {
             TestDb db = new TestDb(false);
             Bravifen a = db.Start();
-            Assert.True(a.ADD_CRM_MANAGER(new TRX_MANAGER { ManagerIndex = 101, ManagerID = 1001, Password = "pw", Server = "j1-jobs01to04" }).Result);
+            Assert.True(a.ADD_CRM_MANAGER(new TRX_MANAGER { ManagerIndex = 101, ManagerID = 1001, Password = "pw", Server = "mt5-restart" }).Result);
             Assert.True(a.ADD_CRM_PKG(new TRX_ACCOUNT_PKG_ADD { oPkg = new TRX_ACCOUNT_PKG { Pkg = "Std", AccountType = 1, Manager = 101, Group = "real\\std", Leverage = 100, MaxAllow = 5 } }).Result);
             Assert.True(a.ADD_ADM_DEPT_SOURCE(new TRX_DEPT_SOURCE_ADD { oSource = new TRX_DEPT_SOURCE { Source = CMT_DEPT_SOURCE.CRYPTO, DeptName = "BTC", Currency = "USDT" } }).Result);
             Assert.True(a.ADD_PARTNER(new TRX_PARTNER_ADD { oPartner = new TRX_PARTNER_ADD_IN { Name = "Pat", Email = "pat@example.com" } }).Result);

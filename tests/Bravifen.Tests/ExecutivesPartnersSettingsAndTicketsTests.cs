@@ -12,20 +12,20 @@ using Xunit;
 
 namespace Bravifen.Tests
 {
-    public class Jobs17To21Service
+    public class ExecutivesPartnersSettingsAndTicketsService
     {
         public readonly Bravifen Service = new TestDb(false).Start();
     }
 
-    // Jobs 17 to 21 of shared/jobs.md as the back office and the client portal call them, on one service.
-    public class Jobs17To21Tests : IClassFixture<Jobs17To21Service>
+    // Executives, partners, settings, bonuses and coupons, and support tickets as the back office and the client portal call them, on one service.
+    public class ExecutivesPartnersSettingsAndTicketsTests : IClassFixture<ExecutivesPartnersSettingsAndTicketsService>
     {
-        private const string Srv = "j5-jobs17to21";
+        private const string Srv = "mt5-back-office";
         private const EXEC_ROLE_TYPE EXEC = EXEC_ROLE_TYPE.EXECUTIVE;
         private const ENABLE_DISABLE OFF = ENABLE_DISABLE.DISABLED;
         private readonly Bravifen S;
 
-        public Jobs17To21Tests(Jobs17To21Service oFixture)
+        public ExecutivesPartnersSettingsAndTicketsTests(ExecutivesPartnersSettingsAndTicketsService oFixture)
         {
             S = oFixture.Service;
         }
@@ -96,7 +96,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job17_ExecutivesDepartmentsAndPermits()
+        public void ExecutivesDepartmentsAndPermits()
         {
             int admin = AddExec("root@17", EXEC_ROLE_TYPE.ADMIN, 0);
             int fin = AddMaster("Finance17"), sup = AddMaster("Support17");
@@ -140,7 +140,7 @@ namespace Bravifen.Tests
 
         // A non-admin sees, reads and resets only the executives they created; permits name known departments.
         [Fact]
-        public void Job17_AnExecutiveManagesOnlyTheTeamTheyCreated()
+        public void AnExecutiveManagesOnlyTheTeamTheyCreated()
         {
             int admin = AddExec("root@17b", EXEC_ROLE_TYPE.ADMIN, 0);
             int lead = AddExec("lead@17b", EXEC, admin), member = AddExec("member@17b", EXEC, lead), other = AddExec("other@17b", EXEC, admin);
@@ -160,7 +160,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job18_PartnersTheirPackagesExecutivesAndClients()
+        public void PartnersTheirPackagesExecutivesAndClients()
         {
             int admin = AddExec("root@18", EXEC_ROLE_TYPE.ADMIN, 0);
             int gold = AddPkg("Gold18"), silver = AddPkg("Silver18"), desk = AddMaster("Desk18");
@@ -189,7 +189,7 @@ namespace Bravifen.Tests
 
         // No partner for an unknown code; a client referred by a partner's client joins that partner.
         [Fact]
-        public void Job18_AReferredClientJoinsItsReferrersPartner()
+        public void AReferredClientJoinsItsReferrersPartner()
         {
             var p = AddPartner("p3@18");
             int first = SignUp("first@18", p.oPartner.Partner_Code);
@@ -198,7 +198,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public async Task Job19_SettingsManagersPackagesAndMailServer()
+        public async Task SettingsManagersPackagesAndMailServer()
         {
             var oSet = new TRX_MST_SETTINGS { oSignupMode = SIGNUP_MODE.NO_OTP_SIGNUP, SeriesACC = 500000, FT_W2W = ENABLE_DISABLE.ENABLED, oWLT_URL = "https://w", oAlerts = new List<ALERT_INFO> { (ALERT_INFO)1, (ALERT_INFO)3 }, DEPO_Comm = 1.5 };
             Assert.True(S.ADD_CRM_SETTINGS(oSet).Result);
@@ -247,7 +247,7 @@ namespace Bravifen.Tests
 
         // A package added while the service runs is known by its id: an account configured on it keeps it.
         [Fact]
-        public void Job19_APackageWithAccountsIsNotDeleted()
+        public void APackageWithAccountsIsNotDeleted()
         {
             int kept = AddPkg("Kept19"), gone = AddPkg("Gone19");
             Assert.True(S.CONFIGURE_USER_ACCOUNT_ADM(new TRX_CFG_ACCOUNT { Profile = SignUp("owner@19"), Account = 719001, PlanID = kept }).Result);
@@ -259,7 +259,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job20_BonusRulesAndCoupons()
+        public void BonusRulesAndCoupons()
         {
             Func<string, double, TRX_RL_BONUS> Bonus = (name, min) => new TRX_RL_BONUS { Name = name, MIN = min, MAX = min * 10, Type = PERC_FIXED.FIXED, Value = min / 2 };
             Assert.True(S.ADD_TRN_BONUS(new TRX_RL_BONUS_ADD { Bonus = Bonus("Welcome", 100) }).Result);
@@ -292,7 +292,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job21_SupportTickets()
+        public void SupportTickets()
         {
             int ann = SignUp("ann@21"), ben = SignUp("ben@21");
             Func<int, string, int> Raise = (profile, subject) => S.MAKE_SUPPORT_TICKET(new TKTNx_RAISE_TKT { ProfileId = profile, Subject = subject, Message = subject + "?" }).Result;

@@ -8,14 +8,14 @@ using Xunit;
 
 namespace Bravifen.Tests
 {
-    // One service, as the start builds it, for jobs 13-16: wallet risk limits, IB referrals and commission, IB plans, affiliate rewards.
-    public class Jobs13To16Fixture
+    // One service, as the start builds it, for wallet risk limits, IB referrals and commission, IB plans, affiliate rewards.
+    public class RiskLimitsIbCommissionAndRewardsFixture
     {
         public readonly TestDb Db = new TestDb(false);
         public readonly Bravifen S;
         private int nUser = 0;
 
-        public Jobs13To16Fixture()
+        public RiskLimitsIbCommissionAndRewardsFixture()
         {
             S = Db.Start();
         }
@@ -38,7 +38,7 @@ namespace Bravifen.Tests
         // The balance as saved (tbl_User_Account_Lmt), read through the back office's risk view.
         public double SavedBalance(int profile) => S.GET_USER_RISK_BY_CURR(new CMT_ADM_PARAM_FILTER { Profile = profile, Currency = "INR" })[0].Balance;
 
-        // A trading account of the profile as OPEN_ACCOUNT stores it (the MT5 reserve pool is not part of these jobs).
+        // A trading account of the profile as OPEN_ACCOUNT stores it (the MT5 reserve pool is not part of these tests).
         public void AddTradingAccount(int profile, long account, int plan)
         {
             SqlConnection oConnection = new SqlConnection("Data Source=" + Db.DB.DataSource);
@@ -53,12 +53,12 @@ namespace Bravifen.Tests
         }
     }
 
-    public class Jobs13To16Tests : IClassFixture<Jobs13To16Fixture>
+    public class RiskLimitsIbCommissionAndRewardsTests : IClassFixture<RiskLimitsIbCommissionAndRewardsFixture>
     {
-        private readonly Jobs13To16Fixture F;
+        private readonly RiskLimitsIbCommissionAndRewardsFixture F;
         private readonly Bravifen S;
 
-        public Jobs13To16Tests(Jobs13To16Fixture f)
+        public RiskLimitsIbCommissionAndRewardsTests(RiskLimitsIbCommissionAndRewardsFixture f)
         {
             F = f;
             S = f.S;
@@ -70,7 +70,7 @@ namespace Bravifen.Tests
         private static TRX_IN_PARAM P(object r1, object r2 = null) => new TRX_IN_PARAM { Reserve1 = r1?.ToString(), Reserve2 = r2?.ToString() };
 
         [Fact]
-        public void Job13_RiskLimitsAreSavedReadAndCheckedByWalletTransfers()
+        public void RiskLimitsAreSavedReadAndCheckedByWalletTransfers()
         {
             int ann = F.SignUp(), bob = F.SignUp();
             string wa = F.Wallet(ann).Account, wb = F.Wallet(bob).Account;
@@ -105,7 +105,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job13_RiskRequestsTheCodeRefuses()
+        public void RiskRequestsTheCodeRefuses()
         {
             int ann = F.SignUp();
             string wa = F.Wallet(ann).Account;
@@ -118,7 +118,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job14_ReferredClientsTradeIsPaidIntoItsIbsWalletsAndReported()
+        public void ReferredClientsTradeIsPaidIntoItsIbsWalletsAndReported()
         {
             int top = F.SignUp(), ib = F.SignUp(F.ReferCode(top)), client = F.SignUp(F.ReferCode(ib)), stray = F.SignUp("NO-SUCH-CODE");
             Assert.Equal(ib, S.GET_USER_INFO(client).ReferBy);
@@ -164,7 +164,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job14_CommissionAndReferralRequestsTheCodeRefuses()
+        public void CommissionAndReferralRequestsTheCodeRefuses()
         {
             int ib = F.SignUp(), client = F.SignUp(F.ReferCode(ib));
             F.AddTradingAccount(client, 914002, 0);
@@ -186,7 +186,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job15_IbPlansAreSavedReadAndDeleted()
+        public void IbPlansAreSavedReadAndDeleted()
         {
             Assert.True(S.ADD_IBNx_COMMISSION_PLAN(new IBNx_COMISSION_ADD_GET { Name = "J15a", Comm = 5, oDefault = ENABLE_DISABLE.ENABLE }).Result);
             Assert.True(S.ADD_IBNx_COMMISSION_PLAN(new IBNx_COMISSION_ADD_GET { Name = "J15b", Comm = 2 }).Result);
@@ -232,7 +232,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job16_AffiliateRewardIsMetOnceByAProfileWithEnoughReferrals()
+        public void AffiliateRewardIsMetOnceByAProfileWithEnoughReferrals()
         {
             int ib = F.SignUp(), loner = F.SignUp();
             F.SignUp(F.ReferCode(ib));

@@ -9,8 +9,8 @@ using Xunit;
 
 namespace Bravifen.Tests
 {
-    // What the jobs' tests share: a database, the services started on it, and the calls that set one up.
-    public static class J6
+    // What the tests share: a database, the services started on it, and the calls that set one up.
+    public static class ServiceSetup
     {
         public static void Until(Func<bool> fnDone, int nSeconds = 15)
         {
@@ -64,18 +64,18 @@ namespace Bravifen.Tests
     }
 
     // Started for a demo admin manager (102) and restarted, with two dynamic spread rules added before the restart.
-    public class J6Service
+    public class MessagesDashboardsSpreadsAndRoutingService
     {
         public readonly TestDb Db = new TestDb(false);
         public readonly Bravifen Service;
 
-        public J6Service()
+        public MessagesDashboardsSpreadsAndRoutingService()
         {
             // The rules' windows are times of the UTC day: the one that covers the day ends at 23:59.
             while (DateTime.UtcNow.TimeOfDay > new TimeSpan(23, 58, 0))
                 Thread.Sleep(1000);
             string sLater = DateTime.UtcNow.AddHours(2).ToString("HH:mm:00"), sLater2 = DateTime.UtcNow.AddHours(3).ToString("HH:mm:00");
-            Service = J6.Configure(Db, "j6-jobs", true, o =>
+            Service = ServiceSetup.Configure(Db, "mt5-spreads", true, o =>
             {
                 Assert.True(o.ADD_PGX_DYNAMIC_SPREAD(new PGX_DYNAMIC_SPREAD_ADD { oInfo = new PGX_DYNAMIC_SPREAD { CreatedBy = 7, dtFrom = "00:00:00", dtTo = "23:59:00", Spread = 25, Symbol = "EURUSD", Group = "j6\\std" } }).Result);
                 Assert.True(o.ADD_PGX_DYNAMIC_SPREAD(new PGX_DYNAMIC_SPREAD_ADD { oInfo = new PGX_DYNAMIC_SPREAD { CreatedBy = 8, dtFrom = sLater, dtTo = sLater2, Spread = 40, Symbol = "XAUUSD", Group = "j6\\std" } }).Result);
@@ -83,12 +83,12 @@ namespace Bravifen.Tests
         }
     }
 
-    public class Jobs22To25Tests : IClassFixture<J6Service>
+    public class MessagesDashboardsSpreadsAndRoutingTests : IClassFixture<MessagesDashboardsSpreadsAndRoutingService>
     {
-        private readonly J6Service oFix;
+        private readonly MessagesDashboardsSpreadsAndRoutingService oFix;
         private Bravifen S { get { return oFix.Service; } }
 
-        public Jobs22To25Tests(J6Service oFix)
+        public MessagesDashboardsSpreadsAndRoutingTests(MessagesDashboardsSpreadsAndRoutingService oFix)
         {
             this.oFix = oFix;
         }
@@ -128,14 +128,14 @@ namespace Bravifen.Tests
         [Fact]
         public void DashboardsShowTheMoneyMovedOnTradingAccounts()
         {
-            long nA = J6.Open(S, 1, 100), nB = J6.Open(S, 2, 100);
+            long nA = ServiceSetup.Open(S, 1, 100), nB = ServiceSetup.Open(S, 2, 100);
             Assert.True(S.a_USER_TRANS_DEPOSIT(new TRX_API_DW_TRANS { Account = nA, Amt = 1500, Comm = "dep" }).Ticket > 0);
             Assert.True(S.a_USER_TRANS_DEPOSIT(new TRX_API_DW_TRANS { Account = nB, Amt = 750, Comm = "dep" }).Ticket > 0);
             Assert.True(S.a_USER_TRANS_WDRAW(new TRX_API_DW_TRANS { Account = nA, Amt = 200, Comm = "wd" }).Ticket > 0);
             DateTime dtDay = DateTime.UtcNow.Date;
             ADM_DSH_CONFIG oToday = new ADM_DSH_CONFIG { dtFrom = dtDay.ToString("yyyy-MM-dd HH:mm:ss"), dtTo = dtDay.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss") };
             ADM_STAT_DSH oDsh = null;
-            J6.Until(() => (oDsh = S.GET_ADM_STAT_DSH(oToday)).a_WDraw_All == 200);
+            ServiceSetup.Until(() => (oDsh = S.GET_ADM_STAT_DSH(oToday)).a_WDraw_All == 200);
             Assert.Equal(2250, oDsh.a_Dept_All);
             ADM_STAT_DW oDw = Assert.Single(oDsh.lst_DW);
             Assert.Equal((2250, 200), (oDw.DP, oDw.WD));
@@ -158,7 +158,7 @@ namespace Bravifen.Tests
             Assert.Equal(2250, oV2.lstDpt_WDraw[0].Dept);
 
             // A day the statistics service kept before today: the chart shows every day, newest first.
-            J6.Scalar(oFix.Db, "insert into tbl_Stat_Daily_User ([Profile], [Account], [Timestamp], [NetPL], [Balance], [Equity], [Drawdown], [Profit], [Loss], [TradedLot]) values (1, @p0, @p1, 0, 900, 900, 0, 0, 0, 0)", nA, dtDay.AddDays(-1));
+            ServiceSetup.Scalar(oFix.Db, "insert into tbl_Stat_Daily_User ([Profile], [Account], [Timestamp], [NetPL], [Balance], [Equity], [Drawdown], [Profit], [Loss], [TradedLot]) values (1, @p0, @p1, 0, 900, 900, 0, 0, 0, 0)", nA, dtDay.AddDays(-1));
             Assert.Equal(new[] { 1300.0, 900.0 }, S.GET_CLNT_DSH_CHRT(new CLNT_STAT_FILTER { Account = nA }).lstChart.Select(c => c.Bi));
         }
 
@@ -166,24 +166,24 @@ namespace Bravifen.Tests
         public void DynamicSpreadAndLeverageWorkersApplyTheRulesInTheirWindow()
         {
             // The spread rules added before the restart: the one whose window is now is applied at start, the other is not.
-            J6.Until(() => S.GET_PGX_DYNAMIC_SPREAD(new TRX_IN_PARAM { Reserve2 = "EURUSD" }).Single().oSpread.oActive == ENABLE_DISABLE.ENABLED);
+            ServiceSetup.Until(() => S.GET_PGX_DYNAMIC_SPREAD(new TRX_IN_PARAM { Reserve2 = "EURUSD" }).Single().oSpread.oActive == ENABLE_DISABLE.ENABLED);
             Assert.Equal(ENABLE_DISABLE.DISABLED, S.GET_PGX_DYNAMIC_SPREAD(new TRX_IN_PARAM { Reserve1 = "8" }).Single().oSpread.oActive);
-            MT5ManagerAPI.MT5ManagerAPI oMT5 = new MT5ManagerAPI.MT5ManagerAPI(oFix.Db.Logger, oFix.Db.DB, oFix.Db.MT, "j6-observer.log");
-            oMT5.INITIAL_ADD_ADMIN(new MT_MANAGER_INFO { ManagerID = 9, Manager_Index = 9, Password = "pw", ServerConfig = "j6-jobs" });
+            MT5ManagerAPI.MT5ManagerAPI oMT5 = new MT5ManagerAPI.MT5ManagerAPI(oFix.Db.Logger, oFix.Db.DB, oFix.Db.MT, "observer.log");
+            oMT5.INITIAL_ADD_ADMIN(new MT_MANAGER_INFO { ManagerID = 9, Manager_Index = 9, Password = "pw", ServerConfig = "mt5-spreads" });
             Assert.Equal(25, oMT5.GET_GRP_SYMBOL_INFO(new MT_PARAM { Reserve1 = "j6\\std", Reserve2 = "EURUSD" }).sSpread_Diff);
             Assert.Equal(0, oMT5.GET_GRP_SYMBOL_INFO(new MT_PARAM { Reserve1 = "j6\\std", Reserve2 = "XAUUSD" }).sSpread_Diff);
-            Assert.Equal(0L, Convert.ToInt64(J6.Scalar(oFix.Db, "select [Spread] from tbl_PGX_Dynamic_Spread_Logs where [Symbol] = 'EURUSD'")));
+            Assert.Equal(0L, Convert.ToInt64(ServiceSetup.Scalar(oFix.Db, "select [Spread] from tbl_PGX_Dynamic_Spread_Logs where [Symbol] = 'EURUSD'")));
 
             // A leverage rule on two accounts, run by the leverage worker (every second).
-            long nA = J6.Open(S, 1, 100), nB = J6.Open(S, 2, 100);
+            long nA = ServiceSetup.Open(S, 1, 100), nB = ServiceSetup.Open(S, 2, 100);
             Assert.True(S.ADD_PGX_DYNAMIC_LEVERAGE(new PGX_DYNAMIC_LEVERAGE_ADD { oInfo = new PGX_DYNAMIC_LEVERAGE { CreatedBy = 17, dtFrom = "00:00:00", dtTo = "23:59:00", Leverage = 33, GRP_ACCOUNT = 2, lstStr = new List<string> { nA.ToString(), nB.ToString() } } }).Result);
-            J6.Until(() => S.GET_PGX_DYNAMIC_LEVERAGE(new TRX_IN_PARAM { Reserve1 = "17" }).lstPGX.Single().oLev.Active == ENABLE_DISABLE.ENABLED);
+            ServiceSetup.Until(() => S.GET_PGX_DYNAMIC_LEVERAGE(new TRX_IN_PARAM { Reserve1 = "17" }).lstPGX.Single().oLev.Active == ENABLE_DISABLE.ENABLED);
             PGX_DYNAMIC_LEVERAGE_INFO oRule = S.GET_PGX_DYNAMIC_LEVERAGE(new TRX_IN_PARAM { Reserve1 = "17" }).lstPGX.Single();
             Assert.Equal(new[] { nA.ToString(), nB.ToString() }, oRule.oLev.lstStr);
             Assert.Equal((long)(DateTime.Parse(oRule.dtCreated.Tm_Str) - DateTime.UnixEpoch).TotalSeconds, oRule.dtCreated.Tm_Secs);
-            Assert.Equal(33, J6.Account(S, 1, nA).Leverage);
-            Assert.Equal(33, J6.Account(S, 2, nB).Leverage);
-            Assert.Equal(100L, Convert.ToInt64(J6.Scalar(oFix.Db, "select [Leverage] from tbl_PGX_Dynamic_Leverage_Log where [Account] = @p0", nB)));
+            Assert.Equal(33, ServiceSetup.Account(S, 1, nA).Leverage);
+            Assert.Equal(33, ServiceSetup.Account(S, 2, nB).Leverage);
+            Assert.Equal(100L, Convert.ToInt64(ServiceSetup.Scalar(oFix.Db, "select [Leverage] from tbl_PGX_Dynamic_Leverage_Log where [Account] = @p0", nB)));
 
             Assert.True(S.DEL_PGX_DYNAMIC_LEVERAGE(new TRX_IN_PARAM { Reserve1 = oRule.DynamicID.ToString() }).Result);
             Assert.Empty(S.GET_PGX_DYNAMIC_LEVERAGE(new TRX_IN_PARAM { Reserve1 = "17" }).lstPGX);
@@ -225,7 +225,7 @@ namespace Bravifen.Tests
         }
     }
 
-    public class Job26PoolTests
+    public class ReservePoolTests
     {
         // With no package the pool can open no account: the worker tries once and goes on to its next round.
         [Fact]
@@ -235,26 +235,26 @@ namespace Bravifen.Tests
             oDb.Start();
             string sLog = System.IO.Path.Combine(oDb.Folder, "logs", "Bravifen.log");
             Func<int> fnTries = () => System.IO.File.Exists(sLog) ? System.IO.File.ReadAllText(sLog).Split("PROCESS_PROC_USERS_DW: Failed to open").Length - 1 : 0;
-            J6.Until(() => fnTries() > 0);
+            ServiceSetup.Until(() => fnTries() > 0);
             Thread.Sleep(5000);
             Assert.Equal(1, fnTries());
         }
     }
 
     // The background workers' first pass at start: started once to open accounts and move money, then restarted.
-    public class J6Workers
+    public class WorkersAtStartFixture
     {
         public readonly TestDb Db = new TestDb(false);
         public readonly Bravifen Service;
         public long A, B, C;
         public bool bWithdrawQueued;
 
-        public J6Workers()
+        public WorkersAtStartFixture()
         {
-            Bravifen oSecond = J6.Configure(Db, "j6-workers", false, null);
-            A = J6.Open(oSecond, 1, 300);
-            B = J6.Open(oSecond, 2, 200);
-            C = J6.Open(oSecond, 2, 50);
+            Bravifen oSecond = ServiceSetup.Configure(Db, "mt5-workers", false, null);
+            A = ServiceSetup.Open(oSecond, 1, 300);
+            B = ServiceSetup.Open(oSecond, 2, 200);
+            C = ServiceSetup.Open(oSecond, 2, 50);
             oSecond.a_USER_TRANS_DEPOSIT(new TRX_API_DW_TRANS { Account = A, Amt = 500, Comm = "dep" });
             bWithdrawQueued = oSecond.a_USER_TRANS_WDRAW(new TRX_API_DW_TRANS { Account = A, Amt = 800, Comm = "wd" }).Ticket == 0;
             oSecond.a_USER_TRANS_DEPOSIT(new TRX_API_DW_TRANS { Account = A, Amt = 400, Comm = "dep" });
@@ -263,18 +263,18 @@ namespace Bravifen.Tests
         }
     }
 
-    public class Job26Tests : IClassFixture<J6Workers>
+    public class WorkersAtStartTests : IClassFixture<WorkersAtStartFixture>
     {
-        private readonly J6Workers oFix;
+        private readonly WorkersAtStartFixture oFix;
 
-        public Job26Tests(J6Workers oFix)
+        public WorkersAtStartTests(WorkersAtStartFixture oFix)
         {
             this.oFix = oFix;
         }
 
         private long Count(string sSql, params object[] aValues)
         {
-            return Convert.ToInt64(J6.Scalar(oFix.Db, sSql, aValues));
+            return Convert.ToInt64(ServiceSetup.Scalar(oFix.Db, sSql, aValues));
         }
 
         [Fact]
@@ -282,19 +282,19 @@ namespace Bravifen.Tests
         {
             Bravifen S = oFix.Service;
             // Reserve pool: the accounts handed out are set up on MT5 as asked and leave the pool; the pool is filled again.
-            J6.Until(() => Count("select count(*) from tbl_Reserve_Account where [Status] = 2") == 0);
-            TRX_PROFILE_ACCOUNT oB = J6.Account(S, 2, oFix.B);
+            ServiceSetup.Until(() => Count("select count(*) from tbl_Reserve_Account where [Status] = 2") == 0);
+            TRX_PROFILE_ACCOUNT oB = ServiceSetup.Account(S, 2, oFix.B);
             Assert.Equal(200, oB.Leverage);
-            Assert.Equal(50, J6.Account(S, 2, oFix.C).Leverage);
+            Assert.Equal(50, ServiceSetup.Account(S, 2, oFix.C).Leverage);
             Assert.Equal(2, Count("select count(*) from tbl_User_Accounts where ProfileId = 2"));
 
             // Pending finance: the withdrawal MT5 refused before the second deposit is made at start.
             Assert.True(oFix.bWithdrawQueued);
-            J6.Until(() => Count("select count(*) from tbl_Reserve_Finance") == 0);
-            Assert.Equal(100, J6.Account(S, 1, oFix.A).oAccount.Balance);
+            ServiceSetup.Until(() => Count("select count(*) from tbl_Reserve_Finance") == 0);
+            Assert.Equal(100, ServiceSetup.Account(S, 1, oFix.A).oAccount.Balance);
 
             // Finance sync: tbl_User_Accounts takes the MT5 balance and equity.
-            J6.Until(() => Count("select count(*) from tbl_User_Accounts where [Account] = @p0 and [Balance] = 250 and [Equity] = 250", oFix.B) == 1);
+            ServiceSetup.Until(() => Count("select count(*) from tbl_User_Accounts where [Account] = @p0 and [Balance] = 250 and [Equity] = 250", oFix.B) == 1);
         }
     }
 }

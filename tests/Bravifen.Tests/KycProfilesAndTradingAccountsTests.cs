@@ -13,15 +13,15 @@ namespace Bravifen.Tests
 {
     // The back office adds MT5 manager 101 and two packages; the reserve-account worker reads the default package when
     // the service starts, so the service the tests use is the next start on that database (as after a restart).
-    public class Jobs05To08Fixture
+    public class KycProfilesAndTradingAccountsFixture
     {
-        public const string Server = "mt5-jobs05to08";
+        public const string Server = "mt5-accounts";
         public readonly TestDb Db = new TestDb(false);
         public readonly Bravifen Service;
         // A dealer's own terminal on the same MT5 server: accounts made outside the CRM, and what MT5 holds.
         public readonly MT5ManagerAPI.MT5ManagerAPI Dealer;
 
-        public Jobs05To08Fixture()
+        public KycProfilesAndTradingAccountsFixture()
         {
             Bravifen oFirst = Db.Start();
             // its worker has looked for a default package (none yet) once it logs its first pool account
@@ -57,12 +57,12 @@ namespace Bravifen.Tests
         }
     }
 
-    public class Jobs05To08Tests : IClassFixture<Jobs05To08Fixture>
+    public class KycProfilesAndTradingAccountsTests : IClassFixture<KycProfilesAndTradingAccountsFixture>
     {
-        private readonly Jobs05To08Fixture F;
+        private readonly KycProfilesAndTradingAccountsFixture F;
         private readonly Bravifen S;
 
-        public Jobs05To08Tests(Jobs05To08Fixture oFixture)
+        public KycProfilesAndTradingAccountsTests(KycProfilesAndTradingAccountsFixture oFixture)
         {
             F = oFixture;
             S = oFixture.Service;
@@ -77,7 +77,7 @@ namespace Bravifen.Tests
         // OPEN_ACCOUNT hands out the pool's next reserve account: wait until the worker has one ready.
         private void WaitPool()
         {
-            Jobs05To08Fixture.Wait(() => Convert.ToInt32(F.Scalar("select count(*) from tbl_Reserve_Account where Status = 1")) > 0);
+            KycProfilesAndTradingAccountsFixture.Wait(() => Convert.ToInt32(F.Scalar("select count(*) from tbl_Reserve_Account where Status = 1")) > 0);
         }
 
         private MT_USER_CREDENTIALS Open(int Profile, int Plan, int Leverage, bool Admin = false)
@@ -96,7 +96,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job5_KycDocumentsAndBankDetails()
+        public void KycDocumentsAndBankDetails()
         {
             int Ann = SignUp("Ann"), Bob = SignUp("Bob");
             Assert.Equal(ENABLE_DISABLE.DISABLE, S.GET_USER_KYC_DOC_STATUS(Ann));
@@ -135,7 +135,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job5_KycRulesAndMistakes()
+        public void KycRulesAndMistakes()
         {
             int Cat = SignUp("Cat");
             KYC_DOC Upload(string Path) => new KYC_DOC { oKYC_DOC = new KYC_DOC_INFO { ProfileId = Cat, DocType = 1, Path = Path } };
@@ -161,7 +161,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job6_BackOfficeProfilesSearchAndImport()
+        public void BackOfficeProfilesSearchAndImport()
         {
             string Tag = Guid.NewGuid().ToString("N").Substring(0, 8);
             int Dora = (int)S.MAKE_USER_SIGNUP(new TRX_USER_SIGNUP { First = "Dora" + Tag, Email = "dora@" + Tag + ".org", Phone = "1", Country = "IN" }).Profile;
@@ -203,7 +203,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job7_TradingAccounts()
+        public void TradingAccounts()
         {
             int Gus = SignUp("Gus"), Hal = SignUp("Hal");
             MT_USER_CREDENTIALS oGus = Open(Gus, 1, 300);
@@ -261,7 +261,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job7_AccountMistakes()
+        public void AccountMistakes()
         {
             int Kim = SignUp("Kim");
             Assert.Equal(0, S.OPEN_ACCOUNT(new TRX_OPEN_ACCOUNT { Profile = Kim, Plan = 77, Leverage = 100 }).MT4Account);
@@ -288,7 +288,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job8_AccountMoneyAndHistory()
+        public void AccountMoneyAndHistory()
         {
             int Lea = SignUp("Lea"), Max = SignUp("Max");
             long A = Open(Lea, 1, 100).MT4Account, B = Open(Max, 2, 100).MT4Account;
@@ -310,7 +310,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job8_MoneyMistakes()
+        public void MoneyMistakes()
         {
             long A = Open(SignUp("Ned"), 1, 100).MT4Account;
             Assert.Equal(0, S.MAKE_WITHDRAW_BALANCE(A, 10, "no money", 0).Ticket);

@@ -10,15 +10,15 @@ using Xunit;
 
 namespace Bravifen.Tests
 {
-    // One service as the start builds it for jobs 9-12 (deposit sources, receipts, withdrawals, wallets), with an admin executive.
-    public class Jobs09To12Service
+    // One service as the start builds it (deposit sources, receipts, withdrawals, wallets), with an admin executive.
+    public class DepositsWithdrawalsAndWalletsService
     {
         public readonly TestDb Db = new TestDb(false);
         public readonly Bravifen B;
         public const int Admin = 1;
         private int nUsers;
 
-        public Jobs09To12Service()
+        public DepositsWithdrawalsAndWalletsService()
         {
             B = Db.Start();
             Assert.True(B.ADD_EXECUTVE(new EXECUTIVE_INFO { Name = "Boss", Email = "boss@j3.example", Country = "IN", Phone = "1", oRole = EXEC_ROLE_TYPE.ADMIN, Status = ENABLE_DISABLE.ENABLE, Password = "Adm1n!pw" }).Result);
@@ -62,12 +62,12 @@ namespace Bravifen.Tests
             B.MAKE_WALLET_ADMIN_TRANS(new TRX_ADM_TRANS { CreatedBy = Admin, SenderID = Account, Amt = Amount, Profile = Profile, Remarks = "adm", Dept_Wdraw = Dept_Wdraw });
     }
 
-    public class Jobs09To12Tests : IClassFixture<Jobs09To12Service>
+    public class DepositsWithdrawalsAndWalletsTests : IClassFixture<DepositsWithdrawalsAndWalletsService>
     {
-        private readonly Jobs09To12Service S;
+        private readonly DepositsWithdrawalsAndWalletsService S;
         private Bravifen B => S.B;
 
-        public Jobs09To12Tests(Jobs09To12Service oService)
+        public DepositsWithdrawalsAndWalletsTests(DepositsWithdrawalsAndWalletsService oService)
         {
             S = oService;
         }
@@ -77,7 +77,7 @@ namespace Bravifen.Tests
         private static ADM_USERID_FILTER Of(int User) => new ADM_USERID_FILTER { dtFrom = "2020-01-01", dtTo = "2100-01-01", Initial = 1, Maxcount = 100, lstProfile = new System.Collections.Generic.List<string> { User.ToString() } };
 
         [Fact]
-        public void Job09_DepositSourcesAreAddedReadRepricedAndDeleted()
+        public void DepositSourcesAreAddedReadRepricedAndDeleted()
         {
             int nBank = S.AddSourceV2("J9Bank", CMT_DEPT_SOURCE.BANK, 2, 80);
             int nCrypto = S.AddSourceV2("J9Coin", CMT_DEPT_SOURCE.CRYPTO, 0, 1);
@@ -119,7 +119,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job10_ReceiptsAcceptedCreditTheWalletAndCountInTheSourceStatistics()
+        public void ReceiptsAcceptedCreditTheWalletAndCountInTheSourceStatistics()
         {
             int nSrc = S.AddSourceV2("J10Bank", CMT_DEPT_SOURCE.BANK, 2, 80);
             int nSrc2 = S.AddSourceV2("J10Coin", CMT_DEPT_SOURCE.CRYPTO, 0, 1);
@@ -162,9 +162,9 @@ namespace Bravifen.Tests
             Assert.Equal(oAnn.PayID, oStat.lstReceipt.Single().PayID);
         }
 
-        // Job 10: a receipt on an older source, which has no exchange rate of its own, takes no rate from the client.
+        // A receipt on an older source, which has no exchange rate of its own, takes no rate from the client.
         [Fact]
-        public void Job10_AReceiptOnASourceWithoutARateKeepsItsAmount()
+        public void AReceiptOnASourceWithoutARateKeepsItsAmount()
         {
             Bravifen oOwn = new TestDb(false).Start();
             Assert.True(oOwn.ADD_ADM_DEPT_SOURCE(new TRX_DEPT_SOURCE_ADD { oSource = new TRX_DEPT_SOURCE { Source = CMT_DEPT_SOURCE.BANK, DeptName = "J10Old", Currency = "INR" } }).Result);
@@ -175,9 +175,9 @@ namespace Bravifen.Tests
             Assert.Equal((1.0, 100.0), (oReceipt.ExchRate, oReceipt.AmountUSD));
         }
 
-        // Job 12: a commission, a wallet entry and an entry in transit read back as what they were stored as.
+        // A commission, a wallet entry and an entry in transit read back as what they were stored as.
         [Fact]
-        public void Job12_LedgerTellsCommissionAndWalletFromDepositAndInTransitFromApproved()
+        public void LedgerTellsCommissionAndWalletFromDepositAndInTransitFromApproved()
         {
             int nUser = S.SignUp();
             string sWallet = S.Wallet(nUser).Account;
@@ -216,7 +216,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job11_WithdrawalsDebitAtAcceptanceV1AtRequestV2AndARefusedV2Refunds()
+        public void WithdrawalsDebitAtAcceptanceV1AtRequestV2AndARefusedV2Refunds()
         {
             int nUser = S.SignUp();
             string sWallet = S.Wallet(nUser).Account;
@@ -268,7 +268,7 @@ namespace Bravifen.Tests
         }
 
         [Fact]
-        public void Job12_WalletsOpenedAndTransfersMoveBothSidesForSrcAndTheLibraryAlike()
+        public void WalletsOpenedAndTransfersMoveBothSidesForSrcAndTheLibraryAlike()
         {
             CMT_ADM_LMT oLmt = new CMT_ADM_LMT { Status = ENABLE_DISABLE.ENABLE, Lmt_PerTrans = 5000, Lmt_Daily = 20000, Lmt_Overall = 100000 };
             Assert.True(B.ADD_ADM_ACCOUNT_TYPE(new CMT_ADM_ACT_TYPE { TypeID = 2012, Name = "USD", Currency = "USD", oSend = oLmt, oRecv = oLmt, oDeposit = oLmt, oWithdraw = oLmt, Info_Send = new CMT_ADM_ACT_TRANS { Fee = 1 } }).Result);
@@ -356,10 +356,10 @@ namespace Bravifen.Tests
         public void WalletToMT5_TheAccountGetsWhatTheWalletPaidOrTheWalletIsRefunded()
         {
             TestDb oDb = new TestDb(false);
-            Bravifen A = J6.Configure(oDb, "j12-mt5", false, null);
-            long nAccount = J6.Open(A, 1, 100);
-            MT5ManagerAPI.MT5ManagerAPI oMT5 = new MT5ManagerAPI.MT5ManagerAPI(oDb.Logger, oDb.DB, oDb.MT, "j12-observer.log");
-            oMT5.INITIAL_ADD_ADMIN(new MT_MANAGER_INFO { ManagerID = 9, Manager_Index = 9, Password = "pw", ServerConfig = "j12-mt5" });
+            Bravifen A = ServiceSetup.Configure(oDb, "mt5-wallet", false, null);
+            long nAccount = ServiceSetup.Open(A, 1, 100);
+            MT5ManagerAPI.MT5ManagerAPI oMT5 = new MT5ManagerAPI.MT5ManagerAPI(oDb.Logger, oDb.DB, oDb.MT, "observer.log");
+            oMT5.INITIAL_ADD_ADMIN(new MT_MANAGER_INFO { ManagerID = 9, Manager_Index = 9, Password = "pw", ServerConfig = "mt5-wallet" });
             string sWallet = A.GET_USER_ACCOUNT_BY_TAG_v2(1, "0").Account;
             Assert.True(A.MAKE_WALLET_TRANS_INSTANT_v2(Instant(CMT_TRANS_TYPE.DEPOSIT, sWallet, 100)).TransRef.Length > 0);
 
