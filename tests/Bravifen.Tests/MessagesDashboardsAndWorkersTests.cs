@@ -21,14 +21,14 @@ namespace Bravifen.Tests
             Assert.True(bDone, "not done within " + nSeconds + " s");
         }
 
-        // A manager 101, a package in group j6\std on it and two clients; then the restart that loads them.
+        // A manager 101, a package in group real\std on it and two clients; then the restart that loads them.
         public static Bravifen Configure(TestDb oDb, string sServer, bool bAdmin, Action<Bravifen> fnBefore)
         {
             Bravifen oFirst = oDb.Start();
             Assert.True(oFirst.ADD_CRM_MANAGER(new TRX_MANAGER { ManagerIndex = 101, ManagerID = 1001, Password = "pw", Server = sServer }).Result);
             if (bAdmin)
                 Assert.True(oFirst.ADD_CRM_ADM_MANAGER(new TRX_MANAGER { ManagerIndex = 102, ManagerID = 1002, Password = "pw", Server = sServer, oDemo = DEMO_LIVE.DEMO }).Result);
-            Assert.True(oFirst.ADD_CRM_PKG(new TRX_ACCOUNT_PKG_ADD { oPkg = new TRX_ACCOUNT_PKG { Pkg = "Std", AccountType = 1, Manager = 101, Group = "j6\\std", Leverage = 100, Min = 10, Max = 100000, MaxAllow = 5 } }).Result);
+            Assert.True(oFirst.ADD_CRM_PKG(new TRX_ACCOUNT_PKG_ADD { oPkg = new TRX_ACCOUNT_PKG { Pkg = "Std", AccountType = 1, Manager = 101, Group = "real\\std", Leverage = 100, Min = 10, Max = 100000, MaxAllow = 5 } }).Result);
             Assert.Equal(1, oFirst.MAKE_USER_SIGNUP(new TRX_USER_SIGNUP { First = "Ann", Email = "ann@example.com", Phone = "555", Country = "IN" }).Profile);
             Assert.Equal(2, oFirst.MAKE_USER_SIGNUP(new TRX_USER_SIGNUP { First = "Bob", Email = "bob@example.com", Phone = "556", Country = "IN" }).Profile);
             fnBefore?.Invoke(oFirst);
@@ -77,8 +77,8 @@ namespace Bravifen.Tests
             string sLater = DateTime.UtcNow.AddHours(2).ToString("HH:mm:00"), sLater2 = DateTime.UtcNow.AddHours(3).ToString("HH:mm:00");
             Service = ServiceSetup.Configure(Db, "mt5-spreads", true, o =>
             {
-                Assert.True(o.ADD_PGX_DYNAMIC_SPREAD(new PGX_DYNAMIC_SPREAD_ADD { oInfo = new PGX_DYNAMIC_SPREAD { CreatedBy = 7, dtFrom = "00:00:00", dtTo = "23:59:00", Spread = 25, Symbol = "EURUSD", Group = "j6\\std" } }).Result);
-                Assert.True(o.ADD_PGX_DYNAMIC_SPREAD(new PGX_DYNAMIC_SPREAD_ADD { oInfo = new PGX_DYNAMIC_SPREAD { CreatedBy = 8, dtFrom = sLater, dtTo = sLater2, Spread = 40, Symbol = "XAUUSD", Group = "j6\\std" } }).Result);
+                Assert.True(o.ADD_PGX_DYNAMIC_SPREAD(new PGX_DYNAMIC_SPREAD_ADD { oInfo = new PGX_DYNAMIC_SPREAD { CreatedBy = 7, dtFrom = "00:00:00", dtTo = "23:59:00", Spread = 25, Symbol = "EURUSD", Group = "real\\std" } }).Result);
+                Assert.True(o.ADD_PGX_DYNAMIC_SPREAD(new PGX_DYNAMIC_SPREAD_ADD { oInfo = new PGX_DYNAMIC_SPREAD { CreatedBy = 8, dtFrom = sLater, dtTo = sLater2, Spread = 40, Symbol = "XAUUSD", Group = "real\\std" } }).Result);
             });
         }
     }
@@ -170,8 +170,8 @@ namespace Bravifen.Tests
             Assert.Equal(ENABLE_DISABLE.DISABLED, S.GET_PGX_DYNAMIC_SPREAD(new TRX_IN_PARAM { Reserve1 = "8" }).Single().oSpread.oActive);
             MT5ManagerAPI.MT5ManagerAPI oMT5 = new MT5ManagerAPI.MT5ManagerAPI(oFix.Db.Logger, oFix.Db.DB, oFix.Db.MT, "observer.log");
             oMT5.INITIAL_ADD_ADMIN(new MT_MANAGER_INFO { ManagerID = 9, Manager_Index = 9, Password = "pw", ServerConfig = "mt5-spreads" });
-            Assert.Equal(25, oMT5.GET_GRP_SYMBOL_INFO(new MT_PARAM { Reserve1 = "j6\\std", Reserve2 = "EURUSD" }).sSpread_Diff);
-            Assert.Equal(0, oMT5.GET_GRP_SYMBOL_INFO(new MT_PARAM { Reserve1 = "j6\\std", Reserve2 = "XAUUSD" }).sSpread_Diff);
+            Assert.Equal(25, oMT5.GET_GRP_SYMBOL_INFO(new MT_PARAM { Reserve1 = "real\\std", Reserve2 = "EURUSD" }).sSpread_Diff);
+            Assert.Equal(0, oMT5.GET_GRP_SYMBOL_INFO(new MT_PARAM { Reserve1 = "real\\std", Reserve2 = "XAUUSD" }).sSpread_Diff);
             Assert.Equal(0L, Convert.ToInt64(ServiceSetup.Scalar(oFix.Db, "select [Spread] from tbl_PGX_Dynamic_Spread_Logs where [Symbol] = 'EURUSD'")));
 
             // A leverage rule on two accounts, run by the leverage worker (every second).
